@@ -1,0 +1,230 @@
+namespace App.Controls {
+    using App;
+    using Strings;
+    using System;
+    using System.Drawing;
+    using System.Windows.Forms;
+    using Whisper;
+    /// <summary>
+    /// Pill-shaped button whose colour, icon and label follow State; the default value is the idle
+    /// look.
+    /// </summary>
+    internal sealed class RecordButton : Control {
+        private LanguageCode2 state;
+        private bool hovered;
+        private bool pressed;
+        private Color idleBackColor;
+        private Color recordingBackColor;
+        public Color IdleBackColor {
+            get {
+                return this.idleBackColor;
+            }
+            set {
+                this.idleBackColor = value;
+            }
+        }
+        public Color RecordingBackColor {
+            get {
+                return this.recordingBackColor;
+            }
+            set {
+                this.recordingBackColor = value;
+            }
+        }
+        public bool Recording {
+            get {
+                return this.state == LanguageCode2.Language1;
+            }
+            set {
+                // Setting false goes back to the default state even from Language2 or Language3.
+                this.State = (value ? LanguageCode2.Language1 : default(LanguageCode2));
+            }
+        }
+        public LanguageCode2 State {
+            get {
+                return this.state;
+            }
+            set {
+                if (this.state == value) {
+                    return;
+                }
+                this.state = value;
+                this.Invalidate();
+            }
+        }
+        public RecordButton() {
+            this.SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            this.Cursor = Cursors.Hand;
+            this.BackColor = Color.Transparent;
+            this.ForeColor = UiTheme.ColorCard;
+            this.Font = UiTheme.CreateUiFont(13.5f, true);
+            this.IdleBackColor = UiTheme.ColorAccent;
+            this.RecordingBackColor = UiTheme.ColorDanger;
+            this.AccessibleRole = AccessibleRole.PushButton;
+        }
+        protected override void OnPaint(PaintEventArgs e) {
+            base.OnPaint(e);
+            UiTheme.ApplyHighQualityRendering(e.Graphics);
+            // Geometry is designed for a 98-pixel height and scales with it, never below 0.75.
+            float num = Math.Max(0.75f, this.Height / 98f);
+            // Pressing moves the face down by one scaled pixel, toward the shadow.
+            Rectangle rectangle = new Rectangle(RecordButton.ScaleValue(1f, num), RecordButton.ScaleValue(this.pressed ? 2f : 1f, num), Math.Max(1, this.Width - RecordButton.ScaleValue(3f, num)), Math.Max(1, this.Height - RecordButton.ScaleValue(5f, num)));
+            // Shadow is the face shifted 2 right and 3 down, 4 narrower, drawn first so the face
+            // covers it.
+            Rectangle rectangle2 = new Rectangle(rectangle.Left + RecordButton.ScaleValue(2f, num), rectangle.Top + RecordButton.ScaleValue(3f, num), Math.Max(1, rectangle.Width - RecordButton.ScaleValue(4f, num)), rectangle.Height);
+            // Corner radius of half the height gives fully round ends.
+            int num2 = Math.Max(1, rectangle.Height / 2);
+            Color color;
+            if (!this.Enabled) {
+                color = UiTheme.ColorTaupe;
+            }
+            else {
+                switch (this.State) {
+                case LanguageCode2.Language1:
+                    color = this.RecordingBackColor;
+                    break;
+                case LanguageCode2.Language2:
+                    color = UiTheme.ColorAccentAlt;
+                    break;
+                case LanguageCode2.Language3:
+                    color = UiTheme.ColorSuccessDark;
+                    break;
+                default:
+                    color = this.IdleBackColor;
+                    break;
+                }
+            }
+            // Gradient only when enabled, idle and IdleBackColor still the theme accent; a custom
+            // idle colour always paints solid.
+            bool flag = this.Enabled && this.State == default(LanguageCode2) && this.IdleBackColor.ToArgb() == UiTheme.ColorAccent.ToArgb();
+            Color color2 = color;
+            if (!this.Enabled) {
+                color2 = color;
+            }
+            else if (this.pressed) {
+                // Pressed darkens by 12 percent; hover lightens by 10 percent.
+                color2 = UiTheme.BlendColors(color, Color.Black, 0.12f);
+            }
+            else if (this.hovered) {
+                color2 = UiTheme.BlendColors(color, Color.White, 0.1f);
+            }
+            if (this.Enabled) {
+                using (System.Drawing.Drawing2D.GraphicsPath path = UiTheme.CreateRoundedPath(rectangle2, num2)) {
+                    using (SolidBrush brush = new SolidBrush(UiTheme.ColorShadowStrong)) {
+                        e.Graphics.FillPath(brush, path);
+                    }
+                }
+            }
+            using (System.Drawing.Drawing2D.GraphicsPath path2 = UiTheme.CreateRoundedPath(rectangle, num2)) {
+                using (Brush brush2 = flag ? UiTheme.CreateGradientBrush(rectangle, this.hovered, this.pressed) : new SolidBrush(color2)) {
+                    e.Graphics.FillPath(brush2, path2);
+                }
+            }
+            this.DrawContent(e.Graphics, rectangle, num, this.Enabled ? this.ForeColor : UiTheme.ColorMutedInk);
+        }
+        protected override void OnMouseEnter(EventArgs e) {
+            base.OnMouseEnter(e);
+            // Hover is only recorded when enabled, so a disabled button never shows a hover tint.
+            this.hovered = this.Enabled;
+            this.Invalidate();
+        }
+        protected override void OnMouseLeave(EventArgs e) {
+            base.OnMouseLeave(e);
+            this.hovered = false;
+            // Dropping pressed on leave keeps a drag-off from leaving the button drawn down.
+            this.pressed = false;
+            this.Invalidate();
+        }
+        protected override void OnMouseDown(MouseEventArgs e) {
+            base.OnMouseDown(e);
+            if (this.Enabled && e.Button == MouseButtons.Left) {
+                this.pressed = true;
+                this.Invalidate();
+            }
+        }
+        protected override void OnMouseUp(MouseEventArgs e) {
+            base.OnMouseUp(e);
+            this.pressed = false;
+            this.Invalidate();
+        }
+        protected override void OnTextChanged(EventArgs e) {
+            base.OnTextChanged(e);
+            this.Invalidate();
+        }
+        protected override void OnEnabledChanged(EventArgs e) {
+            base.OnEnabledChanged(e);
+            // Clears hover and press so re-enabling does not show stale feedback.
+            this.hovered = false;
+            this.pressed = false;
+            this.Cursor = (this.Enabled ? Cursors.Hand : Cursors.Default);
+            this.Invalidate();
+        }
+        /// <summary>
+        /// Centres icon plus label as one group: 20 scaled for the icon, 11 gap, then measured text
+        /// width. Labels wider than the button start at the left edge and end in an ellipsis.
+        /// </summary>
+        private void DrawContent(Graphics graphics, Rectangle bounds, float scale, Color labelColor) {
+            string text;
+            switch (this.State) {
+            case LanguageCode2.Language1:
+                text = Localizer.Translate(StringTable.yF(), StringTable.WX());
+                break;
+            case LanguageCode2.Language2:
+                text = Localizer.Translate(StringTable.yf(), StringTable.St());
+                break;
+            case LanguageCode2.Language3:
+                text = Localizer.Translate(StringTable.yG(), StringTable.Tz());
+                break;
+            default:
+                text = Localizer.Translate(StringTable.QP(), StringTable.Qp());
+                break;
+            }
+            TextFormatFlags textFormatFlags = TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding;
+            Size proposedSize = TextRenderer.MeasureText(graphics, text, this.Font, Size.Empty, textFormatFlags);
+            int num = RecordButton.ScaleValue(20f, scale);
+            int num2 = RecordButton.ScaleValue(11f, scale);
+            int num3 = num + num2 + proposedSize.Width;
+            int num4 = bounds.Left + Math.Max(0, (bounds.Width - num3) / 2);
+            int num5 = bounds.Top + bounds.Height / 2;
+            using (Pen pen = new Pen(labelColor, Math.Max(2f, 2f * scale))) {
+                using (SolidBrush brush = new SolidBrush(labelColor)) {
+                    pen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
+                    pen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
+                    if (this.State == LanguageCode2.Language1) {
+                        int num6 = RecordButton.ScaleValue(15f, scale);
+                        Rectangle rectangle = new Rectangle(num4 + (num - num6) / 2, num5 - num6 / 2, num6, num6);
+                        using (System.Drawing.Drawing2D.GraphicsPath path = UiTheme.CreateRoundedPath(rectangle, RecordButton.ScaleValue(3f, scale))) {
+                            graphics.FillPath(brush, path);
+                        }
+                    }
+                    else if (this.State == LanguageCode2.Language2) {
+                        int num7 = num5;
+                        for (int i = 0; i < 3; i++) {
+                            graphics.FillEllipse(brush, num4 + RecordButton.ScaleValue(2f, scale) + i * RecordButton.ScaleValue(7f, scale), num7 - RecordButton.ScaleValue(2f, scale), RecordButton.ScaleValue(4f, scale), RecordButton.ScaleValue(4f, scale));
+                        }
+                    }
+                    else if (this.State == LanguageCode2.Language3) {
+                        Rectangle rectangle2 = new Rectangle(num4 + RecordButton.ScaleValue(2f, scale), num5 - RecordButton.ScaleValue(9f, scale), RecordButton.ScaleValue(16f, scale), RecordButton.ScaleValue(16f, scale));
+                        graphics.DrawArc(pen, rectangle2, 35f, 285f);
+                        graphics.DrawLine(pen, num4 + RecordButton.ScaleValue(16f, scale), num5 - RecordButton.ScaleValue(8f, scale), num4 + RecordButton.ScaleValue(18f, scale), num5 - RecordButton.ScaleValue(3f, scale));
+                        graphics.DrawLine(pen, num4 + RecordButton.ScaleValue(16f, scale), num5 - RecordButton.ScaleValue(8f, scale), num4 + RecordButton.ScaleValue(11f, scale), num5 - RecordButton.ScaleValue(7f, scale));
+                    }
+                    else {
+                        Rectangle rectangle3 = new Rectangle(num4 + RecordButton.ScaleValue(6f, scale), num5 - RecordButton.ScaleValue(11f, scale), RecordButton.ScaleValue(8f, scale), RecordButton.ScaleValue(16f, scale));
+                        graphics.DrawArc(pen, rectangle3, 180f, 180f);
+                        graphics.DrawLine(pen, rectangle3.Left, rectangle3.Top + rectangle3.Height / 2, rectangle3.Left, rectangle3.Bottom - 3);
+                        graphics.DrawLine(pen, rectangle3.Right, rectangle3.Top + rectangle3.Height / 2, rectangle3.Right, rectangle3.Bottom - 3);
+                        graphics.DrawArc(pen, num4 + RecordButton.ScaleValue(2f, scale), num5 - RecordButton.ScaleValue(5f, scale), RecordButton.ScaleValue(16f, scale), RecordButton.ScaleValue(15f, scale), 0, 180);
+                        graphics.DrawLine(pen, num4 + RecordButton.ScaleValue(10f, scale), num5 + RecordButton.ScaleValue(10f, scale), num4 + RecordButton.ScaleValue(10f, scale), num5 + RecordButton.ScaleValue(14f, scale));
+                    }
+                }
+            }
+            Rectangle bounds2 = new Rectangle(num4 + num + num2, bounds.Top, Math.Max(1, bounds.Right - num4 - num - num2), bounds.Height);
+            TextRenderer.DrawText(graphics, text, this.Font, bounds2, labelColor, textFormatFlags);
+        }
+        private static int ScaleValue(float value, float scale) {
+            // Rounds and never returns below 1, so scaled sizes stay drawable.
+            return Math.Max(1, (int)Math.Round(value * scale));
+        }
+    }
+}

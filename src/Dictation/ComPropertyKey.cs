@@ -1,0 +1,43 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Dictation
+{
+    /// <summary>
+    /// Managed mirror of a PROPVARIANT. The value type is at offset 0, and the value overlaps at
+    /// offset 8 so both integer views read the same bytes.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit)]
+    internal struct ComPropertyKey
+    {
+        [FieldOffset(0)]
+        private ushort valueType;
+
+        [FieldOffset(8)]
+        private long int64Value;
+
+        [FieldOffset(8)]
+        private ulong uint64Value;
+
+        /// <summary>
+        /// Pads the structure to its 16-byte Win32 size.
+        /// </summary>
+        [FieldOffset(8)]
+        private PropVariantPadding padding;
+
+        public ushort ValueType
+        {
+            get { return valueType; }
+        }
+
+        public long Int64Value
+        {
+            get { return int64Value; }
+        }
+
+        public ulong UInt64Value
+        {
+            get { return uint64Value; }
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using App;
+using App.Controls;
+using App.Licensing;
+
+namespace Dictation2
+{
+    /// <summary>
+    /// Overload delivers structured segments and a completion message alongside the success flag.
+    /// </summary>
+    internal interface ITranscriptRelay : ITranscriptHandler
+    {
+        void Transcribe(AudioSource audio, TranscriptSource source, Action<TranscriptSegment> onSegment, Action<string> onPartial, Action<int> onProgress, Action<string> onError, Action<bool, string> onCompleted);
+    }
+}
