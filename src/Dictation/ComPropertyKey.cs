@@ -20,7 +20,7 @@ namespace Dictation
         private ulong uint64Value;
 
         /// <summary>
-        /// Pads the structure to its 16-byte Win32 size.
+        /// Pads the structure to the full PROPVARIANT size, 24 bytes in a 64-bit process.
         /// </summary>
         [FieldOffset(8)]
         private PropVariantPadding padding;

@@ -386,7 +386,7 @@ namespace Dictation{
    try
    {
     string path=WorkerProtocol.DecodeRequest(reader);
-    using(var media=cn.Open(path,CancellationToken.None))
+    using(var media=MediaFoundationAudioReader.Open(path,CancellationToken.None))
     {
      WorkerProtocol.WriteHeader(output,media.Info);
      byte[]chunk;
