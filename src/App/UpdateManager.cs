@@ -110,7 +110,7 @@ namespace App {
                 bool relaunchPreview = Array.Exists(args, IsRelaunchPreviewFlag);
                 ProcessStartInfo startInfo = new ProcessStartInfo();
                 startInfo.FileName = newExecutable;
-                startInfo.Arguments = "--bs-update-new " + Quote(updaterPath) + (relaunchPreview ? " --relaunch-language-preview" : string.Empty);
+                startInfo.Arguments = "--clean-install-journal " + Quote(updaterPath) + (relaunchPreview ? " --relaunch-language-preview" : string.Empty);
                 startInfo.UseShellExecute = true;
                 Process.Start(startInfo);
             } catch (Exception ex) {

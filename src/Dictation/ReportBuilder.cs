@@ -228,8 +228,9 @@ namespace Dictation
             return wholeHours.ToString("0", CultureInfo.InvariantCulture)
                 + "h "
                 + value.Minutes.ToString("0", CultureInfo.InvariantCulture)
-                + "h "
-                + value.Seconds.ToString("0", CultureInfo.InvariantCulture);
+                + "m "
+                + value.Seconds.ToString("0", CultureInfo.InvariantCulture)
+                + "s";
         }
 
         internal static string LocalizeLanguage(string language)

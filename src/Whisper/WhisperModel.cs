@@ -130,16 +130,16 @@ namespace Whisper
                     var output = outputTask.Result;
                     foreach (var line in output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        // Only the first comma splits the line. A value in the first field that
-                        // parses as a positive number is taken as the match.
-                        var parts = line.Split(new[] { ',' }, 2);
+                        // The CSV columns are Node, AdapterRAM, Name, PNPDeviceID. A positive
+                        // AdapterRAM is taken as the match.
+                        var parts = line.Split(new[] { ',' }, 4);
                         double memoryBytes;
-                        if (double.TryParse(parts[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out memoryBytes) && memoryBytes > 0)
+                        if (parts.Length > 1 && double.TryParse(parts[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out memoryBytes) && memoryBytes > 0)
                         {
-                            gpuName = parts[0].Trim().Replace("&amp;", "&");
-                            // When there is no second field, a localization key is used in its
+                            memory = parts[1].Trim();
+                            // When there is no name field, a localization key is used in its
                             // place.
-                            memory = parts.Length > 1 ? parts[1].Trim() : "transcription.gpu_unknown";
+                            gpuName = parts.Length > 2 ? parts[2].Trim().Replace("&amp;", "&") : "transcription.gpu_unknown";
                             return true;
                         }
                     }

@@ -311,7 +311,7 @@ internal sealed class AuthorizationDialog : Form
 			// is then shown as it is.
 			if (code != null)
 			{
-				result = await licenseManager.SignInAsync(emailBox.Text, passwordBox.Text, false, code);
+				result = await licenseManager.SignInAsync(emailBox.Text, passwordBox.Text, true, code);
 			}
 		}
 		// The password is cleared on every outcome, so it does not stay in the box after an
