@@ -511,7 +511,7 @@ namespace App {
             return client;
         }
 
-        private static bool IsRelaunchPreviewFlag(string argument) {
+        internal static bool IsRelaunchPreviewFlag(string argument) {
             return string.Equals(argument, "--relaunch-language-preview", StringComparison.OrdinalIgnoreCase);
         }
 
