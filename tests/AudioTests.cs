@@ -1,7 +1,10 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Dictation;
 using Dictation2;
 using Xunit;
 
@@ -38,5 +41,34 @@ public class AudioTests
             Assert.Throws<AggregateException>(() => waiting.Wait(5000));
             Assert.IsAssignableFrom<OperationCanceledException>(waiting.Exception.InnerException);
         }
+    }
+
+    [Fact]
+    public void NoteClipIsAWaveWithItsDuration()
+    {
+        string path = Path.GetTempFileName();
+        try
+        {
+            var writer = new Whisper.AudioWriter(path, 16000);
+            writer.Write(new byte[16000]);
+            writer.Write(new byte[8000]);
+            Assert.Equal(TimeSpan.FromSeconds(0.75), writer.Duration);
+            writer.Dispose();
+            writer.Write(new byte[100]);
+            byte[] file = File.ReadAllBytes(path);
+            Assert.Equal(44 + 24000, file.Length);
+            Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(file, 0, 4));
+            Assert.Equal(16000, BitConverter.ToInt32(file, 24));
+            Assert.Equal(24000, BitConverter.ToInt32(file, 40));
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void DisposingTheJobEndsTheChild()
+    {
+        var child = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false });
+        ProcessJob.CreateForProcess(child).Dispose();
+        Assert.True(child.WaitForExit(5000));
     }
 }
