@@ -94,7 +94,8 @@ namespace Dictation {
 
         /// <summary>
         /// Each queued message or wake-up releases the signal once. A wake-up with an empty queue
-        /// means failure or disposal; otherwise the loop waits again.
+        /// means failure or disposal, and is passed on so every other waiter wakes too; otherwise the
+        /// loop waits again.
         /// </summary>
         public async Task<string> ReceiveAsync(CancellationToken cancellationToken) {
             for (;;) {
@@ -103,6 +104,7 @@ namespace Dictation {
                 if (this.messages.TryDequeue(out text)) {
                     return text;
                 }
+                if (this.failure != null || this.disposed != 0) this.messageSignal.Release();
                 if (this.failure != null) {
                     throw this.failure;
                 }

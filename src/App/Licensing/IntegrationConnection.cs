@@ -323,7 +323,7 @@ namespace App.Licensing
                 error = StringTable.jg();
                 return false;
             }
-            BridgeHost newRunner = new BridgeHost(config, FileLogger.A(AppDataPaths.DataDirectory), false, executablePath, null);
+            BridgeHost newRunner = new BridgeHost(config, FileLogger.ForDirectory(AppDataPaths.DataDirectory), false, executablePath, null);
             cancellationToken.ThrowIfCancellationRequested();
             if (!newRunner.Start(out error))
             {

@@ -126,11 +126,11 @@ namespace App.Licensing
                         }
                         catch (System.OperationCanceledException)
                         {
-                            response = new Dictation2.ProtocolError<int, string>(1, Strings.StringTable.aRY());
+                            response = new { version = 1, error = Strings.StringTable.aRY() };
                         }
                         catch (System.Exception)
                         {
-                            response = new Dictation2.ProtocolError<int, string>(1, Strings.StringTable.aRy());
+                            response = new { version = 1, error = Strings.StringTable.aRy() };
                         }
                         // Cancellation here means the client disconnected, shutdown began, or the
                         // five-minute limit passed; in every case the write would fail or go

@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Threading;
+using System.Threading.Tasks;
+using App.Controls;
+using App.Licensing;
+using Dictation;
+using Dictation2;
+using Strings;
+using Xunit;
+
+public class ProtocolTests
+{
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    [Fact]
+    public async Task RejectedTokenBlocksRetriesUntilTheTokenChanges()
+    {
+        string prefix = "http://127.0.0.1:" + FreePort() + "/";
+        var listener = new HttpListener();
+        listener.Prefixes.Add(prefix);
+        listener.Start();
+        _ = Task.Run(() => { while (true) { var context = listener.GetContext(); context.Response.StatusCode = 401; context.Response.Close(); } });
+        string token = "first";
+        int calls = 0;
+        // .NET Framework's ClientWebSocket reports a refused upgrade as a WebSocketException
+        // around the WebException of the HTTP answer.
+        Func<string, CancellationToken, Task<WebSocketSession>> connect = async (url, ct) =>
+        {
+            calls++;
+            try { (await WebRequest.Create(prefix).GetResponseAsync()).Close(); }
+            catch (WebException refused) { throw new WebSocketException(refused.Message, refused); }
+            return null;
+        };
+        using (var manager = new SessionManager(() => token, connect, false, s => { }))
+        {
+            var failure = await Assert.ThrowsAsync<ServiceException>(() => manager.AcquireAsync(CancellationToken.None));
+            Assert.Equal(ComLevel.Level4, manager.Status.Kind);
+            Assert.True(ServiceFailure.IsKnownMessage(failure.Message));
+            await Assert.ThrowsAsync<ServiceException>(() => manager.AcquireAsync(CancellationToken.None));
+            Assert.Equal(1, calls);
+            token = "second";
+            await Assert.ThrowsAsync<ServiceException>(() => manager.AcquireAsync(CancellationToken.None));
+            Assert.Equal(2, calls);
+        }
+        listener.Close();
+    }
+
+    [Fact]
+    public async Task UnavailableServiceIsRetriedTwiceThenBacksOff()
+    {
+        int calls = 0;
+        Func<string, CancellationToken, Task<WebSocketSession>> connect = (url, ct) => { calls++; throw new ServiceUnavailableException("busy"); };
+        using (var manager = new SessionManager(() => "token", connect, false, s => { }, retryBackoffBase: TimeSpan.FromMilliseconds(1)))
+        {
+            await Assert.ThrowsAsync<ServiceException>(() => manager.AcquireAsync(CancellationToken.None));
+            Assert.Equal(3, calls);
+            Assert.Equal(ComLevel.Level1, manager.Status.Kind);
+            await Assert.ThrowsAsync<ServiceException>(() => manager.AcquireAsync(CancellationToken.None));
+            Assert.Equal(3, calls);
+        }
+        Assert.Equal(ComLevel.Level2, ServiceFailure.Classify(new IOException(), false));
+        Assert.Equal(ComLevel.Level3, ServiceFailure.Classify(new AggregateException(new IOException()), true));
+    }
+
+    [Fact]
+    public async Task EveryWaitingReceiverWakesAfterAFailure()
+    {
+        var session = new WebSocketSession(new ClientWebSocket(), "token");
+        Task<string> first = session.ReceiveAsync(CancellationToken.None);
+        Task<string> second = session.ReceiveAsync(CancellationToken.None);
+        Assert.Same(first, await Task.WhenAny(first, Task.Delay(5000)));
+        Assert.Same(second, await Task.WhenAny(second, Task.Delay(5000)));
+        Assert.True(first.IsFaulted && second.IsFaulted);
+    }
+
+    [Fact]
+    public void AcknowledgementMustEchoTheRequestedSettings()
+    {
+        var request = (Dictionary<string, object>)SettingsPayload.BuildPayload(16000, "de", false, true, true, TranscriptSource.Source1, false, SettingsPayload.NormalizeBuildTag("de_AT"));
+        Assert.Equal("de", request[StringTable.PayloadLanguageTagKey()]);
+        var ack = new Dictionary<string, object> { [StringTable.PayloadSampleRateKey()] = 16000, [StringTable.PayloadLanguageKey()] = "DE" };
+        SettingsPayload.ValidatePayload(ack, 16000, "de");
+        Assert.Throws<InvalidOperationException>(() => SettingsPayload.ValidatePayload(ack, 8000, "de"));
+        Assert.Throws<InvalidOperationException>(() => SettingsPayload.ValidatePayload(ack, 16000, "fr"));
+        ack.Remove(StringTable.PayloadSampleRateKey());
+        Assert.Throws<InvalidOperationException>(() => SettingsPayload.ValidatePayload(ack, 16000, "de"));
+    }
+
+    [Fact]
+    public void ResultTimingNeedsSpeakerAndAnOrderedRange()
+    {
+        var result = new Dictionary<string, object> { [StringTable.ResultSpeakerKey()] = 2, [StringTable.ResultStartKey()] = 1.5m, [StringTable.ResultEndKey()] = 3 };
+        Assert.True(SettingsPayload.TryGetRetryPolicy(result, out int speaker, out TimeSpan start, out TimeSpan end));
+        Assert.Equal(2, speaker);
+        Assert.Equal(TimeSpan.FromSeconds(1.5), start);
+        Assert.Equal(TimeSpan.FromSeconds(3), end);
+        result[StringTable.ResultEndKey()] = 1;
+        Assert.False(SettingsPayload.TryGetRetryPolicy(result, out speaker, out start, out end));
+        result[StringTable.ResultEndKey()] = 4;
+        result[StringTable.ResultSpeakerKey()] = "2";
+        Assert.False(SettingsPayload.TryGetRetryPolicy(result, out speaker, out start, out end));
+    }
+
+    [Fact]
+    public void LanServerHostMustBeFreeToListenOn()
+    {
+        var busy = new TcpListener(IPAddress.Loopback, 0);
+        busy.Start();
+        int port = ((IPEndPoint)busy.LocalEndpoint).Port;
+        Assert.False(ExitCodeCommands.A("127.0.0.1", port, out string error));
+        Assert.NotNull(error);
+        busy.Stop();
+        Assert.True(ExitCodeCommands.A(ExitCodeCommands.A(" ", out error), port, out error));
+        Assert.Null(ExitCodeCommands.A("bad host!", out error));
+    }
+
+    [Fact]
+    public void RemoteModeIsKeptAndAnUnreadableFileIsTheFirstMode()
+    {
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "mode");
+        Assert.Equal(TranscriptFormat.Format0, StateFile.ReadState(path));
+        StateFile.WriteState(path, TranscriptFormat.Format2);
+        Assert.Equal(TranscriptFormat.Format2, StateFile.ReadState(path));
+        Assert.True(SettingsPayload.NeedsUpdate(StateFile.ReadState(path), false));
+        File.WriteAllText(path, "7");
+        Assert.Equal(TranscriptFormat.Format0, StateFile.ReadState(path));
+        Directory.Delete(Path.GetDirectoryName(path), true);
+    }
+}
