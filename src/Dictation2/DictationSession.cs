@@ -859,10 +859,9 @@ namespace Dictation2
                 }
 
                 // The token is cancelled before disposal so any work still linked to it stops.
-                // cancelSource is then set to null under the lock, so CancelTranscription and
-                // Dispose never cancel this disposed source.
+                // cancelSource is set to null under the lock before it is disposed, so
+                // CancelTranscription and Dispose never cancel this disposed source.
                 cancelSource.Cancel();
-                cancelSource.Dispose();
 
                 // Shared state is cleared only when it still belongs to this run. If a newer
                 // session has already replaced audioQueue or audioSource, its fields and callbacks
@@ -892,6 +891,7 @@ namespace Dictation2
                     }
                 }
 
+                cancelSource.Dispose();
                 if (!string.IsNullOrEmpty(errorText) && errorCallback != null)
                 {
                     errorCallback(errorText);

@@ -525,7 +525,6 @@ namespace Dictation2
                 // adding chunks.
                 if (!queue.IsAddingCompleted) queue.A();
                 queue.Dispose();
-                cancellation.Dispose();
                 lock (sync)
                 {
                     // State is reset only if this worker still owns the session. The handlers are
@@ -546,6 +545,7 @@ namespace Dictation2
                         onSilence = null;
                     }
                 }
+                cancellation.Dispose();
                 // Exactly one final callback is made: the error if there is one, otherwise the
                 // result.
                 if (!string.IsNullOrEmpty(error) && errorHandler != null) errorHandler(error);
@@ -621,7 +621,6 @@ namespace Dictation2
                 // sees a half-disposed engine.
                 WaitQuietly(release);
                 try { audio.Dispose(); } catch { }
-                cancellation.Dispose();
                 lock (sync)
                 {
                     if (ReferenceEquals(audioSource, audio))
@@ -642,6 +641,7 @@ namespace Dictation2
                         if (ReferenceEquals(releaseTask, release)) releaseTask = null;
                     }
                 }
+                cancellation.Dispose();
                 if (!string.IsNullOrWhiteSpace(error) && errorHandler != null) errorHandler(error);
                 else if (completedHandler != null) completedHandler(cancelled);
             }
