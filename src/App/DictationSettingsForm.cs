@@ -176,7 +176,7 @@ namespace App
 
         private void UpdateShortcutText()
         {
-            shortcutBox.ValueText = currentShortcut == null ? global::Whisper.Localizer.Translate(Strings.StringTable.Gq(), Strings.StringTable.GR()) : currentShortcut.a();
+            shortcutBox.ValueText = currentShortcut == null ? global::Whisper.Localizer.Translate(Strings.StringTable.Gq(), Strings.StringTable.GR()) : currentShortcut.Describe();
         }
 
         /// <summary>
@@ -186,9 +186,9 @@ namespace App
         internal void CopyStateTo(DictationSettingsForm target)
         {
             for (int i = 0; i < languageRows.Count; i++) target.languageRows[i].Checked = languageRows[i].Checked;
-            // The shortcut is taken through A() instead of sharing the reference between the two
+            // The shortcut is taken through Clone() instead of sharing the reference between the two
             // forms.
-            target.currentShortcut = currentShortcut == null ? null : currentShortcut.A();
+            target.currentShortcut = currentShortcut == null ? null : currentShortcut.Clone();
             target.UpdateShortcutText();
         }
 
@@ -243,7 +243,7 @@ namespace App
         /// <summary>
         /// Stores the confirmed sequence through A() rather than keeping the sender's instance.
         /// </summary>
-        private void OnShortcutConfirmed(global::App.Licensing.KeySequence shortcut) { currentShortcut = shortcut.A(); UpdateShortcutText(); captureStateChanged(false); }
+        private void OnShortcutConfirmed(global::App.Licensing.KeySequence shortcut) { currentShortcut = shortcut.Clone(); UpdateShortcutText(); captureStateChanged(false); }
         /// <summary>
         /// Clearing also cancels any capture in progress so the box stops waiting for keys.
         /// </summary>

@@ -274,7 +274,8 @@ namespace App.Controls
         /// </summary>
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
-            if (keyData == Keys.Escape)
+            ShortcutBox box = FromHandle(msg.HWnd) as ShortcutBox;
+            if (keyData == Keys.Escape && (box == null || !box.Capturing))
             {
                 Dismiss();
                 return true;
@@ -424,7 +425,7 @@ namespace App.Controls
             }
 
             pendingShortcut = shortcut;
-            AccessibleDescription = shortcut.a();
+            AccessibleDescription = shortcut.Describe();
             Invalidate();
         }
 
@@ -437,7 +438,7 @@ namespace App.Controls
 
             // A copy of the pending shortcut is taken before EndCapture clears it, and that copy
             // is what the event delivers.
-            KeySequence shortcut = pendingShortcut.A();
+            KeySequence shortcut = pendingShortcut.Clone();
             EndCapture(false);
             if (ShortcutConfirmed != null)
             {
@@ -608,7 +609,7 @@ namespace App.Controls
                 inset,
                 Math.Max(1, Width - Px(26F, scale) - badgeLeft),
                 Math.Max(1, Height - Px(2F, scale)));
-            string text = capturing ? (pendingShortcut == null ? Localizer.Translate(StringTable.abl(), StringTable.abM()) : pendingShortcut.a()) : valueText;
+            string text = capturing ? (pendingShortcut == null ? Localizer.Translate(StringTable.abl(), StringTable.abM()) : pendingShortcut.Describe()) : valueText;
             TextRenderer.DrawText(eventArgs.Graphics, text, Font, textRect, capturing ? UiTheme.ColorAccentAlt : ForeColor,
                 TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
 

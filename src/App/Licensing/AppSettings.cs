@@ -256,8 +256,7 @@ namespace App.Licensing
                 case ShortcutMode.Hold:
                     return string.Format(Localizer.Translate(StringTable.GetString864(), StringTable.GetString865()), key);
                 case ShortcutMode.Toggle:
-                    Localizer.Translate(StringTable.GetString866(), StringTable.GetString867());
-                    return key;
+                    return string.Format(Localizer.Translate(StringTable.GetString866(), StringTable.GetString867()), key);
                 case ShortcutMode.DoublePress:
                 default:
                     return string.Format(Localizer.Translate(StringTable.GetString868(), StringTable.GetString869()), key);
@@ -295,9 +294,9 @@ namespace App.Licensing
                 return false;
             }
             string text = content.Trim();
-            // The split uses '|', so a language code or sequence text containing that character
-            // would shift every later field.
-            string[] parts = text.Split(new char[] { '|' });
+            // The split uses the separator Serialize joins with, so a language code or sequence
+            // text containing it would shift every later field.
+            string[] parts = text.Split(new string[] { StringTable.GetString643() }, StringSplitOptions.None);
             // && binds tighter than ||, so each field count is paired with its own header: 10, 11
             // or 12 fields go to LoadSequence. Any other shape falls through to the older parsers
             // below.

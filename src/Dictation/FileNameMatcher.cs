@@ -1,0 +1,36 @@
+using System;
+
+namespace Dictation
+{
+    /// <summary>
+    /// Process names that decide how text reaches a window: plain edit-control programs are
+    /// edited in place, consoles only ever get text appended.
+    /// </summary>
+    internal static class FileNameMatcher
+    {
+        private static readonly string[] ExpectedFiles = new string[] { "notepad", "wordpad" };
+        private static readonly string[] KnownFiles = new string[] { "cmd", "conhost", "powershell", "pwsh", "WindowsTerminal", "OpenConsole", "wsl", "mintty" };
+
+        /// <summary>Programs whose text box is edited directly through its window messages.</summary>
+        public static bool IsExpectedFile(string processName)
+        {
+            return Contains(ExpectedFiles, processName);
+        }
+
+        /// <summary>Console programs, which cannot take a correction of text already sent.</summary>
+        public static bool IsKnownFile(string processName)
+        {
+            return Contains(KnownFiles, processName);
+        }
+
+        private static bool Contains(string[] names, string processName)
+        {
+            string name = (processName ?? string.Empty).Trim();
+            if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+            {
+                name = name.Substring(0, name.Length - 4);
+            }
+            return Array.Exists(names, candidate => string.Equals(candidate, name, StringComparison.OrdinalIgnoreCase));
+        }
+    }
+}
