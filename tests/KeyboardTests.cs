@@ -136,4 +136,50 @@ public class KeyboardTests
         Assert.False(WordBreaker.IsFuzzyMatch("cat", "cut"));
         Assert.False(WordBreaker.IsFuzzyMatch("dictation", "direction"));
     }
+
+    private sealed class EditBox : IAudioSource
+    {
+        public string Text;
+        public int Caret;
+        private int selectionStart;
+        private int selectionEnd;
+        public IntPtr Identity { get { return new IntPtr(7); } }
+        public bool IsFocused { get { return true; } }
+        public string Translate(string text) { return text; }
+        public bool TryGetConfig(out SegmentInfo info) { info = new SegmentInfo { Content = Text, Offset = Caret, Length = Caret }; return true; }
+        public bool SetRange(int start, int end) { selectionStart = start; selectionEnd = end; return true; }
+        public bool IsSupported(string text) { Text = Text.Substring(0, selectionStart) + text + Text.Substring(selectionEnd); Caret = selectionStart + text.Length; return true; }
+    }
+
+    [Fact]
+    public void CorrectionReplacesTheTextBeforeTheCaretOrWhereItLastEnded()
+    {
+        TextReplacer replacer = new TextReplacer();
+        EditBox box = new EditBox { Text = "Dear Sir, helo wrld", Caret = 19 };
+        string detail;
+        Assert.True(replacer.A(box, "helo wrld", "hello world", out detail));
+        Assert.Equal("Dear Sir, hello world", box.Text);
+        box.Caret = 0;
+        Assert.True(replacer.A(box, "hello world", "hello world.", out detail));
+        Assert.Equal("Dear Sir, hello world.", box.Text);
+        replacer.A();
+        box.Caret = 0;
+        Assert.False(replacer.A(box, "world.", "world!", out detail));
+        Assert.Equal("Dear Sir, hello world.", box.Text);
+    }
+
+    [Fact]
+    public void HeldEditComesOutOneBehind()
+    {
+        InputBuffer buffer = new InputBuffer();
+        bool isSegment;
+        string text;
+        Assert.False(buffer.A(true, "first", out isSegment, out text));
+        Assert.True(buffer.A(false, "second", out isSegment, out text));
+        Assert.True(isSegment);
+        Assert.Equal("first", text);
+        Assert.True(buffer.A(out isSegment, out text));
+        Assert.Equal("second", text);
+        Assert.False(buffer.A(out isSegment, out text));
+    }
 }
