@@ -95,6 +95,19 @@ public class KeyboardTests
     }
 
     [Fact]
+    public void GenericModifierCodeMatchesEitherSide()
+    {
+        KeyStroke shift = new KeyStroke(RecordingOptions.None, 0x10);
+        KeyboardShortcutHotkey hotkey = new KeyboardShortcutHotkey(Settings(ShortcutMode.Toggle, new KeySequence(new[] { shift, shift })));
+        int raised = 0;
+        hotkey.ActionRequested += quality => raised++;
+        hotkey.HandleKey(0xA0, true, 0);
+        hotkey.HandleKey(0xA0, false, 10);
+        hotkey.HandleKey(0xA1, true, 20);
+        Assert.Equal(1, raised);
+    }
+
+    [Fact]
     public void HoldStartsOnTheChordAndStopsOnRelease()
     {
         KeyboardShortcutHotkey hotkey = new KeyboardShortcutHotkey(Settings(ShortcutMode.Hold, new KeySequence(new KeyStroke(RecordingOptions.Option1, 0x44))));

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using App.Licensing;
@@ -68,10 +67,7 @@ namespace DraraNex
             {
                 return;
             }
-            using (Process process = Process.GetCurrentProcess())
-            {
-                hook = SetWindowsHookEx(WhKeyboardLowLevel, hookCallback, GetModuleHandle(process.MainModule.ModuleName), 0);
-            }
+            hook = SetWindowsHookEx(WhKeyboardLowLevel, hookCallback, GetModuleHandle(null), 0);
             if (hook == IntPtr.Zero)
             {
                 pollTimer = new Timer();
@@ -157,12 +153,18 @@ namespace DraraNex
                 // A bare modifier stroke: that modifier's key pressed with nothing else held.
                 return held.Count == 1 && KeyStroke.ModifierForKey(virtualKey) == stroke.Modifiers;
             }
-            return stroke.KeyCode == virtualKey && pressed == stroke.Modifiers;
+            return IsKey(stroke.KeyCode, virtualKey) && pressed == stroke.Modifiers;
         }
 
         private static bool IsPartOfStroke(KeyStroke stroke, int virtualKey)
         {
-            return stroke.KeyCode == virtualKey || (stroke.Modifiers & KeyStroke.ModifierForKey(virtualKey)) != 0;
+            return IsKey(stroke.KeyCode, virtualKey) || (stroke.Modifiers & KeyStroke.ModifierForKey(virtualKey)) != 0;
+        }
+
+        /// <summary>The generic Shift, Control and Alt codes a window sees stand for either side the hook sees.</summary>
+        private static bool IsKey(int strokeKey, int virtualKey)
+        {
+            return strokeKey == virtualKey || strokeKey >= 0x10 && strokeKey <= 0x12 && KeyStroke.ModifierForKey(strokeKey) == KeyStroke.ModifierForKey(virtualKey);
         }
 
         private void Raise(RecordingQuality quality)
@@ -195,7 +197,10 @@ namespace DraraNex
             HashSet<int> keys = new HashSet<int>(new int[] { 0xA0, 0xA1, 0xA2, 0xA3, 0xA4, 0xA5, 0x5B, 0x5C });
             for (int i = 0; i < sequence.Count; i++)
             {
-                keys.Add(sequence[i].KeyCode);
+                if (KeyStroke.ModifierForKey(sequence[i].KeyCode) == RecordingOptions.None)
+                {
+                    keys.Add(sequence[i].KeyCode);
+                }
             }
             keys.Remove(0);
             foreach (int key in keys)
