@@ -7,7 +7,7 @@ using App;
 
 namespace Dictation
 {
-    internal sealed class BadgeControl : Control
+    internal class BadgeControl : Control
     {
         public BadgeControl()
         {

@@ -129,7 +129,7 @@ namespace Dictation
         /// Appends a translated suffix to the base name, then numbered variants from 2. After 999
         /// attempts it returns the last candidate even if that file already exists.
         /// </summary>
-        private static string GetAlternatePath(string path)
+        internal static string GetAlternatePath(string path)
         {
             string directory = Path.GetDirectoryName(path) ?? string.Empty;
             string name = Path.GetFileNameWithoutExtension(path) + Localizer.Translate(StringTable.GetString1507(), StringTable.GetString1508());

@@ -22,10 +22,10 @@ namespace Whisper {
 
         public string Currency {
             get {
-                // Entries in CountryWageInfo.Ps take precedence over the currency RegionInfo
+                // Entries in CountryWageInfo.ByCountry take precedence over the currency RegionInfo
                 // reports for the same country.
-                if (CountryWageInfo.Ps.TryGetValue(Country, out var countryWageInfo)) {
-                    return countryWageInfo.Pr;
+                if (CountryWageInfo.ByCountry.TryGetValue(Country, out var countryWageInfo)) {
+                    return countryWageInfo.Currency;
                 }
 
                 try {
@@ -47,7 +47,7 @@ namespace Whisper {
                     return CustomHourlyWage;
                 }
 
-                if (!CountryWageInfo.Ps.TryGetValue(Country, out var countryWageInfo)) {
+                if (!CountryWageInfo.ByCountry.TryGetValue(Country, out var countryWageInfo)) {
                     return null;
                 }
 

@@ -202,14 +202,14 @@ namespace App.Controls
 
             if (IsHandleCreated)
             {
-                scaler.A(form);
-                scaler.A(form, DpiScaling.ScaleForDpi(displayScale));
+                scaler.Capture(form);
+                scaler.Apply(form, DpiScaling.ScaleForDpi(displayScale));
             }
         }
 
         public void ApplyDisplayScale(float scale)
         {
-            scaler.A(this);
+            scaler.Capture(this);
             // Scale is skipped for values within 0.001 of 1, so an effectively unchanged factor
             // does not trigger a relayout.
             if (Math.Abs(scale - 1F) > 0.001F)
@@ -223,7 +223,7 @@ namespace App.Controls
         {
             // The scale is stored so that forms embedded later pick up the same factor.
             displayScale = scale;
-            scaler.A(this, DpiScaling.ScaleForDpi(scale));
+            scaler.Apply(this, DpiScaling.ScaleForDpi(scale));
             if (DisplayScaleChanged != null)
             {
                 DisplayScaleChanged(scale);
@@ -232,8 +232,8 @@ namespace App.Controls
 
         public void ApplyDpiTo(Control control)
         {
-            scaler.A(control);
-            scaler.A(control, DpiScaling.ScaleForDpi(displayScale));
+            scaler.Capture(control);
+            scaler.Apply(control, DpiScaling.ScaleForDpi(displayScale));
         }
 
         private void CancelAndClose()

@@ -135,7 +135,7 @@ namespace App.Controls
                 timestampHeight);
             TextRenderer.DrawText(
                 eventArgs.Graphics,
-                App.Licensing.ab.A(entry.StartedLocal),
+                App.Licensing.DateText.Format(entry.StartedLocal),
                 metadataFont,
                 timestampBounds,
                 selected ? UiTheme.ColorAccentAlt : UiTheme.ColorInk,

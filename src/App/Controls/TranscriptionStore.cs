@@ -292,7 +292,7 @@ namespace App.Controls {
                     command.CommandText = Strings.StringTable.abf();
                     // The first statement is run with the country value before reading, so the
                     // read that follows is expected to find a row.
-                    command.Parameters.AddWithValue(Strings.StringTable.abG(), Whisper.CountryWageInfo.a());
+                    command.Parameters.AddWithValue(Strings.StringTable.abG(), Whisper.CountryWageInfo.DefaultCountry());
                     command.ExecuteNonQuery();
                     command.CommandText = Strings.StringTable.abg();
                     using (SQLiteDataReader reader = command.ExecuteReader()) {

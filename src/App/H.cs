@@ -1,0 +1,10 @@
+namespace App
+{
+    /// <summary>
+    /// Whether recordings are kept (the audio archive); read by WaveFileWriter.Create.
+    /// </summary>
+    internal static class H
+    {
+        public static bool Enabled { get; set; }
+    }
+}
