@@ -73,7 +73,7 @@ namespace Dictation
             {
                 WrittenFile output = Delivered[i];
                 string renderPath = output.Path;
-                FileFingerprint renderSnapshot = output.WrittenSnapshot;
+                FileFingerprint renderSnapshot = File.Exists(renderPath) ? output.WrittenSnapshot : FileFingerprint.Capture(renderPath, false);
                 // A missing file counts as unchanged, so it is written again at its original path.
                 if (!IsUnchanged(output))
                 {
