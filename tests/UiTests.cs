@@ -79,7 +79,7 @@ public class UiTests
     [Fact]
     public void ScalersWorkFromTheDesignValuesEachTime()
     {
-        using (var root = new Panel { Bounds = new Rectangle(5, 5, 200, 100) })
+        using (var root = new Panel { Bounds = new Rectangle(5, 5, 200, 100), Padding = new Padding(10) })
         {
             var child = new Label { Bounds = new Rectangle(10, 20, 40, 30), Font = new Font(FontFamily.GenericSansSerif, 10f) };
             root.Controls.Add(child);
@@ -94,7 +94,22 @@ public class UiTests
             layout.Apply(root, 1.5f);
             Assert.Equal(new Rectangle(5, 5, 300, 150), root.Bounds);
             Assert.Equal(new Rectangle(15, 30, 60, 45), child.Bounds);
+            Assert.Equal(new Padding(15), root.Padding);
             Assert.Equal(15f, child.Font.Size);
+        }
+    }
+
+    [Fact]
+    public void WindowTakesTheDisplayScaleOfItsScreenWhenItLoads()
+    {
+        using (var form = new Form())
+        using (var scaler = new DpiScaler(form, new Size(400, 200), new Size(300, 150), 14))
+        {
+            float applied = 0F;
+            scaler.ScaleApplied += scale => applied = scale;
+            form.Show();
+            Assert.Equal(DpiScaling.ComputeScale(Screen.FromControl(form).WorkingArea), applied);
+            Assert.Equal(DpiScaling.ScaleSize(new Size(400, 200), applied), form.ClientSize);
         }
     }
 

@@ -16,8 +16,8 @@ namespace App.Controls
         private readonly Size minimumSize;
         private readonly int margin;
         private readonly bool center;
+        private readonly LayoutScaler layout = new LayoutScaler();
         private readonly FontScaler fonts = new FontScaler();
-        private float applied = 1F;
 
         public event Action<float> ScaleApplied;
 
@@ -41,15 +41,14 @@ namespace App.Controls
         {
             Rectangle area = Screen.FromControl(form).WorkingArea;
             float scale = DpiScaling.ComputeScale(area);
+            layout.Capture(form);
             fonts.Capture(form);
             form.SuspendLayout();
             // The minimum size is lifted first, or it would stop the window from shrinking.
             form.MinimumSize = Size.Empty;
-            // Control.Scale works from the current bounds, so only the change since the last
-            // scale is applied; fonts are set from their design sizes.
-            if (Math.Abs(scale - applied) > 0.001F) form.Scale(new SizeF(scale / applied, scale / applied));
-            applied = scale;
-            fonts.Apply(form, scale);
+            layout.Apply(form, scale);
+            // Fonts keep the small reserve DpiScaling adds to text below full scale.
+            fonts.Apply(form, DpiScaling.ScaleForDpi(scale));
             Size client = DpiScaling.ClampSize(DpiScaling.ScaleSize(designSize, scale), area, margin);
             Size minimum = DpiScaling.ScaleSize(minimumSize, scale);
             form.ClientSize = client;
