@@ -198,7 +198,7 @@ namespace Dictation
                 foreach (Control part in controls)
                 {
                     HighlightPalette.Controls.Add(part);
-                    ControlTheme.Apply(part);
+                    ControlTheme.Capture(part);
                     // The theme is applied twice: once plainly and once with the current DPI scale
                     // factor.
                     ControlTheme.Apply(part, DpiScaling.ScaleForDpi(DpiScaleX));
@@ -304,15 +304,15 @@ namespace Dictation
                 TrackColor = UiTheme.ColorSand
             };
             TextLayout.Controls.Add(FocusBorder);
-            DeferredActions.Add(RefreshDropZone);
+            DeferredActions.Add(RefreshErrorHint);
             section.DetailsPanel = new RoundedPanel();
             OverlayPanel.Controls.Add(section.DetailsPanel);
             section.NoteLabel = AddLabel(OverlayPanel, StringTable.DetailsTitle(), StringTable.DetailsTitleDefault(), Rectangle.Empty, UiTheme.CreateIconFont(10.5f, true), UiTheme.ColorInk);
             section.AmountLabel = AddLabel(section.DetailsPanel, StringTable.DetailsAmount(), StringTable.DetailsAmountDefault(), Rectangle.Empty, UiTheme.CreateIconFont(10f, false), UiTheme.ColorInk);
             TertiaryButton = ThemedWindowChrome.CreateValueButton(string.Empty);
-            TertiaryButton.Click += OnDetailsButtonClick;
+            TertiaryButton.Click += OnNavigateToTargetC;
             section.DetailsPanel.Controls.Add(TertiaryButton);
-            DeferredActions.Add(RefreshDetailsButton);
+            DeferredActions.Add(RefreshFormatsButton);
             section.Divider = new Panel
             {
                 BackColor = UiTheme.ColorBorderBeige
@@ -324,7 +324,7 @@ namespace Dictation
                 Flat = true
             };
             section.DetailsPanel.Controls.Add(section.HelpControl);
-            BindToggle(section.HelpControl, StringTable.DetailsToggle(), StringTable.DetailsToggleDefault(), GetDetailsOption, SetDetailsOption, CanChangeDetailsOption);
+            BindToggle(section.HelpControl, StringTable.DetailsToggle(), StringTable.DetailsToggleDefault(), IsSpeakerSeparationOn, SetRecordingSeparateSpeakers, CanChangeSpeakerSeparation);
             DeferredActions.Add(section.UpdateToolTip);
             // The summary layout goes into DisposeCallbacks, which RunRefreshActions runs on every
             // relayout, despite the list's name.
@@ -349,8 +349,8 @@ namespace Dictation
 
             refresher.refreshActions = new List<Action>();
             RoundedPanel audioSection = AddRowPanel(refresher.refreshActions, 0, 0, StringTable.AudioSection(), StringTable.AudioSectionDefault(), 2);
-            AddToggleRow(refresher.refreshActions, audioSection, 0, StringTable.AudioOptionA(), StringTable.AudioOptionADefault(), GetAudioOptionA, SetAudioOptionA, StringTable.AudioOptionATip(), StringTable.AudioOptionATipDefault(), null);
-            AddToggleRow(refresher.refreshActions, audioSection, 1, StringTable.AudioOptionB(), StringTable.AudioOptionBDefault(), GetAudioOptionB, SetAudioOptionB, StringTable.AudioOptionBTip(), StringTable.AudioOptionBTipDefault(), null);
+            AddToggleRow(refresher.refreshActions, audioSection, 0, StringTable.AudioOptionA(), StringTable.AudioOptionADefault(), GetPremiumCorrection, SetPremiumCorrection, StringTable.AudioOptionATip(), StringTable.AudioOptionATipDefault(), null);
+            AddToggleRow(refresher.refreshActions, audioSection, 1, StringTable.AudioOptionB(), StringTable.AudioOptionBDefault(), AreTextPreferencesLoaded, SaveTextPreference, StringTable.AudioOptionBTip(), StringTable.AudioOptionBTipDefault(), null);
             CloseButton.Text = Localizer.Translate(StringTable.CloseButtonText(), StringTable.CloseButtonTextDefault());
             ThemedWindowChrome.ApplyActionStyle(CloseButton);
             CloseButton.Margin = Padding.Empty;
@@ -362,33 +362,33 @@ namespace Dictation
             refresher.refreshActions.Add(LayoutCloseButton);
 
             RoundedPanel dictationSection = AddRowPanel(refresher.refreshActions, 0, 1, StringTable.DictationSection(), StringTable.DictationSectionDefault(), 2);
-            AddToggleRow(refresher.refreshActions, dictationSection, 0, StringTable.DictationOptionA(), StringTable.DictationOptionADefault(), GetDictationOptionA, SetDictationOptionA, null, null, null);
-            AddToggleRow(refresher.refreshActions, dictationSection, 1, StringTable.DictationOptionB(), StringTable.DictationOptionBDefault(), GetDictationOptionB, SetDictationOptionB, null, null, null);
+            AddToggleRow(refresher.refreshActions, dictationSection, 0, StringTable.DictationOptionA(), StringTable.DictationOptionADefault(), GetHistoryEnabled, SetHistoryEnabled, null, null, null);
+            AddToggleRow(refresher.refreshActions, dictationSection, 1, StringTable.DictationOptionB(), StringTable.DictationOptionBDefault(), GetKeepRecordings, SetKeepRecordings, null, null, null);
             RoundedPanel systemSection = AddRowPanel(refresher.refreshActions, 0, 2, StringTable.CountrySection(), StringTable.CountrySectionDefault(), 1);
             refresher.CountryButton = ThemedWindowChrome.CreateValueButton(string.Empty);
-            refresher.CountryButton.Click += OnCountryButtonClick;
+            refresher.CountryButton.Click += OnNavigateToTargetAMenu;
             AddButtonRow(refresher.refreshActions, systemSection, 0, StringTable.CountryRow(), StringTable.CountryRowDefault(), refresher.CountryButton, 176);
             DeferredActions.Add(refresher.RefreshCountryText);
             RoundedPanel runtimeSection = AddRowPanel(refresher.refreshActions, 1, 0, StringTable.RuntimeSection(), StringTable.RuntimeSectionDefault(), 2);
             refresher.LanguageButton = ThemedWindowChrome.CreateValueButton(string.Empty);
-            refresher.LanguageButton.Click += OnLanguageButtonClick;
+            refresher.LanguageButton.Click += OnNavigateToTargetBMenu;
             AddButtonRow(refresher.refreshActions, runtimeSection, 0, StringTable.LanguageRow(), StringTable.LanguageRowDefault(), refresher.LanguageButton, 200);
             DeferredActions.Add(refresher.RefreshLanguageText);
             SecondaryButton = ThemedWindowChrome.CreateValueButton(string.Empty);
-            SecondaryButton.Click += OnSecondaryButtonClick;
+            SecondaryButton.Click += OnNavigateToTargetD;
             AddButtonRow(refresher.refreshActions, runtimeSection, 1, StringTable.SecondaryRow(), StringTable.SecondaryRowDefault(), SecondaryButton, 200);
-            DeferredActions.Add(RefreshSecondaryButton);
+            DeferredActions.Add(RefreshUiLanguageButton);
             RoundedPanel textSection = AddRowPanel(refresher.refreshActions, 1, 1, StringTable.TextSection(), StringTable.TextSectionDefault(), 1);
             // The enable check for the text option is created once and cached in CanCloseCallback,
             // so rebuilding this page reuses the same delegate.
             if (CanCloseCallback == null)
             {
-                CanCloseCallback = new Func<bool>(CanChangeTextOption);
+                CanCloseCallback = new Func<bool>(CanChangeStartup);
             }
-            AddToggleRow(refresher.refreshActions, textSection, 0, StringTable.TextOption(), StringTable.TextOptionDefault(), GetTextOption, SetTextOption, null, null, CanCloseCallback);
+            AddToggleRow(refresher.refreshActions, textSection, 0, StringTable.TextOption(), StringTable.TextOptionDefault(), GetStartWithWindows, SetStartWithWindows, null, null, CanCloseCallback);
             RoundedPanel silenceSection = AddRowPanel(refresher.refreshActions, 1, 2, StringTable.CurrencySection(), StringTable.CurrencySectionDefault(), 1);
             refresher.CurrencyButton = ThemedWindowChrome.CreateValueButton(string.Empty);
-            refresher.CurrencyButton.Click += OnCurrencyButtonClick;
+            refresher.CurrencyButton.Click += OnAccountClick;
             AddButtonRow(refresher.refreshActions, silenceSection, 0, StringTable.CurrencySection(), StringTable.CurrencySectionDefault(), refresher.CurrencyButton, 220);
             DeferredActions.Add(refresher.RefreshCurrencyText);
             // A single refresher lays out every card and row gathered in refreshActions, and it
@@ -660,7 +660,7 @@ namespace Dictation
             root.AllowDrop = true;
             root.DragEnter += HandleDragOver;
             root.DragOver += HandleDragOver;
-            root.DragLeave += HandleDragLeave;
+            root.DragLeave += OnLayoutLeave;
             root.DragDrop += HandleFileDrop;
             foreach (Control child in root.Controls)
             {
@@ -731,7 +731,7 @@ namespace Dictation
             SubtitleText = path;
             // The import is posted instead of run inline so that the drag-and-drop call returns to
             // the source application first.
-            BeginInvoke(new Action(ImportDroppedFile));
+            BeginInvoke(new Action(TranscribeFileOnce));
         }
 
         private string GetToggleButtonText(bool running)
@@ -831,7 +831,7 @@ namespace Dictation
                 UpdateTitle();
                 if (BorderPainter != null)
                 {
-                    BorderPainter.Apply(LoadProgress);
+                    BorderPainter.BindProgress(LoadProgress);
                 }
             }
             finally
@@ -879,7 +879,7 @@ namespace Dictation
                     context.region = language;
                     LanguageButton tile = new LanguageButton(context.region);
                     ChipsPanel.Controls.Add(tile);
-                    ControlTheme.Apply(tile);
+                    ControlTheme.Capture(tile);
                     ControlTheme.Apply(tile, DpiScaling.ScaleForDpi(DpiScaleX));
                     EnableFileDrop(tile);
                     tile.Click += context.OnRegionPicked;

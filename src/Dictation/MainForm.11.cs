@@ -14,6 +14,7 @@ using App.Licensing;
 using Dictation2;
 using Strings;
 using Whisper;
+using AppSettings = App.Licensing.AppSettings;
 
 namespace Dictation
 {
@@ -33,7 +34,7 @@ namespace Dictation
             this.PostToUi(new Action(invoker.Invoke));
         }
 
-        private void OnDeactivated(object sender, EventArgs e)
+        private void OnPollTimerTick(object sender, EventArgs e)
         {
             this.PostToUi(new Action(this.HandleDeactivation));
         }
@@ -106,7 +107,7 @@ namespace Dictation
 
         private void OnRefreshClick(object sender, EventArgs e)
         {
-            this.RefreshIfReady2();
+            this.RefreshIfReady();
         }
 
         private void OnTimeoutSpinnerChanged(object sender, EventArgs e)
@@ -295,7 +296,7 @@ namespace Dictation
             }
         }
 
-        private bool IsIdle()
+        private bool CanCloseAuthorization()
         {
             return FlagChecks.AllFalse(this.IsRecording2, this.isCancelling, this.IsConnected);
         }
@@ -329,7 +330,7 @@ namespace Dictation
         {
             SeparateSpeakersHandler handler = new SeparateSpeakersHandler();
             handler.Value = separateSpeakers;
-            this.UpdateExportOptions(new Action<ExportOptions>(handler.ApplySeparateSpeakers));
+            this.PostToUi(new Action<ExportOptions>(handler.ApplySeparateSpeakers));
         }
 
         private bool CanSeparateSpeakers()
@@ -346,7 +347,7 @@ namespace Dictation
         {
             IncludeTimestampsHandler handler = new IncludeTimestampsHandler();
             handler.Value = includeTimestamps;
-            this.UpdateExportOptions(new Action<ExportOptions>(handler.ApplyIncludeTimestamps));
+            this.PostToUi(new Action<ExportOptions>(handler.ApplyIncludeTimestamps));
         }
 
         private void HandleStopPlayback()
@@ -360,15 +361,15 @@ namespace Dictation
         /// </summary>
         private object BuildStatusSnapshot()
         {
-            return new EngineStatus<int, string, bool, bool, bool, string>(
-                1,
-                this.GetModeTitle(),
-                this.DisplaySettings == DictationMode.Listening || !(this.EngineKind == BackendKind.Server),
-                this.AppState.Snapshot.CanDictate && this.GetActiveRecordingSink() != null,
-                !this.SettingsIdle || this.IsDirty,
-                this.EngineKind == BackendKind.Server && this.CurrentProfile != null && this.CurrentProfile.AllowLanAuthentication
+            return new {
+                version = 1,
+                engine = this.GetModeTitle(),
+                available = this.DisplaySettings == DictationMode.RemoteServer || !(this.EngineKind == BackendKind.Ci),
+                ready = this.AppState.Snapshot.CanDictate && this.GetActiveRecordingSink() != null,
+                busy = !this.SettingsIdle || this.IsDirty,
+                url = this.EngineKind == BackendKind.Ci && this.CurrentProfile != null && this.CurrentProfile.AllowLanAuthentication
                     ? this.CurrentProfile.Url
-                    : StringTable.DefaultServerUrl());
+                    : StringTable.DefaultServerUrl() };
         }
 
         private bool ResetStatusView()
@@ -525,7 +526,7 @@ namespace Dictation
 
         private void RefreshAccountTile()
         {
-            LicenseInfo snapshot = this.AppState.Snapshot;
+            App.Licensing.LicenseInfo snapshot = this.AppState.Snapshot;
             // The email is shown only when it is non-blank and the state is Event2 or Event4; any
             // other state shows the unknown-account text.
             bool signedIn = !string.IsNullOrWhiteSpace(snapshot.OwnerEmail)
@@ -545,7 +546,7 @@ namespace Dictation
             }
         }
 
-        private void LayoutHeader()
+        private void LayoutTitleBar()
         {
             int width = this.HeaderPanel.ClientSize.Width;
             // Pixel sizes are design units scaled for DPI. The bottom panel starts 236 units from
@@ -671,7 +672,7 @@ namespace Dictation
         {
             RecordingSettingsInvoker invoker = new RecordingSettingsInvoker();
             invoker.separateSpeakers = separateSpeakers;
-            this.UpdateExportOptions(new Action<ExportOptions>(invoker.ApplySeparateSpeakers));
+            this.PostToUi(new Action<ExportOptions>(invoker.ApplySeparateSpeakers));
         }
 
         private bool CanChangeSpeakerSeparation()
@@ -823,6 +824,523 @@ namespace Dictation
         private static string GetLanguageCode(LanguageOption option)
         {
             return option.Code;
+        }
+
+        /// <summary>
+        /// Quality3 (the toggle shortcut) starts or stops dictation; with a hold shortcut Quality1
+        /// starts it and Quality2 stops it. Nothing runs while a shortcut box holds the hotkeys.
+        /// </summary>
+        private void HandleHotkeyEvent(RecordingQuality quality)
+        {
+            if (this.IsHistoryVisible)
+            {
+                return;
+            }
+
+            if (quality == RecordingQuality.Quality3)
+            {
+                this.ToggleListening();
+            }
+            else if (quality == RecordingQuality.Quality1 && !this.IsRecording2)
+            {
+                this.StartListening();
+            }
+            else if (quality == RecordingQuality.Quality2)
+            {
+                this.StopListening();
+            }
+        }
+
+        private void OnRecordButtonClick(object sender, EventArgs e)
+        {
+            this.ToggleListening();
+        }
+
+        private void ToggleListening()
+        {
+            if (this.IsRecording2)
+            {
+                this.StopListening();
+            }
+            else
+            {
+                this.StartListening();
+            }
+        }
+
+        /// <summary>
+        /// The language shortcut gets its own hook, built from the current settings with the
+        /// shortcut of the language preferences. No shortcut means no hook.
+        /// </summary>
+        private void RegisterShortcut()
+        {
+            if (this.PendingHotkey != null)
+            {
+                this.PendingHotkey.Dispose();
+                this.PendingHotkey = null;
+            }
+
+            AppSettings current = this.CurrentSettings;
+            if (this.LanguagePreferences.Shortcut == null || current == null)
+            {
+                return;
+            }
+
+            try
+            {
+                this.PendingHotkey = new KeyboardShortcutHotkey(new AppSettings(DraraNex.ShortcutMode.Toggle, this.LanguagePreferences.Shortcut, current.SilenceTimeoutMilliseconds, current.LanguageCode, current.TranscriptionMode, current.UiLanguage, current.StartWithWindows, current.KeepAudioRecordings, current.PremiumFinalCorrectionEnabled));
+                this.PendingHotkey.ActionRequested += this.OnRecordingQuality;
+                this.PendingHotkey.Start();
+            }
+            catch (Exception exception)
+            {
+                MainForm.LogMessage(exception.Message);
+            }
+        }
+
+        private void ChangeLanguage()
+        {
+            if (this.IsHistoryVisible)
+            {
+                return;
+            }
+
+            AppSettings current = this.CurrentSettings;
+            this.ApplySettings(current.CopyWithLanguage(this.LanguagePreferences.NextLanguage(current.LanguageCode), false), false);
+            this.RefreshIfReady();
+        }
+
+        /// <summary>
+        /// While a shortcut box captures keys the global hotkeys do nothing and the settings count
+        /// as busy.
+        /// </summary>
+        private void SetHotkeysPaused(bool paused)
+        {
+            this.IsHistoryVisible = paused;
+            this.RefreshIfReady();
+        }
+
+        private string ApplyShortcutSetting(LanguageSettings settings)
+        {
+            try
+            {
+                settings.Save(AppDataPaths.DictationLanguagePreferencesFile);
+            }
+            catch (Exception exception)
+            {
+                return exception.Message;
+            }
+
+            this.LanguagePreferences = settings;
+            this.RegisterShortcut();
+            this.RefreshIfReady();
+            return null;
+        }
+
+        private void ApplyShortcutChange(KeySequence sequence)
+        {
+            AppSettings current = this.CurrentSettings;
+            this.ApplySettings(new AppSettings(current.Mode, sequence, current.SilenceTimeoutMilliseconds, current.LanguageCode, current.TranscriptionMode, current.UiLanguage, current.StartWithWindows, current.KeepAudioRecordings, current.PremiumFinalCorrectionEnabled).CloneWithHistoryAndRecordings(current.HistoryEnabled, current.KeepAudioRecordings));
+        }
+
+        private void SelectLanguageFromMenu()
+        {
+            LanguageOption option = this.ThemeManager.SelectedItem as LanguageOption;
+            if (this.IsDarkTheme || option == null || option.Code == this.CurrentSettings.LanguageCode)
+            {
+                return;
+            }
+
+            this.ApplySettings(this.CurrentSettings.CopyWithLanguage(option.Code, false), false);
+            this.RefreshIfReady();
+        }
+
+        /// <summary>
+        /// Fills the language box with the enabled languages and selects the given one. The caller
+        /// holds IsDarkTheme, so the selection is not taken for a user choice.
+        /// </summary>
+        private void RefreshLanguageList(string code)
+        {
+            this.ThemeManager.Items.Clear();
+            int selected = -1;
+            foreach (LanguageOption option in this.LanguagePreferences.VisibleLanguages)
+            {
+                if (option.Code == code)
+                {
+                    selected = this.ThemeManager.Items.Count;
+                }
+
+                this.ThemeManager.Items.Add(option);
+            }
+
+            this.ThemeManager.SelectedIndex = selected;
+        }
+
+        /// <summary>
+        /// The spinner shows seconds; the setting is stored in milliseconds and taken over live
+        /// even while recording.
+        /// </summary>
+        private void ApplySilenceTimeout()
+        {
+            if (this.IsDarkTheme)
+            {
+                return;
+            }
+
+            this.ApplySettingsNow(this.CurrentSettings.WithSilenceTimeout((int)(this.RecognitionOptions.Value * 1000m)));
+        }
+
+        private void TogglePremiumCorrection()
+        {
+            if (this.IsDarkTheme)
+            {
+                return;
+            }
+
+            this.ApplySettings(this.CurrentSettings.WithPremiumFinalCorrection(this.CloseButtonStyle.SecondSelected), false);
+        }
+
+        /// <summary>
+        /// A mode picked while a server session is starting waits in ActiveMode until FinishSession.
+        /// </summary>
+        private void OnModeChanged()
+        {
+            if (this.IsDarkTheme)
+            {
+                return;
+            }
+
+            DraraNex.TranscriptionMode mode = this.modeSelector.SelectedIndex == 1 ? DraraNex.TranscriptionMode.Cloud : DraraNex.TranscriptionMode.Local;
+            if (this.IsLicenseBlocked)
+            {
+                this.ActiveMode = mode;
+                return;
+            }
+
+            this.ApplyQueuedMode(mode);
+        }
+
+        private void ApplyQueuedMode(DraraNex.TranscriptionMode mode)
+        {
+            this.ApplySettings(this.CurrentSettings.WithTranscriptionMode(mode));
+        }
+
+        private void ApplyTimeoutSpinnerValue()
+        {
+            if (this.IsHighContrast)
+            {
+                return;
+            }
+
+            try
+            {
+                global::App.AppSettings.SaveServerPort(this.ModelCatalog.Value);
+            }
+            catch (Exception exception)
+            {
+                MainForm.LogMessage(exception.Message);
+            }
+        }
+
+        private int GetDefaultAutoStop()
+        {
+            return global::App.AppSettings.LoadServerPort();
+        }
+
+        private int CurrentAutoStopValue()
+        {
+            return this.ModelCatalog.Value;
+        }
+
+        private void CancelProcessing()
+        {
+            if (!this.IsConnected)
+            {
+                this.TranscribeFile();
+            }
+            else if (this.HotkeyListener != null)
+            {
+                this.HotkeyListener.Cancel();
+            }
+        }
+
+        private void RefreshControls()
+        {
+            this.UpdateControls(this.IsConnected);
+        }
+
+        private void OpenOptions()
+        {
+            this.SetScreen(ButtonRole.Level5);
+        }
+
+        private string SaveDictationTextPreference(bool enabled)
+        {
+            try
+            {
+                FlagFile.WriteFlag(AppDataPaths.DictationTextPreferencesFile, enabled);
+            }
+            catch (Exception exception)
+            {
+                return exception.Message;
+            }
+
+            this.TextPreferencesLoaded = enabled;
+            return null;
+        }
+
+        private string FormatLanguageText(string text)
+        {
+            return ArticleCleaner.RemoveRepeatedArticles(text, this.CurrentLanguage, this.IsStarting);
+        }
+
+        private void ApplySensitivitySelection()
+        {
+            if (!this.IsDarkTheme)
+            {
+                this.ApplySensitivity((TranscriptSource)this.StopButtonStyle.SelectedIndex);
+            }
+        }
+
+        private void ApplySensitivity(TranscriptSource sensitivity)
+        {
+            this.SpeechSensitivity = sensitivity;
+            try
+            {
+                System.IO.File.WriteAllText(AppDataPaths.SpeechSensitivityFile, ((int)sensitivity).ToString(CultureInfo.InvariantCulture));
+            }
+            catch (Exception exception)
+            {
+                MainForm.LogMessage(exception.Message);
+            }
+
+            this.RefreshSensitivitySelector();
+        }
+
+        private void RefreshSensitivitySelector()
+        {
+            bool wasFilling = this.IsDarkTheme;
+            this.IsDarkTheme = true;
+            try
+            {
+                this.StopButtonStyle.SelectedIndex = ModeIndexer.ToIndex(this.SpeechSensitivity);
+            }
+            finally
+            {
+                this.IsDarkTheme = wasFilling;
+            }
+        }
+
+        private static string ReadSavedMicrophone()
+        {
+            try
+            {
+                return System.IO.File.Exists(AppDataPaths.MicrophoneFile) ? System.IO.File.ReadAllText(AppDataPaths.MicrophoneFile).Trim() : null;
+            }
+            catch (Exception exception)
+            {
+                MainForm.LogMessage(exception.Message);
+                return null;
+            }
+        }
+
+        private void LoadSavedMicrophone()
+        {
+            this.LoadMicrophones(MainForm.ReadSavedMicrophone());
+        }
+
+        /// <summary>
+        /// Reloads the device list and selects the named device, else the first one, which is the
+        /// default device.
+        /// </summary>
+        private void LoadMicrophones(string name)
+        {
+            this.ResultItems = DraraNex.WaveInRecorder.GetInputDevices();
+            this.SelectedResult = this.ResultItems.Count > 0 ? this.ResultItems[0] : null;
+            foreach (AudioDevice device in this.ResultItems)
+            {
+                if (device.Name == name)
+                {
+                    this.SelectedResult = device;
+                    break;
+                }
+            }
+
+            this.RefreshMicrophoneLabel();
+        }
+
+        private void SelectMicrophone(AudioDevice device)
+        {
+            this.SelectedResult = device;
+            try
+            {
+                System.IO.File.WriteAllText(AppDataPaths.MicrophoneFile, device.Name);
+            }
+            catch (Exception exception)
+            {
+                MainForm.LogMessage(exception.Message);
+            }
+
+            this.RefreshMicrophoneLabel();
+        }
+
+        private void RefreshMicrophoneLabel()
+        {
+            this.LevelMeter.Text = this.SelectedResult != null ? this.SelectedResult.Name : Localizer.Translate(StringTable.NoDevices(), StringTable.NoDevicesDefault());
+            this.LevelMeter.AccessibleName = this.LevelMeter.Text;
+        }
+
+        /// <summary>
+        /// The microphones, then the three sensitivities, in one menu under the microphone button.
+        /// </summary>
+        private void ShowMicrophoneMenu(object sender, MouseEventArgs e)
+        {
+            if (e.Button != MouseButtons.Left || !this.SettingsIdle)
+            {
+                return;
+            }
+
+            this.LoadMicrophones(this.SelectedResult == null ? MainForm.ReadSavedMicrophone() : this.SelectedResult.Name);
+            this.RecordingMenu.Items.Clear();
+            foreach (AudioDevice device in this.ResultItems)
+            {
+                ToolStripMenuItem item = new ToolStripMenuItem(device.Name);
+                item.Tag = device;
+                item.Checked = this.SelectedResult != null && this.SelectedResult.Id == device.Id;
+                item.Click += this.OnMicrophoneItemClick;
+                this.RecordingMenu.Items.Add(item);
+            }
+
+            this.RecordingMenu.Items.Add(new ToolStripSeparator());
+            string[] sensitivities = new string[] { Localizer.Translate(StringTable.GetString1736(), StringTable.GetString1737()), Localizer.Translate(StringTable.GetString1738(), StringTable.GetString1739()), Localizer.Translate(StringTable.GetString1740(), StringTable.GetString1741()) };
+            for (int i = 0; i < sensitivities.Length; i++)
+            {
+                ToolStripMenuItem item = new ToolStripMenuItem(sensitivities[i]);
+                item.Tag = (TranscriptSource)i;
+                item.Checked = this.StopButtonStyle.SelectedIndex == i;
+                item.Click += this.OnSensitivityItemClick;
+                this.RecordingMenu.Items.Add(item);
+            }
+
+            this.RecordingMenu.Show(this.LevelMeter, new Point(0, this.LevelMeter.Height));
+        }
+
+        /// <summary>
+        /// The tray menu: the window, file transcription in licensed builds, history, settings,
+        /// the licence status, help and quit. The shortcut, language and version lines only
+        /// inform.
+        /// </summary>
+        private void BuildTrayMenu()
+        {
+            DraraNex.ThemedWindowChrome.ThemeMenu(this.TrayMenu);
+            this.ShowItem.Text = StringTable.GetString1642();
+            this.ShowItem.Font = new Font(this.ShowItem.Font, FontStyle.Bold);
+            this.ShowItem.Click += this.OnShowWindowClick;
+            this.TrayMenu.Items.Add(this.ShowItem);
+            if (this.IsLicensed)
+            {
+                this.TrayMenu.Items.Add(new ToolStripMenuItem(Localizer.Translate(StringTable.GetString1647(), StringTable.GetString1648()), null, this.OnTranscribeFileClick));
+            }
+
+            this.HistoryItem.Click += this.OnHomeClick;
+            this.SettingsItem.Click += this.OnSettingsClick;
+            this.LicenseStatusItem.Click += this.OnStartDictationClick;
+            this.HelpItem.Click += this.OnHelpClick;
+            this.QuitItem.Click += this.OnRequestCloseClick;
+            this.ExitItem.Enabled = this.PauseItem.Enabled = this.AboutItem.Enabled = false;
+            this.TrayMenu.Items.AddRange(new ToolStripItem[] { this.HistoryItem, this.SettingsItem, new ToolStripSeparator(), this.ExitItem, this.PauseItem, this.LicenseStatusItem, new ToolStripSeparator(), this.AboutItem, this.HelpItem, this.QuitItem });
+            this.RefreshTrayItemTexts();
+            this.RefreshMenuLabels();
+            this.trayIcon.ContextMenuStrip = this.TrayMenu;
+            this.trayIcon.MouseClick += this.OnTrayMouseClick;
+            this.trayIcon.DoubleClick += this.OnTrayOpenClick;
+            this.RefreshTrayIcon();
+            this.trayIcon.Visible = true;
+        }
+
+        private string GetDebugMenuText()
+        {
+            return StringTable.GetString1642() + StringTable.GetString61() + StringTable.GetString13();
+        }
+
+        private void ShowRestartNotice()
+        {
+            using (ServerPickerForm picker = new ServerPickerForm(this.PendingItems, this.DefaultProfile))
+            {
+                if (picker.ShowDialog(this) == DialogResult.OK && picker.SelectedServer != null)
+                {
+                    this.ConnectToServer(picker.SelectedServer, picker.ConnectionKey);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Starts the DictationStateMachine below the way a compiled async void method starts.
+        /// </summary>
+        private void BeginSessionAsync(bool restartOnFail)
+        {
+            DictationStateMachine machine = new DictationStateMachine();
+            machine.Owner = this;
+            machine.restartOnFail = restartOnFail;
+            machine.builder = AsyncVoidMethodBuilder.Create();
+            machine.state = -1;
+            machine.builder.Start(ref machine);
+        }
+
+        /// <summary>
+        /// Drags the borderless window by any of the hooked controls.
+        /// </summary>
+        private void HookDragEvents(Control control)
+        {
+            control.MouseDown += this.OnDragMouseDown;
+            control.MouseMove += this.OnDragMouseMove;
+        }
+
+        private void OnDragMouseDown(object sender, MouseEventArgs e)
+        {
+            if (e.Button == MouseButtons.Left)
+            {
+                this.DragOrigin = this.Location;
+                this.LastCursor = Cursor.Position;
+            }
+        }
+
+        private void OnDragMouseMove(object sender, MouseEventArgs e)
+        {
+            if (e.Button == MouseButtons.Left)
+            {
+                Point cursor = Cursor.Position;
+                this.Location = new Point(this.DragOrigin.X + cursor.X - this.LastCursor.X, this.DragOrigin.Y + cursor.Y - this.LastCursor.Y);
+            }
+        }
+
+        private void StyleIconButton(ActionButton button, string tip, Color hoverBack, Color hoverFore)
+        {
+            button.ForeColor = UiTheme.ColorMutedInk;
+            button.HoverBackColor = hoverBack;
+            button.HoverForeColor = hoverFore;
+            button.AccessibleName = tip;
+            this.toolTip.SetToolTip(button, tip);
+        }
+
+        /// <summary>
+        /// Empties the clipboard only while it still holds the text this window last put there.
+        /// </summary>
+        private void ClearClipboardIfUnchanged()
+        {
+            this.HealthTimer.Stop();
+            string text = this.ClipboardText;
+            try
+            {
+                if (!string.IsNullOrEmpty(text) && Clipboard.ContainsText() && Clipboard.GetText() == text)
+                {
+                    Clipboard.Clear();
+                }
+            }
+            catch (ExternalException exception)
+            {
+                MainForm.LogMessage(exception.Message);
+            }
         }
 
         #endregion
@@ -1014,7 +1532,7 @@ namespace Dictation
                         // listening mode is active with the recorder running; the setup branch
                         // below sets IsLicenseBlocked to true, so a second start cannot overlap a
                         // session already in progress.
-                        if (this.Owner.IsLicenseBlocked || this.Owner.DisplaySettings == DictationMode.Listening && this.Owner.AudioRecorder.Running)
+                        if (this.Owner.IsLicenseBlocked || this.Owner.DisplaySettings == DictationMode.RemoteServer && this.Owner.AudioRecorder.Running)
                         {
                             skip = true;
                         }
@@ -1023,7 +1541,7 @@ namespace Dictation
                             this.Owner.IsSorted = false;
                             this.Owner.AudioRecorder.Stop();
                             this.Owner.ApplyCurrentConfig();
-                            this.Owner.SetTranscriptionMode(DictationMode.Idle, false);
+                            this.Owner.SetTranscriptionMode(DictationMode.LocalClient, false);
                             this.Owner.ShowStatusMessage(Localizer.Translate(StringTable.DictationUnavailableKey(), StringTable.DictationUnavailableFallback()), null);
                             if (this.restartOnFail)
                             {

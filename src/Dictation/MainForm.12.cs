@@ -17,6 +17,7 @@ using App.Licensing;
 using Dictation;
 using Strings;
 using Whisper;
+using AppSettings = App.Licensing.AppSettings;
 
 namespace Dictation
 {
@@ -191,7 +192,7 @@ namespace Dictation
                 {
                     // Storing a value here makes it the custom wage for the current country; the
                     // cache and all settings views are then redrawn from the store.
-                    this.Form.HistoryStore.SetRegion(this.Form.MessageQueue.Country, new Decimal?(this.WageInput.Value));
+                    this.Form.HistoryStore.SetCountryWage(this.Form.MessageQueue.Country, new Decimal?(this.WageInput.Value));
                     this.Form.RefreshCache();
                     this.SettingsSaver.RunRefreshActions();
                 }
@@ -213,7 +214,7 @@ namespace Dictation
                 {
                     // A null wage is passed on a region change, so a custom wage from the previous
                     // country is not carried over to the new one.
-                    this.Form.HistoryStore.SetRegion(item.RegionCode, null);
+                    this.Form.HistoryStore.SetCountryWage(item.RegionCode, null);
                     this.Form.RefreshCache();
                     this.SettingsSaver.RunRefreshActions();
                 }
@@ -229,7 +230,7 @@ namespace Dictation
                     // Unlike the other handlers this one does not check MessageQueue for null; the
                     // reset button's Enabled state follows CustomHourlyWage.HasValue, set in
                     // UpdateSummary.
-                    this.Form.HistoryStore.SetRegion(this.Form.MessageQueue.Country, null);
+                    this.Form.HistoryStore.SetCountryWage(this.Form.MessageQueue.Country, null);
                     this.Form.RefreshCache();
                     this.SettingsSaver.RunRefreshActions();
                 }
@@ -485,13 +486,13 @@ namespace Dictation
                     this.Parent.Owner.IsReady = false;
                     // The note is looked up again by id because it may have changed or been
                     // removed while the summary was being made.
-                    Note note = this.Parent.Owner.ColorScheme.Get(this.Parent.recordId);
+                    Note note = this.Parent.Owner.ColorScheme.FindNote(this.Parent.recordId);
                     if (this.summary != null && note != null)
                     {
                         this.summary.ClipIds = this.Parent.clipIds;
                         note.Summary = this.summary;
                         note.UpdatedUtc = DateTime.UtcNow;
-                        this.Parent.Owner.ColorScheme.Save(note);
+                        this.Parent.Owner.ColorScheme.SaveNote(note);
                         // The open note is swapped for the saved copy only when it is the same id,
                         // so a different note opened meanwhile is left as is.
                         if (this.Parent.Owner.TranscriptionClient != null && this.Parent.Owner.TranscriptionClient.Id == this.Parent.recordId)
@@ -525,7 +526,7 @@ namespace Dictation
             {
                 this.item.Text = Localizer.Translate(this.labelFirst, this.labelSecond);
                 this.item.Selected = (this.regionKind == this.Owner.ActiveRole);
-                if (this.regionKind == MainForm.ButtonRole.Overview)
+                if (this.regionKind == MainForm.ButtonRole.Level0)
                 {
                     this.item.Badge = this.Owner.IsRecording2;
                 }

@@ -60,7 +60,7 @@ namespace Dictation
             HeaderGlyph.Location = new Point(630, 14);
             HeaderGlyph.Size = new Size(34, 34);
             HeaderGlyph.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            HeaderGlyph.Click += OnHeaderGlyphClick;
+            HeaderGlyph.Click += OnOptionsClick;
             heading.Controls.Add(HeaderGlyph);
             HeaderGlyph.BringToFront();
 
@@ -72,13 +72,13 @@ namespace Dictation
             SettingsGlyph.Location = new Point(32, 0);
             SettingsGlyph.Height = heading.Height;
             SettingsGlyph.Margin = Padding.Empty;
-            SettingsGlyph.Click += OnSettingsGlyphClick;
+            SettingsGlyph.Click += OnCloseClick;
             controls.Controls.Add(SettingsGlyph);
             StyleIconButton(MicGlyph, Localizer.Translate(StringTable.GetString1660(), StringTable.GetString1661()), UiTheme.ColorStone, UiTheme.ColorInk);
             MicGlyph.Location = new Point(0, 0);
             MicGlyph.Height = heading.Height;
             MicGlyph.Margin = Padding.Empty;
-            MicGlyph.Click += OnMicGlyphClick;
+            MicGlyph.Click += OnMinimizeClick;
             controls.Controls.Add(MicGlyph);
 
             var body = new Panel
@@ -96,7 +96,7 @@ namespace Dictation
             ThemeManager.Location = new Point(242, 23);
             ThemeManager.Size = new Size(216, 44);
             ThemeManager.AccessibleName = Localizer.Translate(StringTable.GetString1666(), StringTable.GetString1667());
-            ThemeManager.SelectedIndexChanged += OnThemeSelectionChanged;
+            ThemeManager.SelectedIndexChanged += OnLanguageMenuClick;
             body.Controls.Add(ThemeManager);
 
             SubtitleLabel.Text = Localizer.Translate(StringTable.GetString1668(), StringTable.GetString1669());
@@ -107,8 +107,8 @@ namespace Dictation
             LayoutManager.Location = new Point(484, 23);
             LayoutManager.Size = new Size(216, 44);
             LayoutManager.AccessibleName = Localizer.Translate(StringTable.GetString1673(), StringTable.GetString1674());
-            LayoutManager.CaptureStarted += OnShortcutCaptureStarted;
-            LayoutManager.CaptureCancelled += OnShortcutCaptureCancelled;
+            LayoutManager.CaptureStarted += OnPauseHotkeysClick;
+            LayoutManager.CaptureCancelled += OnResumeHotkeysClick;
             LayoutManager.ShortcutConfirmed += ApplyShortcutChange;
             body.Controls.Add(LayoutManager);
 
@@ -155,8 +155,8 @@ namespace Dictation
             // raise the port handlers.
             ModelCatalog.Value = 8765;
             // These handlers are attached only after Value is set, for the reason given above.
-            ModelCatalog.ValueChanged += OnPortValueChanged;
-            ModelCatalog.ValueConfirmed += OnPortValueConfirmed;
+            ModelCatalog.ValueChanged += OnRefreshClick;
+            ModelCatalog.ValueConfirmed += OnTimeoutSpinnerChanged;
             body.Controls.Add(ModelCatalog);
             CloseButtonStyle.Location = new Point(484, 105);
             CloseButtonStyle.Size = new Size(216, 44);
@@ -164,13 +164,14 @@ namespace Dictation
             // The segments are filled before the selection handler is attached, so filling the
             // list raises no correction-change event.
             FillSecondList();
-            CloseButtonStyle.SelectionChanged += OnCorrectionSelectionChanged;
+            CloseButtonStyle.SelectionChanged += OnPremiumCorrectionClick;
             body.Controls.Add(CloseButtonStyle);
 
             TranscriptCache.Bounds = WindowLayout.GetLayoutBounds(StringTable.GetString13());
             TranscriptCache.Text = Localizer.Translate(StringTable.GetString1694(), StringTable.GetString1695());
             TranscriptCache.IdleBackColor = UiTheme.ColorAccent;
             TranscriptCache.RecordingBackColor = UiTheme.ColorDangerDark;
+            TranscriptCache.Click += OnRecordButtonClick;
             HeaderPanel.Controls.Add(TranscriptCache);
 
             // The auto-start box and the settings button exist only in licensed builds. The
@@ -192,7 +193,7 @@ namespace Dictation
                 SettingsButton.Bounds = WindowLayout.SecondaryPanelBounds;
                 SettingsButton.Font = new Font(StringTable.GetString87(), 11.5f, FontStyle.Regular, GraphicsUnit.Point);
                 SettingsButton.AccessibleName = Localizer.Translate(StringTable.GetString1702(), StringTable.GetString1703());
-                SettingsButton.Click += OnSettingsButtonClick;
+                SettingsButton.Click += OnCancelClick;
                 HeaderPanel.Controls.Add(SettingsButton);
             }
 
@@ -203,7 +204,7 @@ namespace Dictation
             ExportButtonStyle.Location = new Point(242, 105);
             ExportButtonStyle.Size = new Size(216, 44);
             ExportButtonStyle.UseApplicationRoleLabels = true;
-            ExportButtonStyle.SelectionChanged += OnServerModeChanged;
+            ExportButtonStyle.SelectionChanged += OnModeListChanged;
             // These lines move the labels and selectors out of the places first given above.
             // UpdateLabelPositions runs after them so the glyphs follow the final layout and not
             // the first one.
@@ -261,14 +262,14 @@ namespace Dictation
             MinimizeButton.Margin = Padding.Empty;
             MinimizeButton.Font = new Font(StringTable.GetString87(), 10f, FontStyle.Regular, GraphicsUnit.Point);
             MinimizeButton.AccessibleName = Localizer.Translate(StringTable.GetString1716(), StringTable.GetString777());
-            MinimizeButton.Click += OnMinimizeClick;
+            MinimizeButton.Click += OnShowMainPageClick;
             HeaderPanel.Controls.Add(MinimizeButton);
             CloseButton.Location = new Point(468, 405);
             CloseButton.Size = new Size(122, 44);
             CloseButton.Margin = Padding.Empty;
             CloseButton.Font = new Font(StringTable.GetString87(), 9.4f, FontStyle.Regular, GraphicsUnit.Point);
             CloseButton.AccessibleName = Localizer.Translate(StringTable.GetString1717(), StringTable.GetString1718());
-            CloseButton.Click += OnCloseClick;
+            CloseButton.Click += OnHelpClick;
             HeaderPanel.Controls.Add(CloseButton);
             HelpLink.AutoSize = false;
             HelpLink.Location = new Point(22, 450);
@@ -279,7 +280,7 @@ namespace Dictation
             HelpLink.ActiveLinkColor = UiTheme.ColorAccentAlt;
             HelpLink.VisitedLinkColor = UiTheme.ColorAccent;
             HelpLink.LinkBehavior = LinkBehavior.HoverUnderline;
-            HelpLink.LinkClicked += OnHelpLinkClicked;
+            HelpLink.LinkClicked += OnStartDictationLinkClicked;
             HeaderPanel.Controls.Add(HelpLink);
 
             HookDragEvents(this);
@@ -306,7 +307,7 @@ namespace Dictation
             RefreshSilenceControl();
             RefreshLevelMeter();
             BuildLayout(heading);
-            ControlTheme.Apply(HeaderPanel);
+            ControlTheme.Capture(HeaderPanel);
             // This is paired with the unsubscribe in Dispose.
             SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
         }
@@ -352,7 +353,7 @@ namespace Dictation
             // does not stay open while the user works elsewhere.
             if (ModelCatalog != null && ModelCatalog.Editing && !IsControlWithin(ModelCatalog, target))
             {
-                ModelCatalog.EndEdit();
+                ModelCatalog.ConfirmEditing();
             }
 
             // This always returns false. The click is only observed and is still delivered to its
@@ -483,7 +484,7 @@ namespace Dictation
             // The accessible name comes from a shared template, with the placeholder replaced by
             // the translated title. The tooltip reuses that same string.
             button.AccessibleName = Localizer.Translate(StringTable.GetString1728(), StringTable.GetString1729()).Replace(StringTable.GetString1730(), Localizer.Translate(context.TitleKey, context.TitleFallback));
-            button.Click += context.OnButtonClick;
+            button.Click += context.OnClick;
             toolTip.SetToolTip(button, button.AccessibleName);
             parent.Controls.Add(button);
             button.BringToFront();
@@ -523,7 +524,7 @@ namespace Dictation
             {
                 // When the display is in remote mode, the selector shows the local segment.
                 // Otherwise it shows the saved mode.
-                modeSelector.SelectedIndex = ModeToIndex(DisplaySettings == DictationMode.Remote ? TranscriptionMode.Local : AppSettings.TranscriptionMode);
+                modeSelector.SelectedIndex = ModeToIndex(DisplaySettings == DictationMode.RemoteServer ? TranscriptionMode.Local : AppSettings.TranscriptionMode);
                 RefreshLanguageList((pendingSettings ?? AppSettings).LanguageCode);
                 // The setting is stored in milliseconds and shown in seconds. For example, 1500 ms
                 // shows as 1.5. Settings still pending take precedence over the saved ones.
@@ -574,7 +575,7 @@ namespace Dictation
         {
             // This returns the form to standalone with every session flag cleared, and then
             // refreshes the controls to match.
-            DisplaySettings = DictationMode.Standalone;
+            DisplaySettings = DictationMode.LocalClient;
             IsGrouped = false;
             IsPaused = false;
             IsSorted = false;
@@ -589,7 +590,7 @@ namespace Dictation
             {
                 return;
             }
-            PostToUi(new Action(RunDeferredDictation));
+            PostToUi(new Action(RestartSessionIfPending));
         }
 
         private void StartRecording2()
@@ -602,7 +603,7 @@ namespace Dictation
                 IsExpanded = false;
                 return;
             }
-            if (IsClosing || IsDisposed || !TranscriptionModeRules.IsRemoteOnlySession(IsGrouped ? DictationMode.Remote : DictationMode.Standalone, DisplaySettings, AppState.Snapshot.CanDictate, IsLicenseBlocked, running, IsRecording2 || isCancelling || IsConnected, IsExpanded))
+            if (IsClosing || IsDisposed || !TranscriptionModeRules.IsRemoteOnlySession(IsGrouped ? DictationMode.RemoteServer : DictationMode.LocalClient, DisplaySettings, AppState.Snapshot.CanDictate, IsLicenseBlocked, running, IsRecording2 || isCancelling || IsConnected, IsExpanded))
             {
                 return;
             }
@@ -622,12 +623,12 @@ namespace Dictation
             {
                 return;
             }
-            var newMode = ExportButtonStyle.SecondSelected ? DictationMode.Remote : DictationMode.Standalone;
+            var newMode = ExportButtonStyle.SecondSelected ? DictationMode.RemoteServer : DictationMode.LocalClient;
             // While the licence blocks use, only a switch back to standalone acts. It stops the
             // session once, and IsFiltered, set by StopSession, prevents a repeat.
             if (IsLicenseBlocked)
             {
-                if (newMode == DictationMode.Standalone && !IsFiltered)
+                if (newMode == DictationMode.LocalClient && !IsFiltered)
                 {
                     StopSession(true);
                 }
@@ -635,7 +636,7 @@ namespace Dictation
             }
             // If the requested mode already matches both the saved flag and the displayed mode,
             // there is nothing to do.
-            if (newMode == DictationMode.Standalone && !IsGrouped && DisplaySettings == DictationMode.Standalone || newMode == DictationMode.Remote && IsGrouped && DisplaySettings == DictationMode.Remote)
+            if (newMode == DictationMode.LocalClient && !IsGrouped && DisplaySettings == DictationMode.LocalClient || newMode == DictationMode.RemoteServer && IsGrouped && DisplaySettings == DictationMode.RemoteServer)
             {
                 return;
             }
@@ -658,7 +659,7 @@ namespace Dictation
             }
             // Remote mode is saved first, and the async session decides the outcome in
             // FinishSession.
-            if (newMode == DictationMode.Remote)
+            if (newMode == DictationMode.RemoteServer)
             {
                 SetUseCloud(true);
                 BeginSessionAsync(true);
@@ -695,7 +696,7 @@ namespace Dictation
             if (connected && !quiet)
             {
                 ApplyClientSettings();
-                SetTranscriptionMode(DictationMode.Remote, false);
+                SetTranscriptionMode(DictationMode.RemoteServer, false);
                 SetRecordingState(false);
                 StartTranscription(false);
                 ResetPendingWork();
@@ -703,7 +704,7 @@ namespace Dictation
             }
             AudioRecorder.Stop();
             ApplyCurrentConfig();
-            SetTranscriptionMode(DictationMode.Standalone, false);
+            SetTranscriptionMode(DictationMode.LocalClient, false);
             SetRecordingState(false);
 
             // A mode queued during the session takes over here instead of restarting
@@ -723,7 +724,7 @@ namespace Dictation
                 // and dictation is allowed. Otherwise only the idle status is shown.
                 if (IsGrouped && AppState.Snapshot.CanDictate)
                 {
-                    PostToUi(StartQueuedDictation);
+                    PostToUi(RestartSession);
                     return;
                 }
                 ShowStatusMessage(GetIdleStatusText(), null);
@@ -750,7 +751,7 @@ namespace Dictation
                 if (resetMode)
                 {
                     IsGrouped = false;
-                    global::App.AppSettings.SaveMode(DictationMode.Standalone);
+                    global::App.AppSettings.SaveMode(DictationMode.LocalClient);
                 }
 
                 ExportButtonStyle.SecondSelected = IsGrouped;
@@ -786,7 +787,7 @@ namespace Dictation
             IsGrouped = useCloud;
             try
             {
-                global::App.AppSettings.SaveMode(useCloud ? DictationMode.Remote : DictationMode.Standalone);
+                global::App.AppSettings.SaveMode(useCloud ? DictationMode.RemoteServer : DictationMode.LocalClient);
             }
             catch (Exception ex)
             {
@@ -804,7 +805,7 @@ namespace Dictation
                 // saved choice even if the displayed mode differs.
                 if (persist)
                 {
-                    IsGrouped = mode == DictationMode.Remote;
+                    IsGrouped = mode == DictationMode.RemoteServer;
                     global::App.AppSettings.SaveMode(mode);
                 }
 

@@ -27,7 +27,7 @@ namespace Dictation
 				return;
 			}
 
-			LicenseInfo license = AppState.Snapshot;
+			App.Licensing.LicenseInfo license = AppState.Snapshot;
 			if (!license.CanDictate)
 			{
 				ShowStatusMessage(Localizer.Translate(StringTable.GetString1759(), StringTable.GetString1760()), null);
@@ -208,7 +208,7 @@ namespace Dictation
 			speechRecognitionWindow.WaveformState = pendingState;
 			ResetTranscript();
 
-			callbacks.Session = new TranscriptionRunner(transcriptHandler, audio, targets, AppSettings.LanguageCode, CurrentModelLabel(), isSpeakerMode, null, new Action<string>(callbacks.QueuePathAction), new Action<int>(callbacks.QueueIntResult), new Action<string>(callbacks.QueueNameCommand), new Action<string>(callbacks.QueueTextAction), new Action(callbacks.QueueRefresh));
+			callbacks.Session = new TranscriptionRunner(transcriptHandler, audio, targets, AppSettings.LanguageCode, CurrentModelLabel(), isSpeakerMode, null, new Action<string>(callbacks.QueuePathUpdate), new Action<int>(callbacks.QueuePageUpdate), new Action<string>(callbacks.QueueNameUpdate), new Action<string>(callbacks.QueueTextAction), new Action(callbacks.QueueRefresh));
 
 			callbacks.Session.OnPreview = new Action<string>(callbacks.QueueNameAction);
 
@@ -470,7 +470,7 @@ namespace Dictation
 
 		private bool EnsureReady()
 		{
-			if (!IsGrouped || (DisplaySettings == DictationMode.J && AudioRecorder.Running))
+			if (!IsGrouped || (DisplaySettings == DictationMode.RemoteServer && AudioRecorder.Running))
 				return true;
 
 			ShowStatusMessage(Localizer.Translate(StringTable.GetString1888(), StringTable.GetString1889()), null);
@@ -498,7 +498,7 @@ namespace Dictation
 			}
 			ApplyIndicatorState(LanguageCode2.Language0);
 
-			LicenseInfo license = AppState.Snapshot;
+			App.Licensing.LicenseInfo license = AppState.Snapshot;
 			if (!license.CanDictate)
 			{
 				ShowStatusMessage(Localizer.Translate(StringTable.GetString1759(), StringTable.GetString1760()), string.IsNullOrWhiteSpace(license.Detail) ? Localizer.Translate(StringTable.GetString1892(), StringTable.GetString1893()) : license.Detail);
@@ -531,7 +531,7 @@ namespace Dictation
 			IsConfirmed = IsWindowInAllowList(ForegroundWindow);
 			IsSoundEnabled = AppSettings.PremiumFinalCorrectionEnabled;
 			IsStarting = TextPreferencesLoaded;
-			if (!ProgressTracker.A())
+			if (!ProgressTracker.Restart())
 			{
 				LogMessage(StringTable.GetString1894());
 				ShowStatusMessage(Localizer.Translate(StringTable.GetString1895(), StringTable.GetString1896()), null);
@@ -540,7 +540,7 @@ namespace Dictation
 
 			if (PreviousWindow != IntPtr.Zero)
 			{
-				AudioSettings.D(PreviousWindow);
+				AudioSettings.Clear(PreviousWindow);
 			}
 			ClipboardWriter.A();
 			PreviousWindow = IntPtr.Zero;
@@ -621,7 +621,7 @@ namespace Dictation
 			{
 				string strippedUtterance;
 				string utteranceCommand;
-				if (CommandPhraseParser.A(utterance, out strippedUtterance, out utteranceCommand))
+				if (CommandPhraseParser.Parse(utterance, out strippedUtterance, out utteranceCommand))
 				{
 					utterance = strippedUtterance;
 					LogMessage(StringTable.GetString1914() + utteranceCommand);
@@ -643,12 +643,12 @@ namespace Dictation
 			{
 				string strippedFinal;
 				string finalCommand;
-				if (CommandPhraseParser.A(finalText, out strippedFinal, out finalCommand))
+				if (CommandPhraseParser.Parse(finalText, out strippedFinal, out finalCommand))
 				{
 					finalText = strippedFinal;
 					LogMessage(StringTable.GetString1916() + finalCommand);
 				}
-				LogMessage(StringTable.GetString1917() + finalText.Length + StringTable.GetString1918() + FooterText.Length + StringTable.GetString1919() + AudioSettings.A(ForegroundWindow));
+				LogMessage(StringTable.GetString1917() + finalText.Length + StringTable.GetString1918() + FooterText.Length + StringTable.GetString1919() + AudioSettings.GetLength(ForegroundWindow));
 				finalText = FormatLanguageText(finalText);
 				// Text with a final or draft marker first flushes the held edit, then inserts with
 				// spacing decided by those markers.
@@ -703,7 +703,7 @@ namespace Dictation
 				StopRecording(StringTable.GetString1922());
 			}
 
-			if (!ProgressTracker.A(text) && !IsIdle)
+			if (!ProgressTracker.Append(text) && !IsIdle)
 			{
 				IsIdle = true;
 				LogMessage(StringTable.GetString1923());
@@ -714,7 +714,7 @@ namespace Dictation
 			nint targetWindow = ForegroundWindow;
 			if (targetWindow == IntPtr.Zero || !NativeMethods.IsWindow(targetWindow))
 			{
-				AudioSettings.D(targetWindow);
+				AudioSettings.Clear(targetWindow);
 				LogMessage(StringTable.GetString1924());
 				ShowStatusMessage(Localizer.Translate(StringTable.GetString1925(), StringTable.GetString1926()), null);
 				return;
@@ -725,16 +725,16 @@ namespace Dictation
 			// act as a shortcut, so the text is queued for the target window instead.
 			if (foregroundWindow != targetWindow || IsModifierHeld())
 			{
-				AudioSettings.a(targetWindow, text);
-				LogMessage(StringTable.GetString1927() + text.Length + StringTable.GetString1928() + targetWindow.ToString(StringTable.GetString125()) + StringTable.GetString1929() + foregroundWindow.ToString(StringTable.GetString125()) + StringTable.GetString1930() + AudioSettings.A(targetWindow));
+				AudioSettings.AppendText(targetWindow, text);
+				LogMessage(StringTable.GetString1927() + text.Length + StringTable.GetString1928() + targetWindow.ToString(StringTable.GetString125()) + StringTable.GetString1929() + foregroundWindow.ToString(StringTable.GetString125()) + StringTable.GetString1930() + AudioSettings.GetLength(targetWindow));
 				ShowCurrentStatus();
 				return;
 			}
 
-			AudioSettings.A(targetWindow, null);
+			AudioSettings.SetText(targetWindow, null);
 			// Any text already queued for this window is sent ahead of the new text so order is
 			// kept.
-			string combinedText = AudioSettings.c(targetWindow) + text;
+			string combinedText = AudioSettings.TakeText(targetWindow) + text;
 			TrySendText(combinedText, targetWindow, StringTable.GetString1931());
 		}
 
@@ -787,7 +787,7 @@ namespace Dictation
 			bool hasSelection = false;
 			if (targetWindow != IntPtr.Zero && NativeMethods.IsWindow(targetWindow))
 			{
-				bool canSend = NativeMethods.GetForegroundWindow() == targetWindow && !IsModifierHeld() && AudioSettings.A(targetWindow) == 0;
+				bool canSend = NativeMethods.GetForegroundWindow() == targetWindow && !IsModifierHeld() && AudioSettings.GetLength(targetWindow) == 0;
 				if (canSend)
 				{
 					if (IsSoundEnabled && string.IsNullOrEmpty(FooterText))
@@ -803,7 +803,7 @@ namespace Dictation
 				// (HeaderText), so nothing is typed twice later.
 				if (!sent)
 				{
-					AudioSettings.A(targetWindow, TrimCommonPrefix(HeaderText, combinedText));
+					AudioSettings.SetText(targetWindow, TrimCommonPrefix(HeaderText, combinedText));
 					queued = true;
 				}
 			}
@@ -910,7 +910,7 @@ namespace Dictation
 			if (isConsoleWindow && IsSoundEnabled && !string.IsNullOrEmpty(FooterText))
 			{
 				string command;
-				if (CommandPhraseParser.A(FooterText, finalText, out command))
+				if (CommandPhraseParser.Matches(FooterText, finalText, out command))
 				{
 					LogMessage(StringTable.GetString1951() + command);
 					finalText = FooterText;
@@ -936,7 +936,7 @@ namespace Dictation
 			if (!string.IsNullOrEmpty(FooterText))
 			{
 				string command2;
-				if (CommandPhraseParser.A(FooterText, finalText, out command2))
+				if (CommandPhraseParser.Matches(FooterText, finalText, out command2))
 				{
 					LogMessage(StringTable.GetString1951() + command2);
 					finalText = FooterText;
@@ -1002,11 +1002,11 @@ namespace Dictation
 			}
 
 			nint targetWindow = ShellHandle;
-			AudioSettings.A(targetWindow, null);
+			AudioSettings.SetText(targetWindow, null);
 
 			// The typed text is erased only when the same window still has focus, no modifiers are
 			// held, nothing is queued for it, and something was actually typed.
-			bool canReplace = !IsRestoring && !IsWindowInBlockList(targetWindow) && targetWindow != IntPtr.Zero && NativeMethods.IsWindow(targetWindow) && NativeMethods.GetForegroundWindow() == targetWindow && !IsModifierHeld() && AudioSettings.A(targetWindow) == 0 && !string.IsNullOrEmpty(HeaderText);
+			bool canReplace = !IsRestoring && !IsWindowInBlockList(targetWindow) && targetWindow != IntPtr.Zero && NativeMethods.IsWindow(targetWindow) && NativeMethods.GetForegroundWindow() == targetWindow && !IsModifierHeld() && AudioSettings.GetLength(targetWindow) == 0 && !string.IsNullOrEmpty(HeaderText);
 			bool replaced = false;
 			if (canReplace)
 			{
@@ -1067,10 +1067,10 @@ namespace Dictation
 			string delta = TrimCommonPrefix(HeaderText, combinedText);
 			bool sent = false;
 			bool queued = false;
-			AudioSettings.A(targetWindow, null);
+			AudioSettings.SetText(targetWindow, null);
 			if (!string.IsNullOrEmpty(delta) && targetWindow != IntPtr.Zero && NativeMethods.IsWindow(targetWindow))
 			{
-				bool canSend = NativeMethods.GetForegroundWindow() == targetWindow && !IsModifierHeld() && AudioSettings.A(targetWindow) == 0;
+				bool canSend = NativeMethods.GetForegroundWindow() == targetWindow && !IsModifierHeld() && AudioSettings.GetLength(targetWindow) == 0;
 				if (canSend)
 				{
 					sent = SendTextToWindow(delta, targetWindow, StringTable.GetString1964(), true);
@@ -1078,7 +1078,7 @@ namespace Dictation
 
 				if (!sent)
 				{
-					AudioSettings.a(targetWindow, delta);
+					AudioSettings.AppendText(targetWindow, delta);
 					queued = true;
 				}
 			}
@@ -1133,7 +1133,7 @@ namespace Dictation
 
 			// Equal header and footer mean everything produced has reached the window, so its
 			// content is known.
-			return NativeMethods.GetForegroundWindow() == targetWindow && AudioSettings.A(targetWindow) == 0 && string.Equals(HeaderText, FooterText, StringComparison.Ordinal);
+			return NativeMethods.GetForegroundWindow() == targetWindow && AudioSettings.GetLength(targetWindow) == 0 && string.Equals(HeaderText, FooterText, StringComparison.Ordinal);
 		}
 
 		private string BuildDiagnostics(nint targetWindow)
@@ -1157,7 +1157,7 @@ namespace Dictation
 			parts[12] = StringTable.GetString1972();
 			parts[13] = IsInitialized;
 			parts[14] = StringTable.GetString1973();
-			parts[15] = AudioSettings.A(targetWindow);
+			parts[15] = AudioSettings.GetLength(targetWindow);
 			parts[16] = StringTable.GetString1974();
 			parts[17] = HeaderText.Length;
 			parts[18] = StringTable.GetString1975();

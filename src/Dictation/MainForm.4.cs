@@ -12,6 +12,7 @@ using Dictation2;
 using Strings;
 using DraraNex;
 using Whisper;
+using AppSettings = App.Licensing.AppSettings;
 
 namespace Dictation
 {
@@ -561,7 +562,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
             if (wasAutoRecording)
             {
                 // BeginInvoke defers the restart until this handler has returned.
-                BeginInvoke(new Action(BZ));
+                BeginInvoke(new Action(QueueStartListening));
             }
             return;
         }
@@ -605,7 +606,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
     private void ShowMainPage()
     {
         CaptureForegroundWindow();
-        SetScreen(ButtonRole.Recordings);
+        SetScreen(ButtonRole.Level1);
     }
 
     private void ShowHelpMessage()
@@ -691,7 +692,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         global::App.H.Enabled = AppSettings.KeepAudioRecordings;
         KeyboardHotkey.UpdateSettings(AppSettings);
         RefreshMenuLabels();
-        UpdateOverlayButtons();
+        RefreshIfReady();
         // The localized texts are reapplied only if the language actually changed.
         if (!string.Equals(previousLanguage, Localizer.CurrentLanguage, StringComparison.OrdinalIgnoreCase))
         {
@@ -732,7 +733,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         {
             EngineDispatch dispatch = new EngineDispatch();
             dispatch.Owner = this;
-            dispatch.Engine = new DictationSession(settings, Bz);
+            dispatch.Engine = new DictationSession(settings, IsPremiumCorrectionEnabled);
             dispatch.Engine.ConnectionStatusChanged += dispatch.DispatchEvent;
             return dispatch.Engine;
         }
@@ -752,7 +753,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
     {
         // Responses to a stale request are dropped. RetryCount is incremented whenever pending
         // work is cancelled.
-        if (requestId != RetryCount || DisplaySettings != DictationMode.Standard || AppSettings == null || AppSettings.TranscriptionMode != TranscriptionMode.RemoteServer)
+        if (requestId != RetryCount || DisplaySettings != DictationMode.LocalClient || AppSettings == null || AppSettings.TranscriptionMode != TranscriptionMode.RemoteServer)
         {
             return;
         }
@@ -814,12 +815,12 @@ internal sealed partial class MainForm : Form, IMessageFilter
         }
         // The flag stops several picker requests from being posted at once.
         IsRecording = true;
-        PostToUi(bA);
+        PostToUi(QueueToggleRecording);
     }
 
     private void ToggleRecording()
     {
-        if (DisplaySettings != DictationMode.Standard || modeSelector.SelectedIndex != 0)
+        if (DisplaySettings != DictationMode.LocalClient || modeSelector.SelectedIndex != 0)
         {
             return;
         }
@@ -833,7 +834,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
 
     private void ConnectToServer(ServerEntry server, string token)
     {
-        if (server == null || DisplaySettings != DictationMode.Standard || AppSettings == null || AppSettings.TranscriptionMode != TranscriptionMode.RemoteServer)
+        if (server == null || DisplaySettings != DictationMode.LocalClient || AppSettings == null || AppSettings.TranscriptionMode != TranscriptionMode.RemoteServer)
         {
             return;
         }

@@ -54,11 +54,10 @@ namespace Dictation
                 AutoStartCheckBox.AccessibleDescription = global::Whisper.Localizer.Translate(Strings.StringTable.QS(), Strings.StringTable.Qs());
                 toolTip.SetToolTip(AutoStartCheckBox, global::Whisper.Localizer.Translate(Strings.StringTable.qd(), Strings.StringTable.qE()));
             }
-            SettingsItem.Text = global::Whisper.Localizer.Translate(Strings.StringTable.RR(), Strings.StringTable.Rr()); HistoryItem.Text = global::Whisper.Localizer.Translate(Strings.StringTable.RS(), Strings.StringTable.Rs()); AboutItem.Text = GetDebugMenuText();
-            HelpItem.Text = global::Whisper.Localizer.Translate(Strings.StringTable.hD(), Strings.StringTable.hd()); LicenseStatusItem.Text = global::Whisper.Localizer.Translate(Strings.StringTable.RT(), Strings.StringTable.Rt()); QuitItem.Text = global::Whisper.Localizer.Translate(Strings.StringTable.RU(), Strings.StringTable.Ru());
+            RefreshTrayItemTexts();
             FillLanguageList();
             RefreshFromSettings();
-            UpdateOverlayButtons();
+            RefreshIfReady();
             RefreshMicrophoneLabel();
             RefreshSensitivitySelector();
             RefreshMenuLabels();
@@ -84,13 +83,19 @@ namespace Dictation
             if (!IsRecording2 && !isCancelling && !IsConnected) { ShowStatusMessage(GetIdleStatusText()); }
         }
 
+        private void RefreshTrayItemTexts()
+        {
+            SettingsItem.Text = global::Whisper.Localizer.Translate(Strings.StringTable.RR(), Strings.StringTable.Rr()); HistoryItem.Text = global::Whisper.Localizer.Translate(Strings.StringTable.RS(), Strings.StringTable.Rs()); AboutItem.Text = GetDebugMenuText();
+            HelpItem.Text = global::Whisper.Localizer.Translate(Strings.StringTable.hD(), Strings.StringTable.hd()); LicenseStatusItem.Text = global::Whisper.Localizer.Translate(Strings.StringTable.RT(), Strings.StringTable.Rt()); QuitItem.Text = global::Whisper.Localizer.Translate(Strings.StringTable.RU(), Strings.StringTable.Ru());
+        }
+
         private void StartTranscription(bool forceProbe = false)
         {
             if (IsLicenseBlocked) return;
             // While connected or showing a status, no new engine is set up; the request is only
             // recorded, and a forced probe is remembered through IsWaiting.
             if (IsConnected || IsStatusVisible) { IsTopmostActive = true; IsWaiting |= forceProbe; LogMessage(Strings.StringTable.tU()); return; }
-            if (DisplaySettings != global::App.DictationMode.J && CurrentProfile != null) { global::App.Controls.ServerSettings licensed = global::App.Controls.ServerSettings.CreateLicensed(); if (licensed != null && !string.Equals(CurrentProfile.Url, licensed.Url, StringComparison.Ordinal)) { ApplyConfig(licensed); } }
+            if (DisplaySettings != global::App.DictationMode.RemoteServer && CurrentProfile != null) { global::App.Controls.ServerSettings licensed = global::App.Controls.ServerSettings.CreateLicensed(); if (licensed != null && !string.Equals(CurrentProfile.Url, licensed.Url, StringComparison.Ordinal)) { ApplyConfig(licensed); } }
             if (Session is global::Dictation2.DictationSession session) session.SetLanguage(AppSettings.LanguageCode);
             // The mode is fixed to Cloud here, so wantsLocal is false and the acceleration probe
             // below does not run on this path.
@@ -108,7 +113,7 @@ namespace Dictation
             global::App.u availability;
             // Dictation is held back only when an engine exists and either AppState.A fails or
             // grouping is on while the recorder is stopped.
-            global::App.EngineInfo engine = global::App.EngineCatalog.ForAvailability(EngineKind, out availability); bool hasEngine = engine != null; string licenseError; IsAwaitingDictation = hasEngine && (!AppState.A(out licenseError) || IsGrouped && !AudioRecorder.Running);
+            global::App.EngineInfo engine = global::App.EngineCatalog.ForAvailability(EngineKind, out availability); bool hasEngine = engine != null; string licenseError; IsAwaitingDictation = hasEngine && (!AppState.TryGetToken(out licenseError) || IsGrouped && !AudioRecorder.Running);
             if (IsAwaitingDictation) { if (AudioEngine != null) { AudioEngine.Dispose(); AudioEngine = null; } SetRecordingState(false); var snapshot = AppState.Snapshot; ShowStatusMessage(string.IsNullOrWhiteSpace(snapshot.Detail) ? global::Whisper.Localizer.Translate(Strings.StringTable.mB(), Strings.StringTable.mb()) : snapshot.Detail); LogMessage(Strings.StringTable.tV()); return; }
             if (hasEngine) { SetRecordingState(true); ShowStatusMessage(global::Whisper.Localizer.Translate(Strings.StringTable.QU(), Strings.StringTable.Qu()), global::Whisper.Localizer.Translate(Strings.StringTable.rK(), Strings.StringTable.rk())); }
             else SetRecordingState(false); if (!hasEngine && AudioEngine != null) { AudioEngine.Dispose(); AudioEngine = null; ModelPath = string.Empty; LanguageText = string.Empty; }
@@ -147,7 +152,7 @@ namespace Dictation
             if (!object.ReferenceEquals(AudioEngine, engine)) return; LogMessage(Strings.StringTable.tZ() + (message ?? string.Empty).Replace(Strings.StringTable.GetString55(), Strings.StringTable.FJ()) + Strings.StringTable.GetString55());
             // When AppState.A reports false the engine selection is redone through
             // StartTranscription instead of showing the failure dialog.
-            if (IsRecording2 || isCancelling || IsConnected) return; string licenseError; if (!AppState.A(out licenseError)) { StartTranscription(); return; } ShowStatusMessage(message); SetRecordingState(false);
+            if (IsRecording2 || isCancelling || IsConnected) return; string licenseError; if (!AppState.TryGetToken(out licenseError)) { StartTranscription(); return; } ShowStatusMessage(message); SetRecordingState(false);
             DraraNex.ThemedWindowChrome.ShowMessage(this, global::Whisper.Localizer.Translate(Strings.StringTable.kM(), Strings.StringTable.km()), string.IsNullOrWhiteSpace(message) ? string.Format(global::Whisper.Localizer.Translate(Strings.StringTable.tz(), Strings.StringTable.UA()), global::Whisper.Localizer.Translate(Strings.StringTable.GX(), Strings.StringTable.Ua())) : message);
         }
 
@@ -231,7 +236,7 @@ namespace Dictation
             // Time from the last recognition to now; zero when no recognition happened, and never
             // negative. Example: recognition at 10.0 s and now at 10.4 s gives 400.
             long finalizationMs = LastRecognitionTime == DateTime.MinValue ? 0 : Math.Max(0L, (long)(now - LastRecognitionTime).TotalMilliseconds);
-            string transcript = ProgressTracker.a(); long characterCount = ProgressTracker.CharacterCount;
+            string transcript = ProgressTracker.ReadAll(); long characterCount = ProgressTracker.CharacterCount;
             LogMessage(Strings.StringTable.UI() + result + Strings.StringTable.@or() + CurrentModel + Strings.StringTable.Ui() + Math.Max(0L, (long)(now - LastSaveTime).TotalMilliseconds) + Strings.StringTable.UJ() + finalizationMs + Strings.StringTable.Uj() + (reason ?? string.Empty).Replace(Strings.StringTable.GetString55(), Strings.StringTable.FJ()) + Strings.StringTable.UK() + characterCount + Strings.StringTable.Uk() + (ProgressTracker.StorageFailed ? Strings.StringTable.OL() : Strings.StringTable.UL()));
             bool saved = false;
             // Time is measured up to the last recognition, or up to now when nothing was
@@ -239,11 +244,11 @@ namespace Dictation
             if (!ProgressTracker.StorageFailed) try { HistoryStore.TryInsert(LastSaveTime, transcript, Math.Max(0L, (long)((LastRecognitionTime == DateTime.MinValue ? now : LastRecognitionTime) - LastSaveTime).TotalMilliseconds), result); RefreshCache(); } catch (Exception) { MarkError(); LogMessage(Strings.StringTable.Ul()); }
             // With history turned off the stored text is cleared and the session reset, so nothing
             // is written to history.
-            if (AppSettings != null && !AppSettings.HistoryEnabled) { ProgressTracker.b(); ResetSessionState2(); return; }
+            if (AppSettings != null && !AppSettings.HistoryEnabled) { ProgressTracker.Clear(); ResetSessionState2(); return; }
             if (!ProgressTracker.StorageFailed) try { DateTime end = LastRecognitionTime == DateTime.MinValue ? now : LastRecognitionTime; HistoryStore.Insert(new global::App.Controls.TranscriptionRecord { StartedUtc = LastSaveTime, FinishedUtc = now, LanguageCode = string.IsNullOrWhiteSpace(CurrentLanguage) ? AppSettings.LanguageCode : CurrentLanguage, Transcript = transcript, DurationMilliseconds = Math.Max(0L, (long)(end - LastSaveTime).TotalMilliseconds), FinalizationMilliseconds = finalizationMs, Result = result, AudioPath = GetLastRecordingPath() }); saved = true; } catch (Exception ex) { LogMessage(Strings.StringTable.UM() + ex.Message.Replace(Strings.StringTable.GetString55(), Strings.StringTable.FJ()) + Strings.StringTable.GetString55()); }
             // When the history write failed, the text is taken back out of the tracker and logged
             // so it is not lost without a trace.
-            if (saved) { ProgressTracker.b(); } else { string pending = ProgressTracker.B(); LogMessage(Strings.StringTable.Um() + pending.Replace(Strings.StringTable.GetString55(), Strings.StringTable.FJ()) + Strings.StringTable.GetString55()); }
+            if (saved) { ProgressTracker.Clear(); } else { string pending = ProgressTracker.Archive(); LogMessage(Strings.StringTable.Um() + pending.Replace(Strings.StringTable.GetString55(), Strings.StringTable.FJ()) + Strings.StringTable.GetString55()); }
             ResetSessionState2();
         }
 
@@ -360,12 +365,12 @@ namespace Dictation
                 MaximumSize = Size.Empty;
                 SuspendLayout();
                 if (!sameScale) Scale(new SizeF(ratio, ratio));
-                if (!sameDpi) ControlTheme.A(HeaderPanel, dpiFactor);
+                if (!sameDpi) ControlTheme.Apply(HeaderPanel, dpiFactor);
                 UpdateLabelPositions();
                 DpiScaleX = scale;
                 DpiScaleY = dpiFactor;
                 NotifyScaleChanged();
-                if (ExportSession != null) ExportSession.a(scale);
+                if (ExportSession != null) ExportSession.ApplyDisplayScale(scale);
 
                 Size = targetSize;
                 // Fixing minimum and maximum to the target size keeps the window from being
@@ -387,7 +392,7 @@ namespace Dictation
         private void NotifyScaleChanged()
         {
             if (ActiveWindow == null || ActiveWindow.IsDisposed) return;
-            ActiveWindow.A(DpiScaleX);
+            ActiveWindow.ApplyScale(DpiScaleX);
         }
 
         private void PositionAtCorner()

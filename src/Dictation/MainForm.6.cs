@@ -138,12 +138,12 @@ namespace Dictation
                 if (!IsRecording2 && !isCancelling && !IsConnected) StartTranscription(false);
                 // If local recording was running under the remote mode, it is stopped and the mode
                 // is switched before transcription restarts, so the two never run together.
-                if (DisplaySettings == DictationMode.J || AudioRecorder.Running)
+                if (DisplaySettings == DictationMode.RemoteServer || AudioRecorder.Running)
                 {
                     LogMessage(StringTable.un());
                     AudioRecorder.Stop();
                     ApplyCurrentConfig();
-                    SetTranscriptionMode(DictationMode.i, false);
+                    SetTranscriptionMode(DictationMode.LocalClient, false);
                     StartTranscription(false);
                     ResetPendingWork();
                 }
@@ -187,7 +187,7 @@ namespace Dictation
         private void UpdateLicenseText()
         {
             if (LicenseStatusItem == null) return;
-            LicenseInfo info = AppState.Snapshot;
+            App.Licensing.LicenseInfo info = AppState.Snapshot;
             string statusText;
             if (info.State == SessionEvent.Event2) statusText = Localizer.Translate(StringTable.uO(), StringTable.uo());
             else if (info.State == SessionEvent.Event1) statusText = string.Format(Localizer.Translate(StringTable.uP(), StringTable.up()), info.DaysRemaining);
@@ -275,7 +275,7 @@ namespace Dictation
             }
             else
             {
-                TranscriptStore.A(action.Callback);
+                TranscriptStore.Enqueue(action.Callback);
             }
         }
 
@@ -285,7 +285,7 @@ namespace Dictation
             // IsCollapsed acts as a pending flag so many calls queue at most one redraw until
             // ApplyQueuedRedraw runs.
             IsCollapsed = true;
-            BeginInvoke(new MethodInvoker(ApplyQueuedRedraw));
+            BeginInvoke(new MethodInvoker(ExpandAndRescale));
         }
 
         private static void LogMessage(string message)
@@ -302,7 +302,7 @@ namespace Dictation
             EmptyHintLabel = AddLabel(closure.Panel, StringTable.uS(), StringTable.us(), Rectangle.Empty, UiTheme.CreateIconFont(10.5f, true), UiTheme.ColorInk);
             ClearHistoryButton = DraraNex.ThemedWindowChrome.CreateButton(Localizer.Translate(StringTable.uT(), StringTable.ut()), UiTheme.ColorSand);
             ClearHistoryButton.Font = UiTheme.CreateIconFont(9f, true);
-            ClearHistoryButton.Click += OnClearHistoryClicked;
+            ClearHistoryButton.Click += OnClearHistoryClick;
             closure.Panel.Controls.Add(ClearHistoryButton);
             Panel historyPanel = new Panel();
             historyPanel.AutoScroll = true;
@@ -319,7 +319,7 @@ namespace Dictation
             HistoryPanel.Controls.Add(EmptyHistoryLabel);
             // The history list is filled later through DeferredActions, after the controls built
             // here exist.
-            DeferredActions.Add(new Action(RefreshHistoryList));
+            DeferredActions.Add(new Action(RefreshHistoryLabels));
             DisposeCallbacks.Add(new Action(closure.LayoutControls));
         }
 
@@ -383,7 +383,7 @@ namespace Dictation
                 detailsLabel.Name = StringTable.uu(); detailsLabel.AutoSize = false; detailsLabel.AutoEllipsis = true; detailsLabel.UseMnemonic = false; detailsLabel.TextAlign = ContentAlignment.MiddleLeft; detailsLabel.Text = FormatEntryDetails(handler.Item); detailsLabel.Font = UiTheme.CreateIconFont(9f, false); detailsLabel.ForeColor = UiTheme.ColorSubtleInk; detailsLabel.BackColor = Color.Transparent;
                 primaryButton = DraraNex.ThemedWindowChrome.CreateButton(Localizer.Translate(StringTable.uW(), StringTable.uw()), UiTheme.ColorSand); primaryButton.Name = StringTable.uV(); primaryButton.Font = UiTheme.CreateIconFont(9.5f, true); primaryButton.AccessibleName = primaryButton.Text + StringTable.OE() + handler.Item.FileName; primaryButton.Click += handler.OnButtonClick;
                 handler.Button = DraraNex.ThemedWindowChrome.CreateButton(StringTable.uX(), UiTheme.ColorSand); handler.Button.Name = StringTable.uv(); handler.Button.Font = UiTheme.CreateIconFont(11f, true); handler.Button.AccessibleName = Localizer.Translate(StringTable.ux(), StringTable.uY()) + StringTable.OE() + handler.Item.FileName; handler.Button.Click += handler.OnButtonClickWithControl;
-                foreach (Control child in new Control[] { nameLabel, detailsLabel, primaryButton, handler.Button }) { rowPanel.Controls.Add(child); ControlTheme.A(child); ControlTheme.A(child, DpiScaling.ScaleForDpi(DpiScaleX)); }
+                foreach (Control child in new Control[] { nameLabel, detailsLabel, primaryButton, handler.Button }) { rowPanel.Controls.Add(child); ControlTheme.Capture(child); ControlTheme.Apply(child, DpiScaling.ScaleForDpi(DpiScaleX)); }
                 toolTip.SetToolTip(detailsLabel, handler.Item.PrimaryPath ?? string.Empty);
                 HistoryPanel.Controls.Add(rowPanel); HistoryRows.Add(rowPanel);
             }

@@ -11,6 +11,7 @@ using App.Licensing;
 using Dictation2;
 using Strings;
 using Whisper;
+using AppSettings = App.Licensing.AppSettings;
 namespace Dictation
 {
     internal sealed partial class MainForm : Form, IMessageFilter
@@ -169,7 +170,7 @@ namespace Dictation
         private void ShowPromptPanel(PageHostForm host)
         {
             BodyPanel = host.AddPage(StringTable.GetString685(), Localizer.Translate(StringTable.GetString2187(), StringTable.GetString2188()));
-            host.Dismissed += OnSpeakersPageDismissed;
+            host.Dismissed += HandleStopPlayback;
         }
         private void ShowDocument(ExportJob job)
         {
@@ -458,9 +459,9 @@ namespace Dictation
         {
             switch (EngineKind)
             {
-                case BackendKind.Cloud:
+                case BackendKind.CJ:
                     return StringTable.GetString2258();
-                case BackendKind.Local:
+                case BackendKind.Ci:
                     return StringTable.GetString889();
                 default:
                     return StringTable.GetString2259();
@@ -515,7 +516,7 @@ namespace Dictation
         {
             // State changes from an old session, the cloud engine, or while busy, dirty or unable
             // to dictate are ignored.
-            if (!ReferenceEquals(session, Session) || EngineKind != BackendKind.Local || !SettingsIdle || IsDirty || !AppState.Snapshot.CanDictate)
+            if (!ReferenceEquals(session, Session) || EngineKind != BackendKind.Ci || !SettingsIdle || IsDirty || !AppState.Snapshot.CanDictate)
             {
                 return;
             }
@@ -599,13 +600,13 @@ namespace Dictation
         private PageHostForm CreatePopup()
         {
             var handler = new AutoStartHandler { Owner = this };
-            handler.Window = new PageHostForm(OnPageHostRequest);
+            handler.Window = new PageHostForm(ResumeHotkeys);
             ErrorText = Localizer.CurrentLanguage;
             BuildLanguagePage(handler.Window);
             var host = handler.Window;
 
             var historyPage = host.AddPage(StringTable.GetString2262(), Localizer.Translate(StringTable.GetString2263(), StringTable.GetString2264()), true);
-            var history = new HistoryForm(HistoryStore, CurrentSettings.HistoryEnabled, CurrentSettings.KeepAudioRecordings, ApplyRecordingOption, OnHistoryChanged, true);
+            var history = new HistoryForm(HistoryStore, CurrentSettings.HistoryEnabled, CurrentSettings.KeepAudioRecordings, ApplyRecordingOption, ShowSettingsScreen, true);
             host.EmbedForm(historyPage, history);
 
             host.DisplayScaleChanged += history.ApplyDpiScale;

@@ -65,10 +65,10 @@ namespace Dictation
 				HoverBackColor = System.Drawing.Color.FromArgb(40, 255, 255, 255),
 				AccessibleName = Localizer.Translate(StringTable.vW(), StringTable.vw())
 			};
-			this.AppIcon.Click += new System.EventHandler(this.R);
+			this.AppIcon.Click += new System.EventHandler(this.OnNavigateToTargetA);
 			host.Controls.Add(this.AppIcon);
 			this.toolTip.SetToolTip(this.AppIcon, Localizer.Translate(StringTable.vW(), StringTable.vw()));
-			this.DeferredActions.Add(new System.Action(this.bg));
+			this.DeferredActions.Add(new System.Action(this.RefreshStatistics));
 			this.RefreshCache();
 		}
 
@@ -127,7 +127,7 @@ namespace Dictation
 				return;
 			}
 			List<string> lines = new List<string>();
-			foreach (TranscriptSegment segment in job.Document.Segments)
+			foreach (App.Controls.TranscriptSegment segment in job.Document.Segments)
 			{
 				lines.Add(segment.Text);
 			}
@@ -204,7 +204,7 @@ namespace Dictation
 			// every page built.
 			if (MainForm.LinkClickedHandler == null)
 			{
-				MainForm.LinkClickedHandler = new System.Windows.Forms.LinkLabelLinkClickedEventHandler(MainForm.a);
+				MainForm.LinkClickedHandler = new System.Windows.Forms.LinkLabelLinkClickedEventHandler(MainForm.OnInfoLinkClicked);
 			}
 			link.LinkClicked += MainForm.LinkClickedHandler;
 			flow.Controls.Add(link);
@@ -247,7 +247,7 @@ namespace Dictation
 			this.CopyButton = DraraNex.ThemedWindowChrome.CreateButton(Localizer.Translate(StringTable.WH(), StringTable.Wh()), UiTheme.ColorAccent);
 			DraraNex.ThemedWindowChrome.SetPrimaryStyle(this.CopyButton);
 			this.CopyButton.Font = UiTheme.CreateIconFont(10.5f, true);
-			this.CopyButton.Click += new System.EventHandler(this.r);
+			this.CopyButton.Click += new System.EventHandler(this.OnNewNoteClick);
 			this.SidebarPanel.Controls.Add(this.CopyButton);
 			this.ToolbarPanel = new System.Windows.Forms.Panel { AutoScroll = true, BackColor = UiTheme.ColorPaper };
 			this.SidebarPanel.Controls.Add(this.ToolbarPanel);
@@ -264,7 +264,7 @@ namespace Dictation
 			this.ContentPanel.Controls.Add(this.StatusPanel);
 			this.DeleteButton = DraraNex.ThemedWindowChrome.CreateButton(StringTable.WI() + Localizer.Translate(StringTable.Wi(), StringTable.WJ()), UiTheme.ColorSand);
 			this.DeleteButton.Font = UiTheme.CreateIconFont(9.5f, true);
-			this.DeleteButton.Click += new System.EventHandler(this.S);
+			this.DeleteButton.Click += new System.EventHandler(this.OnNoteListClick);
 			this.BadgeLabel = new System.Windows.Forms.Label
 			{
 				AutoSize = false,
@@ -278,7 +278,7 @@ namespace Dictation
 			this.ResetButton = DraraNex.ThemedWindowChrome.CreateButton(string.Empty, UiTheme.ColorAccent);
 			DraraNex.ThemedWindowChrome.SetPrimaryStyle(this.ResetButton);
 			this.ResetButton.Font = UiTheme.CreateIconFont(10.5f, true);
-			this.ResetButton.Click += new System.EventHandler(this.s);
+			this.ResetButton.Click += new System.EventHandler(this.OnRecordClick);
 			this.NoticeLabel = new System.Windows.Forms.Label
 			{
 				AutoSize = false,
@@ -289,13 +289,13 @@ namespace Dictation
 				BackColor = System.Drawing.Color.Transparent
 			};
 			this.ApplyButton = DraraNex.ThemedWindowChrome.CreateButton(string.Empty, UiTheme.ColorSand);
-			this.ApplyButton.Click += new System.EventHandler(this.T);
+			this.ApplyButton.Click += new System.EventHandler(this.OnResummarizeClick);
 			this.CancelButton = DraraNex.ThemedWindowChrome.CreateButton(global::Whisper.Localizer.Translate(StringTable.Vb(), StringTable.VC()), global::App.UiTheme.ColorSand);
-			this.CancelButton.Click += new System.EventHandler(this.t);
+			this.CancelButton.Click += new System.EventHandler(this.OnSpeakersClick);
 			this.OkButton = DraraNex.ThemedWindowChrome.CreateButton(global::Whisper.Localizer.Translate(StringTable.Wj(), StringTable.WK()), global::App.UiTheme.ColorSand);
-			this.OkButton.Click += new System.EventHandler(this.U);
+			this.OkButton.Click += new System.EventHandler(this.OnCopyTranscriptClick);
 			this.BrowseButton = DraraNex.ThemedWindowChrome.CreateButton(global::Whisper.Localizer.Translate(StringTable.Wk(), StringTable.Hs()), global::App.UiTheme.ColorSand);
-			this.BrowseButton.Click += new System.EventHandler(this.u);
+			this.BrowseButton.Click += new System.EventHandler(this.OnDeleteClipClick);
 			System.Windows.Forms.Button[] buttons;
 			buttons = new System.Windows.Forms.Button[]
 			{
@@ -337,9 +337,9 @@ namespace Dictation
 			{
 				Interval = 250
 			};
-			this.ProgressTimer.Tick += new System.EventHandler(this.V);
-			this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.A);
-			this.DeferredActions.Add(new System.Action(this.bH));
+			this.ProgressTimer.Tick += new System.EventHandler(this.OnDetailSelectionChanged);
+			this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.OnFormClosedStopRecording);
+			this.DeferredActions.Add(new System.Action(this.RefreshCopyControls));
 			this.DisposeCallbacks.Add(new System.Action(positioner.ApplyLayout));
 		}
 
@@ -394,7 +394,7 @@ namespace Dictation
 			System.Collections.Generic.IList<Whisper.Note> notes;
 			try
 			{
-				notes = this.ColorScheme.B();
+				notes = this.ColorScheme.ListNotes();
 			}
 			catch (System.Exception)
 			{
@@ -429,8 +429,8 @@ namespace Dictation
 				foreach (System.Windows.Forms.Control control in rowControls)
 				{
 					row.Controls.Add(control);
-					this.ControlTheme.A(control);
-					this.ControlTheme.A(control, DpiScaling.ScaleForDpi(this.DpiScaleX));
+					this.ControlTheme.Capture(control);
+					this.ControlTheme.Apply(control, DpiScaling.ScaleForDpi(this.DpiScaleX));
 				}
 				this.ToolbarPanel.Controls.Add(row);
 				this.ControlsToLayout.Add(row);
@@ -473,7 +473,7 @@ namespace Dictation
 		/// </summary>
 		private void OpenNote(string noteId)
 		{
-			Whisper.Note note = this.ColorScheme.A(noteId);
+			Whisper.Note note = this.ColorScheme.FindNote(noteId);
 			if (note == null)
 			{
 				this.ShowNoteList();
@@ -489,7 +489,7 @@ namespace Dictation
 		{
 			try
 			{
-				Whisper.Note note = this.ColorScheme.a();
+				Whisper.Note note = this.ColorScheme.CreateNote();
 				this.OpenNote(note.Id);
 				this.StartRecording();
 			}
@@ -621,13 +621,13 @@ namespace Dictation
 			Whisper.AudioWriter writer = null;
 			try
 			{
-				System.IO.Directory.CreateDirectory(this.ColorScheme.a(note));
+				System.IO.Directory.CreateDirectory(this.ColorScheme.GetNoteFolder(note));
 				// With no device selected, uint.MaxValue is passed as the device id.
 				uint deviceId = (this.SelectedResult != null) ? this.SelectedResult.Id : uint.MaxValue;
-				DraraNex.WaveInRecorder recorder = new DraraNex.WaveInRecorder(new Action<byte[]>(this.B), deviceId, 48000);
+				DraraNex.WaveInRecorder recorder = new DraraNex.WaveInRecorder(new Action<byte[]>(this.WriteAudio), deviceId, 48000);
 				// The writer is created with the recorder's own sample rate, which may differ from
 				// the 48000 requested.
-				writer = new Whisper.AudioWriter(this.ColorScheme.A(note, draft), recorder.SampleRate);
+				writer = new Whisper.AudioWriter(this.ColorScheme.GetClipPath(note, draft), recorder.SampleRate);
 				// All state fields are assigned before recorder.Start(), so sample callbacks
 				// arriving right after start find the writer and draft in place.
 				this.ModelLoader = writer;
@@ -653,7 +653,7 @@ namespace Dictation
 				if (writer != null)
 				{
 					writer.Dispose();
-					this.DeleteFileIfExists(this.ColorScheme.A(note, draft));
+					DeleteFileIfExists(this.ColorScheme.GetClipPath(note, draft));
 				}
 				this.SetStatusMessage(global::Whisper.Localizer.Translate(StringTable.wC(), StringTable.wc()) + ex.Message);
 			}
@@ -696,27 +696,27 @@ namespace Dictation
 			// The note is looked up again by the id saved when recording started, not taken from
 			// the note on screen, because the user may have opened another note or gone back to
 			// the list meanwhile.
-			Whisper.Note note = this.ColorScheme.A(this.DownloadUrl);
+			Whisper.Note note = this.ColorScheme.FindNote(this.DownloadUrl);
 			Whisper.NoteDraft draft = this.ModelDownloader;
 			this.ModelDownloader = null;
 			if (note == null || draft == null)
 			{
 				return;
 			}
-			string clipPath = this.ColorScheme.A(note, draft);
+			string clipPath = this.ColorScheme.GetClipPath(note, draft);
 			// Clips shorter than half a second are thrown away: the file is deleted and the draft
 			// is never added to the note, so a 0.3 s press leaves no clip and starts no
 			// transcription.
 			if (duration < System.TimeSpan.FromSeconds(0.5))
 			{
-				this.DeleteFileIfExists(clipPath);
+				DeleteFileIfExists(clipPath);
 				this.SetStatusMessage(global::Whisper.Localizer.Translate(StringTable.wD(), StringTable.wd()));
 				return;
 			}
 			draft.DurationMilliseconds = (long)duration.TotalMilliseconds;
 			note.Clips.Add(draft);
 			note.UpdatedUtc = System.DateTime.UtcNow;
-			this.ColorScheme.A(note);
+			this.ColorScheme.SaveNote(note);
 			// The detail view is refreshed only when the note on screen is the one that received
 			// the clip.
 			if (this.TranscriptionClient != null && this.TranscriptionClient.Id == note.Id)

@@ -85,7 +85,7 @@ namespace Dictation
                     ColorScheme.SaveNote(note);
                     // A history failure only marks an error. It does not undo the saved note or
                     // stop summary generation.
-                    try { HistoryStore.AddEntry(clip.DateUtc, clip.FormatTranscript(null), clip.DurationMilliseconds, StringTable.GetString2023()); RefreshCache(); } catch (Exception) { MarkError(); }
+                    try { HistoryStore.TryInsert(clip.DateUtc, clip.FormatTranscript(null), clip.DurationMilliseconds, StringTable.GetString2023()); RefreshCache(); } catch (Exception) { MarkError(); }
                     // The selected note is swapped for the freshly loaded instance, so the view
                     // shows the new segments.
                     if (TranscriptionClient != null && TranscriptionClient.Id == note.Id) { TranscriptionClient = note; ShowSelectedNote(); }
@@ -103,7 +103,7 @@ namespace Dictation
             // IsReady acts as a busy flag, so only one summary request runs at a time. Empty
             // transcripts and summaries that are already current are skipped.
             if (note == null || IsReady || note.Transcript.Length == 0 || note.SummaryIsCurrent) return;
-            if (!AppState.TryGetKey(out state.countryCode)) { SetStatusMessage(Localizer.Translate(StringTable.GetString2358(), StringTable.GetString2359())); return; }
+            if (!AppState.TryGetToken(out state.countryCode)) { SetStatusMessage(Localizer.Translate(StringTable.GetString2358(), StringTable.GetString2359())); return; }
             state.currency = note.Transcript;
             state.clipIds = new List<string>();
             // Only transcribed clip ids are recorded with the request.
@@ -136,7 +136,7 @@ namespace Dictation
                     // document and the speaker list.
                     if (segment.Speaker > 0)
                     {
-                        document.Segments.Add(new TranscriptSegment { SpeakerNumber = segment.Speaker, Text = segment.Text,
+                        document.Segments.Add(new App.Controls.TranscriptSegment { SpeakerNumber = segment.Speaker, Text = segment.Text,
                             Start = TimeSpan.FromMilliseconds(segment.StartMilliseconds), End = TimeSpan.FromMilliseconds(segment.EndMilliseconds) });
                         // Only the first segment seen for each speaker supplies the audio sample.
                         // Later segments only add to the sample text.
@@ -293,9 +293,9 @@ namespace Dictation
                 HookDragEvents(control);
             EnableFileDrop(HeaderPanel);
             { int tabIndex = 0; foreach (var role in new[] {ButtonRole.Level0, ButtonRole.Level1, ButtonRole.Level2, ButtonRole.Level3, ButtonRole.Level4, ButtonRole.Level5}) ButtonsByRole[role].TabIndex = tabIndex++; ChimeSettings.TabIndex = tabIndex++; RightPanel.TabIndex = tabIndex++; }
-            { ShutdownTimer = new System.Windows.Forms.Timer { Interval = 350 }; ShutdownTimer.Tick += OnShutdownTimerTick; }
+            { ShutdownTimer = new System.Windows.Forms.Timer { Interval = 350 }; ShutdownTimer.Tick += OnRefreshTimerTick; }
             VisibleChanged += OnVisibilityChanged;
-            FormClosed += RunDeferredStartup;
+            FormClosed += OnFormClosedDisposeTimer;
             RefreshIfReady();
             RunRefreshActions();
             // The first screen is applied last, after all panels, tab order and refresh actions
@@ -330,9 +330,9 @@ namespace Dictation
             AddNavButton(ButtonRole.Level4, ComStateKind.State3, StringTable.GetString2266(), StringTable.GetString2267());
             AddNavButton(ButtonRole.Level5, ComStateKind.State4, StringTable.GetString786(), StringTable.GetString787());
             ChimeSettings = new AvatarTile();
-            ChimeSettings.Click += OnAvatarTileClick;
+            ChimeSettings.Click += OnAccountTileClick;
             TopPanel.Controls.Add(ChimeSettings);
-            DeferredActions.Add(RefreshSidebarTexts);
+            DeferredActions.Add(RefreshAccountTile);
             DisposeCallbacks.Add(LayoutSidebar);
         }
         private void AddNavButton(ButtonRole role, ComStateKind icon, string firstText, string secondText)
@@ -369,7 +369,7 @@ namespace Dictation
             BottomPanel = new Panel { BackColor = UiTheme.ColorCream }; HeaderPanel.Controls.Add(BottomPanel);
             host.Controls.Remove(HeaderGlyph);
             HeadlineLabel = new Label { AutoSize = false, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft, Font = UiTheme.CreateUiFont(17f, true), ForeColor = UiTheme.ColorInk, BackColor = Color.Transparent }; BottomPanel.Controls.Add(HeadlineLabel);
-            StatusGlyph = new ActionButton(ConnectionState.Faulted) { Visible = false, AccessibleName = Localizer.Translate(StringTable.GetString2369(), StringTable.GetString2370()) }; StatusGlyph.Click += OnStatusGlyphClick; BottomPanel.Controls.Add(StatusGlyph);
+            StatusGlyph = new ActionButton(ConnectionState.Faulted) { Visible = false, AccessibleName = Localizer.Translate(StringTable.GetString2369(), StringTable.GetString2370()) }; StatusGlyph.Click += OnDismissExportClick; BottomPanel.Controls.Add(StatusGlyph);
             toolTip.SetToolTip(StatusGlyph, Localizer.Translate(StringTable.GetString2369(), StringTable.GetString2370())); DividerPanel = new Panel { BackColor = Color.Transparent }; BottomPanel.Controls.Add(DividerPanel);
             MicGlyph.Dock = DockStyle.None;
             SettingsGlyph.Dock = DockStyle.None; DividerPanel.Controls.Add(MicGlyph); DividerPanel.Controls.Add(SettingsGlyph);
@@ -381,24 +381,24 @@ namespace Dictation
             ThemeEngine = new GlassPanel(); RightPanel.Controls.Add(ThemeEngine); ThemeEngine.Controls.Add(TranscriptCache);
             StatusLabel.ForeColor = UiTheme.ColorMist; StatusLabel.BackColor = Color.Transparent; StatusLabel.Font = UiTheme.CreateUiFont(14.5f, true); StatusLabel.TextAlign = ContentAlignment.MiddleLeft; StatusLabel.AutoEllipsis = true; ThemeEngine.Controls.Add(StatusLabel);
             EtaLabel = new Label { AutoSize = false, AutoEllipsis = true, BackColor = Color.Transparent, ForeColor = UiTheme.ColorGhost, Font = UiTheme.CreateIconFont(9f, false), TextAlign = ContentAlignment.TopLeft }; ThemeEngine.Controls.Add(EtaLabel);
-            DeferredActions.Add(RefreshStatusCard);
+            DeferredActions.Add(RefreshShortcutText);
             BorderPainter = new BusyBar { Visible = false }; ThemeEngine.Controls.Add(BorderPainter);
             BuildHeader((Control)ThemeEngine);
             DisposeCallbacks.Add(LayoutHeaderCard);
             IconSet = new RoundedPanel(); RightPanel.Controls.Add(IconSet);
             var chipsCaption = AddCaptionLabel(IconSet, StringTable.GetString1666(), StringTable.GetString1667());
             ChipGlyph = new ActionButton(ConnectionState.Reconnecting) { AccessibleName = Localizer.Translate(StringTable.GetString647(), StringTable.GetString648()) };
-            ChipGlyph.Click += OnChipGlyphClick; IconSet.Controls.Add(ChipGlyph); toolTip.SetToolTip(ChipGlyph, Localizer.Translate(StringTable.GetString647(), StringTable.GetString648()));
+            ChipGlyph.Click += OnNavigateToTargetB; IconSet.Controls.Add(ChipGlyph); toolTip.SetToolTip(ChipGlyph, Localizer.Translate(StringTable.GetString647(), StringTable.GetString648()));
             ChipsPanel = new FlowLayoutPanel { Margin = Padding.Empty, Padding = Padding.Empty, WrapContents = true, BackColor = Color.Transparent };
             IconSet.Controls.Add(ChipsPanel); ControlRows.Add(new Control[] { chipsCaption, ChipsPanel });
             ToggleButtonStyle = new SegmentedSelector { AccessibleName = Localizer.Translate(StringTable.GetString2371(), StringTable.GetString2372()) };
             IconSet.Controls.Add(ToggleButtonStyle);
-            ToggleButtonStyle.SelectionChanged += OnSegmentSelectionChanged;
-            DeferredActions.Add(RefreshSegmentedSelector);
+            ToggleButtonStyle.SelectionChanged += OnRemoteModeChanged;
+            DeferredActions.Add(FillRemoteModeSelector);
             ControlRows.Add(new Control[] { AddCaptionLabel(IconSet, StringTable.GetString2371(), StringTable.GetString2372()), ToggleButtonStyle });
             ToggleButton = DraraNex.ThemedWindowChrome.CreateValueButton(string.Empty); DraraNex.ThemedWindowChrome.SetChevronDown(ToggleButton);
-            ToggleButton.Click += OnToggleButtonClick; IconSet.Controls.Add(ToggleButton);
-            DeferredActions.Add(RefreshToggleButton);
+            ToggleButton.Click += OnLanguageButtonClick; IconSet.Controls.Add(ToggleButton);
+            DeferredActions.Add(SyncToggleButton);
             ControlRows.Add(new Control[] { AddCaptionLabel(IconSet, StringTable.GetString2273(), StringTable.GetString1708()), ToggleButton });
             IconSet.Controls.Add(StopButtonStyle);
             ControlRows.Add(new Control[] { AddCaptionLabel(IconSet, StringTable.GetString1742(), StringTable.GetString1743()), StopButtonStyle });
@@ -418,7 +418,7 @@ namespace Dictation
             TooltipLabel = AddLabel(HighlightPalette, StringTable.GetString2380(), StringTable.GetString2381(), Rectangle.Empty, UiTheme.CreateIconFont(9.5f, false), UiTheme.ColorMutedInk); TooltipLabel.TextAlign = ContentAlignment.MiddleCenter;
             DisposeCallbacks.Add(LayoutPanels);
             DeferredActions.Add(RebuildTranscriptList);
-            DisposeCallbacks.Add(LayoutActionPanel);
+            DisposeCallbacks.Add(LayoutContent);
         }
         private Rectangle GetContentBounds()
         {

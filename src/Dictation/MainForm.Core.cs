@@ -296,7 +296,7 @@ namespace Dictation {
 					return;
 				}
 				Owner.SelectMicrophone(Target);
-				Owner.ExportSession.A();
+				Owner.ExportSession.RunRefreshActions();
 				Owner.RefreshIfReady();
 			}
 		}

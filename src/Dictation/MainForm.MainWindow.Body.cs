@@ -277,7 +277,7 @@ namespace Dictation {
 			public Action Callback;
 
 			public void RunCallback() {
-				Owner.TranscriptStore.A(Callback);
+				Owner.TranscriptStore.Enqueue(Callback);
 			}
 		}
 

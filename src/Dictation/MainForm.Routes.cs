@@ -38,7 +38,7 @@ namespace Dictation {
 					return null;
 				}
 				Transcript = Owner.GetModeTitle();
-				ShowResult = Owner.DisplaySettings == DictationMode.J || Owner.EngineKind != BackendKind.Ci;
+				ShowResult = Owner.DisplaySettings == DictationMode.RemoteServer || Owner.EngineKind != BackendKind.Ci;
 				UseAlternate = Owner.EngineKind == BackendKind.Ci;
 				// For the Ci backend a separate session is created and owned by the caller, which
 				// disposes it afterwards; otherwise the shared sink is used.
@@ -71,21 +71,21 @@ namespace Dictation {
 			starter.Owner = this;
 			string command;
 			if (arguments == null || !arguments.TryGetValue(StringTable.ji(), out command)) {
-				return new ProtocolError<int, string>(1, StringTable.asA());
+				return new { version = 1, error = StringTable.asA() };
 			}
 			if (command == StringTable.jJ()) {
-				return await RunOnUiThread(new Func<object>(be));
+				return await RunOnUiThread(new Func<object>(BuildStatusSnapshot));
 			}
 			string path;
 			string language;
 			// Only rooted paths to existing files are accepted, and paths starting with the
 			// StringTable.Lp() prefix are rejected.
 			if (command != StringTable.jj() || !arguments.TryGetValue(StringTable.Fb(), out path) || !arguments.TryGetValue(StringTable.Yg(), out language) || !Path.IsPathRooted(path) || path.StartsWith(StringTable.Lp(), StringComparison.Ordinal) || !File.Exists(path)) {
-				return new ProtocolError<int, string>(1, StringTable.asA());
+				return new { version = 1, error = StringTable.asA() };
 			}
 			language = ResolveLanguageCode(language);
 			if (language == null) {
-				return new ProtocolError<int, string>(1, StringTable.asa());
+				return new { version = 1, error = StringTable.asa() };
 			}
 			IRecordingSession session = null;
 			starter.UseAlternate = false;
@@ -136,14 +136,14 @@ namespace Dictation {
 						throw new OperationCanceledException();
 					}
 				}
-				return new TranscriptRequest<int, string, string, bool>(1, string.Join(StringTable.GetString61(), buffer.Snapshot()), starter.Transcript, starter.ShowResult);
+				return new { version = 1, text = string.Join(StringTable.GetString61(), buffer.Snapshot()), engine = starter.Transcript, showResult = starter.ShowResult };
 			} finally {
 				if (starter.UseAlternate) {
 					session.Dispose();
 				}
 				// The UI state is reset synchronously even when transcription failed or was
 				// cancelled.
-				RunOnUiThread(new Func<bool>(bF)).GetAwaiter().GetResult();
+				RunOnUiThread(new Func<bool>(ResetStatusView)).GetAwaiter().GetResult();
 			}
 		}
 

@@ -13,6 +13,7 @@ using Dictation2;
 using Strings;
 using DraraNex;
 using Whisper;
+using AppSettings = App.Licensing.AppSettings;
 
 namespace Dictation
 {
@@ -186,7 +187,7 @@ namespace Dictation
         private TranscriptionMode? ActiveMode;
         private bool IsLoaded;
         private DictationMode DisplaySettings;
-        private readonly TranscriptBuffer ProgressTracker = new TranscriptBuffer();
+        private readonly App.Controls.TranscriptBuffer ProgressTracker = new App.Controls.TranscriptBuffer();
         private string CurrentModel = string.Empty;
         private string CurrentLanguage = string.Empty;
         private DateTime LastSaveTime = DateTime.MinValue;
@@ -416,7 +417,7 @@ namespace Dictation
             AppSettings = AppSettings.AsToggleMode();
             SpeechSensitivity = SensitivityFile.Load(AppDataPaths.SpeechSensitivityFile);
             SetCloudMode(settingsExisted);
-            AudioArchive.Enabled = AppSettings.KeepAudioRecordings;
+            global::App.H.Enabled = AppSettings.KeepAudioRecordings;
             // The normalized settings are written back immediately. A failure to save is only
             // logged, and the app continues with the settings in memory.
             try
@@ -479,7 +480,7 @@ namespace Dictation
             // hook is shown in the status line rather than stopping startup, so the app still runs
             // without a working hotkey.
             KeyboardHotkey = new KeyboardShortcutHotkey(AppSettings);
-            KeyboardHotkey.ActionRequested += this.HandleHotkeyEvent;
+            KeyboardHotkey.ActionRequested += this.PostHotkeyEvent;
             RegisterShortcut();
             try
             {
@@ -500,10 +501,10 @@ namespace Dictation
             PollTimer.Start();
             AutoHideTimer = new System.Windows.Forms.Timer();
             AutoHideTimer.Interval = 900;
-            AutoHideTimer.Tick += this.OnAutoHideTimerTick;
+            AutoHideTimer.Tick += this.OnRestoreClipboard;
             HealthTimer = new System.Windows.Forms.Timer();
             HealthTimer.Interval = 30000;
-            HealthTimer.Tick += this.OnHealthTimerTick;
+            HealthTimer.Tick += this.OnClipboardTimer;
             StartTranscription(false);
             ResetPendingWork();
             UpdateLicenseText();
@@ -591,7 +592,7 @@ namespace Dictation
                 // posted.
                 try
                 {
-                    BeginInvoke(new Action(closure.Invoke));
+                    BeginInvoke(new Action(closure.Run));
                 }
                 catch (InvalidOperationException)
                 {
@@ -613,7 +614,7 @@ namespace Dictation
                 // The radius must match the 12 used in OnPaint so the outline follows the clipped
                 // edge.
                 int radius = 12;
-                using (GraphicsPath graphicsPath2 = CreateRoundedPath(new Rectangle(0, 0, Width, Height), radius))
+                using (GraphicsPath graphicsPath2 = UiTheme.CreateRoundedPath(new Rectangle(0, 0, Width, Height), radius))
                 {
                     graphicsPath.AddPath(graphicsPath2, false);
                 }
@@ -637,7 +638,7 @@ namespace Dictation
             // pen is inset. Otherwise the region clip would cut off the right and bottom edges.
             // For example, on a 264 px wide form the path is 261 px wide starting at x = 1.
             // Math.Max keeps the width, height and radius at least 1 for tiny sizes.
-            using (GraphicsPath path = CreateRoundedPath(new Rectangle(1, 1, Math.Max(1, Width - 3), Math.Max(1, Height - 3)), Math.Max(1, radius - 1)))
+            using (GraphicsPath path = UiTheme.CreateRoundedPath(new Rectangle(1, 1, Math.Max(1, Width - 3), Math.Max(1, Height - 3)), Math.Max(1, radius - 1)))
             {
                 using (Pen pen = new Pen(UiTheme.ColorTaupe))
                 {

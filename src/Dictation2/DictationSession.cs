@@ -15,6 +15,7 @@ using Dictation;
 using Strings;
 using DraraNex;
 using Whisper;
+using TranscriptSegment = App.Licensing.TranscriptSegment;
 
 namespace Dictation2
 {

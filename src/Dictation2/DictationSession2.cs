@@ -473,7 +473,7 @@ namespace Dictation2
                 // OperationCanceledException when the token is cancelled.
                 foreach (byte[] chunk in queue.A(cancellation.Token))
                 {
-                    byte[] resampled = AudioResampler.Resample16k(chunk, activeRecorder.SampleRate);
+                    byte[] resampled = Dictation.AudioResampler.Resample16k(chunk, activeRecorder.SampleRate);
                     bytesSent += resampled.Length;
                     whisper.SendAudio(resampled);
                 }

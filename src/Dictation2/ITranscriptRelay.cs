@@ -2,6 +2,7 @@ using System;
 using App;
 using App.Controls;
 using App.Licensing;
+using TranscriptSegment = App.Licensing.TranscriptSegment;
 
 namespace Dictation2
 {

@@ -2263,6 +2263,7 @@ internal static class StringTable
     public static string Op() => nameof(Op);
     public static string Oq() => nameof(Oq);
     public static string Or() => nameof(Or);
+    public static string @or() => nameof(@or);
     public static string Os() => nameof(Os);
     public static string Ot() => nameof(Ot);
     public static string OtherExecutableName() => nameof(OtherExecutableName);

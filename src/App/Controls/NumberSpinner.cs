@@ -356,7 +356,7 @@ namespace App.Controls {
             }
             this.Invalidate();
         }
-        private void ConfirmEditing() {
+        internal void ConfirmEditing() {
             if (!this.editing) {
                 return;
             }

@@ -34,6 +34,8 @@ namespace App.Controls {
             this.MigrateStatistics();
         }
 
+        public string GetStorePath() => databasePath;
+
         public long Insert(TranscriptionRecord record) {
             if (record == null) {
                 throw new System.ArgumentNullException(Strings.StringTable.Ym());

@@ -168,7 +168,7 @@ namespace App.Licensing
             cancellationToken.ThrowIfCancellationRequested();
             // A token from the loaded configuration takes precedence. Only a blank one falls back
             // to the stored or newly created application token.
-            string tokenValue = string.IsNullOrWhiteSpace(settings.LegacyToken) ? AppSettings.LoadOrCreateToken() : settings.LegacyToken;
+            string tokenValue = string.IsNullOrWhiteSpace(settings.LegacyToken) ? global::App.AppSettings.LoadOrCreateToken() : settings.LegacyToken;
             AccelerationInfo profile;
             if (!AccelerationDetector.TryDetect(out profile))
             {

@@ -160,7 +160,7 @@ namespace App.Licensing {
             // is shown instead, but currentBaseUri stays null and the confirm handler then ignores
             // every change.
             var ephemeralPort = new NumberSpinner {
-                Value = (Uri.TryCreate(hosting.Url, UriKind.Absolute, out currentBaseUri) ? currentBaseUri.Port : AppSettings.LoadServerPort()),
+                Value = (Uri.TryCreate(hosting.Url, UriKind.Absolute, out currentBaseUri) ? currentBaseUri.Port : global::App.AppSettings.LoadServerPort()),
                 Dock = DockStyle.Fill,
                 Enabled = hosting.IsAvailable,
                 AccessibleName = Localizer.Translate(StringTable.GetString928(), StringTable.GetString929())
@@ -336,7 +336,7 @@ namespace App.Licensing {
             keyList.BeginUpdate();
             try {
                 keyList.Items.Clear();
-                foreach (LicenseInfo device in KeyStore.ListKeys(keyStorePath)) {
+                foreach (Whisper.LicenseInfo device in KeyStore.ListKeys(keyStorePath)) {
                     if (!device.Enabled) continue;
                     string createdAt = device.CreatedAtUtc;
                     DateTimeOffset created;
