@@ -888,7 +888,7 @@ namespace Dictation
 
             try
             {
-                this.PendingHotkey = new KeyboardShortcutHotkey(new AppSettings(DraraNex.ShortcutMode.Toggle, this.LanguagePreferences.Shortcut, current.SilenceTimeoutMilliseconds, current.LanguageCode, current.TranscriptionMode, current.UiLanguage, current.StartWithWindows, current.KeepAudioRecordings, current.PremiumFinalCorrectionEnabled));
+                this.PendingHotkey = new DraraNex.KeyboardShortcutHotkey(new AppSettings(DraraNex.ShortcutMode.Toggle, this.LanguagePreferences.Shortcut, current.SilenceTimeoutMilliseconds, current.LanguageCode, current.TranscriptionMode, current.UiLanguage, current.StartWithWindows, current.KeepAudioRecordings, current.PremiumFinalCorrectionEnabled));
                 this.PendingHotkey.ActionRequested += this.OnRecordingQuality;
                 this.PendingHotkey.Start();
             }
@@ -1314,7 +1314,7 @@ namespace Dictation
             }
         }
 
-        private void StyleIconButton(ActionButton button, string tip, Color hoverBack, Color hoverFore)
+        private void StyleIconButton(DraraNex.ActionButton button, string tip, Color hoverBack, Color hoverFore)
         {
             button.ForeColor = UiTheme.ColorMutedInk;
             button.HoverBackColor = hoverBack;

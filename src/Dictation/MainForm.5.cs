@@ -209,7 +209,7 @@ namespace Dictation
         /// IsSaving is cleared before the worker stops, so a throwing stop still leaves the form
         /// not recording; the stop reason is logged only when a recording was actually running.
         /// </summary>
-        private void StopRecording(string reason) { bool wasSaving = IsSaving; IsSaving = false; try { BackgroundWorker.A(); } catch (Exception ex) { LogMessage(Strings.StringTable.UH() + ex.Message); return; } if (wasSaving) LogMessage(Strings.StringTable.Uh() + reason); }
+        private void StopRecording(string reason) { bool wasSaving = IsSaving; IsSaving = false; try { BackgroundWorker.Stop(); } catch (Exception ex) { LogMessage(Strings.StringTable.UH() + ex.Message); return; } if (wasSaving) LogMessage(Strings.StringTable.Uh() + reason); }
 
         private string GetLastRecordingPath()
         {

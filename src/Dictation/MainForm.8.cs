@@ -9,6 +9,7 @@ using App.Controls;
 using App.Licensing;
 using Strings;
 using Whisper;
+using DraraNex;
 
 namespace Dictation
 {

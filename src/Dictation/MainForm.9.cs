@@ -12,6 +12,7 @@ using App.Licensing;
 using Dictation2;
 using Strings;
 using Whisper;
+using DraraNex;
 
 namespace Dictation
 {

@@ -3189,6 +3189,7 @@ internal static class StringTable
     public static string ada() => nameof(ada);
     public static string adb() => nameof(adb);
     public static string adc() => nameof(adc);
+    public static string add() => nameof(add);
     public static string ade() => nameof(ade);
     public static string adf() => nameof(adf);
     public static string adg() => nameof(adg);
@@ -3285,6 +3286,7 @@ internal static class StringTable
     public static string anB() => nameof(anB);
     public static string anC() => nameof(anC);
     public static string anD() => nameof(anD);
+    public static string and() => nameof(and);
     public static string anE() => nameof(anE);
     public static string anF() => nameof(anF);
     public static string anG() => nameof(anG);
