@@ -71,7 +71,7 @@ namespace Dictation
             // The card is never shorter than 96 px, even when the content area ends above IconSet.
             int clientHeight = Math.Max(ScaleToPixels(96f), GetContentBounds().Height - top);
             HighlightPalette.Bounds = new Rectangle(0, top, clientWidth, clientHeight);
-            Control header = HighlightPalette.Controls[StringTable.HistoryHeaderName()];
+            Control header = HighlightPalette.Controls[StringTable.GetString2379()];
             // The language button is at least 170 px wide, and otherwise its measured text plus 52
             // px, so a long translated caption still fits.
             int languageWidth = Math.Max(ScaleToPixels(170f), TextRenderer.MeasureText(MinimizeButton.Text, MinimizeButton.Font).Width + ScaleToPixels(52f));
@@ -480,13 +480,13 @@ namespace Dictation
             switch (screen)
             {
                 case ButtonRole.Level1:
-                    ShowStatusScreen(StringTable.Level1Page(), screen, speakStatus);
+                    ShowStatusScreen(StringTable.GetString2262(), screen, speakStatus);
                     return;
                 case ButtonRole.Level4:
-                    ShowStatusScreen(StringTable.Level4Page(), screen, speakStatus);
+                    ShowStatusScreen(StringTable.GetString2031(), screen, speakStatus);
                     return;
                 case ButtonRole.Level6:
-                    ShowStatusScreen(StringTable.Level6Page(), screen, speakStatus);
+                    ShowStatusScreen(StringTable.GetString2156(), screen, speakStatus);
                     return;
                 default:
                     ActiveRole = screen;

@@ -393,7 +393,7 @@ namespace Dictation
 
         private void OnNavigateToTargetA(object sender, EventArgs e)
         {
-            this.NavigateTo(StringTable.NavigationTargetA());
+            this.NavigateTo(StringTable.vx());
         }
 
         private void RefreshStatistics()
@@ -578,7 +578,7 @@ namespace Dictation
 
         private void OnNavigateToTargetB(object sender, EventArgs e)
         {
-            this.NavigateTo(StringTable.NavigationTargetB());
+            this.NavigateTo(StringTable.GetString2265());
         }
 
         /// <summary>
@@ -653,7 +653,7 @@ namespace Dictation
 
         private void OnNavigateToTargetC(object sender, EventArgs e)
         {
-            this.NavigateTo(StringTable.NavigationTargetC());
+            this.NavigateTo(StringTable.GetString2217());
         }
 
         private void RefreshFormatsButton()
@@ -719,7 +719,7 @@ namespace Dictation
             int width = Math.Max(this.ScaleToPixels(170f), TextRenderer.MeasureText(this.CloseButton.Text, this.CloseButton.Font).Width + this.ScaleToPixels(52f));
             // Looking up a control by name returns null when it is missing, so a control with this
             // name must exist inside ScrimPanel.
-            Control anchor = this.ScrimPanel.Controls[StringTable.ActionButtonName()];
+            Control anchor = this.ScrimPanel.Controls[StringTable.RowNamePrefix() + StringTable.AudioSection()];
             this.CloseButton.Bounds = new Rectangle(anchor.Right - width, anchor.Top, width, this.ScaleToPixels(30f));
             anchor.Width = Math.Max(this.ScaleToPixels(40f), this.CloseButton.Left - anchor.Left - this.ScaleToPixels(8f));
         }
@@ -746,17 +746,17 @@ namespace Dictation
 
         private void OnNavigateToTargetAMenu(object sender, EventArgs e)
         {
-            this.NavigateTo(StringTable.NavigationTargetA());
+            this.NavigateTo(StringTable.vx());
         }
 
         private void OnNavigateToTargetBMenu(object sender, EventArgs e)
         {
-            this.NavigateTo(StringTable.NavigationTargetB());
+            this.NavigateTo(StringTable.GetString2265());
         }
 
         private void OnNavigateToTargetD(object sender, EventArgs e)
         {
-            this.NavigateTo(StringTable.NavigationTargetD());
+            this.NavigateTo(StringTable.GetString2268());
         }
 
         private void RefreshUiLanguageButton()

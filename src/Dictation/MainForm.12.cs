@@ -568,7 +568,7 @@ namespace Dictation
                 this.timer.Dispose();
                 if (!this.holder.Button.IsDisposed)
                 {
-                    this.holder.Button.Text = Localizer.Translate(StringTable.CopyLabelKey(), StringTable.CopyLabelDefault());
+                    this.holder.Button.Text = Localizer.Translate(StringTable.CopyLabel(), StringTable.CopyLabelDefault());
                 }
             }
         }

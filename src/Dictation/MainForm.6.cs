@@ -98,7 +98,7 @@ namespace Dictation
             closure.Owner = this;
             // Without requireSignIn this only navigates; the authorization dialog is shown only
             // when sign-in is required and dictation is not yet allowed.
-            if (!requireSignIn) { NavigateTo(StringTable.uM()); return; }
+            if (!requireSignIn) { NavigateTo(StringTable.GetString2156()); return; }
             if (AppState.Snapshot.CanDictate) return;
             // Only one child window is kept at a time; an existing one is brought forward instead
             // of opening a second dialog.

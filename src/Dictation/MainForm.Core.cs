@@ -280,9 +280,9 @@ namespace Dictation {
 				// The option matching that special code is selected only by an exact setting
 				// match; any other option matches on base language, so regional variants of the
 				// same language select the same button.
-				Item.Selected = Parent.Option.Code == StringTable.Gt()
-					? Owner.Owner.CurrentSettings.UiLanguage == StringTable.Gt()
-					: Owner.Owner.CurrentSettings.UiLanguage != StringTable.Gt() && LanguageCatalog.GetBaseLanguage(Parent.Option.Code) == LanguageCatalog.GetBaseLanguage(Owner.Owner.CurrentSettings.UiLanguage);
+				Item.Selected = Parent.Option.Code == StringTable.GetString663()
+					? Owner.Owner.CurrentSettings.UiLanguage == StringTable.GetString663()
+					: Owner.Owner.CurrentSettings.UiLanguage != StringTable.GetString663() && LanguageCatalog.GetBaseLanguage(Parent.Option.Code) == LanguageCatalog.GetBaseLanguage(Owner.Owner.CurrentSettings.UiLanguage);
 			}
 		}
 
