@@ -3765,7 +3765,4 @@ internal static class StringTable
     public static string yk() => nameof(yk);
     public static string yl() => nameof(yl);
     public static string ym() => nameof(ym);
-    public static string @add() => nameof(@add);
-    public static string @and() => nameof(@and);
-    public static string @or() => nameof(@or);
 }
