@@ -426,6 +426,7 @@ namespace Whisper
                     // An existing session object is reused for a repeat utterance, and its error,
                     // counters and flags are cleared.
                     session.ResetForNewUtterance(onText, withWordFinals);
+                    failure = null;
                 }
             }
 

@@ -620,7 +620,7 @@ namespace App.Licensing
             return string.IsNullOrWhiteSpace(value) ? string.Empty : value.Trim().TrimEnd('.');
         }
 
-        private static bool IsPrivateLanAddress(IPAddress value)
+        internal static bool IsPrivateLanAddress(IPAddress value)
         {
             if (value == null || value.AddressFamily != AddressFamily.InterNetwork || IPAddress.IsLoopback(value)) return false;
             byte[] b = value.GetAddressBytes();
