@@ -63,7 +63,11 @@ namespace Dictation2
                 Listen(IPAddress.Loopback);
             }
 
-            logger.LogInfo("Listening on " + Prefix);
+            logger.LogInfo("Listening on " + Prefix + "; active API keys: " + keyStore.CountActiveKeys().ToString(CultureInfo.InvariantCulture));
+            if (config.HasWeakLegacyToken)
+            {
+                logger.LogNotice("The shared token is shorter than " + ServerConfig.MinLegacyTokenLength + " characters.");
+            }
         }
 
         public async Task RunAsync(CancellationToken cancellationToken)
