@@ -26,7 +26,7 @@ namespace DraraNex
 
         private delegate IntPtr LowLevelKeyboardProc(int code, IntPtr message, IntPtr data);
 
-        [DllImport("user32.dll", SetLastError = true)]
+        [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern IntPtr SetWindowsHookEx(int hookType, LowLevelKeyboardProc callback, IntPtr module, uint threadId);
 
         [DllImport("user32.dll")]
