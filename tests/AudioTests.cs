@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using App.Controls;
 using Dictation;
 using Dictation2;
 using Xunit;
@@ -41,6 +42,43 @@ public class AudioTests
             Assert.Throws<AggregateException>(() => waiting.Wait(5000));
             Assert.IsAssignableFrom<OperationCanceledException>(waiting.Exception.InnerException);
         }
+    }
+
+    private static byte[] Tone(int samples, short amplitude)
+    {
+        var pcm = new byte[samples * 2];
+        for (int i = 0; i < samples; i++)
+        {
+            short v = (short)(i % 2 == 0 ? amplitude : -amplitude);
+            pcm[i * 2] = (byte)v;
+            pcm[i * 2 + 1] = (byte)(v >> 8);
+        }
+        return pcm;
+    }
+
+    [Fact]
+    public void SilenceIsReportedOnceAfterTheTimeoutAndAgainOnlyAfterSpeech()
+    {
+        var detector = new SilenceDetector(1000, TranscriptSource.Source2);
+        byte[] quiet = new byte[3200];
+        Assert.False(detector.A(Tone(1600, 8000), 0));
+        Assert.False(detector.A(quiet, 900));
+        Assert.True(detector.A(quiet, 1000));
+        Assert.False(detector.A(quiet, 1500));
+        detector.a(2000);
+        Assert.False(detector.A(quiet, 2900));
+        Assert.True(detector.A(quiet, 3000));
+    }
+
+    [Fact]
+    public void ZeroTimeoutNeverReportsAndMutedTimeCounts()
+    {
+        var detector = new SilenceDetector(0, TranscriptSource.Source0, true);
+        Assert.False(detector.A(new byte[3200], 0));
+        Assert.False(detector.A(new byte[3200], 60000));
+        detector.A(500);
+        detector.A(70000L);
+        Assert.True(detector.A(new byte[3200], 70100));
     }
 
     [Fact]
