@@ -6,10 +6,12 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Tasks;
+using App;
 using App.Controls;
 using App.Licensing;
 using Dictation;
 using Dictation2;
+using DraraNex;
 using Strings;
 using Xunit;
 
@@ -137,5 +139,39 @@ public class ProtocolTests
         File.WriteAllText(path, "7");
         Assert.Equal(TranscriptFormat.Format0, StateFile.ReadState(path));
         Directory.Delete(Path.GetDirectoryName(path), true);
+    }
+
+    // A 16 kHz mono input whose Dispose, the last step before a session clears its state, waits
+    // until the test holds the session's lock.
+    private sealed class HeldInput : AudioSource
+    {
+        public readonly ManualResetEventSlim Disposing = new ManualResetEventSlim(), Locked = new ManualResetEventSlim();
+        public string SourcePath => "input";
+        public TimeSpan? Duration => TimeSpan.Zero;
+        public TimeSpan Position => TimeSpan.Zero;
+        public int ProgressPercent => 0;
+        public int SampleRate => 16000;
+        public int ChannelCount => 1;
+        public int BitsPerSample => 16;
+        public bool EndOfStream => true;
+        public byte[] ReadChunk(CancellationToken cancellationToken) => null;
+        public void Dispose() { Disposing.Set(); Locked.Wait(5000); }
+    }
+
+    [Fact]
+    public void CancellingWhileAFileSessionEndsDoesNotThrow()
+    {
+        var session = new DictationSession2(new EngineInfo(), "en", WhisperExecutionProvider.Cpu);
+        var input = new HeldInput();
+        int reports = 0;
+        session.Transcribe(input, TranscriptSource.Source0, t => { }, s => { if (reports++ == 0) throw new IOException(); }, p => { }, e => { }, c => { });
+        Assert.True(input.Disposing.Wait(5000));
+        object sync = typeof(DictationSession2).GetField("sync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(session);
+        lock (sync)
+        {
+            input.Locked.Set();
+            Thread.Sleep(200);
+            session.CancelTranscription();
+        }
     }
 }
