@@ -108,6 +108,8 @@ EXPORT BOOL SetWindowPos(HANDLE hwnd, HANDLE after, int x, int y, int cx, int cy
 }
 EXPORT BOOL ShowWindow(HANDLE hwnd, int command) { (void)hwnd; (void)command; return 0; }
 EXPORT BOOL ReleaseCapture(void) { return 1; }
+/* Icons come from Mono's Bitmap.GetHicon and belong to libgdiplus, which is left to keep them. */
+EXPORT BOOL DestroyIcon(HANDLE icon) { return icon ? 1 : fail(1402); /* ERROR_INVALID_CURSOR_HANDLE */ }
 
 /* Messages reach no window here: sends answer 0 and posts fail. */
 EXPORT LRESULT SendMessageW(HANDLE h, UINT m, uintptr_t w, intptr_t l) { (void)h; (void)m; (void)w; (void)l; return 0; }
