@@ -1245,7 +1245,7 @@ namespace Dictation
             this.HistoryItem.Click += this.OnHomeClick;
             this.SettingsItem.Click += this.OnSettingsClick;
             this.LicenseStatusItem.Click += this.OnStartDictationClick;
-            this.HelpItem.Click += this.OnHelpClick;
+            this.HelpItem.Click += this.OnOptionsClick;
             this.QuitItem.Click += this.OnRequestCloseClick;
             this.ExitItem.Enabled = this.PauseItem.Enabled = this.AboutItem.Enabled = false;
             this.TrayMenu.Items.AddRange(new ToolStripItem[] { this.HistoryItem, this.SettingsItem, new ToolStripSeparator(), this.ExitItem, this.PauseItem, this.LicenseStatusItem, new ToolStripSeparator(), this.AboutItem, this.HelpItem, this.QuitItem });
