@@ -744,9 +744,23 @@ internal sealed partial class MainForm : Form, IMessageFilter
         }
     }
 
-    private void ResetPendingWork()
+    private async void ResetPendingWork()
     {
         CancelPendingOperations();
+        CancellationTokenSource cancellation = new CancellationTokenSource();
+        ActiveCancellation = cancellation;
+        int requestId = RetryCount;
+        try
+        {
+            UpdateServerList(await MdnsScanner.DiscoverAllAsync(TimeSpan.FromSeconds(4), cancellation.Token).ConfigureAwait(true), requestId);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            LogMessage(ex.Message);
+        }
     }
 
     private void UpdateServerList(IList<ServerEntry> servers, int requestId)

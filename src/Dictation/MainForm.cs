@@ -45,6 +45,7 @@ namespace Dictation
         private ServerSettings CurrentProfile;
         private ServerSettings DefaultProfile;
         private CancellationTokenSource ActiveCancellation;
+        private PipeChannel PipeServer;
         private int RetryCount;
         private readonly List<ServerEntry> PendingItems = new List<ServerEntry>();
         private bool IsRecording;
@@ -471,11 +472,12 @@ namespace Dictation
             Shown += this.OnDeactivated;
             // The working profile is a clone so that edits to it do not change the default profile
             // kept for comparison or reset.
-            DefaultProfile = ServerSettings.CreateLicensed();
+            DefaultProfile = ServerSettings.LoadOrDefault(ServerSettings.SettingsFile, ServerSettings.CreateLicensed());
             CurrentProfile = DefaultProfile.Clone();
             Session = CreateSession(CurrentProfile);
             RefreshFromSettings();
             ResetState();
+            IsGrouped = IsSorted = global::App.AppSettings.LoadMode() == DictationMode.RemoteServer;
             // The hotkey is created from the already normalized settings. A failure to start the
             // hook is shown in the status line rather than stopping startup, so the app still runs
             // without a working hotkey.
@@ -509,6 +511,7 @@ namespace Dictation
             ResetPendingWork();
             UpdateLicenseText();
             RunDeferredAction();
+            PipeServer = new PipeChannel(RunDictationAsync);
             // The listener threads are background threads so that they never keep the process
             // alive once the UI thread exits. They are started last, when the form is fully built,
             // because a show or close request may arrive at any time.
@@ -688,6 +691,7 @@ namespace Dictation
                 }
             }
             CancelPendingOperations();
+            PipeServer.Dispose();
             if (HotkeyListener != null)
             {
                 HotkeyListener.Cancel();
