@@ -369,6 +369,9 @@ namespace Dictation
             refresher.CountryButton.Click += OnNavigateToTargetAMenu;
             AddButtonRow(refresher.refreshActions, systemSection, 0, StringTable.CountryRow(), StringTable.CountryRowDefault(), refresher.CountryButton, 176);
             DeferredActions.Add(refresher.RefreshCountryText);
+            RoundedPanel serverSection = AddRowPanel(refresher.refreshActions, 0, 3, StringTable.GetString910(), StringTable.GetString911(), 2);
+            AddButtonRow(refresher.refreshActions, serverSection, 0, StringTable.GetString1687(), StringTable.GetString1688(), ExportButtonStyle, 216);
+            AddButtonRow(refresher.refreshActions, serverSection, 1, StringTable.GetString926(), StringTable.GetString927(), ModelCatalog, 216);
             RoundedPanel runtimeSection = AddRowPanel(refresher.refreshActions, 1, 0, StringTable.RuntimeSection(), StringTable.RuntimeSectionDefault(), 2);
             refresher.LanguageButton = ThemedWindowChrome.CreateValueButton(string.Empty);
             refresher.LanguageButton.Click += OnNavigateToTargetBMenu;
@@ -445,7 +448,7 @@ namespace Dictation
             layout.Add(binding.ApplyRowBounds);
         }
 
-        private void AddButtonRow(List<Action> layout, RoundedPanel row, int column, string title, string help, Button valueButton, int valueWidth)
+        private void AddButtonRow(List<Action> layout, RoundedPanel row, int column, string title, string help, Control valueButton, int valueWidth)
         {
             ButtonRow buttonRow = new ButtonRow();
             buttonRow.ContainerControl = row;

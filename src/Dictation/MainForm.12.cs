@@ -743,7 +743,7 @@ namespace Dictation
             public MainForm Owner;
             public RoundedPanel ContainerControl;
             public int rowIndex;
-            public Button ActionButton;
+            public Control ActionButton;
             public int buttonWidth;
             public ButtonRow()
             {
