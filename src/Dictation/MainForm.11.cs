@@ -1052,6 +1052,42 @@ namespace Dictation
             return this.ModelCatalog.Value;
         }
 
+        /// <summary>
+        /// OK connects to the server picked in the dialog; Retry takes the port confirmed there.
+        /// </summary>
+        private void OnServerSettingsClick(object sender, EventArgs e)
+        {
+            using (ServerDialog dialog = new ServerDialog(this.AudioRecorder.ClientAccess, AppDataPaths.IntegrationTokensFile, this.CopyServerValue, this.DefaultProfile, string.Empty))
+            {
+                DialogResult result = dialog.ShowDialog(this);
+                if (result == DialogResult.OK && dialog.SelectedServer != null)
+                {
+                    this.ConnectToServer(dialog.SelectedServer, dialog.ConnectionKey);
+                }
+                else if (result == DialogResult.Retry)
+                {
+                    this.ModelCatalog.Value = dialog.RequestedPort;
+                    this.ApplyTimeoutSpinnerValue();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The server dialog's read-only address and the masked key secret leave it through here.
+        /// </summary>
+        private string CopyServerValue(string value, bool secret)
+        {
+            try
+            {
+                Clipboard.SetText(value, TextDataFormat.UnicodeText);
+                return Localizer.Translate(StringTable.hT(), StringTable.ht());
+            }
+            catch (Exception exception)
+            {
+                return exception.Message;
+            }
+        }
+
         private void CancelProcessing()
         {
             if (!this.IsConnected)
