@@ -82,6 +82,19 @@ public class AudioTests
     }
 
     [Fact]
+    public void ChunkerResamplesTo16kPiecesOf100ms()
+    {
+        var chunker = new PcmChunker(48000);
+        // 14880 samples at 48 kHz are 4960 at 16 kHz: three whole pieces and 320 bytes left.
+        var pieces = chunker.Feed(Tone(14880, 1000)).ToList();
+        Assert.Equal(3, pieces.Count);
+        Assert.All(pieces, p => Assert.Equal(3200, p.Length));
+        int total = pieces.Sum(p => p.Length) + chunker.Flush().Sum(p => p.Length);
+        Assert.InRange(total, 9900, 9920);
+        Assert.Empty(chunker.Flush());
+    }
+
+    [Fact]
     public void NoteClipIsAWaveWithItsDuration()
     {
         string path = Path.GetTempFileName();
