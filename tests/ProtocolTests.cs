@@ -91,27 +91,27 @@ public class ProtocolTests
     public void AcknowledgementMustEchoTheRequestedSettings()
     {
         var request = (Dictionary<string, object>)SettingsPayload.BuildPayload(16000, "de", false, true, true, TranscriptSource.Source1, false, SettingsPayload.NormalizeBuildTag("de_AT"));
-        Assert.Equal("de", request[StringTable.PayloadLanguageTagKey()]);
-        var ack = new Dictionary<string, object> { [StringTable.PayloadSampleRateKey()] = 16000, [StringTable.PayloadLanguageKey()] = "DE" };
+        Assert.Equal("de", request[SettingsPayload.LanguageTagField]);
+        var ack = new Dictionary<string, object> { [SettingsPayload.SampleRateField] = 16000, [SettingsPayload.LanguageField] = "DE" };
         SettingsPayload.ValidatePayload(ack, 16000, "de");
         Assert.Throws<InvalidOperationException>(() => SettingsPayload.ValidatePayload(ack, 8000, "de"));
         Assert.Throws<InvalidOperationException>(() => SettingsPayload.ValidatePayload(ack, 16000, "fr"));
-        ack.Remove(StringTable.PayloadSampleRateKey());
+        ack.Remove(SettingsPayload.SampleRateField);
         Assert.Throws<InvalidOperationException>(() => SettingsPayload.ValidatePayload(ack, 16000, "de"));
     }
 
     [Fact]
     public void ResultTimingNeedsSpeakerAndAnOrderedRange()
     {
-        var result = new Dictionary<string, object> { [StringTable.ResultSpeakerKey()] = 2, [StringTable.ResultStartKey()] = 1.5m, [StringTable.ResultEndKey()] = 3 };
+        var result = new Dictionary<string, object> { [SettingsPayload.SpeakerField] = 2, [SettingsPayload.StartField] = 1.5m, [SettingsPayload.EndField] = 3 };
         Assert.True(SettingsPayload.TryGetRetryPolicy(result, out int speaker, out TimeSpan start, out TimeSpan end));
         Assert.Equal(2, speaker);
         Assert.Equal(TimeSpan.FromSeconds(1.5), start);
         Assert.Equal(TimeSpan.FromSeconds(3), end);
-        result[StringTable.ResultEndKey()] = 1;
+        result[SettingsPayload.EndField] = 1;
         Assert.False(SettingsPayload.TryGetRetryPolicy(result, out speaker, out start, out end));
-        result[StringTable.ResultEndKey()] = 4;
-        result[StringTable.ResultSpeakerKey()] = "2";
+        result[SettingsPayload.EndField] = 4;
+        result[SettingsPayload.SpeakerField] = "2";
         Assert.False(SettingsPayload.TryGetRetryPolicy(result, out speaker, out start, out end));
     }
 

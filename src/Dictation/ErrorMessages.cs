@@ -9,9 +9,9 @@ internal static class ErrorMessages {
         switch (closeCode) {
             case 1011:
             case 1013:
-            case 4013: return Localizer.Translate(StringTable.ConnectionBusyKey(), StringTable.ConnectionBusyText());
-            case 1006: return Localizer.Translate(StringTable.ConnectionLostKey(), StringTable.ConnectionLostText());
-            default: return string.Format(CultureInfo.InvariantCulture, Localizer.Translate(StringTable.ConnectionClosedKey(), StringTable.ConnectionClosedFormat()), closeCode);
+            case 4013: return Localizer.Translate("connection.busy", "The server is busy with another dictation. Try again shortly.");
+            case 1006: return Localizer.Translate("connection.lost", "The connection to the server was lost.");
+            default: return string.Format(CultureInfo.InvariantCulture, Localizer.Translate("connection.closed", "The server closed the connection (code {0})."), closeCode);
         }
     }
 }

@@ -19,10 +19,10 @@ internal sealed class ServiceFailure {
     private static string Describe(ComLevel kind, bool retrying) {
         switch (kind) {
             case ComLevel.Level0: return null;
-            case ComLevel.Level1: return retrying ? Localizer.Translate(StringTable.ServiceRetryingKey(), StringTable.ServiceRetryingText()) : Localizer.Translate(StringTable.ServiceBusyKey(), StringTable.ServiceBusyText());
-            case ComLevel.Level2: return Localizer.Translate(StringTable.ServiceOfflineKey(), StringTable.ServiceOfflineText());
-            case ComLevel.Level4: return Localizer.Translate(StringTable.ServiceRejectedKey(), StringTable.ServiceRejectedText());
-            default: return Localizer.Translate(StringTable.ServiceUnreachableKey(), StringTable.ServiceUnreachableText());
+            case ComLevel.Level1: return retrying ? Localizer.Translate("service.retrying", "The speech service is busy. Trying again...") : Localizer.Translate("service.busy", "The speech service is busy. Try again later.");
+            case ComLevel.Level2: return Localizer.Translate("service.offline", "There is no network connection.");
+            case ComLevel.Level4: return Localizer.Translate("service.rejected", "The speech service did not accept the licence.");
+            default: return Localizer.Translate("service.unreachable", "The speech service could not be reached.");
         }
     }
     public static ComLevel Classify(Exception failure, bool networkAvailable) {

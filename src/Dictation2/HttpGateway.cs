@@ -413,7 +413,7 @@ namespace Dictation2
 
             private async Task BeginAsync(Dictionary<string, object> request, CancellationToken cancellationToken)
             {
-                if (request == null || JsonUtil.GetString(request, StringTable.Yl()) != StringTable.SessionRequestType())
+                if (request == null || JsonUtil.GetString(request, StringTable.Yl()) != SettingsPayload.RequestType)
                 {
                     throw new InvalidDataException("Unknown message.");
                 }
@@ -424,14 +424,14 @@ namespace Dictation2
                 }
 
                 int rate;
-                string language = JsonUtil.GetString(request, StringTable.PayloadLanguageKey());
-                if (!JsonUtil.TryGetInt(request, StringTable.PayloadSampleRateKey(), out rate) || rate < 8000 || rate > 192000 || string.IsNullOrWhiteSpace(language))
+                string language = JsonUtil.GetString(request, SettingsPayload.LanguageField);
+                if (!JsonUtil.TryGetInt(request, SettingsPayload.SampleRateField, out rate) || rate < 8000 || rate > 192000 || string.IsNullOrWhiteSpace(language))
                 {
                     throw new InvalidDataException("The request needs a sample rate and a language.");
                 }
 
                 bool isFile;
-                JsonUtil.TryGetBool(request, StringTable.PayloadFileKey(), out isFile);
+                JsonUtil.TryGetBool(request, SettingsPayload.FileField, out isFile);
                 int queued;
                 Task<SessionPool.SessionLease> turn = owner.pool.Acquire(sessionId, cancellationToken, out queued);
                 if (queued > 0)

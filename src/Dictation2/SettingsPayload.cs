@@ -9,13 +9,27 @@ namespace Dictation2
 {
     // The session settings a dictation client sends as its first message, and the fields of the
     // server's messages that answer them. The server reads and writes the same keys:
-    // - greeting settings: AutoLanguageCapabilityKey and PayloadSpeakersKey (bools it supports);
-    // - the request (type SessionRequestType) and the deferred acknowledgement, which echoes
-    //   PayloadSampleRateKey and PayloadLanguageKey;
-    // - results: ResultSpeakerKey, ResultStartKey, ResultEndKey (seconds);
-    // - the end message: PayloadSpeakersKey holds the speaker separation outcome.
+    // - greeting settings: AutoLanguageField and SpeakersField (bools it supports);
+    // - the request (type RequestType) and the deferred acknowledgement, which echoes
+    //   SampleRateField and LanguageField;
+    // - results: SpeakerField, StartField, EndField (seconds);
+    // - the end message: SpeakersField holds the speaker separation outcome.
     internal static class SettingsPayload
     {
+        internal const string RequestType = "session";
+        internal const string SampleRateField = "sampleRate";
+        internal const string LanguageField = "language";
+        internal const string LanguageTagField = "languageTag";
+        internal const string FileField = "file";
+        internal const string ContinueField = "continue";
+        internal const string DeferredField = "deferred";
+        internal const string SensitivityField = "sensitivity";
+        internal const string SpeakersField = "speakers";
+        internal const string SpeakerField = "speaker";
+        internal const string StartField = "start";
+        internal const string EndField = "end";
+        internal const string AutoLanguageField = "autoLanguage";
+
         // Microphone sessions in the second and third modes wait for the server to acknowledge
         // their settings before sending audio and show only confirmed text; files never do.
         public static bool NeedsUpdate(TranscriptFormat mode, bool isFile)
@@ -26,27 +40,27 @@ namespace Dictation2
         // The greeting says the server detects the language itself.
         public static bool HasOptionalFlag(Dictionary<string, object> greeting)
         {
-            return ReadFlag(greeting, StringTable.AutoLanguageCapabilityKey());
+            return ReadFlag(greeting, AutoLanguageField);
         }
 
         // The greeting says the server can separate speakers.
         public static bool HasRequiredFlag(Dictionary<string, object> greeting)
         {
-            return ReadFlag(greeting, StringTable.PayloadSpeakersKey());
+            return ReadFlag(greeting, SpeakersField);
         }
 
         public static object BuildPayload(int sampleRate, string language, bool isFile, bool mayContinue, bool deferred, TranscriptSource source, bool separateSpeakers, string languageTag)
         {
             Dictionary<string, object> payload = new Dictionary<string, object>();
-            payload[StringTable.Yl()] = StringTable.SessionRequestType();
-            payload[StringTable.PayloadSampleRateKey()] = sampleRate;
-            payload[StringTable.PayloadLanguageKey()] = language;
-            payload[StringTable.PayloadLanguageTagKey()] = languageTag;
-            payload[StringTable.PayloadFileKey()] = isFile;
-            payload[StringTable.PayloadContinueKey()] = mayContinue;
-            payload[StringTable.PayloadDeferredKey()] = deferred;
-            payload[StringTable.PayloadSensitivityKey()] = (int)source;
-            payload[StringTable.PayloadSpeakersKey()] = separateSpeakers;
+            payload[StringTable.Yl()] = RequestType;
+            payload[SampleRateField] = sampleRate;
+            payload[LanguageField] = language;
+            payload[LanguageTagField] = languageTag;
+            payload[FileField] = isFile;
+            payload[ContinueField] = mayContinue;
+            payload[DeferredField] = deferred;
+            payload[SensitivityField] = (int)source;
+            payload[SpeakersField] = separateSpeakers;
             return payload;
         }
 
@@ -65,10 +79,10 @@ namespace Dictation2
             object rate;
             object echoed;
             double value;
-            if (!message.TryGetValue(StringTable.PayloadSampleRateKey(), out rate) || !TryReadNumber(rate, out value) || value != sampleRate ||
-                !message.TryGetValue(StringTable.PayloadLanguageKey(), out echoed) || !string.Equals(echoed as string, language, StringComparison.OrdinalIgnoreCase))
+            if (!message.TryGetValue(SampleRateField, out rate) || !TryReadNumber(rate, out value) || value != sampleRate ||
+                !message.TryGetValue(LanguageField, out echoed) || !string.Equals(echoed as string, language, StringComparison.OrdinalIgnoreCase))
             {
-                throw new InvalidOperationException(Localizer.Translate(StringTable.SettingsRejectedKey(), StringTable.SettingsRejectedText()));
+                throw new InvalidOperationException(Localizer.Translate("session.settings_rejected", "The server did not accept the session settings."));
             }
         }
 
@@ -79,9 +93,9 @@ namespace Dictation2
             double number, startSeconds, endSeconds;
             speaker = 0;
             start = end = TimeSpan.Zero;
-            if (!message.TryGetValue(StringTable.ResultSpeakerKey(), out value) || !TryReadNumber(value, out number) || number < 0 || number != Math.Floor(number) || number > int.MaxValue ||
-                !message.TryGetValue(StringTable.ResultStartKey(), out value) || !TryReadNumber(value, out startSeconds) ||
-                !message.TryGetValue(StringTable.ResultEndKey(), out value) || !TryReadNumber(value, out endSeconds) ||
+            if (!message.TryGetValue(SpeakerField, out value) || !TryReadNumber(value, out number) || number < 0 || number != Math.Floor(number) || number > int.MaxValue ||
+                !message.TryGetValue(StartField, out value) || !TryReadNumber(value, out startSeconds) ||
+                !message.TryGetValue(EndField, out value) || !TryReadNumber(value, out endSeconds) ||
                 startSeconds < 0 || endSeconds < startSeconds || endSeconds > TimeSpan.MaxValue.TotalSeconds)
             {
                 return false;
@@ -97,7 +111,7 @@ namespace Dictation2
         public static string GetSelectedMode(Dictionary<string, object> message)
         {
             object value;
-            return message.TryGetValue(StringTable.PayloadSpeakersKey(), out value) ? value as string : null;
+            return message.TryGetValue(SpeakersField, out value) ? value as string : null;
         }
 
         private static bool ReadFlag(Dictionary<string, object> greeting, string key)

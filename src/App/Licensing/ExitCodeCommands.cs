@@ -20,7 +20,7 @@ namespace App.Licensing
             string host = value == null ? string.Empty : value.Trim();
             if (host.Length == 0) return AnyHost;
             if (host == AnyHost || host == "*" || Uri.CheckHostName(host) != UriHostNameType.Unknown) return host;
-            error = Localizer.Translate(StringTable.ListenHostInvalidKey(), StringTable.ListenHostInvalidText());
+            error = Localizer.Translate("server.listen_host", "The listen address is not valid.");
             return null;
         }
 
@@ -40,7 +40,7 @@ namespace App.Licensing
             }
             catch (Exception ex)
             {
-                error = string.Format(CultureInfo.InvariantCulture, Localizer.Translate(StringTable.ListenPortBusyKey(), StringTable.ListenPortBusyFormat()), port, ex.Message);
+                error = string.Format(CultureInfo.InvariantCulture, Localizer.Translate("server.listen_port", "Port {0} cannot be used: {1}"), port, ex.Message);
                 return false;
             }
             finally
