@@ -17,7 +17,7 @@ using Xunit;
 
 public class ProtocolTests
 {
-    private static int FreePort()
+    internal static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

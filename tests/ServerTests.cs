@@ -27,15 +27,6 @@ public class ServerTests
         return dir;
     }
 
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
     // The HTTP status the gateway answers a WebSocket upgrade with.
     private static string Upgrade(int port, string headers)
     {
@@ -92,7 +83,7 @@ public class ServerTests
     {
         string clients = Path.Combine(TempDir(), "clients.txt");
         File.WriteAllText(clients, TokenRegistry.Sha256Hex("client-secret") + " laptop\n");
-        int port = FreePort();
+        int port = ProtocolTests.FreePort();
         var config = new ServerConfig("127.0.0.1", port, "legacy-token-0123456789", clients, "engine", ".", "auto", 120, "model");
         SpeechEngineHost engine = LoadedEngine(out Process process);
         using (var gateway = new HttpGateway(config, new TokenRegistry(clients, config.LegacyToken, Log), new KeyStore(null, Log), engine, Log, null))
@@ -132,7 +123,7 @@ public class ServerTests
     [Fact]
     public async Task GatewayRefusesUnknownCallersAndSaysWhenTheEngineIsNotReady()
     {
-        int port = FreePort();
+        int port = ProtocolTests.FreePort();
         var config = new ServerConfig("127.0.0.1", port, "legacy-token-0123456789", null, "engine", ".", "auto", 120, "model", allowLanClients: true);
         using (var engine = new SpeechEngineHost("engine", ".", "auto", Log))
         using (var gateway = new HttpGateway(config, new TokenRegistry(null, config.LegacyToken, Log), new KeyStore(null, Log), engine, Log, null))
