@@ -45,10 +45,12 @@ public class StartTests
     public void WorkerAnswersOneErrorMessageWithItsExitCode()
     {
         string media = Path.GetTempFileName();
-        // The switch is the one PcmMediaReader starts this executable with, read from the worker's command line.
-        string workerSwitch = null;
+        // The switch is the one PcmMediaReader starts this executable with, read from the worker's
+        // command line once the child has replaced the forked copy of this process with the program.
+        string[] workerLine = null;
         Assert.Throws<MediaException>(() => PcmMediaReader.OpenWith(media, CancellationToken.None, Program, null, 60000, 60000,
-            pid => workerSwitch = File.ReadAllText("/proc/" + pid + "/cmdline").Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries).Last()));
+            pid => SpinWait.SpinUntil(() => (workerLine = File.ReadAllText("/proc/" + pid + "/cmdline").Split('\0')).Contains(Program), 10000)));
+        string workerSwitch = workerLine.Last(part => part.Length > 0);
         int exitCode;
         foreach (var request in new[] { Tuple.Create("not a request\n", 3), Tuple.Create(WorkerProtocol.EncodeRequest(media) + "\n", 2) })
         {
