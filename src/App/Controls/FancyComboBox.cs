@@ -113,7 +113,7 @@ namespace App.Controls {
             // Blocks reopening within 250 ms of a close. Clicking the box while the list is open
             // first closes the popup through auto-close, then the same click raises OnClick, and
             // without this check the list would open again at once.
-            if(Environment.TickCount-this.lastClosedTick<ReopenDelayMs) return;
+            if(this.hasClosed&&unchecked((uint)(Environment.TickCount-this.lastClosedTick))<ReopenDelayMs) return;
             // Raised before the item count is checked, so a handler can fill Items at this point
             // and still have the list open.
             DropDown?.Invoke(this,EventArgs.Empty);
@@ -158,7 +158,7 @@ namespace App.Controls {
                 else if(args.KeyCode==Keys.Escape) { dropDownPanel.Close(); args.Handled=true; }
             };
             dropDownPanel.Closed+=(sender,args)=> {
-                this.lastClosedTick=Environment.TickCount; this.dropDown=null; this.droppedDown=false; Invalidate();
+                this.lastClosedTick=Environment.TickCount; this.hasClosed=true; this.dropDown=null; this.droppedDown=false; Invalidate();
                 // Disposal is deferred with BeginInvoke because the popup is still raising its
                 // Closed event here. The fields are reset first so that the next toggle opens a
                 // new popup.
@@ -194,11 +194,12 @@ namespace App.Controls {
         private int selectedIndex=-1;
         private bool droppedDown;
         /// <summary>
-        /// Starts far in the past so the first open is never held back by the reopen delay.
-        /// Subtracting from Environment.TickCount stays correct across wraparound, because int
-        /// subtraction wraps too.
+        /// Only consulted once a popup has closed, so the first open is never held back by the
+        /// reopen delay. Subtracting from Environment.TickCount stays correct across wraparound,
+        /// because int subtraction wraps too.
         /// </summary>
         private int lastClosedTick=-1073741824;
+        private bool hasClosed;
     }
     internal sealed class ItemDropDown:ToolStripDropDown {
         public ItemDropDown() {
