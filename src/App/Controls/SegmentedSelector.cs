@@ -206,6 +206,13 @@ namespace App.Controls
             base.OnClick(eventArgs);
         }
 
+        protected override bool IsInputKey(Keys keyData)
+        {
+            var keyCode = keyData & Keys.KeyCode;
+            if (keyCode == Keys.Left || keyCode == Keys.Right || keyCode == Keys.Up || keyCode == Keys.Down) return true;
+            return base.IsInputKey(keyData);
+        }
+
         protected override void OnKeyDown(KeyEventArgs eventArgs)
         {
             if (eventArgs.KeyCode == Keys.Home)
