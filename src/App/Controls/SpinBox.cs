@@ -20,6 +20,7 @@ namespace App.Controls
         private string zeroText = string.Empty;
         private string suffix = string.Empty;
         private bool isUpdatingText;
+        private decimal editStartValue;
         private EventHandler valueChanged;
         private int decimalPlaces;
         private readonly TextBox textBox;
@@ -284,7 +285,9 @@ namespace App.Controls
             }
             if (e.KeyCode == Keys.Escape)
             {
-                // Escape discards the typed text by rewriting the current value in edit form.
+                // Escape discards the typed text, restores the value from when editing began and
+                // rewrites it in edit form.
+                Value = editStartValue;
                 UpdateText(true);
                 textBox.SelectAll();
                 e.Handled = true;
@@ -434,6 +437,7 @@ namespace App.Controls
 
         private void TextBoxGotFocus(object sender, EventArgs e)
         {
+            editStartValue = currentValue;
             UpdateText(true);
             textBox.SelectAll();
             Invalidate();
