@@ -60,7 +60,11 @@ namespace Dictation
 						openFileDialog.RestoreDirectory = true;
 
 						if (openFileDialog.ShowDialog(this) != DialogResult.OK)
+						{
+							IsScrolling = false;
+							RunDeferredActions();
 							return;
+						}
 
 						filePath = openFileDialog.FileName;
 					}
