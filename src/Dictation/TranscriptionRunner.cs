@@ -714,6 +714,9 @@ namespace Dictation {
         private static void RenumberSpeakerNumbers(IList<TranscriptSegment> segments) {
             Dictionary<int, int> dictionary = new Dictionary<int, int>();
             foreach (TranscriptSegment segment in segments) {
+                if (segment.SpeakerNumber <= 0) {
+                    continue;
+                }
                 int number;
                 // Numbers are given in order of first appearance, starting at 1, so the output
                 // runs 1, 2, ... with no gaps.
