@@ -63,7 +63,16 @@ namespace Dictation2 {
             // Layout runs before the first visibility update, so the box has its final bounds from
             // the start.
             LayoutInput();
+            // The panel can take focus, so Tab reaches the field while the box is hidden.
+            SetStyle(ControlStyles.Selectable, true);
             UpdatePlaceholder();
+        }
+
+        protected override void OnGotFocus(EventArgs eventArgs) {
+            base.OnGotFocus(eventArgs);
+            if (placeholderVisible) {
+                ActivateInput();
+            }
         }
 
         protected override void OnResize(EventArgs eventArgs) {
@@ -124,6 +133,7 @@ namespace Dictation2 {
             // shows the caret with no hint.
             placeholderVisible = !textBox.Focused && string.IsNullOrEmpty(textBox.Text);
             textBox.Visible = !placeholderVisible;
+            TabStop = placeholderVisible;
             Invalidate();
         }
     }
