@@ -40,14 +40,14 @@ namespace Whisper
 
         public double StartSeconds
         {
-            // The sample count is divided by bytes per second, so the result is in seconds only if
-            // the caller passes samples per second here.
-            get { return startSample / (double)bytesPerSecond; }
+            // The sample count is converted to bytes (two per sample) before dividing by bytes per
+            // second.
+            get { return startSample * 2 / (double)bytesPerSecond; }
         }
 
         public double EndSeconds
         {
-            get { return endSample / (double)bytesPerSecond; }
+            get { return endSample * 2 / (double)bytesPerSecond; }
         }
 
         public void Clear()
