@@ -411,10 +411,11 @@ namespace Whisper
                 if (!native)
                 {
                     // Without native sessions, only one session id may own the single engine
-                    // stream at a time. A different id is rejected while an utterance is active.
-                    if (utteranceActive && streamSessionId != null && !string.Equals(streamSessionId, sessionId, StringComparison.Ordinal))
+                    // stream at a time. A different id is rejected while an utterance is starting or active.
+                    if ((utteranceActive || textCallback != null) && streamSessionId != null && !string.Equals(streamSessionId, sessionId, StringComparison.Ordinal))
                         throw new InvalidOperationException(StringTable.SessionConflictMessage());
                     streamSessionId = sessionId;
+                    textCallback = onText;
                 }
                 else
                 {
