@@ -110,6 +110,8 @@ namespace App
                 // Whichever row gains focus becomes the single tab stop, so Tab returns to the
                 // last focused language, and it is scrolled into view in the host panel.
                 item.GotFocus += delegate { foreach (global::App.Controls.ToggleCheckBox candidate in languageRows) candidate.TabStop = candidate == item; nativeListHost.ScrollControlIntoView(item); };
+                // Arrow keys would otherwise move focus as dialog keys and never reach KeyDown.
+                item.PreviewKeyDown += delegate (object sender, PreviewKeyDownEventArgs e) { if (e.KeyCode == Keys.Left || e.KeyCode == Keys.Right || e.KeyCode == Keys.Up || e.KeyCode == Keys.Down) e.IsInputKey = true; };
                 item.KeyDown += delegate (object sender, KeyEventArgs e)
                 {
                     int index = languageRows.IndexOf(item);
