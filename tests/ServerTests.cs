@@ -212,4 +212,28 @@ public class ServerTests
             host.Dispose();
         }
     }
+
+    [Fact]
+    public async Task SecondSessionIsRefusedWhileTheFirstWaitsForTheEngine()
+    {
+        SpeechEngineHost host = LoadedEngine(out Process engine);
+        FieldInfo owner = typeof(SpeechEngineHost).GetField("streamSessionId", BindingFlags.NonPublic | BindingFlags.Instance);
+        typeof(SpeechEngineHost).GetField("supportsSessions", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(host, false);
+        Task first = Task.Run(() => host.StartSession("s1", text => { }, "en", false));
+        try
+        {
+            while (owner.GetValue(host) == null) await Task.Delay(10);
+            Task second = Task.Run(() => host.StartSession("s2", text => { }, "en", false));
+            Assert.Same(second, await Task.WhenAny(second, Task.Delay(5000)));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => second);
+            Assert.Equal("s1", owner.GetValue(host));
+        }
+        finally
+        {
+            engine.Kill();
+            host.Dispose();
+        }
+
+        first.Wait(5000);
+    }
 }
