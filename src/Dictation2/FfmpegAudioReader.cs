@@ -38,8 +38,8 @@ namespace Dictation2 {
         private readonly ManualResetEventSlim readyEvent = new ManualResetEventSlim(false);
         private int pendingByte = -1;
 
-        private FfmpegAudioReader(string m, int readTimeoutMs) {
-            media = m; this.readTimeoutMs = readTimeoutMs;
+        private FfmpegAudioReader(string mediaPath, int readTimeoutMs) {
+            media = mediaPath; this.readTimeoutMs = readTimeoutMs;
         }
 
         public static string ExecutablePath {
