@@ -15,13 +15,13 @@ public class AudioTests
     public void QueueDrainsAfterCompletionAndRefusesLateBuffers()
     {
         var queue = new AudioChunkQueue(0);
-        var consumer = Task.Run(() => queue.A(CancellationToken.None).Select(c => c[0]).ToArray());
+        var consumer = Task.Run(() => queue.GetConsumingEnumerable(CancellationToken.None).Select(c => c[0]).ToArray());
         bool dropped;
-        Assert.True(queue.A(new byte[] { 1 }, out dropped));
-        Assert.True(queue.A(new byte[] { 2 }, out dropped));
+        Assert.True(queue.TryAdd(new byte[] { 1 }, out dropped));
+        Assert.True(queue.TryAdd(new byte[] { 2 }, out dropped));
         Assert.False(dropped);
-        queue.A();
-        Assert.False(queue.A(new byte[] { 3 }, out dropped));
+        queue.CompleteAdding();
+        Assert.False(queue.TryAdd(new byte[] { 3 }, out dropped));
         Assert.True(consumer.Wait(5000));
         Assert.Equal(new byte[] { 1, 2 }, consumer.Result);
     }
@@ -31,13 +31,13 @@ public class AudioTests
     {
         var queue = new AudioChunkQueue(2);
         bool dropped = false;
-        for (byte i = 1; i <= 3; i++) queue.A(new[] { i }, out dropped);
+        for (byte i = 1; i <= 3; i++) queue.TryAdd(new[] { i }, out dropped);
         Assert.True(dropped);
         using (var cancel = new CancellationTokenSource())
         {
-            var seen = queue.A(cancel.Token).Take(2).Select(c => c[0]).ToArray();
+            var seen = queue.GetConsumingEnumerable(cancel.Token).Take(2).Select(c => c[0]).ToArray();
             Assert.Equal(new byte[] { 2, 3 }, seen);
-            var waiting = Task.Run(() => queue.A(cancel.Token).Count());
+            var waiting = Task.Run(() => queue.GetConsumingEnumerable(cancel.Token).Count());
             cancel.Cancel();
             Assert.Throws<AggregateException>(() => waiting.Wait(5000));
             Assert.IsAssignableFrom<OperationCanceledException>(waiting.Exception.InnerException);

@@ -29,7 +29,7 @@ namespace Dictation2
         /// <summary>
         /// Returns false once adding is completed. dropped tells that the oldest buffer made room.
         /// </summary>
-        public bool A(byte[] chunk, out bool dropped)
+        public bool TryAdd(byte[] chunk, out bool dropped)
         {
             dropped = false;
             lock (gate)
@@ -49,7 +49,7 @@ namespace Dictation2
         /// <summary>
         /// Completes adding; buffers already queued are still consumed.
         /// </summary>
-        public void A()
+        public void CompleteAdding()
         {
             lock (gate)
             {
@@ -62,7 +62,7 @@ namespace Dictation2
         /// Blocks for each buffer and ends when adding is completed and the queue is empty.
         /// Cancellation throws OperationCanceledException.
         /// </summary>
-        public IEnumerable<byte[]> A(CancellationToken cancellationToken)
+        public IEnumerable<byte[]> GetConsumingEnumerable(CancellationToken cancellationToken)
         {
             using (cancellationToken.Register(() => { lock (gate) Monitor.PulseAll(gate); }))
             {

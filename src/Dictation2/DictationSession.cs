@@ -224,7 +224,7 @@ namespace Dictation2
                     }
 
                     bool queueWasFull;
-                    if (audioQueue.A(pcm, out queueWasFull))
+                    if (audioQueue.TryAdd(pcm, out queueWasFull))
                     {
                         if (queueWasFull && Interlocked.Exchange(ref backlogReported, 1) == 0)
                         {
@@ -454,7 +454,7 @@ namespace Dictation2
 
             if (audioQueue != null && !audioQueue.IsAddingCompleted)
             {
-                audioQueue.A();
+                audioQueue.CompleteAdding();
             }
         }
 
@@ -664,7 +664,7 @@ namespace Dictation2
                 }
                 else if (audioQueue != null && !audioQueue.IsAddingCompleted)
                 {
-                    audioQueue.A();
+                    audioQueue.CompleteAdding();
                 }
 
                 Task<long> streamTask = audio != null
@@ -682,7 +682,7 @@ namespace Dictation2
                         recorder.Stop();
                     }
 
-                    audioQueue.A();
+                    audioQueue.CompleteAdding();
                 }
                 else if (firstCompleted == receiveTask && audio != null)
                 {
@@ -829,7 +829,7 @@ namespace Dictation2
 
                 if (audioQueue != null && !audioQueue.IsAddingCompleted)
                 {
-                    audioQueue.A();
+                    audioQueue.CompleteAdding();
                 }
 
                 if (audioQueue != null)
@@ -913,7 +913,7 @@ namespace Dictation2
             long totalBytes = 0L;
             Stopwatch stopwatch = Stopwatch.StartNew();
             PcmChunker chunker = new PcmChunker(sampleRate);
-            foreach (byte[] chunk in audioQueue.A(cancellationToken))
+            foreach (byte[] chunk in audioQueue.GetConsumingEnumerable(cancellationToken))
             {
                 foreach (byte[] piece in chunker.Feed(chunk))
                 {

@@ -168,7 +168,7 @@ namespace Dictation2
                     bool dropped;
                     // The queue holds QueueCapacity chunks. When the transcriber falls behind, the
                     // dropped flag is reported and chunks are lost instead of the memory growing.
-                    if (queue.A(chunk, out dropped))
+                    if (queue.TryAdd(chunk, out dropped))
                     {
                         if (dropped && Interlocked.Exchange(ref overflowed, 1) == 0)
                         {
@@ -317,7 +317,7 @@ namespace Dictation2
             // The device is stopped first and the queue completed next. The worker then drains the
             // remaining chunks, finishes normally and still delivers the final text.
             if (activeRecorder != null) activeRecorder.Stop();
-            if (queue != null && !queue.IsAddingCompleted) queue.A();
+            if (queue != null && !queue.IsAddingCompleted) queue.CompleteAdding();
         }
 
         public void Dispose()
@@ -471,7 +471,7 @@ namespace Dictation2
                 else ReportStatus(string.Format(Localizer.Translate(StringTable.aEw(), StringTable.ast()), EngineDisplayName));
                 // Ends when StopRecording completes the queue, or throws
                 // OperationCanceledException when the token is cancelled.
-                foreach (byte[] chunk in queue.A(cancellation.Token))
+                foreach (byte[] chunk in queue.GetConsumingEnumerable(cancellation.Token))
                 {
                     byte[] resampled = Dictation.AudioResampler.Resample16k(chunk, activeRecorder.SampleRate);
                     bytesSent += resampled.Length;
@@ -523,7 +523,7 @@ namespace Dictation2
                 if (streaming && whisper != null) { try { whisper.Finish(); } catch { } }
                 // Completing the queue before Dispose unblocks the capture callback if it is still
                 // adding chunks.
-                if (!queue.IsAddingCompleted) queue.A();
+                if (!queue.IsAddingCompleted) queue.CompleteAdding();
                 queue.Dispose();
                 lock (sync)
                 {
