@@ -61,24 +61,24 @@ public class AudioTests
     {
         var detector = new SilenceDetector(1000, TranscriptSource.Source2);
         byte[] quiet = new byte[3200];
-        Assert.False(detector.A(Tone(1600, 8000), 0));
-        Assert.False(detector.A(quiet, 900));
-        Assert.True(detector.A(quiet, 1000));
-        Assert.False(detector.A(quiet, 1500));
-        detector.a(2000);
-        Assert.False(detector.A(quiet, 2900));
-        Assert.True(detector.A(quiet, 3000));
+        Assert.False(detector.Feed(Tone(1600, 8000), 0));
+        Assert.False(detector.Feed(quiet, 900));
+        Assert.True(detector.Feed(quiet, 1000));
+        Assert.False(detector.Feed(quiet, 1500));
+        detector.NoteRecognizedText(2000);
+        Assert.False(detector.Feed(quiet, 2900));
+        Assert.True(detector.Feed(quiet, 3000));
     }
 
     [Fact]
     public void ZeroTimeoutNeverReportsAndMutedTimeCounts()
     {
         var detector = new SilenceDetector(0, TranscriptSource.Source0, true);
-        Assert.False(detector.A(new byte[3200], 0));
-        Assert.False(detector.A(new byte[3200], 60000));
-        detector.A(500);
-        detector.A(70000L);
-        Assert.True(detector.A(new byte[3200], 70100));
+        Assert.False(detector.Feed(new byte[3200], 0));
+        Assert.False(detector.Feed(new byte[3200], 60000));
+        detector.SetTimeout(500);
+        detector.FeedMuted(70000L);
+        Assert.True(detector.Feed(new byte[3200], 70100));
     }
 
     [Fact]

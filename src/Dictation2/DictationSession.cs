@@ -215,9 +215,9 @@ namespace Dictation2
 
                     if (this.muted)
                     {
-                        detector.A((long)Environment.TickCount);
+                        detector.FeedMuted((long)Environment.TickCount);
                     }
-                    else if (detector.A(pcm, (long)Environment.TickCount))
+                    else if (detector.Feed(pcm, (long)Environment.TickCount))
                     {
                         Logger.WriteLog(StringTable.aUn() + detector.DiagnosticSummary);
                         this.RaiseSilence();
@@ -409,7 +409,7 @@ namespace Dictation2
 
             if (detector != null)
             {
-                detector.A(volume);
+                detector.SetTimeout(volume);
             }
         }
 
@@ -1205,7 +1205,7 @@ namespace Dictation2
 
                 if (detector != null)
                 {
-                    detector.a(Environment.TickCount);
+                    detector.NoteRecognizedText(Environment.TickCount);
                 }
             }
 

@@ -158,9 +158,9 @@ namespace Dictation2
                     // not count as speech. The audio is still queued and written to the file.
                     if (muted)
                     {
-                        detector.A((long)Environment.TickCount);
+                        detector.FeedMuted((long)Environment.TickCount);
                     }
-                    else if (detector.A(chunk, (long)Environment.TickCount))
+                    else if (detector.Feed(chunk, (long)Environment.TickCount))
                     {
                         Logger.WriteLog(StringTable.aUn() + detector.DiagnosticSummary);
                         RaiseSilence();
@@ -287,7 +287,7 @@ namespace Dictation2
         {
             SilenceDetector detector;
             lock (sync) { detector = silenceDetector; }
-            if (detector != null) detector.A(volume);
+            if (detector != null) detector.SetTimeout(volume);
         }
 
         public void StopRecording()
@@ -803,7 +803,7 @@ namespace Dictation2
             if (!provisional) return;
             SilenceDetector displayGuard;
             lock (sync) { displayGuard = silenceDetector; }
-            if (displayGuard != null) displayGuard.a(Environment.TickCount);
+            if (displayGuard != null) displayGuard.NoteRecognizedText(Environment.TickCount);
         }
 
         private void ReportStatus(string status)

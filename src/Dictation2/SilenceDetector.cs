@@ -51,7 +51,7 @@ namespace Dictation2
         /// <summary>
         /// Feeds one captured PCM16 buffer; true when this buffer reaches the timeout.
         /// </summary>
-        public bool A(byte[] pcm, long tick)
+        public bool Feed(byte[] pcm, long tick)
         {
             double rms = VoiceActivityDetector.ComputeRms(pcm, pcm == null ? 0 : pcm.Length);
             lock (gate)
@@ -76,7 +76,7 @@ namespace Dictation2
         /// <summary>
         /// Time passes while muted; the muted audio is not heard.
         /// </summary>
-        public void A(long tick)
+        public void FeedMuted(long tick)
         {
             lock (gate)
             {
@@ -88,7 +88,7 @@ namespace Dictation2
         /// <summary>
         /// Sets the silence timeout in milliseconds.
         /// </summary>
-        public void A(int timeoutMs)
+        public void SetTimeout(int timeoutMs)
         {
             lock (gate) this.timeoutMs = timeoutMs;
         }
@@ -96,7 +96,7 @@ namespace Dictation2
         /// <summary>
         /// Recognized text counts as speech.
         /// </summary>
-        public void a(int tick)
+        public void NoteRecognizedText(int tick)
         {
             lock (gate)
             {
