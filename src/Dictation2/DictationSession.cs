@@ -974,7 +974,7 @@ namespace Dictation2
             // The timer starts disarmed (due time -1). Each non-final partial re-arms it for
             // SegmentFlushDelayMs, and a final result or the end message disarms it. When it
             // fires, the tracker's pending text is delivered.
-            Timer flushTimer = new Timer(state => this.DeliverText(onText, tracker.A()), null, -1, -1);
+            Timer flushTimer = new Timer(state => this.DeliverText(onText, tracker.Flush()), null, -1, -1);
             try
             {
                 try
@@ -1066,7 +1066,7 @@ namespace Dictation2
                             }
 
                             bool isFinal;
-                            string display = tracker.A(text, out isFinal);
+                            string display = tracker.AddResult(text, out isFinal);
                             if (useDeferred)
                             {
                                 this.DeliverText(null, text);
@@ -1082,7 +1082,7 @@ namespace Dictation2
                         if (messageType == StringTable.ati())
                         {
                             flushTimer.Change(-1, -1);
-                            this.DeliverText(onText, tracker.a());
+                            this.DeliverText(onText, tracker.Finish());
                             if (holder != null)
                             {
                                 holder.ErrorMessage = SettingsPayload.GetSelectedMode(message);

@@ -25,7 +25,7 @@ namespace Dictation2
         /// <summary>
         /// Display text of one result, or empty when nothing is to be shown yet.
         /// </summary>
-        public string A(string text, out bool isFinal)
+        public string AddResult(string text, out bool isFinal)
         {
             string stripped;
             isFinal = TranscriptMarkers.TryStripAnyFinalMarker(text, out stripped) || TranscriptMarkers.TryStripSegmentMarker(text, out stripped);
@@ -36,7 +36,7 @@ namespace Dictation2
         /// <summary>
         /// The held text, when no result has followed in time.
         /// </summary>
-        public string A()
+        public string Flush()
         {
             return assembler.FlushText();
         }
@@ -44,7 +44,7 @@ namespace Dictation2
         /// <summary>
         /// Everything still held, at the end of the session.
         /// </summary>
-        public string a()
+        public string Finish()
         {
             return assembler.Finish();
         }
