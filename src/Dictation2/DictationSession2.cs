@@ -460,7 +460,7 @@ namespace Dictation2
                 startupTimer.Stop();
                 peakMemory = Math.Max(peakMemory, GetWorkingSet() + whisper.WorkingSetBytes);
                 // The start argument is the language code, a separator and the source tag.
-                whisper.BeginTranscription(OnTranscriberOutput, languageCode + StringTable.GetString61() + bW.A(source));
+                whisper.BeginTranscription(OnTranscriberOutput, languageCode + StringTable.GetString61() + SensitivityTag.Format(source));
                 streaming = true;
                 bool stopRequested;
                 // A stop may arrive during the slow model and engine startup. In that case the
@@ -575,7 +575,7 @@ namespace Dictation2
                 whisper = StartTranscriber(modelPath, ReportStatus);
                 cancellation.Token.ThrowIfCancellationRequested();
                 // Same argument layout as for live dictation, with an extra suffix for file input.
-                whisper.BeginTranscription(OnTranscriberOutput, language + StringTable.GetString61() + bW.A(source) + StringTable.asV());
+                whisper.BeginTranscription(OnTranscriberOutput, language + StringTable.GetString61() + SensitivityTag.Format(source) + StringTable.asV());
                 streaming = true;
                 ReportStatus(Localizer.Translate(StringTable.Om(), StringTable.OX()));
                 ChunkStreamer.StreamChunks(audio, whisper.SendAudio, ReportProgress, cancellation.Token);

@@ -5,9 +5,9 @@ namespace Dictation2
     /// <summary>
     /// The speech-sensitivity tag on the local engine's start line.
     /// </summary>
-    internal static class bW
+    internal static class SensitivityTag
     {
-        public static string A(TranscriptSource source)
+        public static string Format(TranscriptSource source)
         {
             switch (source)
             {
