@@ -187,12 +187,12 @@ public class KeyboardTests
         InputBuffer buffer = new InputBuffer();
         bool isSegment;
         string text;
-        Assert.False(buffer.A(true, "first", out isSegment, out text));
-        Assert.True(buffer.A(false, "second", out isSegment, out text));
+        Assert.False(buffer.Hold(true, "first", out isSegment, out text));
+        Assert.True(buffer.Hold(false, "second", out isSegment, out text));
         Assert.True(isSegment);
         Assert.Equal("first", text);
-        Assert.True(buffer.A(out isSegment, out text));
+        Assert.True(buffer.TryTake(out isSegment, out text));
         Assert.Equal("second", text);
-        Assert.False(buffer.A(out isSegment, out text));
+        Assert.False(buffer.TryTake(out isSegment, out text));
     }
 }

@@ -11,9 +11,9 @@ namespace Dictation
         private string heldText;
 
         /// <summary>Holds the new edit and hands back the one held before it, if any.</summary>
-        public bool A(bool isSegment, string text, out bool previousIsSegment, out string previousText)
+        public bool Hold(bool isSegment, string text, out bool previousIsSegment, out string previousText)
         {
-            bool hadEdit = A(out previousIsSegment, out previousText);
+            bool hadEdit = TryTake(out previousIsSegment, out previousText);
             hasEdit = true;
             heldIsSegment = isSegment;
             heldText = text;
@@ -21,16 +21,16 @@ namespace Dictation
         }
 
         /// <summary>Takes the held edit out; false when none is held.</summary>
-        public bool A(out bool isSegment, out string text)
+        public bool TryTake(out bool isSegment, out string text)
         {
             isSegment = heldIsSegment;
             text = heldText;
             bool hadEdit = hasEdit;
-            A();
+            Clear();
             return hadEdit;
         }
 
-        public void A()
+        public void Clear()
         {
             hasEdit = false;
             heldIsSegment = false;

@@ -209,7 +209,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         {
             AudioSettings.Clear(PreviousWindow);
         }
-        TextInjector.A();
+        TextInjector.Clear();
         IsSearchActive = false;
         SearchText = string.Empty;
         TitleText = string.Empty;

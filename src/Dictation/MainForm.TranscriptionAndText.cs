@@ -844,7 +844,7 @@ namespace Dictation
 		{
 			bool correctedIsSegment;
 			string correctedText;
-			bool corrected = TextInjector.A(isSegment, text, out correctedIsSegment, out correctedText);
+			bool corrected = TextInjector.Hold(isSegment, text, out correctedIsSegment, out correctedText);
 			if (corrected)
 			{
 				RouteText(correctedIsSegment, correctedText, false);
@@ -857,7 +857,7 @@ namespace Dictation
 		{
 			bool isSegment;
 			string text;
-			if (TextInjector.A(out isSegment, out text))
+			if (TextInjector.TryTake(out isSegment, out text))
 			{
 				RouteText(isSegment, text, keepSpacing);
 			}
