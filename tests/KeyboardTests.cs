@@ -170,14 +170,14 @@ public class KeyboardTests
         TextReplacer replacer = new TextReplacer();
         EditBox box = new EditBox { Text = "Dear Sir, helo wrld", Caret = 19 };
         string detail;
-        Assert.True(replacer.A(box, "helo wrld", "hello world", out detail));
+        Assert.True(replacer.TryReplace(box, "helo wrld", "hello world", out detail));
         Assert.Equal("Dear Sir, hello world", box.Text);
         box.Caret = 0;
-        Assert.True(replacer.A(box, "hello world", "hello world.", out detail));
+        Assert.True(replacer.TryReplace(box, "hello world", "hello world.", out detail));
         Assert.Equal("Dear Sir, hello world.", box.Text);
-        replacer.A();
+        replacer.Reset();
         box.Caret = 0;
-        Assert.False(replacer.A(box, "world.", "world!", out detail));
+        Assert.False(replacer.TryReplace(box, "world.", "world!", out detail));
         Assert.Equal("Dear Sir, hello world.", box.Text);
     }
 

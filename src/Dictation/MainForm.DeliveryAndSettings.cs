@@ -361,7 +361,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
 
     private bool TryReadTargetText(nint window, string oldText, string newText, out string detail)
     {
-        bool success = ClipboardWriter.A(FocusedWindow.FromFocusedWindow(window), oldText, newText, out detail);
+        bool success = ClipboardWriter.TryReplace(FocusedWindow.FromFocusedWindow(window), oldText, newText, out detail);
         // Only the first window whose read fails is remembered. Later failures do not overwrite
         // it.
         if (!success && PreviousWindow == IntPtr.Zero)

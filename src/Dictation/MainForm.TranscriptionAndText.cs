@@ -546,7 +546,7 @@ namespace Dictation
 			{
 				AudioSettings.Clear(PreviousWindow);
 			}
-			ClipboardWriter.A();
+			ClipboardWriter.Reset();
 			PreviousWindow = IntPtr.Zero;
 
 			ResetSessionState();

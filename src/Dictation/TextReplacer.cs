@@ -13,13 +13,13 @@ namespace Dictation
         private IntPtr lastControl;
         private int lastEnd = -1;
 
-        public void A()
+        public void Reset()
         {
             lastControl = IntPtr.Zero;
             lastEnd = -1;
         }
 
-        public bool A(IAudioSource target, string oldText, string newText, out string detail)
+        public bool TryReplace(IAudioSource target, string oldText, string newText, out string detail)
         {
             SegmentInfo info;
             if (target == null || !target.IsFocused)
