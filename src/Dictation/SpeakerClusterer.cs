@@ -14,7 +14,7 @@ namespace Dictation
         /// Each speaker's sample is read from the start of its longest segment, at most
         /// AudioChunk.MaxPcmBytes of the clip's 16 kHz mono PCM.
         /// </summary>
-        public static IDictionary<int, AudioChunk> A(AudioClip clip, List<TimedSegment> segments, CancellationToken token)
+        public static IDictionary<int, AudioChunk> PickSamples(AudioClip clip, List<TimedSegment> segments, CancellationToken token)
         {
             var longest = new Dictionary<int, TimedSegment>();
             foreach (TimedSegment segment in segments)

@@ -426,7 +426,7 @@ namespace Dictation {
             }
             IDictionary<int, AudioChunk> samples;
             try {
-                samples = SpeakerClusterer.A(clip, list, token);
+                samples = SpeakerClusterer.PickSamples(clip, list, token);
             } catch (OperationCanceledException) {
                 throw;
             } catch (Exception ex) {
