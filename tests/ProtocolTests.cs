@@ -121,11 +121,11 @@ public class ProtocolTests
         var busy = new TcpListener(IPAddress.Loopback, 0);
         busy.Start();
         int port = ((IPEndPoint)busy.LocalEndpoint).Port;
-        Assert.False(ExitCodeCommands.A("127.0.0.1", port, out string error));
+        Assert.False(ExitCodeCommands.CanListen("127.0.0.1", port, out string error));
         Assert.NotNull(error);
         busy.Stop();
-        Assert.True(ExitCodeCommands.A(ExitCodeCommands.A(" ", out error), port, out error));
-        Assert.Null(ExitCodeCommands.A("bad host!", out error));
+        Assert.True(ExitCodeCommands.CanListen(ExitCodeCommands.ParseHost(" ", out error), port, out error));
+        Assert.Null(ExitCodeCommands.ParseHost("bad host!", out error));
     }
 
     [Fact]

@@ -14,7 +14,7 @@ namespace App.Licensing
 
         // A blank value means every interface, so that LAN clients reach the server; anything
         // else must be an IP address or a host name.
-        public static string A(string value, out string error)
+        public static string ParseHost(string value, out string error)
         {
             error = null;
             string host = value == null ? string.Empty : value.Trim();
@@ -25,7 +25,7 @@ namespace App.Licensing
         }
 
         // The port must be free on that host.
-        public static bool A(string host, int port, out string error)
+        public static bool CanListen(string host, int port, out string error)
         {
             error = null;
             TcpListener probe = null;

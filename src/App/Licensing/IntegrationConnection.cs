@@ -150,7 +150,7 @@ namespace App.Licensing
                 return false;
             }
             string environmentPath = Environment.GetEnvironmentVariable(StringTable.JW());
-            string defaultPath = ExitCodeCommands.A(environmentPath, out error);
+            string defaultPath = ExitCodeCommands.ParseHost(environmentPath, out error);
             if (string.IsNullOrWhiteSpace(defaultPath))
             {
                 return false;
@@ -161,7 +161,7 @@ namespace App.Licensing
                 error = Localizer.Translate(StringTable.JV(), StringTable.Jw());
                 return false;
             }
-            if (!ExitCodeCommands.A(defaultPath, port, out error))
+            if (!ExitCodeCommands.CanListen(defaultPath, port, out error))
             {
                 return false;
             }
