@@ -8,7 +8,7 @@ namespace App
     /// <summary>
     /// Shows the floating microphone beside the caret of the window being dictated into, or at
     /// the bottom of that window when the caret can't be found, and hides it while another window
-    /// is in front. Phases: Bg not running, BH listening, Bh stopped and waiting, BI status text.
+    /// is in front. Phases: NotRunning, Listening, Waiting (stopped), ShowingStatus.
     /// </summary>
     internal sealed class ForegroundMonitor : IDisposable
     {
@@ -21,12 +21,12 @@ namespace App
 
         public ForegroundMonitor()
         {
-            Phase = K.Bg;
+            Phase = MonitorPhase.NotRunning;
             timer.Interval = IntervalMilliseconds;
             timer.Tick += OnTick;
         }
 
-        public K Phase { get; private set; }
+        public MonitorPhase Phase { get; private set; }
 
         /// <summary>Starts listening over the window; a level source turns on the level meter.</summary>
         public void A(IntPtr window, Func<double> level)
@@ -43,13 +43,13 @@ namespace App
             target = window;
             levelSource = level;
             overlay.SetAnimating(level != null);
-            A(K.BH);
+            A(MonitorPhase.Listening);
             timer.Start();
         }
 
-        public void A(K phase)
+        public void A(MonitorPhase phase)
         {
-            if (Phase == K.Bg)
+            if (Phase == MonitorPhase.NotRunning)
             {
                 return;
             }
@@ -61,11 +61,11 @@ namespace App
         /// <summary>Shows a status text, such as the engine that is loading, next to the microphone.</summary>
         public void A(string status)
         {
-            if (Phase == K.Bg)
+            if (Phase == MonitorPhase.NotRunning)
             {
                 return;
             }
-            Phase = K.BI;
+            Phase = MonitorPhase.ShowingStatus;
             overlay.SetStatusText(status);
             Place();
         }
@@ -73,7 +73,7 @@ namespace App
         public void Stop()
         {
             timer.Stop();
-            Phase = K.Bg;
+            Phase = MonitorPhase.NotRunning;
             target = IntPtr.Zero;
             levelSource = null;
             if (overlay != null)
@@ -125,7 +125,7 @@ namespace App
 
         private VoiceIndicatorState CurrentState()
         {
-            return Phase == K.BH ? VoiceIndicatorState.Listening : Phase == K.BI ? VoiceIndicatorState.Loading : VoiceIndicatorState.Ready;
+            return Phase == MonitorPhase.Listening ? VoiceIndicatorState.Listening : Phase == MonitorPhase.ShowingStatus ? VoiceIndicatorState.Loading : VoiceIndicatorState.Ready;
         }
     }
 }
