@@ -29,7 +29,7 @@ namespace App
         public MonitorPhase Phase { get; private set; }
 
         /// <summary>Starts listening over the window; a level source turns on the level meter.</summary>
-        public void A(IntPtr window, Func<double> level)
+        public void Start(IntPtr window, Func<double> level)
         {
             Stop();
             if (window == IntPtr.Zero || !NativeMethods.IsWindow(window))
@@ -43,11 +43,11 @@ namespace App
             target = window;
             levelSource = level;
             overlay.SetAnimating(level != null);
-            A(MonitorPhase.Listening);
+            SetPhase(MonitorPhase.Listening);
             timer.Start();
         }
 
-        public void A(MonitorPhase phase)
+        public void SetPhase(MonitorPhase phase)
         {
             if (Phase == MonitorPhase.NotRunning)
             {
@@ -59,7 +59,7 @@ namespace App
         }
 
         /// <summary>Shows a status text, such as the engine that is loading, next to the microphone.</summary>
-        public void A(string status)
+        public void ShowStatus(string status)
         {
             if (Phase == MonitorPhase.NotRunning)
             {

@@ -193,18 +193,18 @@ namespace Dictation
                 levelSource = clock.Engine != null && clock.Engine.UsesDeferredDisplay ? new System.Func<double>(clock.GetMicrophoneLevel) : null;
                 // Recording counts as running only if the worker left phase NotRunning after the start
                 // call.
-                BackgroundWorker.A(ForegroundWindow, levelSource); IsSaving = BackgroundWorker.Phase != global::App.MonitorPhase.NotRunning;
+                BackgroundWorker.Start(ForegroundWindow, levelSource); IsSaving = BackgroundWorker.Phase != global::App.MonitorPhase.NotRunning;
                 if (IsSaving) LogMessage(Strings.StringTable.Ub() + ForegroundWindow.ToString(Strings.StringTable.GetString125()) + Strings.StringTable.@or() + engine.Id);
             }
             catch (Exception e) { IsSaving = false; LogMessage(Strings.StringTable.UC() + e.Message); }
         }
 
-        private void PauseRecording() { if (!IsSaving) return; try { BackgroundWorker.A(global::App.MonitorPhase.Waiting); LogMessage(Strings.StringTable.Uc()); } catch (Exception ex) { LogMessage(Strings.StringTable.UD() + ex.Message); StopRecording(Strings.StringTable.Ud()); } }
-        private void AppendRecordingData(string data) { if (!IsSaving) return; try { BackgroundWorker.A(data); LogMessage(Strings.StringTable.UE()); } catch (Exception e) { LogMessage(Strings.StringTable.Ue() + e.Message); StopRecording(Strings.StringTable.UF()); } }
+        private void PauseRecording() { if (!IsSaving) return; try { BackgroundWorker.SetPhase(global::App.MonitorPhase.Waiting); LogMessage(Strings.StringTable.Uc()); } catch (Exception ex) { LogMessage(Strings.StringTable.UD() + ex.Message); StopRecording(Strings.StringTable.Ud()); } }
+        private void AppendRecordingData(string data) { if (!IsSaving) return; try { BackgroundWorker.ShowStatus(data); LogMessage(Strings.StringTable.UE()); } catch (Exception e) { LogMessage(Strings.StringTable.Ue() + e.Message); StopRecording(Strings.StringTable.UF()); } }
         /// <summary>
         /// Resuming is valid only from phase ShowingStatus; other phases leave the worker unchanged.
         /// </summary>
-        private void ResumeRecording() { if (!IsSaving || BackgroundWorker.Phase != global::App.MonitorPhase.ShowingStatus) return; try { BackgroundWorker.A(global::App.MonitorPhase.Listening); LogMessage(Strings.StringTable.Uf()); } catch (Exception ex) { LogMessage(Strings.StringTable.UG() + ex.Message); StopRecording(Strings.StringTable.Ug()); } }
+        private void ResumeRecording() { if (!IsSaving || BackgroundWorker.Phase != global::App.MonitorPhase.ShowingStatus) return; try { BackgroundWorker.SetPhase(global::App.MonitorPhase.Listening); LogMessage(Strings.StringTable.Uf()); } catch (Exception ex) { LogMessage(Strings.StringTable.UG() + ex.Message); StopRecording(Strings.StringTable.Ug()); } }
         /// <summary>
         /// IsSaving is cleared before the worker stops, so a throwing stop still leaves the form
         /// not recording; the stop reason is logged only when a recording was actually running.
