@@ -37,21 +37,21 @@ namespace App
         }
 
         /// <summary>
-        /// pending is always set to u.CF; only local mode yields an engine.
+        /// pending is always set to OptionAuthorization.Pending; only local mode yields an engine.
         /// </summary>
-        public static EngineInfo ForMode(DraraNex.TranscriptionMode mode, out u pending)
+        public static EngineInfo ForMode(DraraNex.TranscriptionMode mode, out OptionAuthorization pending)
         {
-            pending = u.CF;
+            pending = OptionAuthorization.Pending;
             if (mode != DraraNex.TranscriptionMode.Local) return null;
             return whisperEngine;
         }
 
         /// <summary>
-        /// Only BackendKind.CJ maps to the engine; pending is always u.CF.
+        /// Only BackendKind.CJ maps to the engine; pending is always OptionAuthorization.Pending.
         /// </summary>
-        public static EngineInfo ForAvailability(BackendKind backend, out u pending)
+        public static EngineInfo ForAvailability(BackendKind backend, out OptionAuthorization pending)
         {
-            pending = u.CF;
+            pending = OptionAuthorization.Pending;
             if (backend != BackendKind.CJ) return null;
             return whisperEngine;
         }

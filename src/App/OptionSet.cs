@@ -18,14 +18,14 @@ namespace App
         }
 
         /// <summary>
-        /// Stored values are read only when pending is u.CF; otherwise, or when absent, the result
-        /// is whether pending equals u.Ce.
+        /// Stored values are read only when pending is Pending; otherwise, or when absent, the result
+        /// is whether pending equals Granted.
         /// </summary>
-        public bool GetOption(string identifier, u pending)
+        public bool GetOption(string identifier, OptionAuthorization pending)
         {
             bool authorized;
-            if (pending == u.CF && options.TryGetValue(identifier, out authorized)) return authorized;
-            return pending == u.Ce;
+            if (pending == OptionAuthorization.Pending && options.TryGetValue(identifier, out authorized)) return authorized;
+            return pending == OptionAuthorization.Granted;
         }
     }
 }

@@ -110,7 +110,7 @@ namespace Dictation
             // the profile summary is logged.
             if (EngineKind == global::App.BackendKind.Ci && Session == null) { LogMessage(Strings.StringTable.tu() + CurrentProfile.BuildSummary()); EngineKind = global::App.BackendKind.Cj; }
             PendingMessage = EngineKind == global::App.BackendKind.CJ ? detail : string.Empty;
-            global::App.u availability;
+            global::App.OptionAuthorization availability;
             // Dictation is held back only when an engine exists and either AppState.A fails or
             // grouping is on while the recorder is stopped.
             global::App.EngineInfo engine = global::App.EngineCatalog.ForAvailability(EngineKind, out availability); bool hasEngine = engine != null; string licenseError; IsAwaitingDictation = hasEngine && (!AppState.TryGetToken(out licenseError) || IsGrouped && !AudioRecorder.Running);
@@ -173,7 +173,7 @@ namespace Dictation
         private global::App.EngineInfo ResolveActiveProvider()
         {
             if (EngineKind == global::App.BackendKind.Ci) return global::App.EngineCatalog.FindByIdIgnoreCase(CurrentProfile == null ? string.Empty : CurrentProfile.Backend);
-            global::App.u availability; return global::App.EngineCatalog.ForAvailability(EngineKind, out availability);
+            global::App.OptionAuthorization availability; return global::App.EngineCatalog.ForAvailability(EngineKind, out availability);
         }
 
         internal static bool Negate(bool value) { return !value; }

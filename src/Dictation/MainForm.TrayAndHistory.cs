@@ -172,7 +172,7 @@ namespace Dictation
                 if (remoteSession != null) remoteSession.SetLanguage(AppSettings.LanguageCode);
                 return session;
             }
-            u availability;
+            OptionAuthorization availability;
             EngineInfo engine = EngineCatalog.ForAvailability(EngineKind, out availability);
             // Returns null when no engine matches the backend; callers must handle a null session.
             if (engine == null) return null;
