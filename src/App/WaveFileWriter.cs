@@ -22,9 +22,9 @@ namespace App {
 		/// </summary>
 		WaveFileWriter(string path, int sampleRate, bool retained){Path=path;Retained=retained;this.sampleRate=sampleRate;stream=new FileStream(path,FileMode.Create,FileAccess.ReadWrite,FileShare.Read);stream.Write(new byte[HeaderSize],0,HeaderSize);}
 		/// <summary>
-		/// Retention follows H.Enabled. Returns null when no file should be written.
+		/// Retention follows AudioArchive.Enabled. Returns null when no file should be written.
 		/// </summary>
-		public static WaveFileWriter Create(string name, int sampleRate) { return Create(name, sampleRate, H.Enabled); }
+		public static WaveFileWriter Create(string name, int sampleRate) { return Create(name, sampleRate, AudioArchive.Enabled); }
 		public static WaveFileWriter Create(string name, int sampleRate, bool retained) {
 			// An environment variable can force a debug file even when retention is off. Forced
 			// files go to the debug session directory, while retained ones go to the recording

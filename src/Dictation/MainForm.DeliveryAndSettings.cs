@@ -689,7 +689,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         string previousLanguage = Localizer.CurrentLanguage;
         Localizer.SetLanguage(settings.UiLanguage);
         AppSettings = settings.Clone();
-        global::App.H.Enabled = AppSettings.KeepAudioRecordings;
+        global::App.AudioArchive.Enabled = AppSettings.KeepAudioRecordings;
         KeyboardHotkey.UpdateSettings(AppSettings);
         RefreshMenuLabels();
         RefreshIfReady();

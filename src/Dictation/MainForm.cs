@@ -418,7 +418,7 @@ namespace Dictation
             AppSettings = AppSettings.AsToggleMode();
             SpeechSensitivity = SensitivityFile.Load(AppDataPaths.SpeechSensitivityFile);
             SetCloudMode(settingsExisted);
-            global::App.H.Enabled = AppSettings.KeepAudioRecordings;
+            global::App.AudioArchive.Enabled = AppSettings.KeepAudioRecordings;
             // The normalized settings are written back immediately. A failure to save is only
             // logged, and the app continues with the settings in memory.
             try
