@@ -61,21 +61,21 @@ public class KeyboardTests
     public void RecorderNeedsAModifierOrASecondTap()
     {
         ShortcutRecorder recorder = new ShortcutRecorder();
-        Assert.False(recorder.A(0xA2));
-        Assert.True(recorder.a(0xA2));
-        Assert.Null(recorder.b());
-        Assert.NotNull(recorder.A());
-        recorder.A(0xA2);
-        recorder.a(0xA2);
+        Assert.False(recorder.KeyDown(0xA2));
+        Assert.True(recorder.KeyUp(0xA2));
+        Assert.Null(recorder.GetShortcut());
+        Assert.NotNull(recorder.GetInvalidReason());
+        recorder.KeyDown(0xA2);
+        recorder.KeyUp(0xA2);
         Assert.True(recorder.IsComplete);
-        Assert.Equal("0:162,0:162", recorder.b().Serialize());
+        Assert.Equal("0:162,0:162", recorder.GetShortcut().Serialize());
 
-        recorder.a();
-        recorder.A(0xA2);
-        Assert.True(recorder.A(0x44));
+        recorder.Reset();
+        recorder.KeyDown(0xA2);
+        Assert.True(recorder.KeyDown(0x44));
         Assert.False(recorder.IsComplete);
-        Assert.Equal("1:68", recorder.b().Serialize());
-        Assert.False(recorder.a(0xA2));
+        Assert.Equal("1:68", recorder.GetShortcut().Serialize());
+        Assert.False(recorder.KeyUp(0xA2));
     }
 
     [Fact]

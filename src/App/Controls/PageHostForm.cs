@@ -351,7 +351,7 @@ namespace App.Controls
             capturing = true;
             pendingShortcut = null;
             lastControlKey = 0;
-            recorder.a();
+            recorder.Reset();
             AccessibleDescription = Localizer.Translate(StringTable.abl(), StringTable.abM());
             if (CaptureStarted != null)
             {
@@ -410,12 +410,12 @@ namespace App.Controls
 
         private void UpdatePending()
         {
-            KeySequence shortcut = recorder.b();
+            KeySequence shortcut = recorder.GetShortcut();
             // When there is no usable shortcut yet, the pending one is kept and only the
             // accessible description changes.
             if (shortcut == null)
             {
-                string invalid = recorder.A();
+                string invalid = recorder.GetInvalidReason();
                 if (!string.IsNullOrEmpty(invalid))
                 {
                     AccessibleDescription = invalid;
@@ -457,7 +457,7 @@ namespace App.Controls
 
             capturing = false;
             pendingShortcut = null;
-            recorder.a();
+            recorder.Reset();
             AccessibleDescription = valueText;
             if (cancel && CaptureCancelled != null)
             {
@@ -517,7 +517,7 @@ namespace App.Controls
             }
 
             int keyCode = MapKeyDown((int)eventArgs.KeyCode);
-            if (recorder.A(keyCode))
+            if (recorder.KeyDown(keyCode))
             {
                 UpdatePending();
             }
@@ -534,7 +534,7 @@ namespace App.Controls
             eventArgs.Handled = true;
             eventArgs.SuppressKeyPress = true;
             int keyCode = MapKeyUp((int)eventArgs.KeyCode);
-            if (recorder.a(keyCode))
+            if (recorder.KeyUp(keyCode))
             {
                 UpdatePending();
             }

@@ -19,7 +19,7 @@ namespace App.Controls
         /// <summary>True once every key pressed during the capture is released.</summary>
         public bool IsComplete { get { return held.Count == 0; } }
 
-        public void a()
+        public void Reset()
         {
             held.Clear();
             strokes.Clear();
@@ -27,7 +27,7 @@ namespace App.Controls
         }
 
         /// <summary>Key down; true when a stroke was added. Auto-repeat is ignored.</summary>
-        public bool A(int virtualKey)
+        public bool KeyDown(int virtualKey)
         {
             if (!held.Add(virtualKey))
             {
@@ -50,7 +50,7 @@ namespace App.Controls
         }
 
         /// <summary>Key up; true when it completed a modifier tap.</summary>
-        public bool a(int virtualKey)
+        public bool KeyUp(int virtualKey)
         {
             if (!held.Remove(virtualKey) || virtualKey != tappedModifier)
             {
@@ -62,7 +62,7 @@ namespace App.Controls
         }
 
         /// <summary>The recorded sequence when it can serve as a shortcut, else null.</summary>
-        public KeySequence b()
+        public KeySequence GetShortcut()
         {
             if (strokes.Count == 0)
             {
@@ -73,9 +73,9 @@ namespace App.Controls
         }
 
         /// <summary>Why the recorded strokes are no shortcut, or null.</summary>
-        public string A()
+        public string GetInvalidReason()
         {
-            return strokes.Count == 0 || b() != null ? null : Localizer.Translate("ShortcutNeedsModifier", "Hold Ctrl, Alt, Shift or Win with the key, or tap a modifier twice");
+            return strokes.Count == 0 || GetShortcut() != null ? null : Localizer.Translate("ShortcutNeedsModifier", "Hold Ctrl, Alt, Shift or Win with the key, or tap a modifier twice");
         }
 
         private void Add(KeyStroke stroke)
