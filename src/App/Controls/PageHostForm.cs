@@ -484,7 +484,7 @@ namespace App.Controls
         protected override void OnMouseClick(MouseEventArgs eventArgs)
         {
             // The X threshold of Width - 52 uses unscaled pixels, while the badge is drawn at
-            // Px(48, scale) from the right edge.
+            // ScaleValue(48, scale) from the right edge.
             if (capturing && pendingShortcut != null && eventArgs.Button == MouseButtons.Left && eventArgs.X >= Width - 52)
             {
                 ConfirmShortcut();
@@ -588,13 +588,13 @@ namespace App.Controls
             // The drawing scale follows the font size relative to the 9.2 pt default and never
             // goes below 0.75. For example, an 11.5 pt font gives 1.25, so 8 px becomes 10.
             float scale = Math.Max(0.75F, Font.Size / 9.2F);
-            int inset = Px(1F, scale);
+            int inset = ScaleValue(1F, scale);
             Rectangle rect = new Rectangle(
                 inset,
                 inset,
-                Math.Max(1, Width - Px(3F, scale)),
-                Math.Max(1, Height - Px(3F, scale)));
-            using (System.Drawing.Drawing2D.GraphicsPath path = UiTheme.CreateRoundedPath(rect, Px(8F, scale)))
+                Math.Max(1, Width - ScaleValue(3F, scale)),
+                Math.Max(1, Height - ScaleValue(3F, scale)));
+            using (System.Drawing.Drawing2D.GraphicsPath path = UiTheme.CreateRoundedPath(rect, ScaleValue(8F, scale)))
             using (SolidBrush fill = new SolidBrush(capturing ? UiTheme.ColorAccentTint : hovered ? UiTheme.ColorStone : UiTheme.ColorSand))
             using (Pen border = new Pen(capturing || Focused ? UiTheme.ColorAccent : UiTheme.ColorTaupe, 1F))
             {
@@ -603,21 +603,21 @@ namespace App.Controls
             }
 
             bool defaultCapture = capturing && pendingShortcut != null;
-            int badgeLeft = defaultCapture ? Px(48F, scale) : 0;
+            int badgeLeft = defaultCapture ? ScaleValue(48F, scale) : 0;
             Rectangle textRect = new Rectangle(
-                Px(14F, scale),
+                ScaleValue(14F, scale),
                 inset,
-                Math.Max(1, Width - Px(26F, scale) - badgeLeft),
-                Math.Max(1, Height - Px(2F, scale)));
+                Math.Max(1, Width - ScaleValue(26F, scale) - badgeLeft),
+                Math.Max(1, Height - ScaleValue(2F, scale)));
             string text = capturing ? (pendingShortcut == null ? Localizer.Translate(StringTable.abl(), StringTable.abM()) : pendingShortcut.Describe()) : valueText;
             TextRenderer.DrawText(eventArgs.Graphics, text, Font, textRect, capturing ? UiTheme.ColorAccentAlt : ForeColor,
                 TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
 
             if (defaultCapture)
             {
-                Rectangle badge = new Rectangle(Width - Px(48F, scale), Px(6F, scale), Px(40F, scale),
-                    Math.Max(1, Height - Px(12F, scale)));
-                using (System.Drawing.Drawing2D.GraphicsPath badgePath = UiTheme.CreateRoundedPath(badge, Math.Max(Px(5F, scale), Px(5F, scale))))
+                Rectangle badge = new Rectangle(Width - ScaleValue(48F, scale), ScaleValue(6F, scale), ScaleValue(40F, scale),
+                    Math.Max(1, Height - ScaleValue(12F, scale)));
+                using (System.Drawing.Drawing2D.GraphicsPath badgePath = UiTheme.CreateRoundedPath(badge, Math.Max(ScaleValue(5F, scale), ScaleValue(5F, scale))))
                 using (SolidBrush badgeFill = new SolidBrush(UiTheme.ColorAccent))
                 {
                     eventArgs.Graphics.FillPath(badgeFill, badgePath);
@@ -631,7 +631,7 @@ namespace App.Controls
         /// The result is rounded and clamped to at least 1 px, so small scales never produce
         /// zero-size rectangles.
         /// </summary>
-        private static int Px(float value, float scale)
+        private static int ScaleValue(float value, float scale)
         {
             return Math.Max(1, (int)Math.Round(value * scale));
         }
