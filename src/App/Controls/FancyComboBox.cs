@@ -44,21 +44,21 @@ namespace App.Controls {
             SelectedIndex=index;
             SelectionChangeCommitted?.Invoke(this,EventArgs.Empty);
         }
-        protected override void OnClick(EventArgs f) { base.OnClick(f); this.ToggleDropDown(); }
+        protected override void OnClick(EventArgs eventArgs) { base.OnClick(eventArgs); this.ToggleDropDown(); }
         /// <summary>
         /// Up and Down must be declared input keys, or the form would use them for focus navigation
         /// and OnKeyDown would never see them.
         /// </summary>
-        protected override bool IsInputKey(Keys gb) { switch(gb&Keys.KeyCode) { case Keys.Up:case Keys.Down:return true; } return base.IsInputKey(gb); }
-        protected override void OnKeyDown(KeyEventArgs f) {
+        protected override bool IsInputKey(Keys keyData) { switch(keyData&Keys.KeyCode) { case Keys.Up:case Keys.Down:return true; } return base.IsInputKey(keyData); }
+        protected override void OnKeyDown(KeyEventArgs eventArgs) {
             // Alt+Down is tested before the plain Down branch so that it toggles the list instead
             // of stepping the selection.
-            if(f.KeyCode==Keys.Space||f.KeyCode==Keys.Return||f.KeyCode==Keys.F4||(f.Alt&&f.KeyCode==Keys.Down)) { this.ToggleDropDown(); f.Handled=true; }
-            else if(f.KeyCode==Keys.Down&&this.selectedIndex<this.items.Count-1) { this.CommitSelection(this.selectedIndex+1); f.Handled=true; }
-            else if(f.KeyCode==Keys.Up&&this.selectedIndex>0) { this.CommitSelection(this.selectedIndex-1); f.Handled=true; }
-            base.OnKeyDown(f);
+            if(eventArgs.KeyCode==Keys.Space||eventArgs.KeyCode==Keys.Return||eventArgs.KeyCode==Keys.F4||(eventArgs.Alt&&eventArgs.KeyCode==Keys.Down)) { this.ToggleDropDown(); eventArgs.Handled=true; }
+            else if(eventArgs.KeyCode==Keys.Down&&this.selectedIndex<this.items.Count-1) { this.CommitSelection(this.selectedIndex+1); eventArgs.Handled=true; }
+            else if(eventArgs.KeyCode==Keys.Up&&this.selectedIndex>0) { this.CommitSelection(this.selectedIndex-1); eventArgs.Handled=true; }
+            base.OnKeyDown(eventArgs);
         }
-        protected override void OnPaintBackground(PaintEventArgs f) { f.Graphics.Clear(UiTheme.ResolveSurfaceColor(this)); }
+        protected override void OnPaintBackground(PaintEventArgs eventArgs) { eventArgs.Graphics.Clear(UiTheme.ResolveSurfaceColor(this)); }
         protected override void OnPaint(PaintEventArgs e) {
             base.OnPaint(e);
             UiTheme.ApplyHighQualityRendering(e.Graphics);
@@ -105,8 +105,8 @@ namespace App.Controls {
         /// negative.
         /// </summary>
         private static int ScaleValue(float value,float scale) { return Math.Max(1,(int)Math.Round(value*scale)); }
-        protected override void OnGotFocus(EventArgs f) { base.OnGotFocus(f); Invalidate(); }
-        protected override void OnLostFocus(EventArgs f) { base.OnLostFocus(f); Invalidate(); }
+        protected override void OnGotFocus(EventArgs eventArgs) { base.OnGotFocus(eventArgs); Invalidate(); }
+        protected override void OnLostFocus(EventArgs eventArgs) { base.OnLostFocus(eventArgs); Invalidate(); }
         private void ToggleDropDown() {
             if(!Enabled) return;
             if(this.dropDown!=null) { this.dropDown.Close(); return; }
@@ -176,16 +176,16 @@ namespace App.Controls {
         /// with no bottom edge, so the box merges into the popup below. The corner size s is
         /// clamped to the rectangle's smaller side and to at least 2.
         /// </summary>
-        private static System.Drawing.Drawing2D.GraphicsPath CreateFramePath(Rectangle e,int radius,bool open) {
-            if(!open) return UiTheme.CreateRoundedPath(e,radius);
-            var s=Math.Max(2,Math.Min(radius*2,Math.Min(e.Width,e.Height)));
+        private static System.Drawing.Drawing2D.GraphicsPath CreateFramePath(Rectangle bounds,int radius,bool open) {
+            if(!open) return UiTheme.CreateRoundedPath(bounds,radius);
+            var s=Math.Max(2,Math.Min(radius*2,Math.Min(bounds.Width,bounds.Height)));
             var p=new System.Drawing.Drawing2D.GraphicsPath();
             p.StartFigure();
-            p.AddLine(e.Left,e.Bottom,e.Left,e.Top+s/2);
-            p.AddArc(e.Left,e.Top,s,s,180f,90f);
-            p.AddLine(e.Left+s/2,e.Top,e.Right-s/2,e.Top);
-            p.AddArc(e.Right-s,e.Top,s,s,270f,90f);
-            p.AddLine(e.Right,e.Top+s/2,e.Right,e.Bottom);
+            p.AddLine(bounds.Left,bounds.Bottom,bounds.Left,bounds.Top+s/2);
+            p.AddArc(bounds.Left,bounds.Top,s,s,180f,90f);
+            p.AddLine(bounds.Left+s/2,bounds.Top,bounds.Right-s/2,bounds.Top);
+            p.AddArc(bounds.Right-s,bounds.Top,s,s,270f,90f);
+            p.AddLine(bounds.Right,bounds.Top+s/2,bounds.Right,bounds.Bottom);
             return p;
         }
         private const int ReopenDelayMs = 250;
