@@ -210,8 +210,8 @@ namespace App.Controls {
             DropShadowEnabled=true;
             this.Renderer=new DropDownRenderer();
         }
-        protected override void OnSizeChanged(EventArgs f) {
-            base.OnSizeChanged(f);
+        protected override void OnSizeChanged(EventArgs eventArgs) {
+            base.OnSizeChanged(eventArgs);
             // The previous Region is disposed only after the new one is assigned, because the
             // control still references it until then.
             var r=Region;
@@ -222,16 +222,16 @@ namespace App.Controls {
         /// Square top corners sit flush under the combo box, and only the bottom corners are
         /// rounded. This is the reverse of the open frame path.
         /// </summary>
-        internal static System.Drawing.Drawing2D.GraphicsPath CreateRoundedPath(Rectangle e,int radius) {
-            var s=Math.Max(2,Math.Min(radius*2,Math.Min(e.Width,e.Height)));
+        internal static System.Drawing.Drawing2D.GraphicsPath CreateRoundedPath(Rectangle bounds,int radius) {
+            var s=Math.Max(2,Math.Min(radius*2,Math.Min(bounds.Width,bounds.Height)));
             var p=new System.Drawing.Drawing2D.GraphicsPath();
             p.StartFigure();
-            p.AddLine(e.Left,e.Top,e.Right,e.Top);
-            p.AddLine(e.Right,e.Top,e.Right,e.Bottom-s/2);
-            p.AddArc(e.Right-s,e.Bottom-s,s,s,0f,90f);
-            p.AddLine(e.Right-s/2,e.Bottom,e.Left+s/2,e.Bottom);
-            p.AddArc(e.Left,e.Bottom-s,s,s,90f,90f);
-            p.AddLine(e.Left,e.Bottom-s/2,e.Left,e.Top);
+            p.AddLine(bounds.Left,bounds.Top,bounds.Right,bounds.Top);
+            p.AddLine(bounds.Right,bounds.Top,bounds.Right,bounds.Bottom-s/2);
+            p.AddArc(bounds.Right-s,bounds.Bottom-s,s,s,0f,90f);
+            p.AddLine(bounds.Right-s/2,bounds.Bottom,bounds.Left+s/2,bounds.Bottom);
+            p.AddArc(bounds.Left,bounds.Bottom-s,s,s,90f,90f);
+            p.AddLine(bounds.Left,bounds.Bottom-s/2,bounds.Left,bounds.Top);
             p.CloseFigure();
             return p;
         }
