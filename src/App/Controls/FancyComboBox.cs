@@ -237,11 +237,11 @@ namespace App.Controls {
         }
     }
     internal sealed class DropDownRenderer:ToolStripRenderer {
-        protected override void OnRenderToolStripBackground(ToolStripRenderEventArgs f) { f.Graphics.Clear(UiTheme.ColorPaper); }
-        protected override void OnRenderToolStripBorder(ToolStripRenderEventArgs f) {
-            UiTheme.ApplyHighQualityRendering(f.Graphics);
-            var r=new Rectangle(1,1,Math.Max(1,f.ToolStrip.Width-3),Math.Max(1,f.ToolStrip.Height-3));
-            using(var p=ItemDropDown.CreateRoundedPath(r,Math.Max(5,5))) using(var pen=new Pen(UiTheme.ColorAccent,1f)) f.Graphics.DrawPath(pen,p);
+        protected override void OnRenderToolStripBackground(ToolStripRenderEventArgs eventArgs) { eventArgs.Graphics.Clear(UiTheme.ColorPaper); }
+        protected override void OnRenderToolStripBorder(ToolStripRenderEventArgs eventArgs) {
+            UiTheme.ApplyHighQualityRendering(eventArgs.Graphics);
+            var r=new Rectangle(1,1,Math.Max(1,eventArgs.ToolStrip.Width-3),Math.Max(1,eventArgs.ToolStrip.Height-3));
+            using(var p=ItemDropDown.CreateRoundedPath(r,Math.Max(5,5))) using(var pen=new Pen(UiTheme.ColorAccent,1f)) eventArgs.Graphics.DrawPath(pen,p);
         }
     }
     internal sealed class OwnerDrawListBox:ListBox {
