@@ -260,8 +260,8 @@ namespace App.Controls {
             SelectionMode=SelectionMode.One;
             TabStop=true;
         }
-        protected override void OnSizeChanged(EventArgs f) {
-            base.OnSizeChanged(f);
+        protected override void OnSizeChanged(EventArgs eventArgs) {
+            base.OnSizeChanged(eventArgs);
             // Skips building a region for degenerate sizes, where the rounded path would not be
             // meaningful.
             if(Width<=1||Height<=1) return;
@@ -269,43 +269,43 @@ namespace App.Controls {
             using(var p=ItemDropDown.CreateRoundedPath(new Rectangle(0,0,Width,Height),Math.Max(4,4))) Region=new Region(p);
             (r)?.Dispose();
         }
-        protected override void OnMouseMove(MouseEventArgs f) {
-            var i=IndexFromPoint(f.Location);
+        protected override void OnMouseMove(MouseEventArgs eventArgs) {
+            var i=IndexFromPoint(eventArgs.Location);
             // Hovering moves the selection, so Return or a click commits the row under the
             // pointer.
             if(i>=0&&i!=SelectedIndex) SelectedIndex=i;
-            base.OnMouseMove(f);
+            base.OnMouseMove(eventArgs);
         }
-        protected override void OnDrawItem(DrawItemEventArgs f) {
+        protected override void OnDrawItem(DrawItemEventArgs eventArgs) {
             // Guards against the -1 index that ListBox passes when it draws an empty list.
-            if(f.Index<0||f.Index>=Items.Count) return;
-            UiTheme.ApplyHighQualityRendering(f.Graphics);
-            var selected=(f.State&DrawItemState.Selected)!=0;
-            var current=f.Index==this.currentIndex;
-            using(var background=new SolidBrush(UiTheme.ColorPaper)) f.Graphics.FillRectangle(background,f.Bounds);
+            if(eventArgs.Index<0||eventArgs.Index>=Items.Count) return;
+            UiTheme.ApplyHighQualityRendering(eventArgs.Graphics);
+            var selected=(eventArgs.State&DrawItemState.Selected)!=0;
+            var current=eventArgs.Index==this.currentIndex;
+            using(var background=new SolidBrush(UiTheme.ColorPaper)) eventArgs.Graphics.FillRectangle(background,eventArgs.Bounds);
             if(selected||current) {
-                var r=new Rectangle(f.Bounds.Left+4,f.Bounds.Top+2,Math.Max(1,f.Bounds.Width-8),Math.Max(1,f.Bounds.Height-4));
+                var r=new Rectangle(eventArgs.Bounds.Left+4,eventArgs.Bounds.Top+2,Math.Max(1,eventArgs.Bounds.Width-8),Math.Max(1,eventArgs.Bounds.Height-4));
                 using(var highlight=new SolidBrush(current? UiTheme.ColorAccentTint:UiTheme.ColorStone))
-                using(var p=UiTheme.CreateRoundedPath(r,6)) f.Graphics.FillPath(highlight,p);
+                using(var p=UiTheme.CreateRoundedPath(r,6)) eventArgs.Graphics.FillPath(highlight,p);
             }
-            var o=Items[f.Index];
-            var textLeft=f.Bounds.Left+14;
+            var o=Items[eventArgs.Index];
+            var textLeft=eventArgs.Bounds.Left+14;
             if(o is LanguageOption option) {
                 // Fixed 24x16 flag and offsets are not scaled here, unlike in
                 // FancyComboBox.OnPaint.
-                FlagImages.DrawFlag(f.Graphics,new Rectangle(f.Bounds.Left+12,f.Bounds.Top+Math.Max(2,(f.Bounds.Height-16)/2),24,16),option.Code);
-                textLeft=f.Bounds.Left+43;
+                FlagImages.DrawFlag(eventArgs.Graphics,new Rectangle(eventArgs.Bounds.Left+12,eventArgs.Bounds.Top+Math.Max(2,(eventArgs.Bounds.Height-16)/2),24,16),option.Code);
+                textLeft=eventArgs.Bounds.Left+43;
             }
             // Reserves 30 px on the right for the check mark drawn at Right-20.
-            var textBounds=new Rectangle(textLeft,f.Bounds.Top,Math.Max(1,f.Bounds.Right-textLeft-30),f.Bounds.Height);
-            TextRenderer.DrawText(f.Graphics,o==null? string.Empty:o.ToString(),Font,textBounds,current? UiTheme.ColorAccentAlt:UiTheme.ColorInk,TextFormatFlags.EndEllipsis|TextFormatFlags.NoPrefix|TextFormatFlags.SingleLine|TextFormatFlags.VerticalCenter);
-            if(current) DrawCheckMark(f.Graphics,new Point(f.Bounds.Right-20,f.Bounds.Top+f.Bounds.Height/2));
+            var textBounds=new Rectangle(textLeft,eventArgs.Bounds.Top,Math.Max(1,eventArgs.Bounds.Right-textLeft-30),eventArgs.Bounds.Height);
+            TextRenderer.DrawText(eventArgs.Graphics,o==null? string.Empty:o.ToString(),Font,textBounds,current? UiTheme.ColorAccentAlt:UiTheme.ColorInk,TextFormatFlags.EndEllipsis|TextFormatFlags.NoPrefix|TextFormatFlags.SingleLine|TextFormatFlags.VerticalCenter);
+            if(current) DrawCheckMark(eventArgs.Graphics,new Point(eventArgs.Bounds.Right-20,eventArgs.Bounds.Top+eventArgs.Bounds.Height/2));
         }
-        private static void DrawCheckMark(Graphics e,Point p) {
+        private static void DrawCheckMark(Graphics graphics,Point p) {
             using(var pen=new Pen(UiTheme.ColorAccentAlt,2f)) {
                 pen.StartCap=pen.EndCap=System.Drawing.Drawing2D.LineCap.Round;
                 pen.LineJoin=System.Drawing.Drawing2D.LineJoin.Round;
-                e.DrawLines(pen,new Point[] { new Point(p.X-5,p.Y), new Point(p.X-1,p.Y+4), new Point(p.X+6,p.Y-4) });
+                graphics.DrawLines(pen,new Point[] { new Point(p.X-5,p.Y), new Point(p.X-1,p.Y+4), new Point(p.X+6,p.Y-4) });
             }
         }
     }
