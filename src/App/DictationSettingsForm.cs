@@ -243,7 +243,7 @@ namespace App
         private void OnCaptureStarted(object sender, EventArgs e) { captureStateChanged(true); }
         private void OnCaptureCancelled(object sender, EventArgs e) { captureStateChanged(false); }
         /// <summary>
-        /// Stores the confirmed sequence through A() rather than keeping the sender's instance.
+        /// Stores the confirmed sequence through Clone() rather than keeping the sender's instance.
         /// </summary>
         private void OnShortcutConfirmed(global::App.Licensing.KeySequence shortcut) { currentShortcut = shortcut.Clone(); UpdateShortcutText(); captureStateChanged(false); }
         /// <summary>

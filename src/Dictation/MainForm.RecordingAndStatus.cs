@@ -111,7 +111,7 @@ namespace Dictation
             if (EngineKind == global::App.BackendKind.Ci && Session == null) { LogMessage(Strings.StringTable.tu() + CurrentProfile.BuildSummary()); EngineKind = global::App.BackendKind.Cj; }
             PendingMessage = EngineKind == global::App.BackendKind.CJ ? detail : string.Empty;
             global::App.OptionAuthorization availability;
-            // Dictation is held back only when an engine exists and either AppState.A fails or
+            // Dictation is held back only when an engine exists and either AppState.TryGetToken fails or
             // grouping is on while the recorder is stopped.
             global::App.EngineInfo engine = global::App.EngineCatalog.ForAvailability(EngineKind, out availability); bool hasEngine = engine != null; string licenseError; IsAwaitingDictation = hasEngine && (!AppState.TryGetToken(out licenseError) || IsGrouped && !AudioRecorder.Running);
             if (IsAwaitingDictation) { if (AudioEngine != null) { AudioEngine.Dispose(); AudioEngine = null; } SetRecordingState(false); var snapshot = AppState.Snapshot; ShowStatusMessage(string.IsNullOrWhiteSpace(snapshot.Detail) ? global::Whisper.Localizer.Translate(Strings.StringTable.mB(), Strings.StringTable.mb()) : snapshot.Detail); LogMessage(Strings.StringTable.tV()); return; }
@@ -150,7 +150,7 @@ namespace Dictation
         private void OnEngineFailure(global::Dictation2.DictationSession2 engine, string message)
         {
             if (!object.ReferenceEquals(AudioEngine, engine)) return; LogMessage(Strings.StringTable.tZ() + (message ?? string.Empty).Replace(Strings.StringTable.GetString55(), Strings.StringTable.FJ()) + Strings.StringTable.GetString55());
-            // When AppState.A reports false the engine selection is redone through
+            // When AppState.TryGetToken reports false the engine selection is redone through
             // StartTranscription instead of showing the failure dialog.
             if (IsRecording2 || isCancelling || IsConnected) return; string licenseError; if (!AppState.TryGetToken(out licenseError)) { StartTranscription(); return; } ShowStatusMessage(message); SetRecordingState(false);
             DraraNex.ThemedWindowChrome.ShowMessage(this, global::Whisper.Localizer.Translate(Strings.StringTable.kM(), Strings.StringTable.km()), string.IsNullOrWhiteSpace(message) ? string.Format(global::Whisper.Localizer.Translate(Strings.StringTable.tz(), Strings.StringTable.UA()), global::Whisper.Localizer.Translate(Strings.StringTable.GX(), Strings.StringTable.Ua())) : message);
