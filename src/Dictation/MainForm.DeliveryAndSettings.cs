@@ -923,9 +923,9 @@ internal sealed partial class MainForm : Form, IMessageFilter
         // While connected, the config is only stored for later, and no new session is created.
         if (IsConnected)
         {
-            PreviousProfile = config;
-            IsSubmitted = true;
-            IsTopmostActive = true;
+            PendingConfig = config;
+            IsConfigChangePending = true;
+            IsStartPending = true;
             LogMessage(StringTable.tm());
             return;
         }

@@ -93,8 +93,8 @@ namespace Dictation
         {
             if (IsLicenseBlocked) return;
             // While connected or showing a status, no new engine is set up; the request is only
-            // recorded, and a forced probe is remembered through IsWaiting.
-            if (IsConnected || IsStatusVisible) { IsTopmostActive = true; IsWaiting |= forceProbe; LogMessage(Strings.StringTable.tU()); return; }
+            // recorded, and a forced probe is remembered through IsForcedProbePending.
+            if (IsConnected || IsStatusVisible) { IsStartPending = true; IsForcedProbePending |= forceProbe; LogMessage(Strings.StringTable.tU()); return; }
             if (DisplaySettings != global::App.DictationMode.RemoteServer && CurrentProfile != null) { global::App.Controls.ServerSettings licensed = global::App.Controls.ServerSettings.CreateLicensed(); if (licensed != null && !string.Equals(CurrentProfile.Url, licensed.Url, StringComparison.Ordinal)) { ApplyConfig(licensed); } }
             if (Session is global::Dictation2.DictationSession session) session.SetLanguage(AppSettings.LanguageCode);
             // The mode is fixed to Cloud here, so wantsLocal is false and the acceleration probe

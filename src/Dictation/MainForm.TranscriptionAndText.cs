@@ -442,16 +442,16 @@ namespace Dictation
 			if (IsConnected || IsScrolling || IsRecording2 || isCancelling)
 				return;
 
-			bool startPending = IsTopmostActive;
-			bool waiting = IsWaiting;
-			bool resetPending = IsFocused;
-			bool configPending = IsSubmitted;
-			ServerSettings pendingConfig = PreviousProfile;
-			IsTopmostActive = false;
-			IsWaiting = false;
-			IsFocused = false;
-			IsSubmitted = false;
-			PreviousProfile = null;
+			bool startPending = IsStartPending;
+			bool waiting = IsForcedProbePending;
+			bool resetPending = IsResetPending;
+			bool configPending = IsConfigChangePending;
+			ServerSettings pendingConfig = PendingConfig;
+			IsStartPending = false;
+			IsForcedProbePending = false;
+			IsResetPending = false;
+			IsConfigChangePending = false;
+			PendingConfig = null;
 
 			// A pending configuration change also forces a restart so the new settings take
 			// effect.

@@ -168,12 +168,12 @@ namespace Dictation
         private IRecordingSession CurrentSession;
         private CancellationTokenSource PlaybackCancellation;
         private long StartTicks;
-        private bool IsFocused;
-        private bool IsTopmostActive;
+        private bool IsResetPending;
+        private bool IsStartPending;
         private bool IsAwaitingDictation;
-        private bool IsWaiting;
-        private bool IsSubmitted;
-        private ServerSettings PreviousProfile;
+        private bool IsForcedProbePending;
+        private bool IsConfigChangePending;
+        private ServerSettings PendingConfig;
         private bool IsOverlayHidden;
         private Size ClientSizeCache = CompactWindowSize;
         private bool IsDarkTheme;
