@@ -986,15 +986,15 @@ internal sealed partial class MainForm : Form, IMessageFilter
         {
             // The flag is held true during the assignment and restored afterwards, even on an
             // exception.
-            bool wasUpdating = IsDarkTheme;
-            IsDarkTheme = true;
+            bool wasUpdating = IsFillingControls;
+            IsFillingControls = true;
             try
             {
                 RecognitionOptions.Value = seconds;
             }
             finally
             {
-                IsDarkTheme = wasUpdating;
+                IsFillingControls = wasUpdating;
             }
         }
         // A timeout of 0 is shown with the disabled text.

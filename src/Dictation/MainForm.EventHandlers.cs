@@ -946,7 +946,7 @@ namespace Dictation
         private void SelectLanguageFromMenu()
         {
             LanguageOption option = this.ThemeManager.SelectedItem as LanguageOption;
-            if (this.IsDarkTheme || option == null || option.Code == this.CurrentSettings.LanguageCode)
+            if (this.IsFillingControls || option == null || option.Code == this.CurrentSettings.LanguageCode)
             {
                 return;
             }
@@ -957,7 +957,7 @@ namespace Dictation
 
         /// <summary>
         /// Fills the language box with the enabled languages and selects the given one. The caller
-        /// holds IsDarkTheme, so the selection is not taken for a user choice.
+        /// holds IsFillingControls, so the selection is not taken for a user choice.
         /// </summary>
         private void RefreshLanguageList(string code)
         {
@@ -982,7 +982,7 @@ namespace Dictation
         /// </summary>
         private void ApplySilenceTimeout()
         {
-            if (this.IsDarkTheme)
+            if (this.IsFillingControls)
             {
                 return;
             }
@@ -992,7 +992,7 @@ namespace Dictation
 
         private void TogglePremiumCorrection()
         {
-            if (this.IsDarkTheme)
+            if (this.IsFillingControls)
             {
                 return;
             }
@@ -1005,7 +1005,7 @@ namespace Dictation
         /// </summary>
         private void OnModeChanged()
         {
-            if (this.IsDarkTheme)
+            if (this.IsFillingControls)
             {
                 return;
             }
@@ -1027,7 +1027,7 @@ namespace Dictation
 
         private void ApplyTimeoutSpinnerValue()
         {
-            if (this.IsHighContrast)
+            if (this.IsUpdatingServerControls)
             {
                 return;
             }
@@ -1132,7 +1132,7 @@ namespace Dictation
 
         private void ApplySensitivitySelection()
         {
-            if (!this.IsDarkTheme)
+            if (!this.IsFillingControls)
             {
                 this.ApplySensitivity((TranscriptSource)this.StopButtonStyle.SelectedIndex);
             }
@@ -1155,15 +1155,15 @@ namespace Dictation
 
         private void RefreshSensitivitySelector()
         {
-            bool wasFilling = this.IsDarkTheme;
-            this.IsDarkTheme = true;
+            bool wasFilling = this.IsFillingControls;
+            this.IsFillingControls = true;
             try
             {
                 this.StopButtonStyle.SelectedIndex = ModeIndexer.ToIndex(this.SpeechSensitivity);
             }
             finally
             {
-                this.IsDarkTheme = wasFilling;
+                this.IsFillingControls = wasFilling;
             }
         }
 
@@ -1602,17 +1602,17 @@ namespace Dictation
                             this.Runner.cancellation = new CancellationTokenSource();
                             this.Owner.TranscriptionCancellation = this.Runner.cancellation;
                             this.Runner.token = this.Runner.cancellation.Token;
-                            // IsHighContrast is held true only while SecondSelected is set and is
+                            // IsUpdatingServerControls is held true only while SecondSelected is set and is
                             // reset in the finally block, so an exception from the setter cannot
                             // leave the flag raised.
-                            this.Owner.IsHighContrast = true;
+                            this.Owner.IsUpdatingServerControls = true;
                             try
                             {
                                 this.Owner.ExportButtonStyle.SecondSelected = true;
                             }
                             finally
                             {
-                                this.Owner.IsHighContrast = false;
+                                this.Owner.IsUpdatingServerControls = false;
                             }
 
                             // The previous session is detached from the form before it is

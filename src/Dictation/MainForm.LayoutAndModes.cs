@@ -519,7 +519,7 @@ namespace Dictation
         {
             // The flag stays raised while the controls are filled from settings, and it is cleared
             // in finally so an exception cannot leave it set.
-            IsDarkTheme = true;
+            IsFillingControls = true;
             try
             {
                 // When the display is in remote mode, the selector shows the local segment.
@@ -533,7 +533,7 @@ namespace Dictation
             }
             finally
             {
-                IsDarkTheme = false;
+                IsFillingControls = false;
             }
         }
 
@@ -619,7 +619,7 @@ namespace Dictation
         {
             // This guard is raised whenever code sets the toggle itself, so those programmatic
             // changes do not come back in here as user choices.
-            if (IsHighContrast)
+            if (IsUpdatingServerControls)
             {
                 return;
             }
@@ -645,14 +645,14 @@ namespace Dictation
             // told why.
             if (IsRecording2 || isCancelling || IsConnected || IsStatusVisible)
             {
-                IsHighContrast = true;
+                IsUpdatingServerControls = true;
                 try
                 {
                     ExportButtonStyle.SecondSelected = IsGrouped;
                 }
                 finally
                 {
-                    IsHighContrast = false;
+                    IsUpdatingServerControls = false;
                 }
                 ShowStatusMessage(Localizer.Translate(StringTable.GetString1753(), StringTable.GetString1754()), null);
                 return;
@@ -745,7 +745,7 @@ namespace Dictation
             // The running transcription is cancelled before the UI is changed. The token is read
             // once into a local, so a null check and the cancel act on the same object.
             cancellation?.Cancel();
-            IsHighContrast = true;
+            IsUpdatingServerControls = true;
             try
             {
                 if (resetMode)
@@ -762,7 +762,7 @@ namespace Dictation
             }
             finally
             {
-                IsHighContrast = false;
+                IsUpdatingServerControls = false;
             }
 
             ShowStatusMessage(resetMode ? Localizer.Translate(StringTable.GetString1761(), StringTable.GetString1762()) : Localizer.Translate(StringTable.GetString1759(), StringTable.GetString1760()), null);
@@ -798,7 +798,7 @@ namespace Dictation
         private void SetTranscriptionMode(DictationMode mode, bool persist)
         {
             DisplaySettings = mode;
-            IsHighContrast = true;
+            IsUpdatingServerControls = true;
             try
             {
                 // When persist is false, the saved flag is left alone, so the toggle shows the
@@ -819,7 +819,7 @@ namespace Dictation
             }
             finally
             {
-                IsHighContrast = false;
+                IsUpdatingServerControls = false;
             }
 
             RefreshControls();

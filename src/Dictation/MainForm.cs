@@ -176,8 +176,8 @@ namespace Dictation
         private ServerSettings PendingConfig;
         private bool IsOverlayHidden;
         private Size ClientSizeCache = CompactWindowSize;
-        private bool IsDarkTheme;
-        private bool IsHighContrast;
+        private bool IsFillingControls;
+        private bool IsUpdatingServerControls;
         private bool IsHistoryVisible;
         private bool IsLicenseBlocked;
         private bool IsFiltered;
