@@ -960,29 +960,29 @@ internal sealed partial class MainForm : Form, IMessageFilter
 
     private void RefreshLevelMeter()
     {
-        if (LayoutManager == null || AppSettings == null)
+        if (ShortcutField == null || AppSettings == null)
         {
             return;
         }
         string shortcut = AppSettings.DescribeShortcut();
-        LayoutManager.ValueText = shortcut;
-        toolTip.SetToolTip(LayoutManager, shortcut + Environment.NewLine + Localizer.Translate(StringTable.Gq(), StringTable.GR()));
+        ShortcutField.ValueText = shortcut;
+        toolTip.SetToolTip(ShortcutField, shortcut + Environment.NewLine + Localizer.Translate(StringTable.Gq(), StringTable.GR()));
     }
 
     private void RefreshSilenceControl()
     {
-        if (RecognitionOptions == null || AppSettings == null)
+        if (SilenceTimeoutSpinner == null || AppSettings == null)
         {
             return;
         }
         DetailLabel.Text = Localizer.Translate(StringTable.Qg(), StringTable.QH());
-        RecognitionOptions.AccessibleName = Localizer.Translate(StringTable.QJ(), StringTable.Qj());
-        RecognitionOptions.ZeroText = Localizer.Translate(StringTable.QK(), StringTable.Qk());
+        SilenceTimeoutSpinner.AccessibleName = Localizer.Translate(StringTable.QJ(), StringTable.Qj());
+        SilenceTimeoutSpinner.ZeroText = Localizer.Translate(StringTable.QK(), StringTable.Qk());
         AppSettings settings = pendingSettings ?? AppSettings;
         int timeout = settings.SilenceTimeoutMilliseconds;
         // The timeout is shown in seconds, for example 1500 ms becomes 1.5.
         decimal seconds = timeout / 1000m;
-        if (RecognitionOptions.Value != seconds)
+        if (SilenceTimeoutSpinner.Value != seconds)
         {
             // The flag is held true during the assignment and restored afterwards, even on an
             // exception.
@@ -990,7 +990,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
             IsFillingControls = true;
             try
             {
-                RecognitionOptions.Value = seconds;
+                SilenceTimeoutSpinner.Value = seconds;
             }
             finally
             {
@@ -1001,13 +1001,13 @@ internal sealed partial class MainForm : Form, IMessageFilter
         if (timeout == 0)
         {
             string disabledText = Localizer.Translate(StringTable.QK(), StringTable.Qk());
-            RecognitionOptions.AccessibleDescription = disabledText;
-            toolTip.SetToolTip(RecognitionOptions, Localizer.Translate(StringTable.tp(), StringTable.tQ()) + Environment.NewLine + Localizer.Translate(StringTable.tq(), StringTable.tR()));
+            SilenceTimeoutSpinner.AccessibleDescription = disabledText;
+            toolTip.SetToolTip(SilenceTimeoutSpinner, Localizer.Translate(StringTable.tp(), StringTable.tQ()) + Environment.NewLine + Localizer.Translate(StringTable.tq(), StringTable.tR()));
             return;
         }
         string formatted = FormatSilenceTimeout(timeout);
-        RecognitionOptions.AccessibleDescription = formatted;
-        toolTip.SetToolTip(RecognitionOptions, string.Format(Localizer.Translate(StringTable.tr(), StringTable.tS()), formatted) + Environment.NewLine + Localizer.Translate(StringTable.tq(), StringTable.tR()));
+        SilenceTimeoutSpinner.AccessibleDescription = formatted;
+        toolTip.SetToolTip(SilenceTimeoutSpinner, string.Format(Localizer.Translate(StringTable.tr(), StringTable.tS()), formatted) + Environment.NewLine + Localizer.Translate(StringTable.tq(), StringTable.tR()));
     }
 
     internal static string FormatSilenceTimeout(int milliseconds)

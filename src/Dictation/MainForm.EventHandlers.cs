@@ -945,7 +945,7 @@ namespace Dictation
 
         private void SelectLanguageFromMenu()
         {
-            LanguageOption option = this.ThemeManager.SelectedItem as LanguageOption;
+            LanguageOption option = this.LanguageBox.SelectedItem as LanguageOption;
             if (this.IsFillingControls || option == null || option.Code == this.CurrentSettings.LanguageCode)
             {
                 return;
@@ -961,19 +961,19 @@ namespace Dictation
         /// </summary>
         private void RefreshLanguageList(string code)
         {
-            this.ThemeManager.Items.Clear();
+            this.LanguageBox.Items.Clear();
             int selected = -1;
             foreach (LanguageOption option in this.LanguagePreferences.VisibleLanguages)
             {
                 if (option.Code == code)
                 {
-                    selected = this.ThemeManager.Items.Count;
+                    selected = this.LanguageBox.Items.Count;
                 }
 
-                this.ThemeManager.Items.Add(option);
+                this.LanguageBox.Items.Add(option);
             }
 
-            this.ThemeManager.SelectedIndex = selected;
+            this.LanguageBox.SelectedIndex = selected;
         }
 
         /// <summary>
@@ -987,7 +987,7 @@ namespace Dictation
                 return;
             }
 
-            this.ApplySettingsNow(this.CurrentSettings.WithSilenceTimeout((int)(this.RecognitionOptions.Value * 1000m)));
+            this.ApplySettingsNow(this.CurrentSettings.WithSilenceTimeout((int)(this.SilenceTimeoutSpinner.Value * 1000m)));
         }
 
         private void TogglePremiumCorrection()
@@ -997,7 +997,7 @@ namespace Dictation
                 return;
             }
 
-            this.ApplySettings(this.CurrentSettings.WithPremiumFinalCorrection(this.CloseButtonStyle.SecondSelected), false);
+            this.ApplySettings(this.CurrentSettings.WithPremiumFinalCorrection(this.PremiumCorrectionSelector.SecondSelected), false);
         }
 
         /// <summary>
@@ -1134,7 +1134,7 @@ namespace Dictation
         {
             if (!this.IsFillingControls)
             {
-                this.ApplySensitivity((TranscriptSource)this.StopButtonStyle.SelectedIndex);
+                this.ApplySensitivity((TranscriptSource)this.SensitivitySelector.SelectedIndex);
             }
         }
 
@@ -1159,7 +1159,7 @@ namespace Dictation
             this.IsFillingControls = true;
             try
             {
-                this.StopButtonStyle.SelectedIndex = ModeIndexer.ToIndex(this.SpeechSensitivity);
+                this.SensitivitySelector.SelectedIndex = ModeIndexer.ToIndex(this.SpeechSensitivity);
             }
             finally
             {
@@ -1253,7 +1253,7 @@ namespace Dictation
             {
                 ToolStripMenuItem item = new ToolStripMenuItem(sensitivities[i]);
                 item.Tag = (TranscriptSource)i;
-                item.Checked = this.StopButtonStyle.SelectedIndex == i;
+                item.Checked = this.SensitivitySelector.SelectedIndex == i;
                 item.Click += this.OnSensitivityItemClick;
                 this.RecordingMenu.Items.Add(item);
             }

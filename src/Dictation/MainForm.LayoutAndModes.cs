@@ -93,24 +93,24 @@ namespace Dictation
             TitleLabel.Size = new Size(190, 22);
             body.Controls.Add(TitleLabel);
             AddLocalizedButton(body, PauseGlyph, StringTable.GetString1662(), StringTable.GetString1461(), StringTable.GetString1664(), StringTable.GetString1665());
-            ThemeManager.Location = new Point(242, 23);
-            ThemeManager.Size = new Size(216, 44);
-            ThemeManager.AccessibleName = Localizer.Translate(StringTable.GetString1666(), StringTable.GetString1667());
-            ThemeManager.SelectedIndexChanged += OnLanguageMenuClick;
-            body.Controls.Add(ThemeManager);
+            LanguageBox.Location = new Point(242, 23);
+            LanguageBox.Size = new Size(216, 44);
+            LanguageBox.AccessibleName = Localizer.Translate(StringTable.GetString1666(), StringTable.GetString1667());
+            LanguageBox.SelectedIndexChanged += OnLanguageMenuClick;
+            body.Controls.Add(LanguageBox);
 
             SubtitleLabel.Text = Localizer.Translate(StringTable.GetString1668(), StringTable.GetString1669());
             SubtitleLabel.Location = new Point(484, 0);
             SubtitleLabel.Size = new Size(216, 22);
             body.Controls.Add(SubtitleLabel);
             AddLocalizedButton(body, StopGlyph, StringTable.GetString1668(), StringTable.GetString1670(), StringTable.GetString1671(), StringTable.GetString1672());
-            LayoutManager.Location = new Point(484, 23);
-            LayoutManager.Size = new Size(216, 44);
-            LayoutManager.AccessibleName = Localizer.Translate(StringTable.GetString1673(), StringTable.GetString1674());
-            LayoutManager.CaptureStarted += OnPauseHotkeysClick;
-            LayoutManager.CaptureCancelled += OnResumeHotkeysClick;
-            LayoutManager.ShortcutConfirmed += ApplyShortcutChange;
-            body.Controls.Add(LayoutManager);
+            ShortcutField.Location = new Point(484, 23);
+            ShortcutField.Size = new Size(216, 44);
+            ShortcutField.AccessibleName = Localizer.Translate(StringTable.GetString1673(), StringTable.GetString1674());
+            ShortcutField.CaptureStarted += OnPauseHotkeysClick;
+            ShortcutField.CaptureCancelled += OnResumeHotkeysClick;
+            ShortcutField.ShortcutConfirmed += ApplyShortcutChange;
+            body.Controls.Add(ShortcutField);
 
             HintLabel.Text = Localizer.Translate(StringTable.GetString1675(), StringTable.GetString1676());
             HintLabel.Location = new Point(0, 0);
@@ -120,21 +120,21 @@ namespace Dictation
             DetailLabel.Size = new Size(216, 22);
             body.Controls.Add(DetailLabel);
             AddLocalizedButton(body, CopyGlyph, StringTable.GetString1677(), StringTable.GetString1679(), StringTable.GetString1680(), StringTable.GetString1681());
-            RecognitionOptions.Location = new Point(0, 105);
-            RecognitionOptions.Size = new Size(216, 44);
-            RecognitionOptions.BackColor = UiTheme.ColorSand;
-            RecognitionOptions.ForeColor = UiTheme.ColorInk;
-            RecognitionOptions.AccessibleName = Localizer.Translate(StringTable.GetString1682(), StringTable.GetString1683());
-            RecognitionOptions.DecimalPlaces = 2;
+            SilenceTimeoutSpinner.Location = new Point(0, 105);
+            SilenceTimeoutSpinner.Size = new Size(216, 44);
+            SilenceTimeoutSpinner.BackColor = UiTheme.ColorSand;
+            SilenceTimeoutSpinner.ForeColor = UiTheme.ColorInk;
+            SilenceTimeoutSpinner.AccessibleName = Localizer.Translate(StringTable.GetString1682(), StringTable.GetString1683());
+            SilenceTimeoutSpinner.DecimalPlaces = 2;
             // This decimal is 25 scaled by 10^2, which is 0.25. Each step changes the timeout by a
             // quarter second within the 0 to 30 range, shown with two decimals.
-            RecognitionOptions.Increment = new decimal(25, 0, 0, false, 2);
-            RecognitionOptions.Minimum = 0m;
-            RecognitionOptions.Maximum = 30m;
-            RecognitionOptions.ZeroText = Localizer.Translate(StringTable.GetString1684(), StringTable.GetString1685());
-            RecognitionOptions.Suffix = StringTable.GetString1686();
-            RecognitionOptions.ValueChanged += OnSilenceTimeoutChanged;
-            body.Controls.Add(RecognitionOptions);
+            SilenceTimeoutSpinner.Increment = new decimal(25, 0, 0, false, 2);
+            SilenceTimeoutSpinner.Minimum = 0m;
+            SilenceTimeoutSpinner.Maximum = 30m;
+            SilenceTimeoutSpinner.ZeroText = Localizer.Translate(StringTable.GetString1684(), StringTable.GetString1685());
+            SilenceTimeoutSpinner.Suffix = StringTable.GetString1686();
+            SilenceTimeoutSpinner.ValueChanged += OnSilenceTimeoutChanged;
+            body.Controls.Add(SilenceTimeoutSpinner);
 
             ErrorLabel.Text = Localizer.Translate(StringTable.GetString1687(), StringTable.GetString1688());
             ErrorLabel.Location = new Point(242, 82);
@@ -158,14 +158,14 @@ namespace Dictation
             ModelCatalog.ValueChanged += OnRefreshClick;
             ModelCatalog.ValueConfirmed += OnTimeoutSpinnerChanged;
             body.Controls.Add(ModelCatalog);
-            CloseButtonStyle.Location = new Point(484, 105);
-            CloseButtonStyle.Size = new Size(216, 44);
+            PremiumCorrectionSelector.Location = new Point(484, 105);
+            PremiumCorrectionSelector.Size = new Size(216, 44);
 
             // The segments are filled before the selection handler is attached, so filling the
             // list raises no correction-change event.
             FillSecondList();
-            CloseButtonStyle.SelectionChanged += OnPremiumCorrectionClick;
-            body.Controls.Add(CloseButtonStyle);
+            PremiumCorrectionSelector.SelectionChanged += OnPremiumCorrectionClick;
+            body.Controls.Add(PremiumCorrectionSelector);
 
             TranscriptCache.Bounds = WindowLayout.GetLayoutBounds(StringTable.GetString13());
             TranscriptCache.Text = Localizer.Translate(StringTable.GetString1694(), StringTable.GetString1695());
@@ -208,11 +208,11 @@ namespace Dictation
             // These lines move the labels and selectors out of the places first given above.
             // UpdateLabelPositions runs after them so the glyphs follow the final layout and not
             // the first one.
-            TitleLabel.Left = ThemeManager.Left = 0;
-            SubtitleLabel.Left = LayoutManager.Left = 242;
+            TitleLabel.Left = LanguageBox.Left = 0;
+            SubtitleLabel.Left = ShortcutField.Left = 242;
             DetailLabel.Location = new Point(484, 0);
-            RecognitionOptions.Location = new Point(484, 23);
-            CaptionLabel.Left = CloseButtonStyle.Left = 0;
+            SilenceTimeoutSpinner.Location = new Point(484, 23);
+            CaptionLabel.Left = PremiumCorrectionSelector.Left = 0;
             UpdateLabelPositions();
 
             StatusLabel.AutoSize = false;
@@ -248,15 +248,15 @@ namespace Dictation
             LevelMeter.Size = new Size(260, 44);
             LevelMeter.MouseDown += ShowMicrophoneMenu;
             HeaderPanel.Controls.Add(LevelMeter);
-            StopButtonStyle.Location = new Point(292, 405);
-            StopButtonStyle.Size = new Size(166, 44);
+            SensitivitySelector.Location = new Point(292, 405);
+            SensitivitySelector.Size = new Size(166, 44);
 
             FillLanguageList();
             // The initial index is set before SelectionChanged is attached, so loading the saved
             // sensitivity does not count as a user change.
-            StopButtonStyle.SelectedIndex = ModeIndexer.ToIndex(SpeechSensitivity);
-            StopButtonStyle.SelectionChanged += OnSensitivityChanged;
-            HeaderPanel.Controls.Add(StopButtonStyle);
+            SensitivitySelector.SelectedIndex = ModeIndexer.ToIndex(SpeechSensitivity);
+            SensitivitySelector.SelectionChanged += OnSensitivityChanged;
+            HeaderPanel.Controls.Add(SensitivitySelector);
             MinimizeButton.Location = new Point(600, 405);
             MinimizeButton.Size = new Size(122, 44);
             MinimizeButton.Margin = Padding.Empty;
@@ -300,8 +300,8 @@ namespace Dictation
             toolTip.SetToolTip(MinimizeButton, Localizer.Translate(StringTable.GetString1716(), StringTable.GetString777()));
             toolTip.SetToolTip(CloseButton, Localizer.Translate(StringTable.GetString1725(), StringTable.GetString1726()));
             RefreshSensitivitySelector();
-            toolTip.SetToolTip(CloseButtonStyle, Localizer.Translate(StringTable.GetString1692(), StringTable.GetString1727()));
-            toolTip.SetToolTip(LayoutManager, Localizer.Translate(StringTable.GetString657(), StringTable.GetString658()));
+            toolTip.SetToolTip(PremiumCorrectionSelector, Localizer.Translate(StringTable.GetString1692(), StringTable.GetString1727()));
+            toolTip.SetToolTip(ShortcutField, Localizer.Translate(StringTable.GetString657(), StringTable.GetString658()));
             toolTip.SetToolTip(MicGlyph, Localizer.Translate(StringTable.GetString1660(), StringTable.GetString1661()));
             toolTip.SetToolTip(SettingsGlyph, Localizer.Translate(StringTable.GetString1658(), StringTable.GetString1659()));
             RefreshSilenceControl();
@@ -345,9 +345,9 @@ namespace Dictation
             var target = Control.FromHandle(message.HWnd);
             // A click anywhere outside the shortcut box cancels a capture that is in progress.
             // Without this, the box would keep swallowing keys after the user has clicked away.
-            if (LayoutManager != null && LayoutManager.Capturing && !IsControlWithin(LayoutManager, target))
+            if (ShortcutField != null && ShortcutField.Capturing && !IsControlWithin(ShortcutField, target))
             {
-                LayoutManager.CancelCapture();
+                ShortcutField.CancelCapture();
             }
             // A click outside the port box commits the edit in the same way, so a half-typed value
             // does not stay open while the user works elsewhere.
@@ -435,13 +435,13 @@ namespace Dictation
         private void UpdateLabelPositions()
         {
             PositionBesideLabel(HintLabel, RecordGlyph, modeSelector.Right);
-            PositionBesideLabel(TitleLabel, PauseGlyph, ThemeManager.Right);
-            PositionBesideLabel(SubtitleLabel, StopGlyph, LayoutManager.Right);
-            PositionBesideLabel(DetailLabel, CopyGlyph, RecognitionOptions.Right);
+            PositionBesideLabel(TitleLabel, PauseGlyph, LanguageBox.Right);
+            PositionBesideLabel(SubtitleLabel, StopGlyph, ShortcutField.Right);
+            PositionBesideLabel(DetailLabel, CopyGlyph, SilenceTimeoutSpinner.Right);
             PositionBesideLabel(ErrorLabel, SaveGlyph, ExportButtonStyle.Right);
-            PositionBesideLabel(CaptionLabel, OpenGlyph, CloseButtonStyle.Right);
+            PositionBesideLabel(CaptionLabel, OpenGlyph, PremiumCorrectionSelector.Right);
             PositionBesideLabel(ValueLabel, ClearGlyph, LevelMeter.Right);
-            PositionBesideLabel(UnitLabel, ExportGlyph, StopButtonStyle.Right);
+            PositionBesideLabel(UnitLabel, ExportGlyph, SensitivitySelector.Right);
         }
 
         private static void PositionBesideLabel(Label label, ActionButton button, int rightLimit)
@@ -528,8 +528,8 @@ namespace Dictation
                 RefreshLanguageList((pendingSettings ?? AppSettings).LanguageCode);
                 // The setting is stored in milliseconds and shown in seconds. For example, 1500 ms
                 // shows as 1.5. Settings still pending take precedence over the saved ones.
-                RecognitionOptions.Value = (decimal)(pendingSettings ?? AppSettings).SilenceTimeoutMilliseconds / 1000m;
-                CloseButtonStyle.SecondSelected = (pendingSettings ?? AppSettings).PremiumFinalCorrectionEnabled;
+                SilenceTimeoutSpinner.Value = (decimal)(pendingSettings ?? AppSettings).SilenceTimeoutMilliseconds / 1000m;
+                PremiumCorrectionSelector.SecondSelected = (pendingSettings ?? AppSettings).PremiumFinalCorrectionEnabled;
             }
             finally
             {
@@ -550,14 +550,14 @@ namespace Dictation
 
         private void FillLanguageList()
         {
-            StopButtonStyle.SetSegments(new string[] { Localizer.Translate(StringTable.GetString1736(), StringTable.GetString1737()), Localizer.Translate(StringTable.GetString1738(), StringTable.GetString1739()), Localizer.Translate(StringTable.GetString1740(), StringTable.GetString1741()) });
-            StopButtonStyle.AccessibleName = Localizer.Translate(StringTable.GetString1742(), StringTable.GetString1743());
+            SensitivitySelector.SetSegments(new string[] { Localizer.Translate(StringTable.GetString1736(), StringTable.GetString1737()), Localizer.Translate(StringTable.GetString1738(), StringTable.GetString1739()), Localizer.Translate(StringTable.GetString1740(), StringTable.GetString1741()) });
+            SensitivitySelector.AccessibleName = Localizer.Translate(StringTable.GetString1742(), StringTable.GetString1743());
         }
 
         private void FillSecondList()
         {
-            CloseButtonStyle.SetSegments(new string[] { Localizer.Translate(StringTable.GetString1744(), StringTable.GetString1745()), Localizer.Translate(StringTable.GetString1746(), StringTable.GetString1747()) });
-            CloseButtonStyle.AccessibleName = Localizer.Translate(StringTable.GetString1748(), StringTable.GetString1749());
+            PremiumCorrectionSelector.SetSegments(new string[] { Localizer.Translate(StringTable.GetString1744(), StringTable.GetString1745()), Localizer.Translate(StringTable.GetString1746(), StringTable.GetString1747()) });
+            PremiumCorrectionSelector.AccessibleName = Localizer.Translate(StringTable.GetString1748(), StringTable.GetString1749());
         }
 
         private int ModeToIndex(TranscriptionMode mode)

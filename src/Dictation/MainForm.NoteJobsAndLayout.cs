@@ -401,14 +401,14 @@ namespace Dictation
             ToggleButton.Click += OnLanguageButtonClick; IconSet.Controls.Add(ToggleButton);
             DeferredActions.Add(SyncToggleButton);
             ControlRows.Add(new Control[] { AddCaptionLabel(IconSet, StringTable.GetString2273(), StringTable.GetString1708()), ToggleButton });
-            IconSet.Controls.Add(StopButtonStyle);
-            ControlRows.Add(new Control[] { AddCaptionLabel(IconSet, StringTable.GetString1742(), StringTable.GetString1743()), StopButtonStyle });
-            LayoutManager.Margin = Padding.Empty;
-            IconSet.Controls.Add(LayoutManager);
-            ControlRows.Add(new Control[] { AddCaptionLabel(IconSet, StringTable.GetString2373(), StringTable.GetString2374()), LayoutManager });
-            RecognitionOptions.Margin = Padding.Empty;
-            IconSet.Controls.Add(RecognitionOptions);
-            ControlRows.Add(new Control[] { AddCaptionLabel(IconSet, StringTable.GetString2375(), StringTable.GetString2376()), RecognitionOptions });
+            IconSet.Controls.Add(SensitivitySelector);
+            ControlRows.Add(new Control[] { AddCaptionLabel(IconSet, StringTable.GetString1742(), StringTable.GetString1743()), SensitivitySelector });
+            ShortcutField.Margin = Padding.Empty;
+            IconSet.Controls.Add(ShortcutField);
+            ControlRows.Add(new Control[] { AddCaptionLabel(IconSet, StringTable.GetString2373(), StringTable.GetString2374()), ShortcutField });
+            SilenceTimeoutSpinner.Margin = Padding.Empty;
+            IconSet.Controls.Add(SilenceTimeoutSpinner);
+            ControlRows.Add(new Control[] { AddCaptionLabel(IconSet, StringTable.GetString2375(), StringTable.GetString2376()), SilenceTimeoutSpinner });
             DisposeCallbacks.Add(LayoutSettingsRows);
             HighlightPalette = new RoundedPanel(); RightPanel.Controls.Add(HighlightPalette);
             var titleLabel = AddLabel(HighlightPalette, StringTable.GetString2377(), StringTable.GetString2378(), Rectangle.Empty, UiTheme.CreateIconFont(10.5f, true), UiTheme.ColorInk);
@@ -470,7 +470,7 @@ namespace Dictation
                 {
                     var pair = ControlRows[(row * 2) + column];
                     pair[0].Bounds = new Rectangle(columnLeft[column], y, columnWidth, captionHeight);
-                    var fieldWidth = pair[1] == RecognitionOptions ? ScaleToPixels(220f) : columnWidth;
+                    var fieldWidth = pair[1] == SilenceTimeoutSpinner ? ScaleToPixels(220f) : columnWidth;
                     pair[1].Bounds = new Rectangle(columnLeft[column], y + captionHeight + captionGap, fieldWidth, fieldHeights[(row * 2) + column]);
                 }
                 y += captionHeight + captionGap + rowHeight + rowGap;

@@ -420,10 +420,10 @@ namespace Dictation
 			UpdateButtonToolTip(running);
 			ApplyToggleButtonStyle(running);
 			modeSelector.Enabled = !running && allowed && !IsGrouped;
-			ThemeManager.Enabled = running ? false : allowed;
+			LanguageBox.Enabled = running ? false : allowed;
 			ExportButtonStyle.Enabled = running ? false : allowed;
-			CloseButtonStyle.Enabled = running ? false : allowed;
-			StopButtonStyle.Enabled = running ? false : allowed;
+			PremiumCorrectionSelector.Enabled = running ? false : allowed;
+			SensitivitySelector.Enabled = running ? false : allowed;
 		}
 
 		private void UpdateButtonToolTip(bool running)
