@@ -1034,7 +1034,7 @@ namespace Dictation
 
             try
             {
-                global::App.AppSettings.SaveServerPort(this.ModelCatalog.Value);
+                global::App.AppSettings.SaveServerPort(this.ServerPortSpinner.Value);
             }
             catch (Exception exception)
             {
@@ -1049,7 +1049,7 @@ namespace Dictation
 
         private int CurrentAutoStopValue()
         {
-            return this.ModelCatalog.Value;
+            return this.ServerPortSpinner.Value;
         }
 
         /// <summary>
@@ -1066,7 +1066,7 @@ namespace Dictation
                 }
                 else if (result == DialogResult.Retry)
                 {
-                    this.ModelCatalog.Value = dialog.RequestedPort;
+                    this.ServerPortSpinner.Value = dialog.RequestedPort;
                     this.ApplyTimeoutSpinnerValue();
                 }
             }
@@ -1608,7 +1608,7 @@ namespace Dictation
                             this.Owner.IsUpdatingServerControls = true;
                             try
                             {
-                                this.Owner.ExportButtonStyle.SecondSelected = true;
+                                this.Owner.ServerModeSelector.SecondSelected = true;
                             }
                             finally
                             {

@@ -144,20 +144,20 @@ namespace Dictation
             CaptionLabel.Size = new Size(216, 22);
             body.Controls.Add(CaptionLabel);
             AddLocalizedButton(body, OpenGlyph, StringTable.GetString1689(), StringTable.GetString1691(), StringTable.GetString1692(), StringTable.GetString1693());
-            ModelCatalog.Location = new Point(484, 105);
-            ModelCatalog.Size = new Size(216, 44);
-            ModelCatalog.BackColor = UiTheme.ColorSand;
-            ModelCatalog.ForeColor = UiTheme.ColorInk;
-            ModelCatalog.AccessibleName = Localizer.Translate(StringTable.GetString928(), StringTable.GetString929());
-            ModelCatalog.Minimum = 1;
-            ModelCatalog.Maximum = 65535;
+            ServerPortSpinner.Location = new Point(484, 105);
+            ServerPortSpinner.Size = new Size(216, 44);
+            ServerPortSpinner.BackColor = UiTheme.ColorSand;
+            ServerPortSpinner.ForeColor = UiTheme.ColorInk;
+            ServerPortSpinner.AccessibleName = Localizer.Translate(StringTable.GetString928(), StringTable.GetString929());
+            ServerPortSpinner.Minimum = 1;
+            ServerPortSpinner.Maximum = 65535;
             // The default port is set before ValueChanged is wired, so building the form does not
             // raise the port handlers.
-            ModelCatalog.Value = 8765;
+            ServerPortSpinner.Value = 8765;
             // These handlers are attached only after Value is set, for the reason given above.
-            ModelCatalog.ValueChanged += OnRefreshClick;
-            ModelCatalog.ValueConfirmed += OnTimeoutSpinnerChanged;
-            body.Controls.Add(ModelCatalog);
+            ServerPortSpinner.ValueChanged += OnRefreshClick;
+            ServerPortSpinner.ValueConfirmed += OnTimeoutSpinnerChanged;
+            body.Controls.Add(ServerPortSpinner);
             PremiumCorrectionSelector.Location = new Point(484, 105);
             PremiumCorrectionSelector.Size = new Size(216, 44);
 
@@ -201,10 +201,10 @@ namespace Dictation
             modeSelector.Size = new Size(216, 44);
             FillModeList();
             modeSelector.SelectionChanged += OnModeSelectorChanged;
-            ExportButtonStyle.Location = new Point(242, 105);
-            ExportButtonStyle.Size = new Size(216, 44);
-            ExportButtonStyle.UseApplicationRoleLabels = true;
-            ExportButtonStyle.SelectionChanged += OnModeListChanged;
+            ServerModeSelector.Location = new Point(242, 105);
+            ServerModeSelector.Size = new Size(216, 44);
+            ServerModeSelector.UseApplicationRoleLabels = true;
+            ServerModeSelector.SelectionChanged += OnModeListChanged;
             // These lines move the labels and selectors out of the places first given above.
             // UpdateLabelPositions runs after them so the glyphs follow the final layout and not
             // the first one.
@@ -351,9 +351,9 @@ namespace Dictation
             }
             // A click outside the port box commits the edit in the same way, so a half-typed value
             // does not stay open while the user works elsewhere.
-            if (ModelCatalog != null && ModelCatalog.Editing && !IsControlWithin(ModelCatalog, target))
+            if (ServerPortSpinner != null && ServerPortSpinner.Editing && !IsControlWithin(ServerPortSpinner, target))
             {
-                ModelCatalog.ConfirmEditing();
+                ServerPortSpinner.ConfirmEditing();
             }
 
             // This always returns false. The click is only observed and is still delivered to its
@@ -438,7 +438,7 @@ namespace Dictation
             PositionBesideLabel(TitleLabel, PauseGlyph, LanguageBox.Right);
             PositionBesideLabel(SubtitleLabel, StopGlyph, ShortcutField.Right);
             PositionBesideLabel(DetailLabel, CopyGlyph, SilenceTimeoutSpinner.Right);
-            PositionBesideLabel(ErrorLabel, SaveGlyph, ExportButtonStyle.Right);
+            PositionBesideLabel(ErrorLabel, SaveGlyph, ServerModeSelector.Right);
             PositionBesideLabel(CaptionLabel, OpenGlyph, PremiumCorrectionSelector.Right);
             PositionBesideLabel(ValueLabel, ClearGlyph, LevelMeter.Right);
             PositionBesideLabel(UnitLabel, ExportGlyph, SensitivitySelector.Right);
@@ -623,7 +623,7 @@ namespace Dictation
             {
                 return;
             }
-            var newMode = ExportButtonStyle.SecondSelected ? DictationMode.RemoteServer : DictationMode.LocalClient;
+            var newMode = ServerModeSelector.SecondSelected ? DictationMode.RemoteServer : DictationMode.LocalClient;
             // While the licence blocks use, only a switch back to standalone acts. It stops the
             // session once, and IsFiltered, set by StopSession, prevents a repeat.
             if (IsLicenseBlocked)
@@ -648,7 +648,7 @@ namespace Dictation
                 IsUpdatingServerControls = true;
                 try
                 {
-                    ExportButtonStyle.SecondSelected = IsGrouped;
+                    ServerModeSelector.SecondSelected = IsGrouped;
                 }
                 finally
                 {
@@ -754,7 +754,7 @@ namespace Dictation
                     global::App.AppSettings.SaveMode(DictationMode.LocalClient);
                 }
 
-                ExportButtonStyle.SecondSelected = IsGrouped;
+                ServerModeSelector.SecondSelected = IsGrouped;
             }
             catch (Exception ex)
             {
@@ -809,9 +809,9 @@ namespace Dictation
                     global::App.AppSettings.SaveMode(mode);
                 }
 
-                ExportButtonStyle.SecondSelected = IsGrouped;
+                ServerModeSelector.SecondSelected = IsGrouped;
                 // Every mode change resets the port box to its default value.
-                ModelCatalog.Value = GetDefaultAutoStop();
+                ServerPortSpinner.Value = GetDefaultAutoStop();
             }
             catch (Exception ex)
             {

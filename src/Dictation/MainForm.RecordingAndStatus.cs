@@ -36,7 +36,7 @@ namespace Dictation
             LanguageBox.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.QB(), Strings.StringTable.Qb());
             ShortcutField.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.Qe(), Strings.StringTable.QF());
             SilenceTimeoutSpinner.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.QJ(), Strings.StringTable.Qj());
-            ModelCatalog.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.iW(), Strings.StringTable.iw());
+            ServerPortSpinner.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.iW(), Strings.StringTable.iw());
             PremiumCorrectionSelector.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.qQ(), Strings.StringTable.qq());
             SilenceTimeoutSpinner.ZeroText = global::Whisper.Localizer.Translate(Strings.StringTable.QK(), Strings.StringTable.Qk());
             MicGlyph.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.pY(), Strings.StringTable.py());
@@ -66,11 +66,11 @@ namespace Dictation
             TranscriptCache.Invalidate();
             modeSelector.Invalidate();
             SensitivitySelector.Invalidate();
-            ExportButtonStyle.Invalidate();
+            ServerModeSelector.Invalidate();
             PremiumCorrectionSelector.Invalidate();
             LanguageBox.Invalidate();
             SilenceTimeoutSpinner.Invalidate();
-            ModelCatalog.Invalidate();
+            ServerPortSpinner.Invalidate();
             HeaderGlyph.Invalidate();
             toolTip.SetToolTip(PremiumCorrectionSelector, global::Whisper.Localizer.Translate(Strings.StringTable.QO(), Strings.StringTable.qf()));
             toolTip.SetToolTip(MinimizeButton, global::Whisper.Localizer.Translate(Strings.StringTable.qA(), Strings.StringTable.Hy()));

@@ -370,8 +370,8 @@ namespace Dictation
             AddButtonRow(refresher.refreshActions, systemSection, 0, StringTable.CountryRow(), StringTable.CountryRowDefault(), refresher.CountryButton, 176);
             DeferredActions.Add(refresher.RefreshCountryText);
             RoundedPanel serverSection = AddRowPanel(refresher.refreshActions, 0, 3, StringTable.GetString910(), StringTable.GetString911(), 3);
-            AddButtonRow(refresher.refreshActions, serverSection, 0, StringTable.GetString1687(), StringTable.GetString1688(), ExportButtonStyle, 216);
-            AddButtonRow(refresher.refreshActions, serverSection, 1, StringTable.GetString926(), StringTable.GetString927(), ModelCatalog, 216);
+            AddButtonRow(refresher.refreshActions, serverSection, 0, StringTable.GetString1687(), StringTable.GetString1688(), ServerModeSelector, 216);
+            AddButtonRow(refresher.refreshActions, serverSection, 1, StringTable.GetString926(), StringTable.GetString927(), ServerPortSpinner, 216);
             Button serverButton = ThemedWindowChrome.CreateValueButton(Localizer.Translate(StringTable.GetString910(), StringTable.GetString911()));
             serverButton.Click += OnServerSettingsClick;
             AddButtonRow(refresher.refreshActions, serverSection, 2, StringTable.GetString912(), StringTable.GetString913(), serverButton, 216);

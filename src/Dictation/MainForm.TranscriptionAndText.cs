@@ -421,7 +421,7 @@ namespace Dictation
 			ApplyToggleButtonStyle(running);
 			modeSelector.Enabled = !running && allowed && !IsGrouped;
 			LanguageBox.Enabled = running ? false : allowed;
-			ExportButtonStyle.Enabled = running ? false : allowed;
+			ServerModeSelector.Enabled = running ? false : allowed;
 			PremiumCorrectionSelector.Enabled = running ? false : allowed;
 			SensitivitySelector.Enabled = running ? false : allowed;
 		}

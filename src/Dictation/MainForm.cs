@@ -69,7 +69,7 @@ namespace Dictation
         private readonly ProgressBar LoadProgress;
         private readonly SegmentedSelector modeSelector;
         private readonly SegmentedSelector SensitivitySelector;
-        private readonly SegmentedSelector ExportButtonStyle;
+        private readonly SegmentedSelector ServerModeSelector;
         private readonly SegmentedSelector PremiumCorrectionSelector;
         private readonly IntegrationConnection AudioRecorder;
         private readonly FancyComboBox LanguageBox;
@@ -99,7 +99,7 @@ namespace Dictation
         private readonly ActionButton SettingsGlyph;
         private readonly SpeakerButton LevelMeter;
         private readonly SpinBox SilenceTimeoutSpinner;
-        private readonly NumberSpinner ModelCatalog;
+        private readonly NumberSpinner ServerPortSpinner;
         private readonly RecordButton TranscriptCache;
         private readonly Button SettingsButton;
         private readonly CheckBox AutoStartCheckBox;
@@ -349,7 +349,7 @@ namespace Dictation
             LoadProgress = new ProgressBar();
             modeSelector = new SegmentedSelector();
             SensitivitySelector = new SegmentedSelector();
-            ExportButtonStyle = new SegmentedSelector();
+            ServerModeSelector = new SegmentedSelector();
             PremiumCorrectionSelector = new SegmentedSelector();
             AudioRecorder = new IntegrationConnection();
             LanguageBox = new FancyComboBox();
@@ -380,7 +380,7 @@ namespace Dictation
             SettingsGlyph = new ActionButton(ConnectionState.Connecting);
             LevelMeter = new SpeakerButton();
             SilenceTimeoutSpinner = new SpinBox();
-            ModelCatalog = new NumberSpinner();
+            ServerPortSpinner = new NumberSpinner();
             TranscriptCache = new RecordButton();
             SettingsButton = ThemedWindowChrome.CreateButton(Localizer.Translate(StringTable.GetString1647(), StringTable.GetString1648()), UiTheme.ColorAccent);
             AutoStartCheckBox = new CheckBox();
