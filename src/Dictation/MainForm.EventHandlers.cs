@@ -555,8 +555,8 @@ namespace Dictation
             // starts at 656.
             this.BottomPanel.Bounds = new Rectangle(this.ScaleToPixels(236f), 0, width - this.ScaleToPixels(236f), this.ScaleToPixels(68f));
             this.DividerPanel.Bounds = new Rectangle(this.BottomPanel.Width - this.ScaleToPixels(108f), 0, this.ScaleToPixels(108f), this.ScaleToPixels(48f));
-            this.MicGlyph.Bounds = new Rectangle(0, 0, this.ScaleToPixels(54f), this.ScaleToPixels(48f));
-            this.SettingsGlyph.Bounds = new Rectangle(this.ScaleToPixels(54f), 0, this.ScaleToPixels(54f), this.ScaleToPixels(48f));
+            this.MinimizeGlyph.Bounds = new Rectangle(0, 0, this.ScaleToPixels(54f), this.ScaleToPixels(48f));
+            this.CloseGlyph.Bounds = new Rectangle(this.ScaleToPixels(54f), 0, this.ScaleToPixels(54f), this.ScaleToPixels(48f));
             int left = this.ScaleToPixels(28f);
             this.StatusGlyph.Bounds = new Rectangle(left - this.ScaleToPixels(8f), this.ScaleToPixels(20f), this.ScaleToPixels(34f), this.ScaleToPixels(34f));
             // The headline starts after the status glyph only when the glyph is visible. Its width
@@ -629,8 +629,8 @@ namespace Dictation
 
         private void SyncToggleButton()
         {
-            this.ToggleButton.Text = this.LevelMeter.Text;
-            this.ToggleButton.AccessibleName = this.LevelMeter.AccessibleName;
+            this.ToggleButton.Text = this.MicrophoneButton.Text;
+            this.ToggleButton.AccessibleName = this.MicrophoneButton.AccessibleName;
             this.ToggleButton.Enabled = this.SettingsIdle;
         }
 
@@ -1222,8 +1222,8 @@ namespace Dictation
 
         private void RefreshMicrophoneLabel()
         {
-            this.LevelMeter.Text = this.SelectedResult != null ? this.SelectedResult.Name : Localizer.Translate(StringTable.NoDevices(), StringTable.NoDevicesDefault());
-            this.LevelMeter.AccessibleName = this.LevelMeter.Text;
+            this.MicrophoneButton.Text = this.SelectedResult != null ? this.SelectedResult.Name : Localizer.Translate(StringTable.NoDevices(), StringTable.NoDevicesDefault());
+            this.MicrophoneButton.AccessibleName = this.MicrophoneButton.Text;
         }
 
         /// <summary>
@@ -1258,7 +1258,7 @@ namespace Dictation
                 this.RecordingMenu.Items.Add(item);
             }
 
-            this.RecordingMenu.Show(this.LevelMeter, new Point(0, this.LevelMeter.Height));
+            this.RecordingMenu.Show(this.MicrophoneButton, new Point(0, this.MicrophoneButton.Height));
         }
 
         /// <summary>

@@ -68,18 +68,18 @@ namespace Dictation
             // against the right edge when the window widens.
             var controls = new Panel { Location = new Point(672, 0), Size = new Size(64, heading.Height), Anchor = AnchorStyles.Top | AnchorStyles.Right, BackColor = Color.Transparent };
             heading.Controls.Add(controls);
-            StyleIconButton(SettingsGlyph, Localizer.Translate(StringTable.GetString1658(), StringTable.GetString1659()), UiTheme.ColorDangerTint, UiTheme.ColorDanger);
-            SettingsGlyph.Location = new Point(32, 0);
-            SettingsGlyph.Height = heading.Height;
-            SettingsGlyph.Margin = Padding.Empty;
-            SettingsGlyph.Click += OnCloseClick;
-            controls.Controls.Add(SettingsGlyph);
-            StyleIconButton(MicGlyph, Localizer.Translate(StringTable.GetString1660(), StringTable.GetString1661()), UiTheme.ColorStone, UiTheme.ColorInk);
-            MicGlyph.Location = new Point(0, 0);
-            MicGlyph.Height = heading.Height;
-            MicGlyph.Margin = Padding.Empty;
-            MicGlyph.Click += OnMinimizeClick;
-            controls.Controls.Add(MicGlyph);
+            StyleIconButton(CloseGlyph, Localizer.Translate(StringTable.GetString1658(), StringTable.GetString1659()), UiTheme.ColorDangerTint, UiTheme.ColorDanger);
+            CloseGlyph.Location = new Point(32, 0);
+            CloseGlyph.Height = heading.Height;
+            CloseGlyph.Margin = Padding.Empty;
+            CloseGlyph.Click += OnCloseClick;
+            controls.Controls.Add(CloseGlyph);
+            StyleIconButton(MinimizeGlyph, Localizer.Translate(StringTable.GetString1660(), StringTable.GetString1661()), UiTheme.ColorStone, UiTheme.ColorInk);
+            MinimizeGlyph.Location = new Point(0, 0);
+            MinimizeGlyph.Height = heading.Height;
+            MinimizeGlyph.Margin = Padding.Empty;
+            MinimizeGlyph.Click += OnMinimizeClick;
+            controls.Controls.Add(MinimizeGlyph);
 
             var body = new Panel
             {
@@ -167,12 +167,12 @@ namespace Dictation
             PremiumCorrectionSelector.SelectionChanged += OnPremiumCorrectionClick;
             body.Controls.Add(PremiumCorrectionSelector);
 
-            TranscriptCache.Bounds = WindowLayout.GetLayoutBounds(StringTable.GetString13());
-            TranscriptCache.Text = Localizer.Translate(StringTable.GetString1694(), StringTable.GetString1695());
-            TranscriptCache.IdleBackColor = UiTheme.ColorAccent;
-            TranscriptCache.RecordingBackColor = UiTheme.ColorDangerDark;
-            TranscriptCache.Click += OnRecordButtonClick;
-            HeaderPanel.Controls.Add(TranscriptCache);
+            RecordingButton.Bounds = WindowLayout.GetLayoutBounds(StringTable.GetString13());
+            RecordingButton.Text = Localizer.Translate(StringTable.GetString1694(), StringTable.GetString1695());
+            RecordingButton.IdleBackColor = UiTheme.ColorAccent;
+            RecordingButton.RecordingBackColor = UiTheme.ColorDangerDark;
+            RecordingButton.Click += OnRecordButtonClick;
+            HeaderPanel.Controls.Add(RecordingButton);
 
             // The auto-start box and the settings button exist only in licensed builds. The
             // tooltip block further down is guarded by the same flag and must stay in step with
@@ -244,10 +244,10 @@ namespace Dictation
             UnitLabel.Size = new Size(166, 22);
             HeaderPanel.Controls.Add(UnitLabel);
             AddLocalizedButton(HeaderPanel, ExportGlyph, StringTable.GetString1711(), StringTable.GetString1713(), StringTable.GetString1714(), StringTable.GetString1715());
-            LevelMeter.Location = new Point(22, 405);
-            LevelMeter.Size = new Size(260, 44);
-            LevelMeter.MouseDown += ShowMicrophoneMenu;
-            HeaderPanel.Controls.Add(LevelMeter);
+            MicrophoneButton.Location = new Point(22, 405);
+            MicrophoneButton.Size = new Size(260, 44);
+            MicrophoneButton.MouseDown += ShowMicrophoneMenu;
+            HeaderPanel.Controls.Add(MicrophoneButton);
             SensitivitySelector.Location = new Point(292, 405);
             SensitivitySelector.Size = new Size(166, 44);
 
@@ -287,7 +287,7 @@ namespace Dictation
             HookDragEvents(HeaderPanel);
             HookDragEvents(heading);
             HookDragEvents(title);
-            HookDragEvents(TranscriptCache);
+            HookDragEvents(RecordingButton);
             HookDragEvents(StatusLabel);
             toolTip.SetToolTip(modeSelector, Localizer.Translate(StringTable.GetString1719(), StringTable.GetString1720()));
             // This uses the same licence guard as the control creation above, so tooltips are set
@@ -302,8 +302,8 @@ namespace Dictation
             RefreshSensitivitySelector();
             toolTip.SetToolTip(PremiumCorrectionSelector, Localizer.Translate(StringTable.GetString1692(), StringTable.GetString1727()));
             toolTip.SetToolTip(ShortcutField, Localizer.Translate(StringTable.GetString657(), StringTable.GetString658()));
-            toolTip.SetToolTip(MicGlyph, Localizer.Translate(StringTable.GetString1660(), StringTable.GetString1661()));
-            toolTip.SetToolTip(SettingsGlyph, Localizer.Translate(StringTable.GetString1658(), StringTable.GetString1659()));
+            toolTip.SetToolTip(MinimizeGlyph, Localizer.Translate(StringTable.GetString1660(), StringTable.GetString1661()));
+            toolTip.SetToolTip(CloseGlyph, Localizer.Translate(StringTable.GetString1658(), StringTable.GetString1659()));
             RefreshSilenceControl();
             RefreshLevelMeter();
             BuildLayout(heading);
@@ -440,7 +440,7 @@ namespace Dictation
             PositionBesideLabel(DetailLabel, CopyGlyph, SilenceTimeoutSpinner.Right);
             PositionBesideLabel(ErrorLabel, SaveGlyph, ServerModeSelector.Right);
             PositionBesideLabel(CaptionLabel, OpenGlyph, PremiumCorrectionSelector.Right);
-            PositionBesideLabel(ValueLabel, ClearGlyph, LevelMeter.Right);
+            PositionBesideLabel(ValueLabel, ClearGlyph, MicrophoneButton.Right);
             PositionBesideLabel(UnitLabel, ExportGlyph, SensitivitySelector.Right);
         }
 

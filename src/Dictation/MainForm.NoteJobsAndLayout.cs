@@ -372,14 +372,14 @@ namespace Dictation
             HeadlineLabel = new Label { AutoSize = false, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft, Font = UiTheme.CreateUiFont(17f, true), ForeColor = UiTheme.ColorInk, BackColor = Color.Transparent }; BottomPanel.Controls.Add(HeadlineLabel);
             StatusGlyph = new ActionButton(ConnectionState.Faulted) { Visible = false, AccessibleName = Localizer.Translate(StringTable.GetString2369(), StringTable.GetString2370()) }; StatusGlyph.Click += OnDismissExportClick; BottomPanel.Controls.Add(StatusGlyph);
             toolTip.SetToolTip(StatusGlyph, Localizer.Translate(StringTable.GetString2369(), StringTable.GetString2370())); DividerPanel = new Panel { BackColor = Color.Transparent }; BottomPanel.Controls.Add(DividerPanel);
-            MicGlyph.Dock = DockStyle.None;
-            SettingsGlyph.Dock = DockStyle.None; DividerPanel.Controls.Add(MicGlyph); DividerPanel.Controls.Add(SettingsGlyph);
+            MinimizeGlyph.Dock = DockStyle.None;
+            CloseGlyph.Dock = DockStyle.None; DividerPanel.Controls.Add(MinimizeGlyph); DividerPanel.Controls.Add(CloseGlyph);
             DisposeCallbacks.Add(LayoutTitleBar);
         }
         private void BuildContentPanel()
         {
             RightPanel = new Panel { BackColor = UiTheme.ColorCream }; HeaderPanel.Controls.Add(RightPanel);
-            ThemeEngine = new GlassPanel(); RightPanel.Controls.Add(ThemeEngine); ThemeEngine.Controls.Add(TranscriptCache);
+            ThemeEngine = new GlassPanel(); RightPanel.Controls.Add(ThemeEngine); ThemeEngine.Controls.Add(RecordingButton);
             StatusLabel.ForeColor = UiTheme.ColorMist; StatusLabel.BackColor = Color.Transparent; StatusLabel.Font = UiTheme.CreateUiFont(14.5f, true); StatusLabel.TextAlign = ContentAlignment.MiddleLeft; StatusLabel.AutoEllipsis = true; ThemeEngine.Controls.Add(StatusLabel);
             EtaLabel = new Label { AutoSize = false, AutoEllipsis = true, BackColor = Color.Transparent, ForeColor = UiTheme.ColorGhost, Font = UiTheme.CreateIconFont(9f, false), TextAlign = ContentAlignment.TopLeft }; ThemeEngine.Controls.Add(EtaLabel);
             DeferredActions.Add(RefreshShortcutText);
@@ -434,7 +434,7 @@ namespace Dictation
             ThemeEngine.Bounds = new Rectangle(0, 0, width, ScaleToPixels(156f));
             ThemeEngine.CornerRadius = ScaleToPixels(16f);
             ThemeEngine.DividerX = ScaleToPixels(632f);
-            TranscriptCache.Bounds = new Rectangle(ScaleToPixels(28f), ScaleToPixels(46f), ScaleToPixels(208f), ScaleToPixels(64f));
+            RecordingButton.Bounds = new Rectangle(ScaleToPixels(28f), ScaleToPixels(46f), ScaleToPixels(208f), ScaleToPixels(64f));
             var left = ScaleToPixels(262f);
             var textWidth = ScaleToPixels(346f);
             StatusLabel.Bounds = new Rectangle(left, ScaleToPixels(30f), textWidth, ScaleToPixels(32f));

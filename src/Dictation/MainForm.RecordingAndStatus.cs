@@ -39,8 +39,8 @@ namespace Dictation
             ServerPortSpinner.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.iW(), Strings.StringTable.iw());
             PremiumCorrectionSelector.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.qQ(), Strings.StringTable.qq());
             SilenceTimeoutSpinner.ZeroText = global::Whisper.Localizer.Translate(Strings.StringTable.QK(), Strings.StringTable.Qk());
-            MicGlyph.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.pY(), Strings.StringTable.py());
-            SettingsGlyph.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.pX(), Strings.StringTable.px());
+            MinimizeGlyph.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.pY(), Strings.StringTable.py());
+            CloseGlyph.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.pX(), Strings.StringTable.px());
             MinimizeButton.Text = global::Whisper.Localizer.Translate(Strings.StringTable.pp(), Strings.StringTable.pQ());
             MinimizeButton.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.qA(), Strings.StringTable.Hy());
             CloseButton.Text = global::Whisper.Localizer.Translate(Strings.StringTable.pq(), Strings.StringTable.pR());
@@ -62,8 +62,8 @@ namespace Dictation
             RefreshSensitivitySelector();
             RefreshMenuLabels();
             UpdateLicenseText();
-            ApplyIndicatorState(TranscriptCache.State);
-            TranscriptCache.Invalidate();
+            ApplyIndicatorState(RecordingButton.State);
+            RecordingButton.Invalidate();
             modeSelector.Invalidate();
             SensitivitySelector.Invalidate();
             ServerModeSelector.Invalidate();
@@ -78,8 +78,8 @@ namespace Dictation
             toolTip.SetToolTip(modeSelector, global::Whisper.Localizer.Translate(Strings.StringTable.qb(), Strings.StringTable.qC()));
             UpdateButtonToolTip(IsConnected);
             toolTip.SetToolTip(ShortcutField, global::Whisper.Localizer.Translate(Strings.StringTable.Gq(), Strings.StringTable.GR()));
-            toolTip.SetToolTip(MicGlyph, global::Whisper.Localizer.Translate(Strings.StringTable.pY(), Strings.StringTable.py()));
-            toolTip.SetToolTip(SettingsGlyph, global::Whisper.Localizer.Translate(Strings.StringTable.pX(), Strings.StringTable.px()));
+            toolTip.SetToolTip(MinimizeGlyph, global::Whisper.Localizer.Translate(Strings.StringTable.pY(), Strings.StringTable.py()));
+            toolTip.SetToolTip(CloseGlyph, global::Whisper.Localizer.Translate(Strings.StringTable.pX(), Strings.StringTable.px()));
             if (!IsRecording2 && !isCancelling && !IsConnected) { ShowStatusMessage(GetIdleStatusText()); }
         }
 
@@ -162,10 +162,10 @@ namespace Dictation
         /// </summary>
         private void SetRecordingState(bool active)
         {
-            IsDirty = active; TranscriptCache.Enabled = !active; if (IsLicensed) { SettingsButton.Enabled = IsConnected || !active; AutoStartCheckBox.Enabled = !IsConnected && !active; }
-            if (active) { TranscriptCache.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.QU(), Strings.StringTable.Qu()); TranscriptCache.AccessibleDescription = global::Whisper.Localizer.Translate(Strings.StringTable.rK(), Strings.StringTable.rk()); }
-            else { TranscriptCache.AccessibleDescription = string.Empty; ApplyIndicatorState(global::App.Controls.LanguageCode2.Language0); }
-            TranscriptCache.Invalidate();
+            IsDirty = active; RecordingButton.Enabled = !active; if (IsLicensed) { SettingsButton.Enabled = IsConnected || !active; AutoStartCheckBox.Enabled = !IsConnected && !active; }
+            if (active) { RecordingButton.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.QU(), Strings.StringTable.Qu()); RecordingButton.AccessibleDescription = global::Whisper.Localizer.Translate(Strings.StringTable.rK(), Strings.StringTable.rk()); }
+            else { RecordingButton.AccessibleDescription = string.Empty; ApplyIndicatorState(global::App.Controls.LanguageCode2.Language0); }
+            RecordingButton.Invalidate();
         }
 
         private string CurrentModelLabel() { return global::App.EngineResolver.GetStatusMessage(EngineKind, CurrentProfile) + Strings.StringTable.HC() + AppSettings.LanguageCode; }
@@ -275,7 +275,7 @@ namespace Dictation
         /// </summary>
         private static string StripDetailSuffix(string template) { string value = template == null ? string.Empty : template; int end = value.Length; int index = value.IndexOf('{'); if (index >= 0 && index < end) end = index; index = value.IndexOf('·'); if (index >= 0 && index < end) end = index; return value.Substring(0, end).Trim(); }
         private static string ToFriendlyStatus(string message) { if (string.IsNullOrWhiteSpace(message)) return global::Whisper.Localizer.Translate(Strings.StringTable.Sm(), Strings.StringTable.SN()); string text = message.Trim(); if (MatchesAnyPrefix(text, Strings.StringTable.UQ(), Strings.StringTable.Uq()) || MatchesAnyPrefix(text, null, Strings.StringTable.UR())) return global::Whisper.Localizer.Translate(Strings.StringTable.Tu(), Strings.StringTable.TV()); if (MatchesAnyPrefix(text, Strings.StringTable.Ur(), Strings.StringTable.US())) return global::Whisper.Localizer.Translate(Strings.StringTable.Sm(), Strings.StringTable.SN()); if (MatchesAnyPrefix(text, Strings.StringTable.Us(), Strings.StringTable.UT()) || MatchesAnyPrefix(text, null, Strings.StringTable.Ut())) return global::Whisper.Localizer.Translate(Strings.StringTable.UU(), Strings.StringTable.Uu()); if (MatchesAnyPrefix(text, Strings.StringTable.UV(), Strings.StringTable.Uv())) return global::Whisper.Localizer.Translate(Strings.StringTable.ST(), Strings.StringTable.St()); if (text.Equals(Strings.StringTable.UW(), StringComparison.OrdinalIgnoreCase)) return global::Whisper.Localizer.Translate(Strings.StringTable.Tu(), Strings.StringTable.TV()); return text; }
-        private void ApplyIndicatorState(global::App.Controls.LanguageCode2 state) { TranscriptCache.State = state; switch (state) { case global::App.Controls.LanguageCode2.Language1: TranscriptCache.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.Uw(), Strings.StringTable.UX()); break; case global::App.Controls.LanguageCode2.Language2: TranscriptCache.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.Ux(), Strings.StringTable.UY()); break; case global::App.Controls.LanguageCode2.Language3: TranscriptCache.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.Uy(), Strings.StringTable.UZ()); break; default: TranscriptCache.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.Uz(), Strings.StringTable.uA()); break; } }
+        private void ApplyIndicatorState(global::App.Controls.LanguageCode2 state) { RecordingButton.State = state; switch (state) { case global::App.Controls.LanguageCode2.Language1: RecordingButton.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.Uw(), Strings.StringTable.UX()); break; case global::App.Controls.LanguageCode2.Language2: RecordingButton.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.Ux(), Strings.StringTable.UY()); break; case global::App.Controls.LanguageCode2.Language3: RecordingButton.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.Uy(), Strings.StringTable.UZ()); break; default: RecordingButton.AccessibleName = global::Whisper.Localizer.Translate(Strings.StringTable.Uz(), Strings.StringTable.uA()); break; } }
         private void ShowReadyStatus() { if (IsAutoRecording) { ShowStatusMessage(global::Whisper.Localizer.Translate(Strings.StringTable.rL(), Strings.StringTable.rl()), global::Whisper.Localizer.Translate(Strings.StringTable.rM(), Strings.StringTable.rm())); return; } ShowStatusMessage(global::Whisper.Localizer.Translate(Strings.StringTable.ST(), Strings.StringTable.St()), global::Whisper.Localizer.Translate(Strings.StringTable.SU(), Strings.StringTable.Su())); }
         /// <summary>
         /// The tray icon text is cut to 63 characters, the longest notify-icon tooltip that Windows

@@ -407,7 +407,7 @@ namespace Dictation
 
 		private void UpdateControls(bool running)
 		{
-			TranscriptCache.Enabled = !IsDirty;
+			RecordingButton.Enabled = !IsDirty;
 
 			if (!IsLicensed)
 				return;
