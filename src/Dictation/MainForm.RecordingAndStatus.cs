@@ -100,10 +100,10 @@ namespace Dictation
             // The mode is fixed to Cloud here, so wantsLocal is false and the acceleration probe
             // below does not run on this path.
             DraraNex.TranscriptionMode mode = DraraNex.TranscriptionMode.Cloud; bool wantsLocal = mode == DraraNex.TranscriptionMode.Local || mode == DraraNex.TranscriptionMode.Automatic;
-            // Acceleration is probed once and cached through IsTranscribing; forceProbe runs the
+            // Acceleration is probed once and cached through IsAccelerationProbed; forceProbe runs the
             // probe again.
-            global::Whisper.AccelerationInfo acceleration; if (wantsLocal) { if (forceProbe || !IsTranscribing) { IsBusy = global::Whisper.AccelerationDetector.TryDetect(out acceleration); OutputWriter = acceleration; OutputText = acceleration == null ? string.Empty : acceleration.Detail; IsTranscribing = true; } }
-            string detail = OutputText; bool localAvailable = wantsLocal && IsBusy;
+            global::Whisper.AccelerationInfo acceleration; if (wantsLocal) { if (forceProbe || !IsAccelerationProbed) { IsAccelerationAvailable = global::Whisper.AccelerationDetector.TryDetect(out acceleration); DetectedAcceleration = acceleration; AccelerationDetail = acceleration == null ? string.Empty : acceleration.Detail; IsAccelerationProbed = true; } }
+            string detail = AccelerationDetail; bool localAvailable = wantsLocal && IsAccelerationAvailable;
             global::App.OptionSet options = new global::App.OptionSet().SetOption(Strings.StringTable.GY(), localAvailable);
             EngineKind = global::App.EngineResolver.ResolveWithOptions(mode, AppSettings.LanguageCode, CurrentProfile != null && CurrentProfile.IsConfigured, CurrentProfile == null ? Strings.StringTable.GY() : CurrentProfile.Backend, options);
             // Backend Ci needs an existing Session; without one the engine falls back to Cj and
@@ -121,7 +121,7 @@ namespace Dictation
             {
                 MainForm.EngineCallbacks2 callbacks = new MainForm.EngineCallbacks2();
                 callbacks.Owner = this;
-                provider = EngineKind == global::App.BackendKind.CJ ? OutputWriter == null ? DraraNex.WhisperExecutionProvider.Cpu : OutputWriter.Provider : DraraNex.WhisperExecutionProvider.Cpu;
+                provider = EngineKind == global::App.BackendKind.CJ ? DetectedAcceleration == null ? DraraNex.WhisperExecutionProvider.Cpu : DetectedAcceleration.Provider : DraraNex.WhisperExecutionProvider.Cpu;
                 // The audio engine is rebuilt only when the language, execution provider or engine
                 // id changed, so repeated starts with the same settings reuse the loaded model.
                 if (AudioEngine == null || !ModelPath.Equals(AppSettings.LanguageCode, StringComparison.OrdinalIgnoreCase) || ExecutionProvider != provider || !LanguageText.Equals(engine.Id, StringComparison.OrdinalIgnoreCase))

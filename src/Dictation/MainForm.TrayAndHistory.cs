@@ -176,10 +176,10 @@ namespace Dictation
             EngineInfo engine = EngineCatalog.ForAvailability(EngineKind, out availability);
             // Returns null when no engine matches the backend; callers must handle a null session.
             if (engine == null) return null;
-            // The execution provider is taken from OutputWriter only for the CJ backend; otherwise
+            // The execution provider is taken from DetectedAcceleration only for the CJ backend; otherwise
             // the default value is passed.
-            DraraNex.WhisperExecutionProvider provider = EngineKind == BackendKind.CJ && OutputWriter != null
-                ? (DraraNex.WhisperExecutionProvider)OutputWriter.Provider
+            DraraNex.WhisperExecutionProvider provider = EngineKind == BackendKind.CJ && DetectedAcceleration != null
+                ? (DraraNex.WhisperExecutionProvider)DetectedAcceleration.Provider
                 : default(DraraNex.WhisperExecutionProvider);
             return new DictationSession2(engine, AppSettings.LanguageCode, provider);
         }

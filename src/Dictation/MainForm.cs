@@ -57,10 +57,10 @@ namespace Dictation
         private string LanguageText = string.Empty;
         private WhisperExecutionProvider ExecutionProvider;
         private string PendingMessage = string.Empty;
-        private bool IsTranscribing;
-        private bool IsBusy;
-        private string OutputText = string.Empty;
-        private AccelerationInfo OutputWriter;
+        private bool IsAccelerationProbed;
+        private bool IsAccelerationAvailable;
+        private string AccelerationDetail = string.Empty;
+        private AccelerationInfo DetectedAcceleration;
 
         private readonly TranscriptionStore HistoryStore;
         private readonly System.Windows.Forms.Timer PollTimer;
