@@ -1094,9 +1094,9 @@ namespace Dictation
             {
                 this.TranscribeFile();
             }
-            else if (this.HotkeyListener != null)
+            else if (this.FileTranscriptionRunner != null)
             {
-                this.HotkeyListener.Cancel();
+                this.FileTranscriptionRunner.Cancel();
             }
         }
 

@@ -424,7 +424,7 @@ namespace Dictation
             /// </summary>
             public void InvokeIfCurrent()
             {
-                if (ReferenceEquals(this.Owner.KeyHook, this.expected))
+                if (ReferenceEquals(this.Owner.ClipTranscriptionRunner, this.expected))
                 {
                     this.onMatch();
                 }

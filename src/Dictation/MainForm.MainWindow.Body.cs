@@ -105,11 +105,11 @@ namespace Dictation {
 			public Action Callback;
 
 			/// <summary>
-			/// Results are dropped unless this session is still the one held in HotkeyListener, so
+			/// Results are dropped unless this session is still the one held in FileTranscriptionRunner, so
 			/// a late callback from a replaced session cannot touch the current UI.
 			/// </summary>
 			public void InvokeIfSessionCurrent() {
-				if (!ReferenceEquals(Owner.HotkeyListener, Session)) {
+				if (!ReferenceEquals(Owner.FileTranscriptionRunner, Session)) {
 					return;
 				}
 				Callback();

@@ -23,9 +23,9 @@ namespace Dictation
                     var dispatcher = new AsyncDispatcher { countryCode = noteId, recordId = clipId, Owner = this };
                     var note = ColorScheme.FindNote(dispatcher.countryCode);
                     var clip = note == null ? null : note.Clips.Find(dispatcher.MatchesRecord);
-                    // Only one transcription runs at a time. A non-null KeyHook means a runner is
+                    // Only one transcription runs at a time. A non-null ClipTranscriptionRunner means a runner is
                     // still active, and a vanished clip or note aborts quietly.
-                    if (clip == null || KeyHook != null) return;
+                    if (clip == null || ClipTranscriptionRunner != null) return;
                     var session = CreateDictationSession();
                     var handler = session as ITranscriptHandler;
                     // The session must implement ITranscriptHandler. Otherwise it is disposed
@@ -47,12 +47,12 @@ namespace Dictation
                         dispatcher.target = new TranscriptionRunner(handler, source, targets, AppSettings.LanguageCode, CurrentModelLabel(),
                             FileTranscriptionSettings.SeparateSpeakers && handler is ITranscriptRelay, null,
                             dispatcher.DispatchText, dispatcher.DispatchNumber, dispatcher.DispatchSave, dispatcher.DispatchClear, dispatcher.DispatchRefresh);
-                        // KeyHook and ServiceConnection are set before Run, so the completion path
+                        // ClipTranscriptionRunner and ClipTranscriptionSession are set before Run, so the completion path
                         // can find and dispose them.
-                        KeyHook = dispatcher.target; ServiceConnection = session; SetStatusMessage(Localizer.Translate(StringTable.GetString2350(), StringTable.GetString2351())); dispatcher.target.Run(SpeechSensitivity);
+                        ClipTranscriptionRunner = dispatcher.target; ClipTranscriptionSession = session; SetStatusMessage(Localizer.Translate(StringTable.GetString2350(), StringTable.GetString2351())); dispatcher.target.Run(SpeechSensitivity);
                     }
                     catch (Exception ex)
-                    { KeyHook = null; ServiceConnection = null; dispatcher.target?.Dispose(); session.Dispose(); SetStatusMessage(Localizer.Translate(StringTable.GetString2352(), StringTable.GetString2353()) + ex.Message); }
+                    { ClipTranscriptionRunner = null; ClipTranscriptionSession = null; dispatcher.target?.Dispose(); session.Dispose(); SetStatusMessage(Localizer.Translate(StringTable.GetString2352(), StringTable.GetString2353()) + ex.Message); }
         }
         private void FinishTranscriptionJob(TranscriptionRunner runner, Action onMatch)
         {
@@ -67,9 +67,9 @@ namespace Dictation
                     var job = runner.Result;
                     // Runner, session and temp file are released before the result is checked, so
                     // they are cleaned up on the error paths as well.
-                    KeyHook = null;
+                    ClipTranscriptionRunner = null;
                     runner.Dispose();
-                    if (ServiceConnection != null) { ServiceConnection.Dispose(); ServiceConnection = null; }
+                    if (ClipTranscriptionSession != null) { ClipTranscriptionSession.Dispose(); ClipTranscriptionSession = null; }
                     DeleteFileIfExists(tempPath);
                     var note = ColorScheme.FindNote(noteId);
                     var clip = note == null ? null : note.Clips.Find(lookup.MatchesId);

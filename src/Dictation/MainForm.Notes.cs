@@ -567,7 +567,7 @@ namespace Dictation
 			// The buttons are driven by three states: recording (a recorder exists), busy (either
 			// of two background jobs is active) and whether a note is open.
 			bool recording = this.Microphone != null;
-			bool busy = this.KeyHook != null || this.IsReady;
+			bool busy = this.ClipTranscriptionRunner != null || this.IsReady;
 			Whisper.Note note = this.TranscriptionClient;
 			this.ResetButton.Text = (recording ? StringTable.WW() + global::Whisper.Localizer.Translate(StringTable.Ww(), StringTable.WX()) + StringTable.HC() + ReportBuilder.FormatDuration(System.DateTime.UtcNow - this.LastDownloadTime) : StringTable.WV() + global::Whisper.Localizer.Translate(StringTable.Wv(), StringTable.GP()));
 			// While recording, this button stays enabled so the same button can stop the

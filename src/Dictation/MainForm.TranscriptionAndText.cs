@@ -216,7 +216,7 @@ namespace Dictation
 
 			callbacks.Session.OnPreview = new Action<string>(callbacks.QueueNameAction);
 
-			HotkeyListener = callbacks.Session;
+			FileTranscriptionRunner = callbacks.Session;
 
 			try
 			{
@@ -227,7 +227,7 @@ namespace Dictation
 			{
 				// On a failed start the runner is detached and disposed before rethrowing, so
 				// ReleaseEngine and callbacks never see a half-started session.
-				HotkeyListener = null;
+				FileTranscriptionRunner = null;
 				callbacks.Session.Dispose();
 				throw;
 			}
@@ -366,12 +366,12 @@ namespace Dictation
 		{
 			// Callbacks from a runner that is no longer the current one must not tear down the
 			// state of the current run.
-			if (!object.ReferenceEquals(HotkeyListener, session))
+			if (!object.ReferenceEquals(FileTranscriptionRunner, session))
 			{
 				return;
 			}
 
-			HotkeyListener = null;
+			FileTranscriptionRunner = null;
 			IsConnected = false;
 			ResetTranscript();
 			session.Dispose();

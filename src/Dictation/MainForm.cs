@@ -164,7 +164,7 @@ namespace Dictation
         private bool IsDirty;
         private bool IsConnected;
         private bool IsScrolling;
-        private TranscriptionRunner HotkeyListener;
+        private TranscriptionRunner FileTranscriptionRunner;
         private IRecordingSession CurrentSession;
         private CancellationTokenSource PlaybackCancellation;
         private long StartTicks;
@@ -272,8 +272,8 @@ namespace Dictation
         private string DownloadUrl;
         private DateTime LastDownloadTime;
         private System.Windows.Forms.Timer ProgressTimer;
-        private TranscriptionRunner KeyHook;
-        private IRecordingSession ServiceConnection;
+        private TranscriptionRunner ClipTranscriptionRunner;
+        private IRecordingSession ClipTranscriptionSession;
         private bool IsReady;
         private string ModelDirectory = string.Empty;
         private Panel LeftPanel;
@@ -692,9 +692,9 @@ namespace Dictation
             }
             CancelPendingOperations();
             PipeServer.Dispose();
-            if (HotkeyListener != null)
+            if (FileTranscriptionRunner != null)
             {
-                HotkeyListener.Cancel();
+                FileTranscriptionRunner.Cancel();
             }
             if (PlaybackCancellation != null)
             {
