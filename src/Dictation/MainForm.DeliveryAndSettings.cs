@@ -132,7 +132,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         {
             return;
         }
-        AudioSettings.SetText(window, null);
+        TextByWindow.SetText(window, null);
         string merged;
         string method = StringTable.TI();
         // Overlap trimming is tried first. Plain merging of the segments is the fallback.
@@ -152,7 +152,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
                 return;
             }
         }
-        AudioSettings.ReplaceText(window, merged);
+        TextByWindow.ReplaceText(window, merged);
         LogMessage(StringTable.Tj() + merged.Length + StringTable.TK() + method + StringTable.sC() + window.ToString(StringTable.GetString125()));
     }
 
@@ -165,7 +165,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         }
         nint window = ForegroundWindow;
         // The notice stays while the foreground window still has queued text.
-        if (window == IntPtr.Zero || !NativeMethods.IsWindow(window) || AudioSettings.GetLength(window) > 0)
+        if (window == IntPtr.Zero || !NativeMethods.IsWindow(window) || TextByWindow.GetLength(window) > 0)
         {
             return;
         }
@@ -207,7 +207,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         // Text queued for PreviousWindow is dropped before the rest of the session state is reset.
         if (PreviousWindow != IntPtr.Zero)
         {
-            AudioSettings.Clear(PreviousWindow);
+            TextByWindow.Clear(PreviousWindow);
         }
         TextInjector.Clear();
         IsSearchActive = false;
@@ -228,7 +228,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         // Returning to PreviousWindow clears its queued text and does nothing else.
         if (window == PreviousWindow)
         {
-            AudioSettings.Clear(window);
+            TextByWindow.Clear(window);
             return;
         }
         if (window == IntPtr.Zero || IsOwnProcessForeground() || !NativeMethods.IsWindow(window) || IsModifierHeld())
@@ -237,7 +237,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         }
         // Queued text is delivered first. If that fails, the correction is skipped so text order
         // is kept.
-        string pending = AudioSettings.TakeText(window);
+        string pending = TextByWindow.TakeText(window);
         if (!string.IsNullOrEmpty(pending) && !TrySendText(pending, window, StringTable.Tl()))
         {
             return;
@@ -252,7 +252,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         {
             return;
         }
-        string committed = AudioSettings.GetCommittedText(window);
+        string committed = TextByWindow.GetCommittedText(window);
         if (string.IsNullOrEmpty(committed))
         {
             return;
@@ -269,7 +269,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
             return;
         }
         // The queue is cleared only after a successful send.
-        AudioSettings.SetText(window, null);
+        TextByWindow.SetText(window, null);
         HeaderText = SpacingHelper.JoinText(HeaderText, committed);
         if (isFirst)
         {
@@ -308,7 +308,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         {
             if (!isRetry)
             {
-                AudioSettings.AppendText(window, text);
+                TextByWindow.AppendText(window, text);
             }
             IsBlocked = false;
             return false;

@@ -486,13 +486,13 @@ namespace Dictation
                     this.Parent.Owner.IsReady = false;
                     // The note is looked up again by id because it may have changed or been
                     // removed while the summary was being made.
-                    Note note = this.Parent.Owner.ColorScheme.FindNote(this.Parent.recordId);
+                    Note note = this.Parent.Owner.NoteStore.FindNote(this.Parent.recordId);
                     if (this.summary != null && note != null)
                     {
                         this.summary.ClipIds = this.Parent.clipIds;
                         note.Summary = this.summary;
                         note.UpdatedUtc = DateTime.UtcNow;
-                        this.Parent.Owner.ColorScheme.SaveNote(note);
+                        this.Parent.Owner.NoteStore.SaveNote(note);
                         // The open note is swapped for the saved copy only when it is the same id,
                         // so a different note opened meanwhile is left as is.
                         if (this.Parent.Owner.TranscriptionClient != null && this.Parent.Owner.TranscriptionClient.Id == this.Parent.recordId)

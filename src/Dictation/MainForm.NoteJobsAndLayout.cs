@@ -21,7 +21,7 @@ namespace Dictation
         private void StartTranscription(string noteId, string clipId)
         {
                     var dispatcher = new AsyncDispatcher { countryCode = noteId, recordId = clipId, Owner = this };
-                    var note = ColorScheme.FindNote(dispatcher.countryCode);
+                    var note = NoteStore.FindNote(dispatcher.countryCode);
                     var clip = note == null ? null : note.Clips.Find(dispatcher.MatchesRecord);
                     // Only one transcription runs at a time. A non-null ClipTranscriptionRunner means a runner is
                     // still active, and a vanished clip or note aborts quietly.
@@ -32,11 +32,11 @@ namespace Dictation
                     // right away, because nothing else takes ownership of it.
                     if (handler == null)
                     { session?.Dispose(); SetStatusMessage(Localizer.Translate(StringTable.GetString676(), StringTable.GetString1855())); return; }
-                    dispatcher.key = Path.Combine(ColorScheme.GetNoteFolder(note), StringTable.GetString2349() + clip.Id + StringTable.GetString42());
+                    dispatcher.key = Path.Combine(NoteStore.GetNoteFolder(note), StringTable.GetString2349() + clip.Id + StringTable.GetString42());
                     dispatcher.target = null;
                     try
                     {
-                        var source = RecognitionDispatcher.Recognize(ColorScheme.GetClipPath(note, clip), CancellationToken.None);
+                        var source = RecognitionDispatcher.Recognize(NoteStore.GetClipPath(note, clip), CancellationToken.None);
                         var targets = new ExportTargets
                         (
                             new[] { new KeyValuePair<ChannelFlags, string>(ChannelFlags.Flag2, dispatcher.key) },
@@ -71,7 +71,7 @@ namespace Dictation
                     runner.Dispose();
                     if (ClipTranscriptionSession != null) { ClipTranscriptionSession.Dispose(); ClipTranscriptionSession = null; }
                     DeleteFileIfExists(tempPath);
-                    var note = ColorScheme.FindNote(noteId);
+                    var note = NoteStore.FindNote(noteId);
                     var clip = note == null ? null : note.Clips.Find(lookup.MatchesId);
                     if (error != null || job == null || job.Document == null || clip == null)
                     { SetStatusMessage(string.IsNullOrEmpty(error) ? Localizer.Translate(StringTable.GetString2356(), StringTable.GetString2357()) : error + StringTable.GetString61() + Localizer.Translate(StringTable.GetString2354(), StringTable.GetString2355())); return; }
@@ -83,7 +83,7 @@ namespace Dictation
                             StartMilliseconds = (long)segment.Start.TotalMilliseconds, EndMilliseconds = (long)segment.End.TotalMilliseconds, Text = segment.Text});
                     clip.Transcribed = true;
                     note.UpdatedUtc = DateTime.UtcNow;
-                    ColorScheme.SaveNote(note);
+                    NoteStore.SaveNote(note);
                     // A history failure only marks an error. It does not undo the saved note or
                     // stop summary generation.
                     try { HistoryStore.TryInsert(clip.DateUtc, clip.FormatTranscript(null), clip.DurationMilliseconds, StringTable.GetString2023()); RefreshCache(); } catch (Exception) { MarkError(); }
@@ -100,7 +100,7 @@ namespace Dictation
         private void GenerateSummary(string noteId)
         {
             var state = new SaveCountryAsync { recordId = noteId, Owner = this };
-            var note = ColorScheme.FindNote(state.recordId);
+            var note = NoteStore.FindNote(state.recordId);
             // IsReady acts as a busy flag, so only one summary request runs at a time. Empty
             // transcripts and summaries that are already current are skipped.
             if (note == null || IsReady || note.Transcript.Length == 0 || note.SummaryIsCurrent) return;
@@ -144,7 +144,7 @@ namespace Dictation
                         if (!speakers.TryGetValue(segment.Speaker, out var speaker))
                         {
                             speaker = new SpeechSegment { Number = segment.Speaker, SampleText = string.Empty,
-                                SamplePcm16 = ExtractSamplePcm(ColorScheme.GetClipPath(note, clip), segment) };
+                                SamplePcm16 = ExtractSamplePcm(NoteStore.GetClipPath(note, clip), segment) };
                             speakers[segment.Speaker] = speaker;
                         }
                         // Sample text is only extended while it is under 160 characters. Once a
@@ -225,14 +225,14 @@ namespace Dictation
             // An unknown job does nothing.
             if (job == null || !TitleByControl.TryGetValue(job, out var noteId)) return;
             TitleByControl.Remove(job);
-            var note = ColorScheme.FindNote(noteId);
+            var note = NoteStore.FindNote(noteId);
             if (note == null) return;
             // The label set is replaced, not merged, so labels removed in the document are removed
             // from the note too.
             note.SpeakerLabels = new Dictionary<string, string>();
             foreach (var label in job.Document.SpeakerLabels) note.SpeakerLabels[label.Key.ToString(CultureInfo.InvariantCulture)] = label.Value;
             note.UpdatedUtc = DateTime.UtcNow;
-            ColorScheme.SaveNote(note);
+            NoteStore.SaveNote(note);
             if (TranscriptionClient != null && TranscriptionClient.Id == noteId) { TranscriptionClient = note; ShowSelectedNote(); }
         }
         private void CopyTranscriptToClipboard()
@@ -253,7 +253,7 @@ namespace Dictation
                 return;
             // A failed delete is logged by exception type only, and the view still returns to the
             // note list.
-            try { ColorScheme.DeleteNote(note.Id); }
+            try { NoteStore.DeleteNote(note.Id); }
             catch (Exception ex) { LogMessage(StringTable.GetString2364() + ex.GetType().Name); }
             ShowNoteList();
         }

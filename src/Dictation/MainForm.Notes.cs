@@ -395,7 +395,7 @@ namespace Dictation
 			System.Collections.Generic.IList<Whisper.Note> notes;
 			try
 			{
-				notes = this.ColorScheme.ListNotes();
+				notes = this.NoteStore.ListNotes();
 			}
 			catch (System.Exception)
 			{
@@ -474,7 +474,7 @@ namespace Dictation
 		/// </summary>
 		private void OpenNote(string noteId)
 		{
-			Whisper.Note note = this.ColorScheme.FindNote(noteId);
+			Whisper.Note note = this.NoteStore.FindNote(noteId);
 			if (note == null)
 			{
 				this.ShowNoteList();
@@ -490,7 +490,7 @@ namespace Dictation
 		{
 			try
 			{
-				Whisper.Note note = this.ColorScheme.CreateNote();
+				Whisper.Note note = this.NoteStore.CreateNote();
 				this.OpenNote(note.Id);
 				this.StartRecording();
 			}
@@ -622,13 +622,13 @@ namespace Dictation
 			Whisper.AudioWriter writer = null;
 			try
 			{
-				System.IO.Directory.CreateDirectory(this.ColorScheme.GetNoteFolder(note));
+				System.IO.Directory.CreateDirectory(this.NoteStore.GetNoteFolder(note));
 				// With no device selected, uint.MaxValue is passed as the device id.
 				uint deviceId = (this.SelectedResult != null) ? this.SelectedResult.Id : uint.MaxValue;
 				DraraNex.WaveInRecorder recorder = new DraraNex.WaveInRecorder(new Action<byte[]>(this.WriteAudio), deviceId, 48000);
 				// The writer is created with the recorder's own sample rate, which may differ from
 				// the 48000 requested.
-				writer = new Whisper.AudioWriter(this.ColorScheme.GetClipPath(note, draft), recorder.SampleRate);
+				writer = new Whisper.AudioWriter(this.NoteStore.GetClipPath(note, draft), recorder.SampleRate);
 				// All state fields are assigned before recorder.Start(), so sample callbacks
 				// arriving right after start find the writer and draft in place.
 				this.ModelLoader = writer;
@@ -654,7 +654,7 @@ namespace Dictation
 				if (writer != null)
 				{
 					writer.Dispose();
-					DeleteFileIfExists(this.ColorScheme.GetClipPath(note, draft));
+					DeleteFileIfExists(this.NoteStore.GetClipPath(note, draft));
 				}
 				this.SetStatusMessage(global::Whisper.Localizer.Translate(StringTable.wC(), StringTable.wc()) + ex.Message);
 			}
@@ -697,14 +697,14 @@ namespace Dictation
 			// The note is looked up again by the id saved when recording started, not taken from
 			// the note on screen, because the user may have opened another note or gone back to
 			// the list meanwhile.
-			Whisper.Note note = this.ColorScheme.FindNote(this.DownloadUrl);
+			Whisper.Note note = this.NoteStore.FindNote(this.DownloadUrl);
 			Whisper.NoteDraft draft = this.ModelDownloader;
 			this.ModelDownloader = null;
 			if (note == null || draft == null)
 			{
 				return;
 			}
-			string clipPath = this.ColorScheme.GetClipPath(note, draft);
+			string clipPath = this.NoteStore.GetClipPath(note, draft);
 			// Clips shorter than half a second are thrown away: the file is deleted and the draft
 			// is never added to the note, so a 0.3 s press leaves no clip and starts no
 			// transcription.
@@ -717,7 +717,7 @@ namespace Dictation
 			draft.DurationMilliseconds = (long)duration.TotalMilliseconds;
 			note.Clips.Add(draft);
 			note.UpdatedUtc = System.DateTime.UtcNow;
-			this.ColorScheme.SaveNote(note);
+			this.NoteStore.SaveNote(note);
 			// The detail view is refreshed only when the note on screen is the one that received
 			// the clip.
 			if (this.TranscriptionClient != null && this.TranscriptionClient.Id == note.Id)

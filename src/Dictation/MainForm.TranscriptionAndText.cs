@@ -544,7 +544,7 @@ namespace Dictation
 
 			if (PreviousWindow != IntPtr.Zero)
 			{
-				AudioSettings.Clear(PreviousWindow);
+				TextByWindow.Clear(PreviousWindow);
 			}
 			ClipboardWriter.Reset();
 			PreviousWindow = IntPtr.Zero;
@@ -652,7 +652,7 @@ namespace Dictation
 					finalText = strippedFinal;
 					LogMessage(StringTable.GetString1916() + finalCommand);
 				}
-				LogMessage(StringTable.GetString1917() + finalText.Length + StringTable.GetString1918() + FooterText.Length + StringTable.GetString1919() + AudioSettings.GetLength(ForegroundWindow));
+				LogMessage(StringTable.GetString1917() + finalText.Length + StringTable.GetString1918() + FooterText.Length + StringTable.GetString1919() + TextByWindow.GetLength(ForegroundWindow));
 				finalText = FormatLanguageText(finalText);
 				// Text with a final or draft marker first flushes the held edit, then inserts with
 				// spacing decided by those markers.
@@ -718,7 +718,7 @@ namespace Dictation
 			nint targetWindow = ForegroundWindow;
 			if (targetWindow == IntPtr.Zero || !NativeMethods.IsWindow(targetWindow))
 			{
-				AudioSettings.Clear(targetWindow);
+				TextByWindow.Clear(targetWindow);
 				LogMessage(StringTable.GetString1924());
 				ShowStatusMessage(Localizer.Translate(StringTable.GetString1925(), StringTable.GetString1926()), null);
 				return;
@@ -729,16 +729,16 @@ namespace Dictation
 			// act as a shortcut, so the text is queued for the target window instead.
 			if (foregroundWindow != targetWindow || IsModifierHeld())
 			{
-				AudioSettings.AppendText(targetWindow, text);
-				LogMessage(StringTable.GetString1927() + text.Length + StringTable.GetString1928() + targetWindow.ToString(StringTable.GetString125()) + StringTable.GetString1929() + foregroundWindow.ToString(StringTable.GetString125()) + StringTable.GetString1930() + AudioSettings.GetLength(targetWindow));
+				TextByWindow.AppendText(targetWindow, text);
+				LogMessage(StringTable.GetString1927() + text.Length + StringTable.GetString1928() + targetWindow.ToString(StringTable.GetString125()) + StringTable.GetString1929() + foregroundWindow.ToString(StringTable.GetString125()) + StringTable.GetString1930() + TextByWindow.GetLength(targetWindow));
 				ShowCurrentStatus();
 				return;
 			}
 
-			AudioSettings.SetText(targetWindow, null);
+			TextByWindow.SetText(targetWindow, null);
 			// Any text already queued for this window is sent ahead of the new text so order is
 			// kept.
-			string combinedText = AudioSettings.TakeText(targetWindow) + text;
+			string combinedText = TextByWindow.TakeText(targetWindow) + text;
 			TrySendText(combinedText, targetWindow, StringTable.GetString1931());
 		}
 
@@ -791,7 +791,7 @@ namespace Dictation
 			bool hasSelection = false;
 			if (targetWindow != IntPtr.Zero && NativeMethods.IsWindow(targetWindow))
 			{
-				bool canSend = NativeMethods.GetForegroundWindow() == targetWindow && !IsModifierHeld() && AudioSettings.GetLength(targetWindow) == 0;
+				bool canSend = NativeMethods.GetForegroundWindow() == targetWindow && !IsModifierHeld() && TextByWindow.GetLength(targetWindow) == 0;
 				if (canSend)
 				{
 					if (IsSoundEnabled && string.IsNullOrEmpty(FooterText))
@@ -807,7 +807,7 @@ namespace Dictation
 				// (HeaderText), so nothing is typed twice later.
 				if (!sent)
 				{
-					AudioSettings.SetText(targetWindow, TrimCommonPrefix(HeaderText, combinedText));
+					TextByWindow.SetText(targetWindow, TrimCommonPrefix(HeaderText, combinedText));
 					queued = true;
 				}
 			}
@@ -1006,11 +1006,11 @@ namespace Dictation
 			}
 
 			nint targetWindow = ShellHandle;
-			AudioSettings.SetText(targetWindow, null);
+			TextByWindow.SetText(targetWindow, null);
 
 			// The typed text is erased only when the same window still has focus, no modifiers are
 			// held, nothing is queued for it, and something was actually typed.
-			bool canReplace = !IsRestoring && !IsWindowInBlockList(targetWindow) && targetWindow != IntPtr.Zero && NativeMethods.IsWindow(targetWindow) && NativeMethods.GetForegroundWindow() == targetWindow && !IsModifierHeld() && AudioSettings.GetLength(targetWindow) == 0 && !string.IsNullOrEmpty(HeaderText);
+			bool canReplace = !IsRestoring && !IsWindowInBlockList(targetWindow) && targetWindow != IntPtr.Zero && NativeMethods.IsWindow(targetWindow) && NativeMethods.GetForegroundWindow() == targetWindow && !IsModifierHeld() && TextByWindow.GetLength(targetWindow) == 0 && !string.IsNullOrEmpty(HeaderText);
 			bool replaced = false;
 			if (canReplace)
 			{
@@ -1071,10 +1071,10 @@ namespace Dictation
 			string delta = TrimCommonPrefix(HeaderText, combinedText);
 			bool sent = false;
 			bool queued = false;
-			AudioSettings.SetText(targetWindow, null);
+			TextByWindow.SetText(targetWindow, null);
 			if (!string.IsNullOrEmpty(delta) && targetWindow != IntPtr.Zero && NativeMethods.IsWindow(targetWindow))
 			{
-				bool canSend = NativeMethods.GetForegroundWindow() == targetWindow && !IsModifierHeld() && AudioSettings.GetLength(targetWindow) == 0;
+				bool canSend = NativeMethods.GetForegroundWindow() == targetWindow && !IsModifierHeld() && TextByWindow.GetLength(targetWindow) == 0;
 				if (canSend)
 				{
 					sent = SendTextToWindow(delta, targetWindow, StringTable.GetString1964(), true);
@@ -1082,7 +1082,7 @@ namespace Dictation
 
 				if (!sent)
 				{
-					AudioSettings.AppendText(targetWindow, delta);
+					TextByWindow.AppendText(targetWindow, delta);
 					queued = true;
 				}
 			}
@@ -1137,7 +1137,7 @@ namespace Dictation
 
 			// Equal header and footer mean everything produced has reached the window, so its
 			// content is known.
-			return NativeMethods.GetForegroundWindow() == targetWindow && AudioSettings.GetLength(targetWindow) == 0 && string.Equals(HeaderText, FooterText, StringComparison.Ordinal);
+			return NativeMethods.GetForegroundWindow() == targetWindow && TextByWindow.GetLength(targetWindow) == 0 && string.Equals(HeaderText, FooterText, StringComparison.Ordinal);
 		}
 
 		private string BuildDiagnostics(nint targetWindow)
@@ -1161,7 +1161,7 @@ namespace Dictation
 			parts[12] = StringTable.GetString1972();
 			parts[13] = IsInitialized;
 			parts[14] = StringTable.GetString1973();
-			parts[15] = AudioSettings.GetLength(targetWindow);
+			parts[15] = TextByWindow.GetLength(targetWindow);
 			parts[16] = StringTable.GetString1974();
 			parts[17] = HeaderText.Length;
 			parts[18] = StringTable.GetString1975();

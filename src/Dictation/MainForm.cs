@@ -146,7 +146,7 @@ namespace Dictation
         private bool IsInitialized;
         private DateTime LastActivity;
         private nint ForegroundWindow = IntPtr.Zero;
-        private readonly WindowTextCache AudioSettings = new WindowTextCache();
+        private readonly WindowTextCache TextByWindow = new WindowTextCache();
         private readonly InputBuffer TextInjector = new InputBuffer();
         private readonly ForegroundMonitor BackgroundWorker = new ForegroundMonitor();
         private bool IsSaving;
@@ -247,7 +247,7 @@ namespace Dictation
         private Label TimestampLabel;
         private ActionButton AppIcon;
         private DateTime LastHotkeyTime;
-        private readonly NoteRepository ColorScheme = NoteRepository.Open();
+        private readonly NoteRepository NoteStore = NoteRepository.Open();
         private readonly Dictionary<ExportJob, string> TitleByControl = new Dictionary<ExportJob, string>();
         private Panel ContentPanel;
         private Panel SidebarPanel;
