@@ -487,9 +487,9 @@ namespace Dictation
 
         private void WriteAudio(byte[] data)
         {
-            // The writer is copied to a local first, so a concurrent reset of ModelLoader to null
+            // The writer is copied to a local first, so a concurrent reset of ClipWriter to null
             // between the check and the call cannot cause a null dereference.
-            AudioWriter writer = this.ModelLoader;
+            AudioWriter writer = this.ClipWriter;
             if (writer != null)
             {
                 writer.Write(data);

@@ -569,7 +569,7 @@ namespace Dictation
 			bool recording = this.Microphone != null;
 			bool busy = this.ClipTranscriptionRunner != null || this.IsReady;
 			Whisper.Note note = this.TranscriptionClient;
-			this.ResetButton.Text = (recording ? StringTable.WW() + global::Whisper.Localizer.Translate(StringTable.Ww(), StringTable.WX()) + StringTable.HC() + ReportBuilder.FormatDuration(System.DateTime.UtcNow - this.LastDownloadTime) : StringTable.WV() + global::Whisper.Localizer.Translate(StringTable.Wv(), StringTable.GP()));
+			this.ResetButton.Text = (recording ? StringTable.WW() + global::Whisper.Localizer.Translate(StringTable.Ww(), StringTable.WX()) + StringTable.HC() + ReportBuilder.FormatDuration(System.DateTime.UtcNow - this.ClipRecordingStarted) : StringTable.WV() + global::Whisper.Localizer.Translate(StringTable.Wv(), StringTable.GP()));
 			// While recording, this button stays enabled so the same button can stop the
 			// recording.
 			this.ResetButton.Enabled = (recording || (!busy && note != null && !this.IsRecording2 && !this.isCancelling));
@@ -631,11 +631,11 @@ namespace Dictation
 				writer = new Whisper.AudioWriter(this.NoteStore.GetClipPath(note, draft), recorder.SampleRate);
 				// All state fields are assigned before recorder.Start(), so sample callbacks
 				// arriving right after start find the writer and draft in place.
-				this.ModelLoader = writer;
+				this.ClipWriter = writer;
 				this.Microphone = recorder;
-				this.ModelDownloader = draft;
-				this.DownloadUrl = note.Id;
-				this.LastDownloadTime = System.DateTime.UtcNow;
+				this.ClipDraft = draft;
+				this.ClipNoteId = note.Id;
+				this.ClipRecordingStarted = System.DateTime.UtcNow;
 				recorder.Start();
 				this.ProgressTimer.Start();
 				this.SetStatusMessage(string.Empty);
@@ -645,7 +645,7 @@ namespace Dictation
 			{
 				// Undoes a partial start: disposes whatever was created and deletes a half-written
 				// clip file, so a failed start leaves neither a running device nor an orphan file.
-				this.ModelLoader = null;
+				this.ClipWriter = null;
 				if (this.Microphone != null)
 				{
 					this.Microphone.Dispose();
@@ -685,8 +685,8 @@ namespace Dictation
 			{
 			}
 			recorder.Dispose();
-			Whisper.AudioWriter writer = this.ModelLoader;
-			this.ModelLoader = null;
+			Whisper.AudioWriter writer = this.ClipWriter;
+			this.ClipWriter = null;
 			// The duration is read before the writer is disposed, since it is needed afterwards to
 			// decide whether the clip is kept.
 			System.TimeSpan duration = (writer == null) ? System.TimeSpan.Zero : writer.Duration;
@@ -697,9 +697,9 @@ namespace Dictation
 			// The note is looked up again by the id saved when recording started, not taken from
 			// the note on screen, because the user may have opened another note or gone back to
 			// the list meanwhile.
-			Whisper.Note note = this.NoteStore.FindNote(this.DownloadUrl);
-			Whisper.NoteDraft draft = this.ModelDownloader;
-			this.ModelDownloader = null;
+			Whisper.Note note = this.NoteStore.FindNote(this.ClipNoteId);
+			Whisper.NoteDraft draft = this.ClipDraft;
+			this.ClipDraft = null;
 			if (note == null || draft == null)
 			{
 				return;

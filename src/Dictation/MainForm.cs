@@ -267,10 +267,10 @@ namespace Dictation
         private TextBox SearchBox;
         private Note TranscriptionClient;
         private WaveInRecorder Microphone;
-        private AudioWriter ModelLoader;
-        private NoteDraft ModelDownloader;
-        private string DownloadUrl;
-        private DateTime LastDownloadTime;
+        private AudioWriter ClipWriter;
+        private NoteDraft ClipDraft;
+        private string ClipNoteId;
+        private DateTime ClipRecordingStarted;
         private System.Windows.Forms.Timer ProgressTimer;
         private TranscriptionRunner ClipTranscriptionRunner;
         private IRecordingSession ClipTranscriptionSession;
