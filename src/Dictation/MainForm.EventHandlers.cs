@@ -398,17 +398,17 @@ namespace Dictation
 
         private void RefreshStatistics()
         {
-            // Statistics appear only when IsClosingAllowed is false and PasteHelper exists;
+            // Statistics appear only when IsClosingAllowed is false and TypingStats exists;
             // otherwise every label shows the empty value.
-            bool hasStatistics = !this.IsClosingAllowed && this.PasteHelper != null;
+            bool hasStatistics = !this.IsClosingAllowed && this.TypingStats != null;
             this.ShortcutLabel.Text = Localizer.Translate(StringTable.TimeSavedKey(), StringTable.TimeSavedFallback());
-            this.LanguageLabel.Text = hasStatistics ? TypingStatistics.FormatDuration(this.PasteHelper.SavedSeconds) : StringTable.EmptyValue();
-            string earnings = hasStatistics && this.MessageQueue != null ? this.MessageQueue.FormatEarnings(this.PasteHelper.SavedSeconds) : StringTable.EmptyValue();
+            this.LanguageLabel.Text = hasStatistics ? TypingStatistics.FormatDuration(this.TypingStats.SavedSeconds) : StringTable.EmptyValue();
+            string earnings = hasStatistics && this.CountryWage != null ? this.CountryWage.FormatEarnings(this.TypingStats.SavedSeconds) : StringTable.EmptyValue();
             // The prefix is added only to a real amount. If the amount equals the empty
             // placeholder it is shown without the prefix, because a prefix in front of a
             // placeholder would mislead.
             this.ModelLabel.Text = earnings == StringTable.EmptyValue() ? earnings : StringTable.EarningsPrefix() + earnings;
-            this.TimestampLabel.Text = (hasStatistics ? this.PasteHelper.Words.ToString(StringTable.WordCountFormat()) : StringTable.EmptyValue())
+            this.TimestampLabel.Text = (hasStatistics ? this.TypingStats.Words.ToString(StringTable.WordCountFormat()) : StringTable.EmptyValue())
                 + StringTable.GetString61()
                 + Localizer.Translate(StringTable.WordsKey(), StringTable.WordsFallback());
             this.LanguageLabel.AccessibleName = Localizer.Translate(StringTable.TimeSavedKey(), StringTable.TimeSavedFallback()) + StringTable.LabelSeparator() + this.LanguageLabel.Text;

@@ -141,7 +141,7 @@ namespace Dictation
             public void RefreshRegionList()
             {
                 string text = this.RegionFilterBox.Text.Trim();
-                string country = (this.Form.MessageQueue == null) ? null : this.Form.MessageQueue.Country;
+                string country = (this.Form.CountryWage == null) ? null : this.Form.CountryWage.Country;
                 // isUpdating stays set while the list is rebuilt, so the SelectedIndex changes
                 // made here do not reach OnRegionSelected and write the region back to the store.
                 this.isUpdating = true;
@@ -184,7 +184,7 @@ namespace Dictation
             {
                 // Skipped while UpdateSummary writes WageInput.Value, so loading the stored wage
                 // into the box is not saved back as a custom wage.
-                if (this.isUpdating || this.Form.MessageQueue == null)
+                if (this.isUpdating || this.Form.CountryWage == null)
                 {
                     return;
                 }
@@ -192,7 +192,7 @@ namespace Dictation
                 {
                     // Storing a value here makes it the custom wage for the current country; the
                     // cache and all settings views are then redrawn from the store.
-                    this.Form.HistoryStore.SetCountryWage(this.Form.MessageQueue.Country, new Decimal?(this.WageInput.Value));
+                    this.Form.HistoryStore.SetCountryWage(this.Form.CountryWage.Country, new Decimal?(this.WageInput.Value));
                     this.Form.RefreshCache();
                     this.SettingsSaver.RunRefreshActions();
                 }
@@ -206,7 +206,7 @@ namespace Dictation
                 MainForm.RegionItem item = this.RegionList.SelectedItem as MainForm.RegionItem;
                 // Picking the country already stored is skipped, which also stops the selection
                 // made during a refresh from saving again.
-                if (this.isUpdating || item == null || (this.Form.MessageQueue != null && this.Form.MessageQueue.Country == item.RegionCode))
+                if (this.isUpdating || item == null || (this.Form.CountryWage != null && this.Form.CountryWage.Country == item.RegionCode))
                 {
                     return;
                 }
@@ -227,10 +227,10 @@ namespace Dictation
             {
                 try
                 {
-                    // Unlike the other handlers this one does not check MessageQueue for null; the
+                    // Unlike the other handlers this one does not check CountryWage for null; the
                     // reset button's Enabled state follows CustomHourlyWage.HasValue, set in
                     // UpdateSummary.
-                    this.Form.HistoryStore.SetCountryWage(this.Form.MessageQueue.Country, null);
+                    this.Form.HistoryStore.SetCountryWage(this.Form.CountryWage.Country, null);
                     this.Form.RefreshCache();
                     this.SettingsSaver.RunRefreshActions();
                 }
@@ -241,7 +241,7 @@ namespace Dictation
             }
             public void UpdateSummary()
             {
-                if (this.Form.MessageQueue == null)
+                if (this.Form.CountryWage == null)
                 {
                     return;
                 }
@@ -251,9 +251,9 @@ namespace Dictation
                     // The list is rebuilt when the country changed since the last summary or when
                     // it is still empty; isUpdating is dropped around the call and set again
                     // afterwards.
-                    if (this.lastCountry != this.Form.MessageQueue.Country || this.RegionList.Items.Count == 0)
+                    if (this.lastCountry != this.Form.CountryWage.Country || this.RegionList.Items.Count == 0)
                     {
-                        this.lastCountry = this.Form.MessageQueue.Country;
+                        this.lastCountry = this.Form.CountryWage.Country;
                         this.isUpdating = false;
                         this.refreshAction();
                         this.isUpdating = true;
@@ -265,16 +265,16 @@ namespace Dictation
                     {
                         NumericUpDown wageInput = this.WageInput;
                         decimal maximum = this.WageInput.Maximum;
-                        decimal? hourlyWage = this.Form.MessageQueue.HourlyWage;
+                        decimal? hourlyWage = this.Form.CountryWage.HourlyWage;
                         // A missing wage shows as 0, and a wage above the control's Maximum is
                         // clamped, since a larger Value would throw.
                         wageInput.Value = Math.Min(maximum, hourlyWage.GetValueOrDefault());
                     }
-                    this.RegionHintLabel.Text = Localizer.Translate(StringTable.WageHintKey(), StringTable.WageHintDefault()) + StringTable.CurrencyPrefix() + this.Form.MessageQueue.Currency + StringTable.CurrencySuffix();
-                    this.CustomWageButton.Enabled = this.Form.MessageQueue.CustomHourlyWage.HasValue;
+                    this.RegionHintLabel.Text = Localizer.Translate(StringTable.WageHintKey(), StringTable.WageHintDefault()) + StringTable.CurrencyPrefix() + this.Form.CountryWage.Currency + StringTable.CurrencySuffix();
+                    this.CustomWageButton.Enabled = this.Form.CountryWage.CustomHourlyWage.HasValue;
                     // The reference line uses the built-in wage table for the country; countries
                     // absent from it show the no-data text instead.
-                    this.SummaryLabel.Text = (CountryWageInfo.ByCountry.TryGetValue(this.Form.MessageQueue.Country, out wageInfo) ? (Localizer.Translate(StringTable.ReferenceWageKey(), StringTable.ReferenceWageDefault()) + StringTable.LabelSeparator() + wageInfo.HourlyWage.ToString(StringTable.WageFormat()) + StringTable.GetString61() + wageInfo.Currency + StringTable.WageCurrencySuffix()) : Localizer.Translate(StringTable.NoWageInfoKey(), StringTable.NoWageInfoDefault()));
+                    this.SummaryLabel.Text = (CountryWageInfo.ByCountry.TryGetValue(this.Form.CountryWage.Country, out wageInfo) ? (Localizer.Translate(StringTable.ReferenceWageKey(), StringTable.ReferenceWageDefault()) + StringTable.LabelSeparator() + wageInfo.HourlyWage.ToString(StringTable.WageFormat()) + StringTable.GetString61() + wageInfo.Currency + StringTable.WageCurrencySuffix()) : Localizer.Translate(StringTable.NoWageInfoKey(), StringTable.NoWageInfoDefault()));
                 }
                 finally
                 {
@@ -495,9 +495,9 @@ namespace Dictation
                         this.Parent.Owner.NoteStore.SaveNote(note);
                         // The open note is swapped for the saved copy only when it is the same id,
                         // so a different note opened meanwhile is left as is.
-                        if (this.Parent.Owner.TranscriptionClient != null && this.Parent.Owner.TranscriptionClient.Id == this.Parent.recordId)
+                        if (this.Parent.Owner.SelectedNote != null && this.Parent.Owner.SelectedNote.Id == this.Parent.recordId)
                         {
-                            this.Parent.Owner.TranscriptionClient = note;
+                            this.Parent.Owner.SelectedNote = note;
                         }
                         this.Parent.Owner.SetStatusMessage(string.Empty);
                         this.Parent.Owner.ShowSelectedNote();
@@ -649,7 +649,7 @@ namespace Dictation
             }
             public void RefreshCountryText()
             {
-                this.CountryButton.Text = ((this.Owner.MessageQueue == null) ? StringTable.EmptyValue() : (this.Owner.MessageQueue.Country + StringTable.CountrySeparator() + (this.Owner.MessageQueue.HourlyWage.HasValue ? (this.Owner.MessageQueue.HourlyWage.Value.ToString(StringTable.WageFormat()) + StringTable.GetString61() + this.Owner.MessageQueue.Currency + StringTable.WageCurrencySuffix()) : StringTable.EmptyValue())));
+                this.CountryButton.Text = ((this.Owner.CountryWage == null) ? StringTable.EmptyValue() : (this.Owner.CountryWage.Country + StringTable.CountrySeparator() + (this.Owner.CountryWage.HourlyWage.HasValue ? (this.Owner.CountryWage.HourlyWage.Value.ToString(StringTable.WageFormat()) + StringTable.GetString61() + this.Owner.CountryWage.Currency + StringTable.WageCurrencySuffix()) : StringTable.EmptyValue())));
                 this.CountryButton.AccessibleName = Localizer.Translate(StringTable.CountryLabelKey(), StringTable.CountryLabelDefault()) + StringTable.LabelSeparator() + this.CountryButton.Text;
             }
             public void RefreshLanguageText()

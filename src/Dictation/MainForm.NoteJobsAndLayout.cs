@@ -89,13 +89,13 @@ namespace Dictation
                     try { HistoryStore.TryInsert(clip.DateUtc, clip.FormatTranscript(null), clip.DurationMilliseconds, StringTable.GetString2023()); RefreshCache(); } catch (Exception) { MarkError(); }
                     // The selected note is swapped for the freshly loaded instance, so the view
                     // shows the new segments.
-                    if (TranscriptionClient != null && TranscriptionClient.Id == note.Id) { TranscriptionClient = note; ShowSelectedNote(); }
+                    if (SelectedNote != null && SelectedNote.Id == note.Id) { SelectedNote = note; ShowSelectedNote(); }
                     SetStatusMessage(string.Empty);
                     GenerateSummary(note.Id);
         }
         private void ResummarizeSelectedClip()
         {
-            if (TranscriptionClient != null) GenerateSummary(TranscriptionClient.Id);
+            if (SelectedNote != null) GenerateSummary(SelectedNote.Id);
         }
         private void GenerateSummary(string noteId)
         {
@@ -125,7 +125,7 @@ namespace Dictation
         /// </summary>
         private void BuildSpeakerSegments()
         {
-            var note = TranscriptionClient;
+            var note = SelectedNote;
             if (note == null || !note.HasSpeakers) return;
             var document = new Transcript { Metadata = new RecordingInfo(), HasSpeakers = true };
             var speakers = new Dictionary<int, SpeechSegment>();
@@ -233,20 +233,20 @@ namespace Dictation
             foreach (var label in job.Document.SpeakerLabels) note.SpeakerLabels[label.Key.ToString(CultureInfo.InvariantCulture)] = label.Value;
             note.UpdatedUtc = DateTime.UtcNow;
             NoteStore.SaveNote(note);
-            if (TranscriptionClient != null && TranscriptionClient.Id == noteId) { TranscriptionClient = note; ShowSelectedNote(); }
+            if (SelectedNote != null && SelectedNote.Id == noteId) { SelectedNote = note; ShowSelectedNote(); }
         }
         private void CopyTranscriptToClipboard()
         {
-            if (TranscriptionClient == null) return;
+            if (SelectedNote == null) return;
             try
             {
-                Clipboard.SetText(TranscriptionClient.Title + Environment.NewLine + Environment.NewLine + SearchBox.Text); SetStatusMessage(Localizer.Translate(StringTable.GetString818(), StringTable.GetString819()));
+                Clipboard.SetText(SelectedNote.Title + Environment.NewLine + Environment.NewLine + SearchBox.Text); SetStatusMessage(Localizer.Translate(StringTable.GetString818(), StringTable.GetString819()));
             }
             catch (Exception ex) { DraraNex.ThemedWindowChrome.ShowMessage(this, Localizer.Translate(StringTable.GetString1116(), StringTable.GetString1117()), ex.Message); }
         }
         private void DeleteSelectedClip()
         {
-            var note = TranscriptionClient;
+            var note = SelectedNote;
             if (note == null) return;
             if (DraraNex.ThemedWindowChrome.Confirm(this, Localizer.Translate(StringTable.GetString2305(), StringTable.GetString2306()), Localizer.Translate(StringTable.GetString2362(), StringTable.GetString2363()),
                 Localizer.Translate(StringTable.GetString2309(), StringTable.GetString765())) != DialogResult.OK)

@@ -101,8 +101,8 @@ namespace Dictation
 		{
 			try
 			{
-				this.PasteHelper = this.HistoryStore.GetStatistics();
-				this.MessageQueue = this.HistoryStore.GetCountryWage();
+				this.TypingStats = this.HistoryStore.GetStatistics();
+				this.CountryWage = this.HistoryStore.GetCountryWage();
 				this.IsClosingAllowed = false;
 			}
 			catch (System.Exception)
@@ -462,7 +462,7 @@ namespace Dictation
 
 		private void ShowNoteList()
 		{
-			this.TranscriptionClient = null;
+			this.SelectedNote = null;
 			this.StatusPanel.Visible = false;
 			this.SidebarPanel.Visible = true;
 			this.RefreshNoteList();
@@ -480,7 +480,7 @@ namespace Dictation
 				this.ShowNoteList();
 				return;
 			}
-			this.TranscriptionClient = note;
+			this.SelectedNote = note;
 			this.SidebarPanel.Visible = false;
 			this.StatusPanel.Visible = true;
 			this.ShowSelectedNote();
@@ -506,7 +506,7 @@ namespace Dictation
 		/// </summary>
 		private void ShowSelectedNote()
 		{
-			Whisper.Note note = this.TranscriptionClient;
+			Whisper.Note note = this.SelectedNote;
 			if (note == null)
 			{
 				return;
@@ -568,7 +568,7 @@ namespace Dictation
 			// of two background jobs is active) and whether a note is open.
 			bool recording = this.Microphone != null;
 			bool busy = this.ClipTranscriptionRunner != null || this.IsReady;
-			Whisper.Note note = this.TranscriptionClient;
+			Whisper.Note note = this.SelectedNote;
 			this.ResetButton.Text = (recording ? StringTable.WW() + global::Whisper.Localizer.Translate(StringTable.Ww(), StringTable.WX()) + StringTable.HC() + ReportBuilder.FormatDuration(System.DateTime.UtcNow - this.ClipRecordingStarted) : StringTable.WV() + global::Whisper.Localizer.Translate(StringTable.Wv(), StringTable.GP()));
 			// While recording, this button stays enabled so the same button can stop the
 			// recording.
@@ -597,7 +597,7 @@ namespace Dictation
 				this.StopRecording(true);
 				return;
 			}
-			Whisper.Note note = this.TranscriptionClient;
+			Whisper.Note note = this.SelectedNote;
 			if (note == null)
 			{
 				return;
@@ -720,9 +720,9 @@ namespace Dictation
 			this.NoteStore.SaveNote(note);
 			// The detail view is refreshed only when the note on screen is the one that received
 			// the clip.
-			if (this.TranscriptionClient != null && this.TranscriptionClient.Id == note.Id)
+			if (this.SelectedNote != null && this.SelectedNote.Id == note.Id)
 			{
-				this.TranscriptionClient = note;
+				this.SelectedNote = note;
 				this.ShowSelectedNote();
 			}
 			LogMessage(StringTable.wE() + System.Math.Round(duration.TotalSeconds));

@@ -503,7 +503,7 @@ namespace Dictation
                         ReloadHistory();
                     }
                     // The note list loads only when no transcription client exists yet.
-                    if (screen == ButtonRole.Level3 && TranscriptionClient == null)
+                    if (screen == ButtonRole.Level3 && SelectedNote == null)
                     {
                         ShowNoteList();
                     }

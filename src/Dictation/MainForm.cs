@@ -238,8 +238,8 @@ namespace Dictation
         private DictationSettingsForm TranscriptSettings;
         private VocabularyEditorForm ScrollHost;
         private Panel FooterPanel;
-        private TypingStatistics PasteHelper;
-        private WageEstimator MessageQueue;
+        private TypingStatistics TypingStats;
+        private WageEstimator CountryWage;
         private bool IsClosingAllowed;
         private Label ShortcutLabel;
         private Label LanguageLabel;
@@ -265,7 +265,7 @@ namespace Dictation
         private Button BrowseButton;
         private Button DeleteButton;
         private TextBox SearchBox;
-        private Note TranscriptionClient;
+        private Note SelectedNote;
         private WaveInRecorder Microphone;
         private AudioWriter ClipWriter;
         private NoteDraft ClipDraft;
