@@ -1,12 +1,13 @@
 namespace App
 {
     /// <summary>
-    /// The engine a session resolves to: Cj none, Ci the remote service, CJ the local engine.
+    /// The engine a session resolves to: None when no engine can serve it, Remote the remote
+    /// service, Local the local engine.
     /// </summary>
     internal enum BackendKind
     {
-        Cj = 0,
-        Ci = 1,
-        CJ = 2,
+        None = 0,
+        Remote = 1,
+        Local = 2,
     }
 }

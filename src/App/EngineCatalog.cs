@@ -47,12 +47,12 @@ namespace App
         }
 
         /// <summary>
-        /// Only BackendKind.CJ maps to the engine; pending is always OptionAuthorization.Pending.
+        /// Only BackendKind.Local maps to the engine; pending is always OptionAuthorization.Pending.
         /// </summary>
         public static EngineInfo ForAvailability(BackendKind backend, out OptionAuthorization pending)
         {
             pending = OptionAuthorization.Pending;
-            if (backend != BackendKind.CJ) return null;
+            if (backend != BackendKind.Local) return null;
             return whisperEngine;
         }
     }

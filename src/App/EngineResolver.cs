@@ -14,14 +14,14 @@ namespace App
             if (mode == DraraNex.TranscriptionMode.Cloud || mode == DraraNex.TranscriptionMode.RemoteServer)
             {
                 // Remote modes need both a licence and a usable engine key with a supported
-                // provider, else they fall back to BackendKind.Cj.
-                if (!licensed || !IsAvailable(provider, key)) return BackendKind.Cj;
-                return BackendKind.Ci;
+                // provider, else they fall back to BackendKind.None.
+                if (!licensed || !IsAvailable(provider, key)) return BackendKind.None;
+                return BackendKind.Remote;
             }
             // Every other mode counts as local and depends only on whether the provider is
             // supported.
-            if (!global::App.Licensing.LanguageCatalog.IsSupported(provider)) return BackendKind.Cj;
-            return BackendKind.CJ;
+            if (!global::App.Licensing.LanguageCatalog.IsSupported(provider)) return BackendKind.None;
+            return BackendKind.Local;
         }
 
         public static bool IsAvailable(string creditProvider, string key)
@@ -36,7 +36,7 @@ namespace App
 
         public static string GetStatusMessage(BackendKind backend, global::App.Controls.ServerSettings provider)
         {
-            if (backend == BackendKind.Ci)
+            if (backend == BackendKind.Remote)
             {
                 // A server without licence authentication shows its own label, or a fixed text
                 // when no settings exist.
@@ -48,8 +48,8 @@ namespace App
 
         public static string GetStatusMessageFor(BackendKind backend, string provider)
         {
-            // Every backend other than Cj gets the engine name; the provider argument is unused.
-            if (backend != BackendKind.Cj) return global::Whisper.Localizer.Translate(Strings.StringTable.GX(), Strings.StringTable.Gx());
+            // Every backend other than None gets the engine name; the provider argument is unused.
+            if (backend != BackendKind.None) return global::Whisper.Localizer.Translate(Strings.StringTable.GX(), Strings.StringTable.Gx());
             return global::Whisper.Localizer.Translate(Strings.StringTable.gA(), Strings.StringTable.ga());
         }
     }

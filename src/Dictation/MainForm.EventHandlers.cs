@@ -364,10 +364,10 @@ namespace Dictation
             return new {
                 version = 1,
                 engine = this.GetModeTitle(),
-                available = this.DisplaySettings == DictationMode.RemoteServer || !(this.EngineKind == BackendKind.Ci),
+                available = this.DisplaySettings == DictationMode.RemoteServer || !(this.EngineKind == BackendKind.Remote),
                 ready = this.AppState.Snapshot.CanDictate && this.GetActiveRecordingSink() != null,
                 busy = !this.SettingsIdle || this.IsDirty,
-                url = this.EngineKind == BackendKind.Ci && this.CurrentProfile != null && this.CurrentProfile.AllowLanAuthentication
+                url = this.EngineKind == BackendKind.Remote && this.CurrentProfile != null && this.CurrentProfile.AllowLanAuthentication
                     ? this.CurrentProfile.Url
                     : StringTable.DefaultServerUrl() };
         }

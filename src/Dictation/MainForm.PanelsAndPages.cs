@@ -459,9 +459,9 @@ namespace Dictation
         {
             switch (EngineKind)
             {
-                case BackendKind.CJ:
+                case BackendKind.Local:
                     return StringTable.GetString2258();
-                case BackendKind.Ci:
+                case BackendKind.Remote:
                     return StringTable.GetString889();
                 default:
                     return StringTable.GetString2259();
@@ -516,7 +516,7 @@ namespace Dictation
         {
             // State changes from an old session, the cloud engine, or while busy, dirty or unable
             // to dictate are ignored.
-            if (!ReferenceEquals(session, Session) || EngineKind != BackendKind.Ci || !SettingsIdle || IsDirty || !AppState.Snapshot.CanDictate)
+            if (!ReferenceEquals(session, Session) || EngineKind != BackendKind.Remote || !SettingsIdle || IsDirty || !AppState.Snapshot.CanDictate)
             {
                 return;
             }

@@ -106,10 +106,10 @@ namespace Dictation
             string detail = AccelerationDetail; bool localAvailable = wantsLocal && IsAccelerationAvailable;
             global::App.OptionSet options = new global::App.OptionSet().SetOption(Strings.StringTable.GY(), localAvailable);
             EngineKind = global::App.EngineResolver.ResolveWithOptions(mode, AppSettings.LanguageCode, CurrentProfile != null && CurrentProfile.IsConfigured, CurrentProfile == null ? Strings.StringTable.GY() : CurrentProfile.Backend, options);
-            // Backend Ci needs an existing Session; without one the engine falls back to Cj and
+            // Backend Remote needs an existing Session; without one the engine falls back to None and
             // the profile summary is logged.
-            if (EngineKind == global::App.BackendKind.Ci && Session == null) { LogMessage(Strings.StringTable.tu() + CurrentProfile.BuildSummary()); EngineKind = global::App.BackendKind.Cj; }
-            PendingMessage = EngineKind == global::App.BackendKind.CJ ? detail : string.Empty;
+            if (EngineKind == global::App.BackendKind.Remote && Session == null) { LogMessage(Strings.StringTable.tu() + CurrentProfile.BuildSummary()); EngineKind = global::App.BackendKind.None; }
+            PendingMessage = EngineKind == global::App.BackendKind.Local ? detail : string.Empty;
             global::App.OptionAuthorization availability;
             // Dictation is held back only when an engine exists and either AppState.TryGetToken fails or
             // grouping is on while the recorder is stopped.
@@ -121,7 +121,7 @@ namespace Dictation
             {
                 MainForm.EngineCallbacks2 callbacks = new MainForm.EngineCallbacks2();
                 callbacks.Owner = this;
-                provider = EngineKind == global::App.BackendKind.CJ ? DetectedAcceleration == null ? DraraNex.WhisperExecutionProvider.Cpu : DetectedAcceleration.Provider : DraraNex.WhisperExecutionProvider.Cpu;
+                provider = EngineKind == global::App.BackendKind.Local ? DetectedAcceleration == null ? DraraNex.WhisperExecutionProvider.Cpu : DetectedAcceleration.Provider : DraraNex.WhisperExecutionProvider.Cpu;
                 // The audio engine is rebuilt only when the language, execution provider or engine
                 // id changed, so repeated starts with the same settings reuse the loaded model.
                 if (AudioEngine == null || !ModelPath.Equals(AppSettings.LanguageCode, StringComparison.OrdinalIgnoreCase) || ExecutionProvider != provider || !LanguageText.Equals(engine.Id, StringComparison.OrdinalIgnoreCase))
@@ -134,7 +134,7 @@ namespace Dictation
             // Line breaks in the pending message are replaced so the log entry stays on one line;
             // the same replacement is used in the other log calls.
             LogMessage(Strings.StringTable.tv() + AppSettings.TranscriptionMode + Strings.StringTable.tW() + mode + Strings.StringTable.@or() + EngineKind + Strings.StringTable.tw() + AppSettings.LanguageCode + Strings.StringTable.tX() + (CurrentProfile != null && CurrentProfile.IsConfigured) + Strings.StringTable.tx() + (CurrentProfile == null ? string.Empty : CurrentProfile.BuildSummary()) + Strings.StringTable.tY() + (PendingMessage ?? string.Empty).Replace(Strings.StringTable.GetString55(), Strings.StringTable.FJ()) + Strings.StringTable.GetString55());
-            if (!hasEngine) ShowStatusMessage(EngineKind == global::App.BackendKind.Cj ? global::Whisper.Localizer.Translate(Strings.StringTable.gA(), Strings.StringTable.ga()) : GetIdleStatusText());
+            if (!hasEngine) ShowStatusMessage(EngineKind == global::App.BackendKind.None ? global::Whisper.Localizer.Translate(Strings.StringTable.gA(), Strings.StringTable.ga()) : GetIdleStatusText());
         }
 
         private void OnEngineResult(global::Dictation2.DictationSession2 engine, string message)
@@ -172,7 +172,7 @@ namespace Dictation
 
         private global::App.EngineInfo ResolveActiveProvider()
         {
-            if (EngineKind == global::App.BackendKind.Ci) return global::App.EngineCatalog.FindByIdIgnoreCase(CurrentProfile == null ? string.Empty : CurrentProfile.Backend);
+            if (EngineKind == global::App.BackendKind.Remote) return global::App.EngineCatalog.FindByIdIgnoreCase(CurrentProfile == null ? string.Empty : CurrentProfile.Backend);
             global::App.OptionAuthorization availability; return global::App.EngineCatalog.ForAvailability(EngineKind, out availability);
         }
 
@@ -224,7 +224,7 @@ namespace Dictation
             }
         }
 
-        private global::App.Licensing.IRecordingSession GetActiveRecordingSink() { switch (EngineKind) { case global::App.BackendKind.Ci: return Session; case global::App.BackendKind.CJ: return AudioEngine; default: return null; } }
+        private global::App.Licensing.IRecordingSession GetActiveRecordingSink() { switch (EngineKind) { case global::App.BackendKind.Remote: return Session; case global::App.BackendKind.Local: return AudioEngine; default: return null; } }
 
         /// <summary>
         /// Writes a finished dictation to history; it does nothing unless a recording start time

@@ -38,9 +38,9 @@ namespace Dictation {
 					return null;
 				}
 				Transcript = Owner.GetModeTitle();
-				ShowResult = Owner.DisplaySettings == DictationMode.RemoteServer || Owner.EngineKind != BackendKind.Ci;
-				UseAlternate = Owner.EngineKind == BackendKind.Ci;
-				// For the Ci backend a separate session is created and owned by the caller, which
+				ShowResult = Owner.DisplaySettings == DictationMode.RemoteServer || Owner.EngineKind != BackendKind.Remote;
+				UseAlternate = Owner.EngineKind == BackendKind.Remote;
+				// For the Remote backend a separate session is created and owned by the caller, which
 				// disposes it afterwards; otherwise the shared sink is used.
 				IRecordingSession session = UseAlternate ? Owner.CreateDictationSession() : sink;
 				if (session == null) {

@@ -23,7 +23,7 @@ namespace Dictation
 
         private bool SpeakerSeparationAvailable
         {
-            get { return EngineKind == BackendKind.Ci; }
+            get { return EngineKind == BackendKind.Remote; }
         }
 
         private void ShowOverlay(Form form)
@@ -165,7 +165,7 @@ namespace Dictation
         {
             // The remote backend needs the language set on the session after creation; local
             // engines receive it in the constructor instead.
-            if (EngineKind == BackendKind.Ci)
+            if (EngineKind == BackendKind.Remote)
             {
                 IRecordingSession session = CreateSession(CurrentProfile);
                 DictationSession remoteSession = session as DictationSession;
@@ -176,9 +176,9 @@ namespace Dictation
             EngineInfo engine = EngineCatalog.ForAvailability(EngineKind, out availability);
             // Returns null when no engine matches the backend; callers must handle a null session.
             if (engine == null) return null;
-            // The execution provider is taken from DetectedAcceleration only for the CJ backend; otherwise
+            // The execution provider is taken from DetectedAcceleration only for the Local backend; otherwise
             // the default value is passed.
-            DraraNex.WhisperExecutionProvider provider = EngineKind == BackendKind.CJ && DetectedAcceleration != null
+            DraraNex.WhisperExecutionProvider provider = EngineKind == BackendKind.Local && DetectedAcceleration != null
                 ? (DraraNex.WhisperExecutionProvider)DetectedAcceleration.Provider
                 : default(DraraNex.WhisperExecutionProvider);
             return new DictationSession2(engine, AppSettings.LanguageCode, provider);
