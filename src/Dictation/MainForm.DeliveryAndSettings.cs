@@ -514,7 +514,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         isCancelling = false;
         IsAutoRecording = false;
         activeSession = null;
-        ApplyIndicatorState(LanguageCode2.Language0);
+        ApplyIndicatorState(RecordButtonState.Idle);
         RefreshTrayIcon();
         UpdateControls(IsConnected);
         ResumePendingSettings();
@@ -553,7 +553,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
             // The auto-recording flag is read before it is cleared.
             bool wasAutoRecording = IsAutoRecording;
             IsAutoRecording = false;
-            ApplyIndicatorState(wasAutoRecording ? LanguageCode2.Language3 : LanguageCode2.Language0);
+            ApplyIndicatorState(wasAutoRecording ? RecordButtonState.Completed : RecordButtonState.Idle);
             ShowStatusMessage(
                 wasAutoRecording
                     ? Localizer.Translate(StringTable.TZ(), StringTable.Tz())

@@ -500,7 +500,7 @@ namespace Dictation
 				ShowStatusMessage(Localizer.Translate(StringTable.GetString1704(), StringTable.GetString1705()), null);
 				return;
 			}
-			ApplyIndicatorState(LanguageCode2.Language0);
+			ApplyIndicatorState(RecordButtonState.Idle);
 
 			App.Licensing.LicenseInfo license = AppState.Snapshot;
 			if (!license.CanDictate)
@@ -566,7 +566,7 @@ namespace Dictation
 			ElapsedTicks = callbacks.Handle;
 			IsRecording2 = true;
 			LastActivity = DateTime.UtcNow;
-			ApplyIndicatorState(LanguageCode2.Language1);
+			ApplyIndicatorState(RecordButtonState.Recording);
 			RefreshTrayIcon();
 			ShowStatusMessage(Localizer.Translate(StringTable.GetString1897(), StringTable.GetString1898()), null);
 			LogMessage(string.Concat(new object[] { StringTable.GetString1899(), ForegroundWindow.ToString(StringTable.GetString125()), StringTable.GetString1543(), CurrentModel, StringTable.GetString1900(), AppSettings.SilenceTimeoutMilliseconds, StringTable.GetString1901(), SpeechSensitivity, StringTable.GetString1902(), IsSoundEnabled ? StringTable.GetString1904() : StringTable.GetString1903(), StringTable.GetString1905(), SelectedResult.Id, StringTable.GetString1906(), SelectedResult.Name, StringTable.GetString55() }));
@@ -598,7 +598,7 @@ namespace Dictation
 			LastRecognitionTime = DateTime.UtcNow;
 			LogMessage(StringTable.GetString1908() + CurrentModel + StringTable.GetString1909() + Math.Max(0L, (long)(LastRecognitionTime - LastSaveTime).TotalMilliseconds));
 			IsRecording2 = false;
-			ApplyIndicatorState(LanguageCode2.Language2);
+			ApplyIndicatorState(RecordButtonState.Processing);
 			RefreshTrayIcon();
 			// isCancelling marks the stop phase: recording has ended but final text may still
 			// arrive, and the handlers below route it as a correction rather than fresh input.

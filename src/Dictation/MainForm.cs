@@ -461,7 +461,7 @@ namespace Dictation
             // for every window on this thread before they are dispatched.
             Application.AddMessageFilter(this);
             IsLoaded = true;
-            ApplyIndicatorState(LanguageCode2.Language0);
+            ApplyIndicatorState(RecordButtonState.Idle);
             BuildTrayMenu();
             LoadSavedMicrophone();
             OpenPopup();

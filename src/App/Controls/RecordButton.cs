@@ -10,7 +10,7 @@ namespace App.Controls {
     /// look.
     /// </summary>
     internal sealed class RecordButton : Control {
-        private LanguageCode2 state;
+        private RecordButtonState state;
         private bool hovered;
         private bool pressed;
         private Color idleBackColor;
@@ -33,14 +33,14 @@ namespace App.Controls {
         }
         public bool Recording {
             get {
-                return this.state == LanguageCode2.Language1;
+                return this.state == RecordButtonState.Recording;
             }
             set {
-                // Setting false goes back to the default state even from Language2 or Language3.
-                this.State = (value ? LanguageCode2.Language1 : default(LanguageCode2));
+                // Setting false goes back to the default state even from Processing or Completed.
+                this.State = (value ? RecordButtonState.Recording : default(RecordButtonState));
             }
         }
-        public LanguageCode2 State {
+        public RecordButtonState State {
             get {
                 return this.state;
             }
@@ -80,13 +80,13 @@ namespace App.Controls {
             }
             else {
                 switch (this.State) {
-                case LanguageCode2.Language1:
+                case RecordButtonState.Recording:
                     color = this.RecordingBackColor;
                     break;
-                case LanguageCode2.Language2:
+                case RecordButtonState.Processing:
                     color = UiTheme.ColorAccentAlt;
                     break;
-                case LanguageCode2.Language3:
+                case RecordButtonState.Completed:
                     color = UiTheme.ColorSuccessDark;
                     break;
                 default:
@@ -96,7 +96,7 @@ namespace App.Controls {
             }
             // Gradient only when enabled, idle and IdleBackColor still the theme accent; a custom
             // idle colour always paints solid.
-            bool flag = this.Enabled && this.State == default(LanguageCode2) && this.IdleBackColor.ToArgb() == UiTheme.ColorAccent.ToArgb();
+            bool flag = this.Enabled && this.State == default(RecordButtonState) && this.IdleBackColor.ToArgb() == UiTheme.ColorAccent.ToArgb();
             Color color2 = color;
             if (!this.Enabled) {
                 color2 = color;
@@ -166,13 +166,13 @@ namespace App.Controls {
         private void DrawContent(Graphics graphics, Rectangle bounds, float scale, Color labelColor) {
             string text;
             switch (this.State) {
-            case LanguageCode2.Language1:
+            case RecordButtonState.Recording:
                 text = Localizer.Translate(StringTable.yF(), StringTable.WX());
                 break;
-            case LanguageCode2.Language2:
+            case RecordButtonState.Processing:
                 text = Localizer.Translate(StringTable.yf(), StringTable.St());
                 break;
-            case LanguageCode2.Language3:
+            case RecordButtonState.Completed:
                 text = Localizer.Translate(StringTable.yG(), StringTable.Tz());
                 break;
             default:
@@ -190,20 +190,20 @@ namespace App.Controls {
                 using (SolidBrush brush = new SolidBrush(labelColor)) {
                     pen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
                     pen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
-                    if (this.State == LanguageCode2.Language1) {
+                    if (this.State == RecordButtonState.Recording) {
                         int num6 = RecordButton.ScaleValue(15f, scale);
                         Rectangle rectangle = new Rectangle(num4 + (num - num6) / 2, num5 - num6 / 2, num6, num6);
                         using (System.Drawing.Drawing2D.GraphicsPath path = UiTheme.CreateRoundedPath(rectangle, RecordButton.ScaleValue(3f, scale))) {
                             graphics.FillPath(brush, path);
                         }
                     }
-                    else if (this.State == LanguageCode2.Language2) {
+                    else if (this.State == RecordButtonState.Processing) {
                         int num7 = num5;
                         for (int i = 0; i < 3; i++) {
                             graphics.FillEllipse(brush, num4 + RecordButton.ScaleValue(2f, scale) + i * RecordButton.ScaleValue(7f, scale), num7 - RecordButton.ScaleValue(2f, scale), RecordButton.ScaleValue(4f, scale), RecordButton.ScaleValue(4f, scale));
                         }
                     }
-                    else if (this.State == LanguageCode2.Language3) {
+                    else if (this.State == RecordButtonState.Completed) {
                         Rectangle rectangle2 = new Rectangle(num4 + RecordButton.ScaleValue(2f, scale), num5 - RecordButton.ScaleValue(9f, scale), RecordButton.ScaleValue(16f, scale), RecordButton.ScaleValue(16f, scale));
                         graphics.DrawArc(pen, rectangle2, 35f, 285f);
                         graphics.DrawLine(pen, num4 + RecordButton.ScaleValue(16f, scale), num5 - RecordButton.ScaleValue(8f, scale), num4 + RecordButton.ScaleValue(18f, scale), num5 - RecordButton.ScaleValue(3f, scale));
