@@ -198,7 +198,7 @@ namespace App.Controls {
         /// reopen delay. Subtracting from Environment.TickCount stays correct across wraparound,
         /// because int subtraction wraps too.
         /// </summary>
-        private int lastClosedTick=-1073741824;
+        private int lastClosedTick;
         private bool hasClosed;
     }
     internal sealed class ItemDropDown:ToolStripDropDown {
