@@ -1755,7 +1755,7 @@ namespace Dictation
                 completion.error = null;
                 try
                 {
-                    completion.audio = RecognitionDispatcher.Recognize(this.path, this.cancellation.Token);
+                    completion.audio = RecognitionDispatcher.OpenAudio(this.path, this.cancellation.Token);
                     // Recognition can return normally after cancellation was requested; this check
                     // turns that case into an error, and the audio is disposed instead of being
                     // delivered.

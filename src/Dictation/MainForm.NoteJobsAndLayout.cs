@@ -36,7 +36,7 @@ namespace Dictation
                     dispatcher.target = null;
                     try
                     {
-                        var source = RecognitionDispatcher.Recognize(NoteStore.GetClipPath(note, clip), CancellationToken.None);
+                        var source = RecognitionDispatcher.OpenAudio(NoteStore.GetClipPath(note, clip), CancellationToken.None);
                         var targets = new ExportTargets
                         (
                             new[] { new KeyValuePair<ChannelFlags, string>(ChannelFlags.Flag2, dispatcher.key) },
@@ -181,7 +181,7 @@ namespace Dictation
         {
             try
             {
-                using (var source = RecognitionDispatcher.Recognize(path, CancellationToken.None))
+                using (var source = RecognitionDispatcher.OpenAudio(path, CancellationToken.None))
                 using (var buffer = new MemoryStream())
                 {
                     // Each millisecond of audio is taken as 32 bytes of PCM16, which matches 16

@@ -104,7 +104,7 @@ namespace Dictation {
 			try {
 				DictationCompletion completion = new DictationCompletion();
 				completion.Starter = starter;
-				AudioSource audio = RecognitionDispatcher.Recognize(path, token);
+				AudioSource audio = RecognitionDispatcher.OpenAudio(path, token);
 				// Continuations run asynchronously so completing the task from an engine callback
 				// does not resume this method on the engine's thread.
 				completion.Completion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -11,7 +11,7 @@ namespace Dictation
 {
     internal static class RecognitionDispatcher
     {
-        private static readonly HashSet<string> supportedExtensions = new HashSet<string>(new string[]
+        private static readonly HashSet<string> pcmFirstExtensions = new HashSet<string>(new string[]
         {
             StringTable.GetString534(),
             StringTable.GetString1438(),
@@ -29,26 +29,23 @@ namespace Dictation
             StringTable.GetString1450()
         }, StringComparer.OrdinalIgnoreCase);
         /// <summary>
-        /// Filled lazily on first use; RecognizeWithFallback takes the openers as parameters so
+        /// Filled lazily on first use; OpenWithFallback takes the openers as parameters so
         /// other openers can be passed in directly.
         /// </summary>
         private static Func<string, CancellationToken, AudioSource> openWithPcmReaderByDefault;
         private static Func<string, CancellationToken, AudioSource> openWithFfmpegByDefault;
-        public static AudioSource Recognize(string path, CancellationToken cancellationToken)
+        public static AudioSource OpenAudio(string path, CancellationToken cancellationToken)
         {
-            string selectedPath = path;
-            CancellationToken token = cancellationToken;
             bool ffmpegAvailable = FfmpegAudioReader.IsAvailable;
             if (openWithPcmReaderByDefault == null)
             {
                 openWithPcmReaderByDefault = OpenWithPcmReader;
             }
-            Func<string, CancellationToken, AudioSource> openWithPcmReader = openWithPcmReaderByDefault;
             if (openWithFfmpegByDefault == null)
             {
                 openWithFfmpegByDefault = OpenWithFfmpeg;
             }
-            return RecognizeWithFallback(selectedPath, token, ffmpegAvailable, openWithPcmReader, openWithFfmpegByDefault);
+            return OpenWithFallback(path, cancellationToken, ffmpegAvailable, openWithPcmReaderByDefault, openWithFfmpegByDefault);
         }
 
         /// <summary>
@@ -56,7 +53,7 @@ namespace Dictation
         /// extension tries PCM first, any other tries ffmpeg first, and the other reader is the
         /// fallback.
         /// </summary>
-        internal static AudioSource RecognizeWithFallback(
+        internal static AudioSource OpenWithFallback(
             string selectedPath,
             CancellationToken cancellationToken,
             bool ffmpegAvailable,
@@ -67,9 +64,9 @@ namespace Dictation
             {
                 return openWithPcmReader(selectedPath, cancellationToken);
             }
-            bool supported = IsSupportedExtension(selectedPath);
-            Func<string, CancellationToken, AudioSource> primary = supported ? openWithPcmReader : openWithFfmpeg;
-            Func<string, CancellationToken, AudioSource> secondary = supported ? openWithFfmpeg : openWithPcmReader;
+            bool pcmFirst = IsPcmFirstExtension(selectedPath);
+            Func<string, CancellationToken, AudioSource> primary = pcmFirst ? openWithPcmReader : openWithFfmpeg;
+            Func<string, CancellationToken, AudioSource> secondary = pcmFirst ? openWithFfmpeg : openWithPcmReader;
             Exception firstError;
             try
             {
@@ -93,7 +90,7 @@ namespace Dictation
             Logger.WriteLog(string.Concat(new string[]
             {
                 StringTable.GetString1434(),
-                supported ? StringTable.GetString30() : StringTable.GetString1435(),
+                pcmFirst ? StringTable.GetString30() : StringTable.GetString1435(),
                 StringTable.GetString1436(),
                 firstError.GetType().Name,
                 StringTable.GetString61(),
@@ -114,7 +111,7 @@ namespace Dictation
                 // Which error surfaces depends on order: a listed extension reports the ffmpeg
                 // failure, an unlisted one reports the first ffmpeg failure rather than the PCM
                 // one.
-                if (supported)
+                if (pcmFirst)
                 {
                     throw;
                 }
@@ -122,14 +119,14 @@ namespace Dictation
             }
         }
 
-        internal static bool IsSupportedExtension(string path)
+        internal static bool IsPcmFirstExtension(string path)
         {
             string extension;
             // Path.GetExtension throws on invalid path characters on this framework; such a path
             // is treated as unlisted. A null path becomes empty and is also unlisted.
             try { extension = Path.GetExtension(path ?? string.Empty); }
             catch (ArgumentException) { return false; }
-            return supportedExtensions.Contains(extension);
+            return pcmFirstExtensions.Contains(extension);
         }
 
         /// <summary>
