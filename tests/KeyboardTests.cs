@@ -158,10 +158,10 @@ public class KeyboardTests
         private int selectionEnd;
         public IntPtr Identity { get { return new IntPtr(7); } }
         public bool IsFocused { get { return true; } }
-        public string Translate(string text) { return text; }
-        public bool TryGetConfig(out SegmentInfo info) { info = new SegmentInfo { Content = Text, Offset = Caret, Length = Caret }; return true; }
-        public bool SetRange(int start, int end) { selectionStart = start; selectionEnd = end; return true; }
-        public bool IsSupported(string text) { Text = Text.Substring(0, selectionStart) + text + Text.Substring(selectionEnd); Caret = selectionStart + text.Length; return true; }
+        public string NormalizeLineBreaks(string text) { return text; }
+        public bool TryReadTextAndSelection(out SegmentInfo info) { info = new SegmentInfo { Content = Text, Offset = Caret, Length = Caret }; return true; }
+        public bool SetSelection(int start, int end) { selectionStart = start; selectionEnd = end; return true; }
+        public bool ReplaceSelection(string text) { Text = Text.Substring(0, selectionStart) + text + Text.Substring(selectionEnd); Caret = selectionStart + text.Length; return true; }
     }
 
     [Fact]

@@ -12,15 +12,15 @@ namespace Dictation
 
         bool IsFocused { get; }
 
-        string Translate(string text);
+        string NormalizeLineBreaks(string text);
 
-        bool TryGetConfig(out SegmentInfo info);
+        bool TryReadTextAndSelection(out SegmentInfo info);
 
         /// <summary>
         /// Returns false when the range cannot be applied.
         /// </summary>
-        bool SetRange(int start, int length);
+        bool SetSelection(int start, int end);
 
-        bool IsSupported(string text);
+        bool ReplaceSelection(string text);
     }
 }

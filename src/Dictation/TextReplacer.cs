@@ -27,13 +27,13 @@ namespace Dictation
                 detail = "nofocus";
                 return false;
             }
-            if (!target.TryGetConfig(out info) || info == null || info.Content == null)
+            if (!target.TryReadTextAndSelection(out info) || info == null || info.Content == null)
             {
                 detail = "noread";
                 return false;
             }
-            string oldPart = target.Translate(oldText ?? string.Empty);
-            string newPart = target.Translate(newText ?? string.Empty);
+            string oldPart = target.NormalizeLineBreaks(oldText ?? string.Empty);
+            string newPart = target.NormalizeLineBreaks(newText ?? string.Empty);
             // EM_GETSEL's end is the caret.
             int end = info.Length;
             if (!EndsAt(info.Content, oldPart, end))
@@ -46,7 +46,7 @@ namespace Dictation
                 }
             }
             int start = end - oldPart.Length;
-            if (!target.SetRange(start, end) || !target.IsSupported(newPart))
+            if (!target.SetSelection(start, end) || !target.ReplaceSelection(newPart))
             {
                 detail = "nosend";
                 return false;

@@ -65,7 +65,7 @@ namespace Dictation2
             return !flag && !string.Equals(lpClassName.ToString(), Strings.StringTable.GetEditClassName(), StringComparison.OrdinalIgnoreCase) ? null : new FocusedWindow(window, focusedControlInWindowThread, flag);
         }
 
-        public string Translate(string text) => NormalizeLineBreaks(text, useAlternateLineBreak);
+        public string NormalizeLineBreaks(string text) => NormalizeLineBreaks(text, useAlternateLineBreak);
 
         internal static string NormalizeLineBreaks(string text, bool alternateLineBreak)
         {
@@ -75,7 +75,7 @@ namespace Dictation2
             return str.Replace(Strings.StringTable.GetNormalizedLineBreak(), alternateLineBreak ? Strings.StringTable.GetAlternateLineBreak() : Strings.StringTable.GetStandardLineBreak());
         }
 
-        public bool TryGetConfig(out SegmentInfo? segment)
+        public bool TryReadTextAndSelection(out SegmentInfo? segment)
         {
             segment = null;
             // The reported length is bounded before it sizes a buffer. A negative length, a length
@@ -91,7 +91,7 @@ namespace Dictation2
             // Both values start at -1, so a reply that does not fill them is visible.
             if (SendMessageTimeout(controlHandle, EmGetSel, ref selectionStart, ref selectionEnd, SendFlags, TimeoutMs, out _) == IntPtr.Zero) return false;
             SegmentInfo info = new SegmentInfo();
-            info.Content = Translate(lParam.ToString());
+            info.Content = NormalizeLineBreaks(lParam.ToString());
             info.Offset = selectionStart;
             // EM_GETSEL returns the end position here, not a count.
             info.Length = selectionEnd;
@@ -99,13 +99,13 @@ namespace Dictation2
             return true;
         }
 
-        public bool SetRange(int start, int end) => SendMessage(EmSetSel, new IntPtr(start), new IntPtr(end), out IntPtr _);
+        public bool SetSelection(int start, int end) => SendMessage(EmSetSel, new IntPtr(start), new IntPtr(end), out IntPtr _);
 
         /// <summary>
         /// A wParam of 1 asks the control to make the replacement undoable. This reports only
         /// whether the message was delivered within the timeout.
         /// </summary>
-        public bool IsSupported(string text) => SendMessageTimeout(controlHandle, EmReplaceSel, new IntPtr(1), text, SendFlags, TimeoutMs, out IntPtr apResult) != IntPtr.Zero;
+        public bool ReplaceSelection(string text) => SendMessageTimeout(controlHandle, EmReplaceSel, new IntPtr(1), text, SendFlags, TimeoutMs, out IntPtr apResult) != IntPtr.Zero;
 
         /// <summary>
         /// Every message goes through the timeout variant, so a hung target costs at most TimeoutMs
