@@ -8,19 +8,19 @@ namespace Dictation
     /// </summary>
     internal static class FileNameMatcher
     {
-        private static readonly string[] ExpectedFiles = new string[] { "notepad", "wordpad" };
-        private static readonly string[] KnownFiles = new string[] { "cmd", "conhost", "powershell", "pwsh", "WindowsTerminal", "OpenConsole", "wsl", "mintty" };
+        private static readonly string[] EditControlPrograms = new string[] { "notepad", "wordpad" };
+        private static readonly string[] ConsolePrograms = new string[] { "cmd", "conhost", "powershell", "pwsh", "WindowsTerminal", "OpenConsole", "wsl", "mintty" };
 
         /// <summary>Programs whose text box is edited directly through its window messages.</summary>
-        public static bool IsExpectedFile(string processName)
+        public static bool IsEditControlProgram(string processName)
         {
-            return Contains(ExpectedFiles, processName);
+            return Contains(EditControlPrograms, processName);
         }
 
         /// <summary>Console programs, which cannot take a correction of text already sent.</summary>
-        public static bool IsKnownFile(string processName)
+        public static bool IsConsoleProgram(string processName)
         {
-            return Contains(KnownFiles, processName);
+            return Contains(ConsolePrograms, processName);
         }
 
         private static bool Contains(string[] names, string processName)

@@ -373,12 +373,12 @@ internal sealed partial class MainForm : Form, IMessageFilter
 
     private static bool IsWindowInAllowList(nint window)
     {
-        return IsWindowProcessMatching(window, FileNameMatcher.IsExpectedFile);
+        return IsWindowProcessMatching(window, FileNameMatcher.IsEditControlProgram);
     }
 
     private static bool IsWindowInBlockList(nint window)
     {
-        return IsWindowProcessMatching(window, FileNameMatcher.IsKnownFile);
+        return IsWindowProcessMatching(window, FileNameMatcher.IsConsoleProgram);
     }
 
     private static bool IsWindowProcessMatching(nint window, Func<string, bool> predicate)
