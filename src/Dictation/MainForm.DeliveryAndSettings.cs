@@ -40,7 +40,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         }
         else if (IsConfirmed)
         {
-            success = TryReadTargetText(ShellHandle, oldText, newText, out detail);
+            success = TryReplaceTargetText(ShellHandle, oldText, newText, out detail);
             method = StringTable.TB();
         }
         else if (TextDiffer.TryComputeDiff(oldText, newText, out diff) && diff.TotalDeletedLength < deleteCount)
@@ -321,7 +321,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         if (useReplacer)
         {
             string detail;
-            success = TryReadTargetText(window, string.Empty, text, out detail);
+            success = TryReplaceTargetText(window, string.Empty, text, out detail);
             method = StringTable.Tn() + detail;
         }
         else
@@ -359,9 +359,9 @@ internal sealed partial class MainForm : Form, IMessageFilter
         return success;
     }
 
-    private bool TryReadTargetText(nint window, string oldText, string newText, out string detail)
+    private bool TryReplaceTargetText(nint window, string oldText, string newText, out string detail)
     {
-        bool success = ClipboardWriter.TryReplace(FocusedWindow.FromFocusedWindow(window), oldText, newText, out detail);
+        bool success = TargetTextReplacer.TryReplace(FocusedWindow.FromFocusedWindow(window), oldText, newText, out detail);
         // Only the first window whose read fails is remembered. Later failures do not overwrite
         // it.
         if (!success && PreviousWindow == IntPtr.Zero)

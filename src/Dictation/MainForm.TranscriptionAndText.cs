@@ -546,7 +546,7 @@ namespace Dictation
 			{
 				TextByWindow.Clear(PreviousWindow);
 			}
-			ClipboardWriter.Reset();
+			TargetTextReplacer.Reset();
 			PreviousWindow = IntPtr.Zero;
 
 			ResetSessionState();

@@ -196,7 +196,7 @@ namespace Dictation
         private bool IsAutoRecording;
         private bool IsIdle;
         private bool IsConfirmed;
-        private readonly TextReplacer ClipboardWriter = new TextReplacer();
+        private readonly TextReplacer TargetTextReplacer = new TextReplacer();
         private nint PreviousWindow;
         private readonly EditHistory TranscriptStore = new EditHistory();
         private bool IsSoundEnabled = true;
