@@ -68,12 +68,12 @@ public class ProtocolTests
         {
             await Assert.ThrowsAsync<ServiceException>(() => manager.AcquireAsync(CancellationToken.None));
             Assert.Equal(3, calls);
-            Assert.Equal(ComLevel.Level1, manager.Status.Kind);
+            Assert.Equal(ComLevel.Busy, manager.Status.Kind);
             await Assert.ThrowsAsync<ServiceException>(() => manager.AcquireAsync(CancellationToken.None));
             Assert.Equal(3, calls);
         }
-        Assert.Equal(ComLevel.Level2, ServiceFailure.Classify(new IOException(), false));
-        Assert.Equal(ComLevel.Level3, ServiceFailure.Classify(new AggregateException(new IOException()), true));
+        Assert.Equal(ComLevel.Offline, ServiceFailure.Classify(new IOException(), false));
+        Assert.Equal(ComLevel.Unreachable, ServiceFailure.Classify(new AggregateException(new IOException()), true));
     }
 
     [Fact]

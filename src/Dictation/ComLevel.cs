@@ -5,10 +5,10 @@ namespace Dictation
     /// </summary>
     internal enum ComLevel
     {
-        Level0 = 0,
-        Level1 = 1,
-        Level2 = 2,
-        Level3 = 3,
+        Ready = 0,
+        Busy = 1,
+        Offline = 2,
+        Unreachable = 3,
         Level4 = 4,
     }
 }

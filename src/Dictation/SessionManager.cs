@@ -20,7 +20,7 @@ internal sealed class SessionManager : IDisposable {
     private readonly Action<ServiceFailure> statusChanged;
     private readonly SemaphoreSlim gate = new SemaphoreSlim(1, 1);
     private readonly CancellationTokenSource lifetime = new CancellationTokenSource();
-    private volatile ServiceFailure status = new ServiceFailure(ComLevel.Level0, false);
+    private volatile ServiceFailure status = new ServiceFailure(ComLevel.Ready, false);
     private DateTime lastActivityUtc = DateTime.UtcNow;
     private DateTime lastKeepAliveUtc = DateTime.MinValue;
     private TimeSpan retryNotBefore;
@@ -82,27 +82,27 @@ internal sealed class SessionManager : IDisposable {
                 if (wasNotReady) lastActivityUtc = DateTime.UtcNow;
                 retryNotBefore = TimeSpan.Zero;
                 sourceAtFailure = null;
-                SetStatus(new ServiceFailure(ComLevel.Level0, false));
+                SetStatus(new ServiceFailure(ComLevel.Ready, false));
                 return;
             } catch (Exception failure) {
                 // Cancellation is rethrown before classification so it is never recorded as a
                 // service failure or a backoff.
                 cancellationToken.ThrowIfCancellationRequested();
                 ComLevel kind = ServiceFailure.Classify(failure, networkProbe.Invoke());
-                // Up to three attempts in all for Level1 failures (attempt 0, 1, 2); any other
+                // Up to three attempts in all for Busy failures (attempt 0, 1, 2); any other
                 // kind fails on the first attempt.
-                if (!wasNotReady && kind == ComLevel.Level1 && attempt < 2) {
+                if (!wasNotReady && kind == ComLevel.Busy && attempt < 2) {
                     SetStatus(new ServiceFailure(kind, true));
                     logOutput(string.Concat(new object[] { StringTable.RetryLogPrefix(), attempt + 1, StringTable.RetryLogSeparator(), ServiceFailure.GetStatusCode(failure) }));
                 } else {
                     sourceAtFailure = url;
-                    // Level4 blocks with MaxValue until the URL changes; Level1 waits ErrorBackoff
+                    // Level4 blocks with MaxValue until the URL changes; Busy waits ErrorBackoff
                     // (5 minutes) and the rest wait 5 seconds.
-                    retryNotBefore = kind == ComLevel.Level4 ? TimeSpan.MaxValue : timeSource.Invoke() + (kind == ComLevel.Level1 ? ErrorBackoff : TimeSpan.FromSeconds(5));
+                    retryNotBefore = kind == ComLevel.Level4 ? TimeSpan.MaxValue : timeSource.Invoke() + (kind == ComLevel.Busy ? ErrorBackoff : TimeSpan.FromSeconds(5));
                     SetStatus(new ServiceFailure(kind, false));
                     // The logged seconds mirror the backoff above: -1 for no retry, 300 and 5
                     // otherwise.
-                    logOutput(string.Concat(new object[] { StringTable.FailureLogPrefix(), kind, StringTable.FailureLogSeparator(), kind == ComLevel.Level4 ? -1 : kind == ComLevel.Level1 ? 300 : 5 }));
+                    logOutput(string.Concat(new object[] { StringTable.FailureLogPrefix(), kind, StringTable.FailureLogSeparator(), kind == ComLevel.Level4 ? -1 : kind == ComLevel.Busy ? 300 : 5 }));
                     throw new ServiceException(status, failure);
                 }
             }
