@@ -29,38 +29,38 @@ namespace Dictation {
                 return data;
             }
 
-            int num = data.Length / 2;
-            if (num == 0) {
+            int sampleCount = data.Length / 2;
+            if (sampleCount == 0) {
                 return new byte[0];
             }
 
             // Output length scales by the rate ratio: 4800 samples at 48 kHz become 2400 at 24
             // kHz.
-            int num2 = (int)Math.Round((double)num * (double)targetSampleRate / (double)sourceSampleRate);
-            byte[] array = new byte[num2 * 2];
-            double num3 = (double)sourceSampleRate / (double)targetSampleRate;
-            for (int i = 0; i < num2; i++) {
+            int outputCount = (int)Math.Round((double)sampleCount * targetSampleRate / sourceSampleRate);
+            byte[] output = new byte[outputCount * 2];
+            double step = (double)sourceSampleRate / targetSampleRate;
+            for (int i = 0; i < outputCount; i++) {
                 // Linear interpolation between neighbouring samples; the index is clamped so the
                 // last output never reads past the final input sample.
-                double num4 = (double)i * num3;
-                int num5 = Math.Min(num - 1, (int)num4);
-                int sampleA = Math.Min(num - 1, num5 + 1);
-                double num6 = num4 - (double)num5;
-                short first = ReadSample(data, num5);
-                short second = ReadSample(data, sampleA);
+                double position = i * step;
+                int index = Math.Min(sampleCount - 1, (int)position);
+                int nextIndex = Math.Min(sampleCount - 1, index + 1);
+                double fraction = position - index;
+                short first = ReadSample(data, index);
+                short second = ReadSample(data, nextIndex);
                 // Interpolating between two shorts stays within their range, so the cast back to
                 // short cannot overflow.
-                short value = (short)Math.Round((double)first + (double)(second - first) * num6);
-                array[i * 2] = (byte)(value & 255);
-                array[i * 2 + 1] = (byte)(value >> 8 & 255);
+                short value = (short)Math.Round(first + (second - first) * fraction);
+                output[i * 2] = (byte)(value & 255);
+                output[i * 2 + 1] = (byte)(value >> 8 & 255);
             }
 
-            return array;
+            return output;
         }
 
         private static short ReadSample(byte[] data, int index) {
-            int num = index * 2;
-            return (short)((int)data[num] | (int)data[num + 1] << 8);
+            int offset = index * 2;
+            return (short)(data[offset] | data[offset + 1] << 8);
         }
     }
 }
