@@ -101,13 +101,13 @@ namespace Dictation
         internal static readonly System.Guid PcmSubtypeValue = new System.Guid(StringTable.GetString1519());
 
         [DllImport("mfplat.dll", EntryPoint = "MFStartup", ExactSpelling = true)]
-        internal static extern int MFStartup(int p0, int p1);
+        internal static extern int MFStartup(int version, int flags);
 
         [DllImport("mfplat.dll", EntryPoint = "MFShutdown", ExactSpelling = true)]
         internal static extern int MFShutdown();
 
         [DllImport("mfplat.dll", EntryPoint = "MFCreateMediaType", ExactSpelling = true)]
-        internal static extern int MFCreateMediaType(out IMediaType p0);
+        internal static extern int MFCreateMediaType(out IMFMediaType mediaType);
 
         /// <summary>
         /// Unicode marshalling sends the full path as a wide string, as the native function
@@ -117,14 +117,14 @@ namespace Dictation
             EntryPoint = "MFCreateSourceReaderFromURL",
             ExactSpelling = true,
             CharSet = CharSet.Unicode)]
-        internal static extern int MFCreateSourceReaderFromURL([MarshalAs(UnmanagedType.LPWStr)] string p0,
-            IComQueryService p1,
-            out IComConfigStore p2);
+        internal static extern int MFCreateSourceReaderFromURL([MarshalAs(UnmanagedType.LPWStr)] string url,
+            IMFAttributes attributes,
+            out IMFSourceReader sourceReader);
 
         /// <summary>
         /// Frees whatever the PROPVARIANT owns; callers run it even after a failed read.
         /// </summary>
         [DllImport("ole32.dll", EntryPoint = "PropVariantClear", ExactSpelling = true)]
-        internal static extern int PropVariantClear(ref ComPropertyKey p0);
+        internal static extern int PropVariantClear(ref PropVariant value);
     }
 }

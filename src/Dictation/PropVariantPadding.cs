@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace Dictation
 {
     /// <summary>
-    /// The 16-byte value area of a PROPVARIANT, so ComPropertyKey has the full 24-byte size of a
+    /// The 16-byte value area of a PROPVARIANT, so PropVariant has the full 24-byte size of a
     /// 64-bit process.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]

@@ -46,7 +46,7 @@ namespace Dictation2
         /// Thread-safe snapshot of this source's describable metadata.
         /// </summary>
         private readonly AudioFileInfo info;
-        private IComConfigStore reader;
+        private IMFSourceReader reader;
         private bool startedUp;
         private bool disposed;
         private bool endOfStream;
@@ -62,7 +62,7 @@ namespace Dictation2
         /// </summary>
         private readonly object syncRoot = new object();
 
-        private MediaFoundationAudioReader(IComConfigStore sourceReader, AudioFileInfo sourceInfo)
+        private MediaFoundationAudioReader(IMFSourceReader sourceReader, AudioFileInfo sourceInfo)
         {
             reader = sourceReader;
             info = sourceInfo;
@@ -97,7 +97,7 @@ namespace Dictation2
             EnsureWindows();
 
             bool started = false;
-            IComConfigStore sourceReader = null;
+            IMFSourceReader sourceReader = null;
             try
             {
                 int startup = MediaFoundationNative.MFStartup(131184, 0);
@@ -300,7 +300,7 @@ namespace Dictation2
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    IComPropertyBag sample = null;
+                    IMFSample sample = null;
                     try
                     {
                         int flags;
@@ -308,7 +308,7 @@ namespace Dictation2
                         // Blocking read from the first audio stream. Flag bits used below: 1 is an
                         // error, 2 is end of stream, and 32 is a new stream whose format must be
                         // checked again.
-                        int hr = reader.Describe(-3, 0, out int stream, out flags, out timestamp, out sample);
+                        int hr = reader.ReadSample(-3, 0, out int stream, out flags, out timestamp, out sample);
                         if (hr < 0)
                         {
                             // A failed read during cancellation is reported as cancellation, not
@@ -425,22 +425,22 @@ namespace Dictation2
         /// Reads source descriptor/container metadata, duration, and stream
         /// descriptor into a thread-safe managed snapshot.
         /// </summary>
-        private static AudioFileInfo ReadSourceInfo(IComConfigStore sourceReader, string path, CancellationToken cancellationToken)
+        private static AudioFileInfo ReadSourceInfo(IMFSourceReader sourceReader, string path, CancellationToken cancellationToken)
         {
-            IMediaType sourceDescriptor = null;
-            IMediaType mediaType = null;
+            IMFMediaType sourceDescriptor = null;
+            IMFMediaType mediaType = null;
             try
             {
                 // Reads the attributes of the file's first audio stream before the output type is
                 // changed, so the metadata describes the source itself.
-                int hr = sourceReader.GetEntry(-3, 0, out sourceDescriptor);
+                int hr = sourceReader.GetNativeMediaType(-3, 0, out sourceDescriptor);
                 if (hr < 0 || sourceDescriptor == null)
                 {
                     throw CreateError(RecordingState.Idle3, StringTable.GetString4578(), hr);
                 }
 
                 cancellationToken.ThrowIfCancellationRequested();
-                IComQueryService source = (IComQueryService)sourceDescriptor;
+                IMFAttributes source = (IMFAttributes)sourceDescriptor;
                 Guid container = GetGuid(source, MediaFoundationNative.SubtypeKey);
                 int sampleRate = GetInt(source, MediaFoundationNative.SampleRateKey);
                 int channels = GetInt(source, MediaFoundationNative.ChannelCountKey);
@@ -449,10 +449,10 @@ namespace Dictation2
 
                 // Deselects all streams and then selects only the first audio stream, so other
                 // streams are never decoded.
-                hr = sourceReader.SetIndexedValue(-2, 0);
+                hr = sourceReader.SetStreamSelection(-2, 0);
                 ThrowIfFailed(hr, StringTable.GetString4579());
 
-                hr = sourceReader.SetIndexedValue(-3, 1);
+                hr = sourceReader.SetStreamSelection(-3, 1);
                 if (hr < 0)
                 {
                     throw CreateError(RecordingState.Idle3, StringTable.GetString4580(), hr);
@@ -465,11 +465,11 @@ namespace Dictation2
                     throw CreateError(RecordingState.Idle0, StringTable.GetString4582(), 0);
                 }
 
-                ConfigureOutputType((IComQueryService)mediaType);
+                ConfigureOutputType((IMFAttributes)mediaType);
                 cancellationToken.ThrowIfCancellationRequested();
                 // The reader has to insert a decoder and resampler for this type. If it cannot,
                 // the file is reported as unsupported.
-                hr = sourceReader.AddEntry(-3, IntPtr.Zero, mediaType);
+                hr = sourceReader.SetCurrentMediaType(-3, IntPtr.Zero, mediaType);
                 if (hr < 0)
                 {
                     throw CreateMediaTypeError(hr);
@@ -487,7 +487,7 @@ namespace Dictation2
             }
         }
 
-        private static void ConfigureOutputType(IComQueryService mediaType)
+        private static void ConfigureOutputType(IMFAttributes mediaType)
         {
             SetGuid(mediaType, MediaFoundationNative.MajorTypeKey, MediaFoundationNative.AudioMajorTypeValue);
             SetGuid(mediaType, MediaFoundationNative.SubtypeKey, MediaFoundationNative.PcmSubtypeValue);
@@ -504,20 +504,20 @@ namespace Dictation2
         /// Validates the sample descriptor rather than only reporting what the
         /// caller requested.
         /// </summary>
-        private static void VerifyOutputType(IComConfigStore sourceReader)
+        private static void VerifyOutputType(IMFSourceReader sourceReader)
         {
-            IMediaType descriptor = null;
+            IMFMediaType descriptor = null;
             try
             {
                 // The variable names are swapped: subtype holds the major type and type holds the
                 // subtype. The check still compares each with the matching expected value.
-                int hr = sourceReader.FindEntry(-3, out descriptor);
+                int hr = sourceReader.GetCurrentMediaType(-3, out descriptor);
                 if (hr < 0 || descriptor == null)
                 {
                     throw CreateError(RecordingState.Idle6, StringTable.GetString4583(), hr);
                 }
 
-                IComQueryService format = (IComQueryService)descriptor;
+                IMFAttributes format = (IMFAttributes)descriptor;
                 Guid subtype = GetGuid(format, MediaFoundationNative.MajorTypeKey);
                 Guid type = GetGuid(format, MediaFoundationNative.SubtypeKey);
                 int sampleRate = GetInt(format, MediaFoundationNative.SampleRateKey);
@@ -535,15 +535,15 @@ namespace Dictation2
             }
         }
 
-        private static TimeSpan? GetDuration(IComConfigStore sourceReader)
+        private static TimeSpan? GetDuration(IMFSourceReader sourceReader)
         {
-            ComPropertyKey value = default(ComPropertyKey);
+            PropVariant value = default(PropVariant);
             try
             {
                 Guid durationKey = MediaFoundationNative.DurationKey;
                 // The duration comes from the media source. Any failure or unexpected value type
                 // means "unknown" (null) rather than an error.
-                int hr = sourceReader.UpdateEntry(-1, ref durationKey, ref value);
+                int hr = sourceReader.GetPresentationAttribute(-1, ref durationKey, ref value);
                 if (hr < 0)
                 {
                     return null;
@@ -586,14 +586,14 @@ namespace Dictation2
         /// Copies exactly the bytes reported by the media buffer. The lock on the
         /// managed wrapper remains active only while the P/Invoke copy runs.
         /// </summary>
-        private static byte[] CopySampleData(IComPropertyBag sample)
+        private static byte[] CopySampleData(IMFSample sample)
         {
-            IComCollection contiguous = null;
+            IMFMediaBuffer contiguous = null;
             IntPtr data = IntPtr.Zero;
             bool locked = false;
             try
             {
-                int hr = sample.GetCollection(out contiguous);
+                int hr = sample.ConvertToContiguousBuffer(out contiguous);
                 if (hr < 0 || contiguous == null)
                 {
                     throw CreateReadError(hr);
@@ -601,7 +601,7 @@ namespace Dictation2
 
                 // Locks the buffer. From here on the finally block must unlock it, whatever
                 // happens next.
-                hr = contiguous.GetRange(out data, out int maxLength, out int length);
+                hr = contiguous.Lock(out data, out int maxLength, out int length);
                 if (hr < 0)
                 {
                     throw CreateReadError(hr);
@@ -628,16 +628,16 @@ namespace Dictation2
                 if (locked && contiguous != null)
                 {
                     // Unlocks the buffer that GetRange locked.
-                    contiguous.Begin();
+                    contiguous.Unlock();
                 }
                 ReleaseCom(contiguous);
             }
         }
 
-        private void SetPending(IComPropertyBag sample, long timestamp, byte[] data)
+        private void SetPending(IMFSample sample, long timestamp, byte[] data)
         {
             long duration;
-            int hr = sample.TryGetDuration(out duration);
+            int hr = sample.GetSampleDuration(out duration);
             if (hr < 0 || duration < 0)
             {
                 // If the sample has no duration, it is worked out from the byte count: 32000 bytes
@@ -766,29 +766,29 @@ namespace Dictation2
             }
         }
 
-        private static void SetGuid(IComQueryService attributes, Guid key, Guid value)
+        private static void SetGuid(IMFAttributes attributes, Guid key, Guid value)
         {
-            int hr = attributes.Link(ref key, ref value);
+            int hr = attributes.SetGUID(ref key, ref value);
             ThrowIfFailed(hr, StringTable.GetString4589());
         }
 
-        private static void SetInt(IComQueryService attributes, Guid key, int value)
+        private static void SetInt(IMFAttributes attributes, Guid key, int value)
         {
-            int hr = attributes.SetCount(ref key, value);
+            int hr = attributes.SetUINT32(ref key, value);
             ThrowIfFailed(hr, StringTable.GetString4590());
         }
 
-        private static Guid GetGuid(IComQueryService attributes, Guid key)
+        private static Guid GetGuid(IMFAttributes attributes, Guid key)
         {
-            int hr = attributes.GetIdentifier(ref key, out Guid value);
+            int hr = attributes.GetGUID(ref key, out Guid value);
             // Missing attributes read as Guid.Empty or 0, so VerifyOutputType rejects them instead
             // of throwing here.
             return hr < 0 ? Guid.Empty : value;
         }
 
-        private static int GetInt(IComQueryService attributes, Guid key)
+        private static int GetInt(IMFAttributes attributes, Guid key)
         {
-            int hr = attributes.Validate(ref key, out int value);
+            int hr = attributes.GetUINT32(ref key, out int value);
             return hr < 0 ? 0 : value;
         }
 

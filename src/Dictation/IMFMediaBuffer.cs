@@ -9,25 +9,25 @@ namespace Dictation
     [ComImport]
     [Guid("045fa593-8799-42b8-bc8d-8968c6453507")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    internal interface IComCollection
+    internal interface IMFMediaBuffer
     {
         /// <summary>
         /// The buffer pointer stays valid only between the matching lock and unlock calls of the
         /// native object.
         /// </summary>
         [PreserveSig]
-        int GetRange(out IntPtr buffer, out int maxLength, out int currentLength);
+        int Lock(out IntPtr buffer, out int maxLength, out int currentLength);
 
         [PreserveSig]
-        int Begin();
+        int Unlock();
 
         [PreserveSig]
-        int GetNext(out int length);
+        int GetCurrentLength(out int length);
 
         [PreserveSig]
-        int SkipTo(int length);
+        int SetCurrentLength(int length);
 
         [PreserveSig]
-        int PeekNext(out int maxLength);
+        int GetMaxLength(out int maxLength);
     }
 }

@@ -9,127 +9,127 @@ namespace Dictation
     [ComImport]
     [Guid("c40a00f2-b93a-4d80-ae8c-5a1c634f58e4")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    internal interface IComPropertyBag
+    internal interface IMFSample
     {
         [PreserveSig]
-        int Initialize();
+        int GetItem();
 
         [PreserveSig]
-        int Shutdown();
+        int GetItemType();
 
         [PreserveSig]
-        int Start();
+        int CompareItem();
 
         [PreserveSig]
-        int Stop();
+        int Compare();
 
         [PreserveSig]
-        int Core();
+        int GetUINT32();
 
         [PreserveSig]
-        int Pipeline();
+        int GetUINT64();
 
         [PreserveSig]
-        int Flush();
+        int GetDouble();
 
         [PreserveSig]
-        int Rewind();
+        int GetGUID();
 
         [PreserveSig]
-        int Open();
+        int GetStringLength();
 
         [PreserveSig]
-        int CloseStream();
+        int GetString();
 
         [PreserveSig]
-        int Load();
+        int GetAllocatedString();
 
         [PreserveSig]
-        int Unload();
+        int GetBlobSize();
 
         [PreserveSig]
-        int Read();
+        int GetBlob();
 
         [PreserveSig]
-        int Write();
+        int GetAllocatedBlob();
 
         [PreserveSig]
-        int Lock();
+        int GetUnknown();
 
         [PreserveSig]
-        int Unlock();
+        int SetItem();
 
         [PreserveSig]
-        int Enable();
+        int DeleteItem();
 
         [PreserveSig]
-        int Disable();
+        int DeleteAllItems();
 
         [PreserveSig]
-        int Connect();
+        int SetUINT32();
 
         [PreserveSig]
-        int Disconnect();
+        int SetUINT64();
 
         [PreserveSig]
-        int Save();
+        int SetDouble();
 
         [PreserveSig]
-        int Restore();
+        int SetGUID();
 
         [PreserveSig]
-        int Encode();
+        int SetString();
 
         [PreserveSig]
-        int Decode();
+        int SetBlob();
 
         [PreserveSig]
-        int Sort();
+        int SetUnknown();
 
         [PreserveSig]
-        int Filter();
+        int LockStore();
 
         [PreserveSig]
-        int Grow();
+        int UnlockStore();
 
         [PreserveSig]
-        int Shrink();
+        int GetCount();
 
         [PreserveSig]
-        int Synchronize();
+        int GetItemByIndex();
 
         [PreserveSig]
-        int Unsynchronize();
+        int CopyAllItems();
 
         /// <summary>
         /// Methods from here on take values; their position in the vtable is fixed by the slots
         /// above.
         /// </summary>
         [PreserveSig]
-        int GetFlag(out int flags);
+        int GetSampleFlags(out int flags);
 
         [PreserveSig]
-        int SetFlag(int flags);
+        int SetSampleFlags(int flags);
 
         [PreserveSig]
-        int GetDuration(out long value);
+        int GetSampleTime(out long value);
 
         [PreserveSig]
-        int SetDuration(long value);
+        int SetSampleTime(long value);
 
         [PreserveSig]
-        int TryGetDuration(out long value);
+        int GetSampleDuration(out long value);
 
         [PreserveSig]
-        int TrySetDuration(long value);
+        int SetSampleDuration(long value);
 
         [PreserveSig]
-        int TryGetFlag(out int count);
+        int GetBufferCount(out int count);
 
         [PreserveSig]
-        int QueryCollection(int index, out IComCollection collection);
+        int GetBufferByIndex(int index, out IMFMediaBuffer buffer);
 
         [PreserveSig]
-        int GetCollection(out IComCollection collection);
+        int ConvertToContiguousBuffer(out IMFMediaBuffer buffer);
     }
 }

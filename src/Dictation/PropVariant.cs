@@ -8,7 +8,7 @@ namespace Dictation
     /// offset 8 so both integer views read the same bytes.
     /// </summary>
     [StructLayout(LayoutKind.Explicit)]
-    internal struct ComPropertyKey
+    internal struct PropVariant
     {
         [FieldOffset(0)]
         private ushort valueType;
