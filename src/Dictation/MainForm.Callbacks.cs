@@ -120,56 +120,56 @@ namespace Dictation {
 			public long Handle;
 			public MainForm Owner;
 
-			public void OpenItem(string item) {
-				OpenItemAction action = new OpenItemAction();
+			public void OnText(string item) {
+				TextAction action = new TextAction();
 				action.Owner = this;
 				action.Item = item;
 				// Each action is deferred through RunWithDelay under the same Handle, so all of
 				// them are discarded together once that handle stops being current.
-				Owner.RunWithDelay(Handle, new Action(action.RunOpenItem));
+				Owner.RunWithDelay(Handle, new Action(action.RunOnText));
 			}
 
-			public void SelectItem(string item) {
-				SelectItemAction action = new SelectItemAction();
+			public void OnStatus(string item) {
+				StatusAction action = new StatusAction();
 				action.Owner = this;
 				action.Item = item;
-				Owner.RunWithDelay(Handle, new Action(action.RunSelectItem));
+				Owner.RunWithDelay(Handle, new Action(action.RunOnStatus));
 			}
 
-			public void RemoveItem(string item) {
-				RemoveItemAction action = new RemoveItemAction();
+			public void OnError(string item) {
+				ErrorAction action = new ErrorAction();
 				action.Owner = this;
 				action.Item = item;
-				Owner.RunWithDelay(Handle, new Action(action.RunRemoveItem));
+				Owner.RunWithDelay(Handle, new Action(action.RunOnError));
 			}
 
-			public void RefreshItems() {
+			public void OnSilence() {
 				Owner.RunWithDelay(Handle, new Action(Owner.ReportSilenceTimeout));
 			}
 
-			private sealed class OpenItemAction {
+			private sealed class TextAction {
 				public CommitCallbacks Owner;
 				public string Item;
 
-				public void RunOpenItem() {
+				public void RunOnText() {
 					Owner.Owner.HandleRecognizedText(Item);
 				}
 			}
 
-			private sealed class SelectItemAction {
+			private sealed class StatusAction {
 				public CommitCallbacks Owner;
 				public string Item;
 
-				public void RunSelectItem() {
+				public void RunOnStatus() {
 					Owner.Owner.HandleTranscript(Item);
 				}
 			}
 
-			private sealed class RemoveItemAction {
+			private sealed class ErrorAction {
 				public CommitCallbacks Owner;
 				public string Item;
 
-				public void RunRemoveItem() {
+				public void RunOnError() {
 					Owner.Owner.HandleConnectFailure(Item);
 				}
 			}

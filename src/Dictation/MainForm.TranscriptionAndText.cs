@@ -576,7 +576,7 @@ namespace Dictation
 				// If StartRecording throws, recording is stopped and activeSession is cleared so
 				// the form does not keep a session that never started.
 				activeSession = recordingSession;
-				activeSession.StartRecording(SelectedResult.Id, AppSettings.SilenceTimeoutMilliseconds, SpeechSensitivity, new Action<string>(callbacks.OpenItem), new Action<string>(callbacks.SelectItem), new Action<string>(callbacks.RemoveItem), new Action(callbacks.RefreshItems));
+				activeSession.StartRecording(SelectedResult.Id, AppSettings.SilenceTimeoutMilliseconds, SpeechSensitivity, new Action<string>(callbacks.OnText), new Action<string>(callbacks.OnStatus), new Action<string>(callbacks.OnError), new Action(callbacks.OnSilence));
 				BeginRecording();
 			}
 			catch (Exception ex)
