@@ -323,19 +323,19 @@ namespace Dictation {
 			public MainForm Owner;
 			public TranscriptDocument Item;
 
-			public void OnMenuItemA(object sender, EventArgs e) {
+			public void OnCopyTextClick(object sender, EventArgs e) {
 				Owner.CopyEntryText(Item);
 			}
 
-			public void OnMenuItemB(object sender, EventArgs e) {
+			public void OnOpenFolderClick(object sender, EventArgs e) {
 				Owner.OpenEntryFolder(Item);
 			}
 
-			public void OnMenuItemC(object sender, EventArgs e) {
+			public void OnRestoreClick(object sender, EventArgs e) {
 				Owner.RestoreEntry(Item);
 			}
 
-			public void OnMenuItemD(object sender, EventArgs e) {
+			public void OnDeleteClick(object sender, EventArgs e) {
 				Owner.DeleteEntry(Item);
 			}
 

@@ -413,13 +413,13 @@ namespace Dictation
             handler.Item = entry;
             handler.Owner = this;
             handler.Menu = new ContextMenuStrip();
-            handler.Menu.Items.Add(Localizer.Translate(StringTable.uz(), StringTable.VA()), null, handler.OnMenuItemA);
-            handler.Menu.Items.Add(Localizer.Translate(StringTable.Va(), StringTable.VB()), null, handler.OnMenuItemB);
+            handler.Menu.Items.Add(Localizer.Translate(StringTable.uz(), StringTable.VA()), null, handler.OnCopyTextClick);
+            handler.Menu.Items.Add(Localizer.Translate(StringTable.Va(), StringTable.VB()), null, handler.OnOpenFolderClick);
             // The speaker item is added only when the entry has at least one speaker.
             if (handler.Item.HasSpeakers && handler.Item.Speakers != null && handler.Item.Speakers.Count > 0)
-                handler.Menu.Items.Add(Localizer.Translate(StringTable.Vb(), StringTable.VC()), null, handler.OnMenuItemC);
+                handler.Menu.Items.Add(Localizer.Translate(StringTable.Vb(), StringTable.VC()), null, handler.OnRestoreClick);
             handler.Menu.Items.Add(new ToolStripSeparator());
-            handler.Menu.Items.Add(Localizer.Translate(StringTable.Vc(), StringTable.VD()), null, handler.OnMenuItemD);
+            handler.Menu.Items.Add(Localizer.Translate(StringTable.Vc(), StringTable.VD()), null, handler.OnDeleteClick);
             DraraNex.ThemedWindowChrome.ThemeMenu(handler.Menu);
             handler.Menu.Closed += handler.OnMenuClosed;
             handler.Menu.Show(anchor, new Point(0, anchor.Height));
