@@ -277,7 +277,7 @@ namespace Dictation {
 			public Action Callback;
 
 			public void RunCallback() {
-				Owner.TranscriptStore.Enqueue(Callback);
+				Owner.UiCallbackQueue.Enqueue(Callback);
 			}
 		}
 

@@ -1429,7 +1429,7 @@ namespace Dictation
         }
 
         /// <summary>
-        /// Queues the callback on TranscriptStore instead of running it directly.
+        /// Queues the callback on UiCallbackQueue instead of running it directly.
         /// </summary>
         private sealed class DispatchClosure
         {
@@ -1442,7 +1442,7 @@ namespace Dictation
 
             public void Run()
             {
-                this.Owner.TranscriptStore.Enqueue(this.Callback);
+                this.Owner.UiCallbackQueue.Enqueue(this.Callback);
             }
         }
 

@@ -275,7 +275,7 @@ namespace Dictation
             }
             else
             {
-                TranscriptStore.Enqueue(action.Callback);
+                UiCallbackQueue.Enqueue(action.Callback);
             }
         }
 

@@ -198,7 +198,7 @@ namespace Dictation
         private bool IsConfirmed;
         private readonly TextReplacer TargetTextReplacer = new TextReplacer();
         private nint PreviousWindow;
-        private readonly EditHistory TranscriptStore = new EditHistory();
+        private readonly EditHistory UiCallbackQueue = new EditHistory();
         private bool IsSoundEnabled = true;
         private bool IsSearchActive;
         private string SearchText = string.Empty;
