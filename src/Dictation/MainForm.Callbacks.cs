@@ -44,7 +44,7 @@ namespace Dictation {
 					// The path always goes to the clipboard text, but the status line is only
 					// overwritten when no recording or cancel is in progress, so their messages
 					// are not replaced.
-					if (!Owner.Form.IsRecording2 && !Owner.Form.isCancelling) {
+					if (!Owner.Form.IsListening && !Owner.Form.isCancelling) {
 						Owner.Form.ShowStatusMessage(Path, null);
 					}
 				}
@@ -56,7 +56,7 @@ namespace Dictation {
 
 				public void RefreshStatusText() {
 					string text = Owner.Form.ClipboardText;
-					if (!Owner.Form.IsRecording2 && !Owner.Form.isCancelling) {
+					if (!Owner.Form.IsListening && !Owner.Form.isCancelling) {
 						MainForm form = Owner.Form;
 						string message;
 						// With clipboard text present the page number is appended to it; otherwise

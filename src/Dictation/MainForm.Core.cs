@@ -252,7 +252,7 @@ namespace Dictation {
 			private bool CanAutoStart() {
 				// Auto start is allowed only while not recording, not cancelling and not
 				// connected.
-				return FlagChecks.AllFalse(Owner.IsRecording2, Owner.isCancelling, Owner.IsConnected);
+				return FlagChecks.AllFalse(Owner.IsListening, Owner.isCancelling, Owner.IsConnected);
 			}
 		}
 

@@ -442,7 +442,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
     {
         IRecordingSession session = activeSession;
         // Muting is changed only while recording or cancelling.
-        if (session == null || !IsRecording2 && !isCancelling)
+        if (session == null || !IsListening && !isCancelling)
         {
             return;
         }
@@ -474,7 +474,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
     private void CaptureForegroundWindow()
     {
         // The remembered target window is not changed during a recording or cancellation.
-        if (IsRecording2 || isCancelling)
+        if (IsListening || isCancelling)
         {
             return;
         }
@@ -509,7 +509,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         PersistTranscription(StringTable.OL(), message);
         // Recording state is cleared before ResumePendingSettings, which does nothing while
         // recording or cancelling.
-        IsRecording2 = false;
+        IsListening = false;
         IsInitialized = false;
         isCancelling = false;
         IsAutoRecording = false;
@@ -540,7 +540,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         {
             ApplyLastEdit(true);
             StopRecording(StringTable.TX());
-            IsRecording2 = false;
+            IsListening = false;
             IsInitialized = false;
             isCancelling = false;
             activeSession = null;
@@ -572,7 +572,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
             return;
         }
         string status = ToFriendlyStatus(text);
-        if (IsRecording2 && IsInfoMessage(text))
+        if (IsListening && IsInfoMessage(text))
         {
             AppendRecordingData(status);
         }
@@ -585,7 +585,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
 
     private void ReportSilenceTimeout()
     {
-        if (!IsRecording2)
+        if (!IsListening)
         {
             return;
         }
@@ -623,7 +623,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
             settings.Save(AppDataPaths.HotkeySettingsFile);
             // During recording or cancelling, the settings are saved to disk but applied later
             // through pendingSettings.
-            if (IsRecording2 || isCancelling)
+            if (IsListening || isCancelling)
             {
                 pendingSettings = settings.Clone();
                 if (notify)
@@ -651,7 +651,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         try
         {
             settings.Save(AppDataPaths.HotkeySettingsFile);
-            if (IsRecording2 || isCancelling)
+            if (IsListening || isCancelling)
             {
                 // A pending copy is replaced only if one exists. Otherwise only the silence
                 // timeout is applied live.
@@ -662,13 +662,13 @@ internal sealed partial class MainForm : Form, IMessageFilter
                 // Only the silence timeout is taken over while recording. Everything else waits.
                 AppSettings = AppSettings.WithSilenceTimeout(settings.SilenceTimeoutMilliseconds);
                 IRecordingSession session = activeSession;
-                if (IsRecording2 && session != null)
+                if (IsListening && session != null)
                 {
                     session.SetVolume(settings.SilenceTimeoutMilliseconds);
                 }
                 RefreshSilenceControl();
                 ShowStatusMessage(Localizer.Translate(StringTable.Gs(), StringTable.GT()), Localizer.Translate(StringTable.te(), StringTable.tF()));
-                LogMessage(StringTable.tf() + settings.SilenceTimeoutMilliseconds + StringTable.tG() + (IsRecording2 ? StringTable.GW() : StringTable.tg()));
+                LogMessage(StringTable.tf() + settings.SilenceTimeoutMilliseconds + StringTable.tG() + (IsListening ? StringTable.GW() : StringTable.tg()));
                 return;
             }
             ReloadSettings(settings);
@@ -708,7 +708,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
 
     private bool ResumePendingSettings()
     {
-        if (IsRecording2 || isCancelling)
+        if (IsListening || isCancelling)
         {
             return false;
         }
@@ -794,7 +794,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
                 ? Localizer.Translate(StringTable.tj(), StringTable.tK())
                 : string.Format(Localizer.Translate(StringTable.ti(), StringTable.tJ()), PendingItems.Count), null);
         }
-        if (IsPaused && !IsRecording2 && !isCancelling && !IsConnected && !IsScrolling && !IsLicenseBlocked)
+        if (IsPaused && !IsListening && !isCancelling && !IsConnected && !IsScrolling && !IsLicenseBlocked)
         {
             // A single server with this authentication kind is connected without showing the
             // picker.
@@ -838,7 +838,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         {
             return;
         }
-        if (IsRecording2 || isCancelling || IsConnected || IsScrolling)
+        if (IsListening || isCancelling || IsConnected || IsScrolling)
         {
             ShowStatusMessage(Localizer.Translate(StringTable.qs(), StringTable.qT()), null);
             return;
@@ -852,7 +852,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         {
             return;
         }
-        if (IsConnected || IsRecording2 || isCancelling)
+        if (IsConnected || IsListening || isCancelling)
         {
             ShowStatusMessage(Localizer.Translate(StringTable.qs(), StringTable.qT()), null);
             return;

@@ -262,7 +262,7 @@ namespace Dictation
         /// </summary>
         private void QueueStartListening()
         {
-            if (!this.IsRecording2 && !this.isCancelling)
+            if (!this.IsListening && !this.isCancelling)
             {
                 this.PostToUi(new Action(this.StartListening));
             }
@@ -298,7 +298,7 @@ namespace Dictation
 
         private bool CanCloseAuthorization()
         {
-            return FlagChecks.AllFalse(this.IsRecording2, this.isCancelling, this.IsConnected);
+            return FlagChecks.AllFalse(this.IsListening, this.isCancelling, this.IsConnected);
         }
 
         private void ExpandAndRescale()
@@ -841,7 +841,7 @@ namespace Dictation
             {
                 this.ToggleListening();
             }
-            else if (quality == RecordingQuality.Quality1 && !this.IsRecording2)
+            else if (quality == RecordingQuality.Quality1 && !this.IsListening)
             {
                 this.StartListening();
             }
@@ -858,7 +858,7 @@ namespace Dictation
 
         private void ToggleListening()
         {
-            if (this.IsRecording2)
+            if (this.IsListening)
             {
                 this.StopListening();
             }

@@ -528,7 +528,7 @@ namespace Dictation
                 this.item.Selected = (this.regionKind == this.Owner.ActiveRole);
                 if (this.regionKind == MainForm.ButtonRole.Level0)
                 {
-                    this.item.Badge = this.Owner.IsRecording2;
+                    this.item.Badge = this.Owner.IsListening;
                 }
             }
         }

@@ -603,7 +603,7 @@ namespace Dictation
                 IsExpanded = false;
                 return;
             }
-            if (IsClosing || IsDisposed || !TranscriptionModeRules.IsRemoteOnlySession(IsGrouped ? DictationMode.RemoteServer : DictationMode.LocalClient, DisplaySettings, AppState.Snapshot.CanDictate, IsLicenseBlocked, running, IsRecording2 || isCancelling || IsConnected, IsExpanded))
+            if (IsClosing || IsDisposed || !TranscriptionModeRules.IsRemoteOnlySession(IsGrouped ? DictationMode.RemoteServer : DictationMode.LocalClient, DisplaySettings, AppState.Snapshot.CanDictate, IsLicenseBlocked, running, IsListening || isCancelling || IsConnected, IsExpanded))
             {
                 return;
             }
@@ -643,7 +643,7 @@ namespace Dictation
             // The mode cannot change while recording, cancelling, connected or showing a status.
             // The toggle is put back to the current saved mode under the guard, and the user is
             // told why.
-            if (IsRecording2 || isCancelling || IsConnected || IsStatusVisible)
+            if (IsListening || isCancelling || IsConnected || IsStatusVisible)
             {
                 IsUpdatingServerControls = true;
                 try

@@ -572,7 +572,7 @@ namespace Dictation
 			this.ResetButton.Text = (recording ? StringTable.WW() + global::Whisper.Localizer.Translate(StringTable.Ww(), StringTable.WX()) + StringTable.HC() + ReportBuilder.FormatDuration(System.DateTime.UtcNow - this.ClipRecordingStarted) : StringTable.WV() + global::Whisper.Localizer.Translate(StringTable.Wv(), StringTable.GP()));
 			// While recording, this button stays enabled so the same button can stop the
 			// recording.
-			this.ResetButton.Enabled = (recording || (!busy && note != null && !this.IsRecording2 && !this.isCancelling));
+			this.ResetButton.Enabled = (recording || (!busy && note != null && !this.IsListening && !this.isCancelling));
 			this.NoticeLabel.Text = (recording ? global::Whisper.Localizer.Translate(StringTable.Wx(), StringTable.WY()) : this.ModelDirectory);
 			// A note with an empty transcript counts as having none; the transcript is assumed to
 			// be non-null.
@@ -604,7 +604,7 @@ namespace Dictation
 			}
 			// A new recording is refused while either of these flags is set; the user gets a
 			// status message instead.
-			if (this.IsRecording2 || this.isCancelling)
+			if (this.IsListening || this.isCancelling)
 			{
 				this.SetStatusMessage(Localizer.Translate(StringTable.wa(), StringTable.wB()));
 				return;

@@ -538,7 +538,7 @@ namespace Dictation
             SavedPath = null;
         }
         private AppSettings CurrentSettings => pendingSettings ?? AppSettings;
-        private Boolean SettingsIdle => !IsRecording2 && !isCancelling && !IsConnected && !IsScrolling && !IsLicenseBlocked && !IsHistoryVisible;
+        private Boolean SettingsIdle => !IsListening && !isCancelling && !IsConnected && !IsScrolling && !IsLicenseBlocked && !IsHistoryVisible;
         private void OpenPopup()
         {
             ExportSession = CreatePopup();

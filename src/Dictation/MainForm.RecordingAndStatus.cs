@@ -80,7 +80,7 @@ namespace Dictation
             toolTip.SetToolTip(ShortcutField, global::Whisper.Localizer.Translate(Strings.StringTable.Gq(), Strings.StringTable.GR()));
             toolTip.SetToolTip(MinimizeGlyph, global::Whisper.Localizer.Translate(Strings.StringTable.pY(), Strings.StringTable.py()));
             toolTip.SetToolTip(CloseGlyph, global::Whisper.Localizer.Translate(Strings.StringTable.pX(), Strings.StringTable.px()));
-            if (!IsRecording2 && !isCancelling && !IsConnected) { ShowStatusMessage(GetIdleStatusText()); }
+            if (!IsListening && !isCancelling && !IsConnected) { ShowStatusMessage(GetIdleStatusText()); }
         }
 
         private void RefreshTrayItemTexts()
@@ -144,7 +144,7 @@ namespace Dictation
             if (!object.ReferenceEquals(AudioEngine, engine)) return; LogMessage(Strings.StringTable.ty() + (message ?? string.Empty).Replace(Strings.StringTable.GetString55(), Strings.StringTable.FJ()) + Strings.StringTable.GetString55());
             // While recording, cancelling or connected, the status line belongs to that activity
             // and engine messages are only logged.
-            if (IsRecording2 || isCancelling || IsConnected) return; ShowStatusMessage(ToFriendlyStatus(message), message); if (IsFatalMessage(message)) SetRecordingState(false);
+            if (IsListening || isCancelling || IsConnected) return; ShowStatusMessage(ToFriendlyStatus(message), message); if (IsFatalMessage(message)) SetRecordingState(false);
         }
 
         private void OnEngineFailure(global::Dictation2.DictationSession2 engine, string message)
@@ -152,7 +152,7 @@ namespace Dictation
             if (!object.ReferenceEquals(AudioEngine, engine)) return; LogMessage(Strings.StringTable.tZ() + (message ?? string.Empty).Replace(Strings.StringTable.GetString55(), Strings.StringTable.FJ()) + Strings.StringTable.GetString55());
             // When AppState.TryGetToken reports false the engine selection is redone through
             // StartTranscription instead of showing the failure dialog.
-            if (IsRecording2 || isCancelling || IsConnected) return; string licenseError; if (!AppState.TryGetToken(out licenseError)) { StartTranscription(); return; } ShowStatusMessage(message); SetRecordingState(false);
+            if (IsListening || isCancelling || IsConnected) return; string licenseError; if (!AppState.TryGetToken(out licenseError)) { StartTranscription(); return; } ShowStatusMessage(message); SetRecordingState(false);
             DraraNex.ThemedWindowChrome.ShowMessage(this, global::Whisper.Localizer.Translate(Strings.StringTable.kM(), Strings.StringTable.km()), string.IsNullOrWhiteSpace(message) ? string.Format(global::Whisper.Localizer.Translate(Strings.StringTable.tz(), Strings.StringTable.UA()), global::Whisper.Localizer.Translate(Strings.StringTable.GX(), Strings.StringTable.Ua())) : message);
         }
 

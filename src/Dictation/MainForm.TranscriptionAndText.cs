@@ -21,7 +21,7 @@ namespace Dictation
 	{
 		private void TranscribeFile()
 		{
-			if (IsRecording2 || isCancelling || IsDirty || IsScrolling)
+			if (IsListening || isCancelling || IsDirty || IsScrolling)
 			{
 				ShowStatusMessage(Localizer.Translate(StringTable.GetString1849(), StringTable.GetString1850()), null);
 				return;
@@ -78,7 +78,7 @@ namespace Dictation
 			// The busy state is checked again because the file dialog is modal and recording or
 			// another job may have started while it was open; IsScrolling is not rechecked since
 			// this method just cleared it.
-			if (IsRecording2 || isCancelling || IsDirty)
+			if (IsListening || isCancelling || IsDirty)
 			{
 				ShowStatusMessage(Localizer.Translate(StringTable.GetString1849(), StringTable.GetString1850()), null);
 				return;
@@ -238,7 +238,7 @@ namespace Dictation
 			IsConnected = false;
 			DisposeActiveSession();
 			UpdateControls(false);
-			if (!IsRecording2 && !isCancelling)
+			if (!IsListening && !isCancelling)
 			{
 				ShowStatusMessage(GetIdleStatusText(), null);
 			}
@@ -250,7 +250,7 @@ namespace Dictation
 			IsConnected = false;
 			DisposeActiveSession();
 			UpdateControls(false);
-			if (!IsRecording2 && !isCancelling)
+			if (!IsListening && !isCancelling)
 			{
 				ShowStatusMessage(message, null);
 				ThemedWindowChrome.ShowMessage(this, Localizer.Translate(StringTable.GetString1116(), StringTable.GetString1117()), message);
@@ -309,7 +309,7 @@ namespace Dictation
 			SaveTranscript(result);
 			AddToHistory(result);
 			string message = FormatDeliveryMessage(result, text);
-			if (!IsRecording2 && !isCancelling)
+			if (!IsListening && !isCancelling)
 			{
 				ShowStatusMessage(Localizer.Translate(StringTable.GetString1876(), StringTable.GetString1877()), message);
 				if (result != null && result.Speakers.Count > 0)
@@ -335,7 +335,7 @@ namespace Dictation
 			ReleaseEngine(session);
 
 			string message = string.IsNullOrWhiteSpace(error) ? Localizer.Translate(StringTable.GetString1863(), StringTable.GetString1864()) : error;
-			if (!IsRecording2 && !isCancelling)
+			if (!IsListening && !isCancelling)
 			{
 				ShowStatusMessage(message, null);
 				PendingState pending = WaveformState;
@@ -356,7 +356,7 @@ namespace Dictation
 		private void ShowProcessing(TranscriptionRunner session)
 		{
 			ReleaseEngine(session);
-			if (!IsRecording2 && !isCancelling)
+			if (!IsListening && !isCancelling)
 			{
 				ShowStatusMessage(Localizer.Translate(StringTable.GetString1883(), StringTable.GetString1884()), null);
 			}
@@ -412,7 +412,7 @@ namespace Dictation
 			if (!IsLicensed)
 				return;
 
-			bool allowed = !IsRecording2 && !isCancelling;
+			bool allowed = !IsListening && !isCancelling;
 			SettingsButton.Enabled = running || (!IsDirty && allowed);
 			AutoStartCheckBox.Enabled = !running && !IsDirty;
 			SettingsButton.Text = GetToggleButtonText(running);
@@ -439,7 +439,7 @@ namespace Dictation
 			// Deferred requests wait until no transcription, dialog, recording or stop is in
 			// progress; each flag is cleared before acting so an action that re-enters this method
 			// does not repeat it.
-			if (IsConnected || IsScrolling || IsRecording2 || isCancelling)
+			if (IsConnected || IsScrolling || IsListening || isCancelling)
 				return;
 
 			bool startPending = IsStartPending;
@@ -564,7 +564,7 @@ namespace Dictation
 				callbacks.Handle = LastTickCount = LastTickCount + 1L;
 			}
 			ElapsedTicks = callbacks.Handle;
-			IsRecording2 = true;
+			IsListening = true;
 			LastActivity = DateTime.UtcNow;
 			ApplyIndicatorState(RecordButtonState.Recording);
 			RefreshTrayIcon();
@@ -589,7 +589,7 @@ namespace Dictation
 
 		private void StopListening()
 		{
-			if (!IsRecording2)
+			if (!IsListening)
 			{
 				return;
 			}
@@ -597,7 +597,7 @@ namespace Dictation
 			IsInitialized = false;
 			LastRecognitionTime = DateTime.UtcNow;
 			LogMessage(StringTable.GetString1908() + CurrentModel + StringTable.GetString1909() + Math.Max(0L, (long)(LastRecognitionTime - LastSaveTime).TotalMilliseconds));
-			IsRecording2 = false;
+			IsListening = false;
 			ApplyIndicatorState(RecordButtonState.Processing);
 			RefreshTrayIcon();
 			// isCancelling marks the stop phase: recording has ended but final text may still
@@ -633,7 +633,7 @@ namespace Dictation
 				LogMessage(StringTable.GetString1915() + utterance.Length);
 				// During the stop phase the last held edit is flushed before new text so edits
 				// stay in order.
-				if (!IsRecording2 && isCancelling)
+				if (!IsListening && isCancelling)
 				{
 					ApplyLastEdit(false);
 				}
@@ -663,7 +663,7 @@ namespace Dictation
 					return;
 				}
 
-				if (!IsRecording2 && isCancelling)
+				if (!IsListening && isCancelling)
 				{
 					ApplyCorrection(false, finalText);
 				}
@@ -678,7 +678,7 @@ namespace Dictation
 			if (TranscriptMarkers.TryStripSegmentMarker(sText, out segment))
 			{
 				LogMessage(StringTable.GetString1920() + SanitizeIdentifier(segment) + StringTable.GetString1918() + FooterText.Length + StringTable.GetString1921() + DetailText.Length);
-				if (!IsRecording2 && isCancelling)
+				if (!IsListening && isCancelling)
 				{
 					ApplyCorrection(true, segment);
 				}
@@ -689,7 +689,7 @@ namespace Dictation
 				return;
 			}
 
-			if (!IsRecording2 && isCancelling)
+			if (!IsListening && isCancelling)
 			{
 				ApplyLastEdit(false);
 			}
@@ -702,7 +702,7 @@ namespace Dictation
 			if (string.IsNullOrEmpty(text))
 				return;
 
-			if (Negate(IsRecording2))
+			if (Negate(IsListening))
 			{
 				StopRecording(StringTable.GetString1922());
 			}
@@ -747,7 +747,7 @@ namespace Dictation
 			if (string.IsNullOrWhiteSpace(text))
 				return;
 
-			if (Negate(IsRecording2))
+			if (Negate(IsListening))
 			{
 				StopRecording(StringTable.GetString1932());
 			}
@@ -882,7 +882,7 @@ namespace Dictation
 
 		private void InsertTextCore(string text, bool skipReplace)
 		{
-			if (Negate(IsRecording2))
+			if (Negate(IsListening))
 			{
 				StopRecording(StringTable.GetString1948());
 			}
@@ -989,7 +989,7 @@ namespace Dictation
 
 		private void ClearPending(string text)
 		{
-			if (Negate(IsRecording2))
+			if (Negate(IsListening))
 			{
 				StopRecording(StringTable.GetString1955());
 			}

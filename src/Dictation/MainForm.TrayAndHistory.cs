@@ -82,11 +82,11 @@ namespace Dictation
         {
             // The new icon is assigned before the old one is disposed, so the tray never holds a
             // reference to a disposed Icon.
-            Icon icon = DraraNex.StatusTrayIcon.Create(IsRecording2);
+            Icon icon = DraraNex.StatusTrayIcon.Create(IsListening);
             Icon previous = TrayIconImage;
             TrayIconImage = icon;
             trayIcon.Icon = icon;
-            trayIcon.Text = IsRecording2 ? Localizer.Translate(StringTable.uL(), StringTable.ul()) : Localizer.Translate(StringTable.uK(), StringTable.uk());
+            trayIcon.Text = IsListening ? Localizer.Translate(StringTable.uL(), StringTable.ul()) : Localizer.Translate(StringTable.uK(), StringTable.uk());
             // Disposing the previous icon releases its native handle; without this each recording
             // toggle would leak one icon handle.
             if (previous != null) previous.Dispose();
@@ -135,7 +135,7 @@ namespace Dictation
             }
             if (!canDictate)
             {
-                if (!IsRecording2 && !isCancelling && !IsConnected) StartTranscription(false);
+                if (!IsListening && !isCancelling && !IsConnected) StartTranscription(false);
                 // If local recording was running under the remote mode, it is stopped and the mode
                 // is switched before transcription restarts, so the two never run together.
                 if (DisplaySettings == DictationMode.RemoteServer || AudioRecorder.Running)
@@ -147,18 +147,18 @@ namespace Dictation
                     StartTranscription(false);
                     ResetPendingWork();
                 }
-                if (IsGrouped && !IsRecording2 && !isCancelling && !IsConnected)
+                if (IsGrouped && !IsListening && !isCancelling && !IsConnected)
                     ShowStatusMessage(Localizer.Translate(StringTable.qv(), StringTable.qW()), null);
                 return;
             }
             // Every guard here must hold so a new session is never started while recording,
             // cancelling or connected.
-            if (TranscriptionModeRules.RemoteOrDefault((DictationMode)(IsGrouped ? 1 : 0), canDictate) && !IsLicenseBlocked && !AudioRecorder.Running && !IsRecording2 && !isCancelling && !IsConnected)
+            if (TranscriptionModeRules.RemoteOrDefault((DictationMode)(IsGrouped ? 1 : 0), canDictate) && !IsLicenseBlocked && !AudioRecorder.Running && !IsListening && !isCancelling && !IsConnected)
             {
                 BeginSessionAsync(false);
                 return;
             }
-            if (IsAwaitingDictation && !IsGrouped && !IsRecording2 && !isCancelling && !IsConnected) StartTranscription(false);
+            if (IsAwaitingDictation && !IsGrouped && !IsListening && !isCancelling && !IsConnected) StartTranscription(false);
         }
 
         private IRecordingSession CreateDictationSession()
@@ -592,7 +592,7 @@ namespace Dictation
 
         private void BeginTranscription(PendingState state)
         {
-            if (state == null || IsConnected || IsRecording2 || isCancelling || IsDirty) return;
+            if (state == null || IsConnected || IsListening || isCancelling || IsDirty) return;
             if (!AppState.Snapshot.CanDictate)
             {
                 ShowStatusMessage(Localizer.Translate(StringTable.qv(), StringTable.qW()), null);

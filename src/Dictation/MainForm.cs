@@ -142,7 +142,7 @@ namespace Dictation
         private TranscriptSource SpeechSensitivity;
         private AppSettings AppSettings;
         private IRecordingSession activeSession;
-        private bool IsRecording2;
+        private bool IsListening;
         private bool IsInitialized;
         private DateTime LastActivity;
         private nint ForegroundWindow = IntPtr.Zero;
