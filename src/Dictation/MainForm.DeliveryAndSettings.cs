@@ -823,12 +823,12 @@ internal sealed partial class MainForm : Form, IMessageFilter
 
     private void RequestServerPicker()
     {
-        if (IsRecording)
+        if (IsToggleQueued)
         {
             return;
         }
         // The flag stops several picker requests from being posted at once.
-        IsRecording = true;
+        IsToggleQueued = true;
         PostToUi(QueueToggleRecording);
     }
 

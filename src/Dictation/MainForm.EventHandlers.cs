@@ -284,12 +284,12 @@ namespace Dictation
         }
 
         /// <summary>
-        /// IsRecording is cleared before the check, so the flag is reset even when the form is
+        /// IsToggleQueued is cleared before the check, so the flag is reset even when the form is
         /// closing and no toggle happens.
         /// </summary>
         private void ToggleRecordingIfOpen()
         {
-            this.IsRecording = false;
+            this.IsToggleQueued = false;
             if (!this.IsClosing && !this.IsDisposed)
             {
                 this.ToggleRecording();

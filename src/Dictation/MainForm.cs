@@ -48,7 +48,7 @@ namespace Dictation
         private PipeChannel PipeServer;
         private int RetryCount;
         private readonly List<ServerEntry> PendingItems = new List<ServerEntry>();
-        private bool IsRecording;
+        private bool IsToggleQueued;
         private bool IsPaused;
         private int SelectedIndex = -1;
         private DictationSession2 AudioEngine;
