@@ -123,7 +123,7 @@ namespace Dictation
                 // change therefore rebuilds the rows, which refreshes the localized copy labels
                 // and date text.
                 revision = HistoryStore.GetStorePath() + StringTable.RevisionSeparator() + Localizer.CurrentLanguage;
-                if (revision == PendingMessage2)
+                if (revision == TranscriptListRevision)
                 {
                     return;
                 }
@@ -138,7 +138,7 @@ namespace Dictation
 
             // The revision is stored before the old rows are removed, so a re-entrant call during
             // the rebuild returns early.
-            PendingMessage2 = revision;
+            TranscriptListRevision = revision;
             foreach (Control[] row in ControlColumns)
             {
                 foreach (Control part in row)

@@ -308,7 +308,7 @@ namespace Dictation
         private readonly List<Control[]> ControlRows = new List<Control[]>();
         private readonly List<Control[]> ControlColumns = new List<Control[]>();
         private Label TooltipLabel;
-        private string PendingMessage2;
+        private string TranscriptListRevision;
         private readonly List<Action> DeferredActions = new List<Action>();
         private readonly List<Action> DisposeCallbacks = new List<Action>();
         private System.Windows.Forms.Timer ShutdownTimer;
