@@ -183,7 +183,7 @@ namespace Dictation {
 		}
 
 		private sealed class ScalingHandler {
-			public float Scale2;
+			public float ScaleFactor;
 			public Dictionary<int, TextBox> TextBoxes;
 			public MainForm Owner;
 			public PageHostForm Callback;
@@ -192,7 +192,7 @@ namespace Dictation {
 			public int Scale(int value) {
 				// Values are rounded to the nearest pixel instead of truncated, so 10 at a scale
 				// of 1.25 gives 13 rather than 12.
-				return (int)Math.Round(value * Scale2);
+				return (int)Math.Round(value * ScaleFactor);
 			}
 
 			public void OnResetClick(object sender, EventArgs e) {

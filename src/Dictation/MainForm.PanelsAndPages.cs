@@ -204,7 +204,7 @@ namespace Dictation
                 control.Dispose();
             }
 
-            handler.Scale2 = DpiScaleX;
+            handler.ScaleFactor = DpiScaleX;
             Func<Int32, Int32> func = handler.Scale;
             var label = new Label
             {
