@@ -365,7 +365,7 @@ namespace Dictation
             IList<TranscriptDocument> entries;
             // A failing store read yields an empty list, so the panel shows the empty hint instead
             // of throwing.
-            try { entries = FileHistoryEnabled ? HistoryStore2.List() : new List<TranscriptDocument>(); }
+            try { entries = FileHistoryEnabled ? RecordingHistory.List() : new List<TranscriptDocument>(); }
             catch (Exception) { entries = new List<TranscriptDocument>(); }
 
             // Old rows are removed and disposed before rebuilding so their controls and handlers
@@ -432,7 +432,7 @@ namespace Dictation
             {
                 // The saved entry is remembered per job so UpdateHistory can overwrite the same
                 // record later.
-                EntryByDocument[job] = HistoryStore2.Save(job);
+                EntryByDocument[job] = RecordingHistory.Save(job);
                 ReloadHistory();
             }
             catch (Exception ex)
@@ -448,7 +448,7 @@ namespace Dictation
             if (job == null || !EntryByDocument.TryGetValue(job, out entry)) return;
             try
             {
-                HistoryStore2.Update(entry, job);
+                RecordingHistory.Update(entry, job);
                 ReloadHistory();
             }
             catch (Exception ex)
@@ -500,7 +500,7 @@ namespace Dictation
         {
             try
             {
-                ExportJob job = HistoryStore2.Load(entry);
+                ExportJob job = RecordingHistory.Load(entry);
                 byte[] bytes = CaptionExporter.Export(ChannelFlags.Flag2, job.Document, job.Export);
                 // The UTF-8 byte order mark and surrounding whitespace are stripped; if nothing is
                 // left, the stored entry text is copied instead.
@@ -518,7 +518,7 @@ namespace Dictation
         {
             try
             {
-                ExportJob job = HistoryStore2.Load(entry);
+                ExportJob job = RecordingHistory.Load(entry);
                 // Mapping the loaded job to its entry lets later edits update this record instead
                 // of creating a new one.
                 EntryByDocument[job] = entry;
@@ -536,7 +536,7 @@ namespace Dictation
                 return;
             try
             {
-                HistoryStore2.Remove(entry.Id);
+                RecordingHistory.Remove(entry.Id);
             }
             catch (Exception ex)
             {
@@ -553,7 +553,7 @@ namespace Dictation
                 return;
             try
             {
-                HistoryStore2.Clear();
+                RecordingHistory.Clear();
             }
             catch (Exception ex)
             {

@@ -214,7 +214,7 @@ namespace Dictation
         private long ElapsedTicks;
         private readonly object SyncLock = new object();
         private List<Action> PendingActions = new List<Action>();
-        private readonly RecordingStore HistoryStore2 = RecordingStore.CreateDefault();
+        private readonly RecordingStore RecordingHistory = RecordingStore.CreateDefault();
         private readonly Dictionary<ExportJob, TranscriptDocument> EntryByDocument = new Dictionary<ExportJob, TranscriptDocument>();
         private Label EmptyHintLabel;
         private Button ClearHistoryButton;
