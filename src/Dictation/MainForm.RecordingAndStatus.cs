@@ -244,19 +244,19 @@ namespace Dictation
             if (!ProgressTracker.StorageFailed) try { HistoryStore.TryInsert(LastSaveTime, transcript, Math.Max(0L, (long)((LastRecognitionTime == DateTime.MinValue ? now : LastRecognitionTime) - LastSaveTime).TotalMilliseconds), result); RefreshCache(); } catch (Exception) { MarkError(); LogMessage(Strings.StringTable.Ul()); }
             // With history turned off the stored text is cleared and the session reset, so nothing
             // is written to history.
-            if (AppSettings != null && !AppSettings.HistoryEnabled) { ProgressTracker.Clear(); ResetSessionState2(); return; }
+            if (AppSettings != null && !AppSettings.HistoryEnabled) { ProgressTracker.Clear(); ResetSessionRecord(); return; }
             if (!ProgressTracker.StorageFailed) try { DateTime end = LastRecognitionTime == DateTime.MinValue ? now : LastRecognitionTime; HistoryStore.Insert(new global::App.Controls.TranscriptionRecord { StartedUtc = LastSaveTime, FinishedUtc = now, LanguageCode = string.IsNullOrWhiteSpace(CurrentLanguage) ? AppSettings.LanguageCode : CurrentLanguage, Transcript = transcript, DurationMilliseconds = Math.Max(0L, (long)(end - LastSaveTime).TotalMilliseconds), FinalizationMilliseconds = finalizationMs, Result = result, AudioPath = GetLastRecordingPath() }); saved = true; } catch (Exception ex) { LogMessage(Strings.StringTable.UM() + ex.Message.Replace(Strings.StringTable.GetString55(), Strings.StringTable.FJ()) + Strings.StringTable.GetString55()); }
             // When the history write failed, the text is taken back out of the tracker and logged
             // so it is not lost without a trace.
             if (saved) { ProgressTracker.Clear(); } else { string pending = ProgressTracker.Archive(); LogMessage(Strings.StringTable.Um() + pending.Replace(Strings.StringTable.GetString55(), Strings.StringTable.FJ()) + Strings.StringTable.GetString55()); }
-            ResetSessionState2();
+            ResetSessionRecord();
         }
 
         /// <summary>
         /// Resetting the start time to MinValue makes later PersistTranscription calls do nothing
         /// until a new recording starts.
         /// </summary>
-        private void ResetSessionState2() { LastSaveTime = DateTime.MinValue; LastRecognitionTime = DateTime.MinValue; CurrentModel = string.Empty; CurrentLanguage = string.Empty; IsIdle = false; }
+        private void ResetSessionRecord() { LastSaveTime = DateTime.MinValue; LastRecognitionTime = DateTime.MinValue; CurrentModel = string.Empty; CurrentLanguage = string.Empty; IsIdle = false; }
         private string GetIdleStatusText() { return global::Whisper.Localizer.Translate(Strings.StringTable.UN(), Strings.StringTable.Un()); }
         private static bool IsFatalMessage(string message) { return MatchesAnyPrefix(message, Strings.StringTable.UO(), Strings.StringTable.Un()) || MatchesAnyPrefix(message, null, Strings.StringTable.Uo()); }
         private static bool IsInfoMessage(string message) { return MatchesAnyPrefix(message, Strings.StringTable.UP(), Strings.StringTable.Up()); }
