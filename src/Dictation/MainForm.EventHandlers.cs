@@ -54,7 +54,7 @@ namespace Dictation
             this.HandleForegroundChanged();
             this.CaptureForegroundWindow();
             this.NotifySessionForeground();
-            this.StartRecording2();
+            this.StartSessionIfAllowed();
             this.RefreshControls();
         }
 

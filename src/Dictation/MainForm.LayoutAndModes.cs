@@ -593,7 +593,7 @@ namespace Dictation
             PostToUi(new Action(RestartSessionIfPending));
         }
 
-        private void StartRecording2()
+        private void StartSessionIfAllowed()
         {
             var running = AudioRecorder.Running;
             // If the recorder is already running, the pending-start flag is cleared and no new
