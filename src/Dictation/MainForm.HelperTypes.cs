@@ -356,58 +356,58 @@ namespace Dictation
         /// </summary>
         sealed class AsyncDispatcher
         {
-            public string key;
+            public string tempPath;
             public TranscriptionRunner target;
             public MainForm Owner;
-            public string countryCode;
-            public string recordId;
+            public string noteId;
+            public string clipId;
             public AsyncDispatcher()
             {
             }
-            public bool MatchesRecord(NoteDraft draft)
+            public bool MatchesClip(NoteDraft draft)
             {
-                return draft.Id == this.recordId;
+                return draft.Id == this.clipId;
             }
-            public void DispatchText(string text)
+            public void OnStatus(string text)
             {
                 this.Owner.FinishTranscriptionJob(this.target, delegate
                 {
                     this.Owner.SetStatusMessage(text);
                 });
             }
-            public void DispatchNumber(int number)
+            public void OnProgress(int number)
             {
                 this.Owner.FinishTranscriptionJob(this.target, delegate
                 {
                     this.Owner.SetStatusMessage(string.Format(Localizer.Translate(StringTable.ProgressCountKey(), StringTable.ProgressCountDefault()), number));
                 });
             }
-            public void DispatchSave(string text)
+            public void OnError(string text)
             {
                 this.Owner.FinishTranscriptionJob(this.target, delegate
                 {
-                    this.Owner.CompleteTranscription(this.target, this.countryCode, this.recordId, this.key, text);
+                    this.Owner.CompleteTranscription(this.target, this.noteId, this.clipId, this.tempPath, text);
                 });
             }
             /// <summary>
-            /// The text argument is ignored and a null result is reported, while DispatchRefresh
+            /// The text argument is ignored and a null result is reported, while OnCancelled
             /// reports an empty string; CompleteTranscription receives the two as separate cases.
             /// </summary>
-            public void DispatchClear(string text)
+            public void OnCompleted(string text)
             {
-                this.Owner.FinishTranscriptionJob(this.target, new Action(this.DispatchUpdate));
+                this.Owner.FinishTranscriptionJob(this.target, new Action(this.CompleteWithoutError));
             }
-            public void DispatchRefresh()
+            public void OnCancelled()
             {
-                this.Owner.FinishTranscriptionJob(this.target, new Action(this.DispatchUpdateEmpty));
+                this.Owner.FinishTranscriptionJob(this.target, new Action(this.CompleteCancelled));
             }
-            public void DispatchUpdate()
+            public void CompleteWithoutError()
             {
-                this.Owner.CompleteTranscription(this.target, this.countryCode, this.recordId, this.key, null);
+                this.Owner.CompleteTranscription(this.target, this.noteId, this.clipId, this.tempPath, null);
             }
-            public void DispatchUpdateEmpty()
+            public void CompleteCancelled()
             {
-                this.Owner.CompleteTranscription(this.target, this.countryCode, this.recordId, this.key, string.Empty);
+                this.Owner.CompleteTranscription(this.target, this.noteId, this.clipId, this.tempPath, string.Empty);
             }
         }
         sealed class CompletionContext

@@ -20,9 +20,9 @@ namespace Dictation
     {
         private void StartTranscription(string noteId, string clipId)
         {
-                    var dispatcher = new AsyncDispatcher { countryCode = noteId, recordId = clipId, Owner = this };
-                    var note = NoteStore.FindNote(dispatcher.countryCode);
-                    var clip = note == null ? null : note.Clips.Find(dispatcher.MatchesRecord);
+                    var dispatcher = new AsyncDispatcher { noteId = noteId, clipId = clipId, Owner = this };
+                    var note = NoteStore.FindNote(dispatcher.noteId);
+                    var clip = note == null ? null : note.Clips.Find(dispatcher.MatchesClip);
                     // Only one transcription runs at a time. A non-null ClipTranscriptionRunner means a runner is
                     // still active, and a vanished clip or note aborts quietly.
                     if (clip == null || ClipTranscriptionRunner != null) return;
@@ -32,21 +32,21 @@ namespace Dictation
                     // right away, because nothing else takes ownership of it.
                     if (handler == null)
                     { session?.Dispose(); SetStatusMessage(Localizer.Translate(StringTable.GetString676(), StringTable.GetString1855())); return; }
-                    dispatcher.key = Path.Combine(NoteStore.GetNoteFolder(note), StringTable.GetString2349() + clip.Id + StringTable.GetString42());
+                    dispatcher.tempPath = Path.Combine(NoteStore.GetNoteFolder(note), StringTable.GetString2349() + clip.Id + StringTable.GetString42());
                     dispatcher.target = null;
                     try
                     {
                         var source = RecognitionDispatcher.OpenAudio(NoteStore.GetClipPath(note, clip), CancellationToken.None);
                         var targets = new ExportTargets
                         (
-                            new[] { new KeyValuePair<ChannelFlags, string>(ChannelFlags.Flag2, dispatcher.key) },
+                            new[] { new KeyValuePair<ChannelFlags, string>(ChannelFlags.Flag2, dispatcher.tempPath) },
                             new SubtitleOptions { IncludeTimestamps = false }
                         );
                         // Speaker separation is requested only when the setting is on and the
                         // handler also supports ITranscriptRelay.
                         dispatcher.target = new TranscriptionRunner(handler, source, targets, AppSettings.LanguageCode, CurrentModelLabel(),
                             FileTranscriptionSettings.SeparateSpeakers && handler is ITranscriptRelay, null,
-                            dispatcher.DispatchText, dispatcher.DispatchNumber, dispatcher.DispatchSave, dispatcher.DispatchClear, dispatcher.DispatchRefresh);
+                            dispatcher.OnStatus, dispatcher.OnProgress, dispatcher.OnError, dispatcher.OnCompleted, dispatcher.OnCancelled);
                         // ClipTranscriptionRunner and ClipTranscriptionSession are set before Run, so the completion path
                         // can find and dispose them.
                         ClipTranscriptionRunner = dispatcher.target; ClipTranscriptionSession = session; SetStatusMessage(Localizer.Translate(StringTable.GetString2350(), StringTable.GetString2351())); dispatcher.target.Run(SpeechSensitivity);
