@@ -432,13 +432,13 @@ namespace Dictation
         }
         sealed class ClipLookup
         {
-            public string recordId;
+            public string clipId;
             public ClipLookup()
             {
             }
             public bool MatchesId(NoteDraft draft)
             {
-                return draft.Id == this.recordId;
+                return draft.Id == this.clipId;
             }
         }
         sealed class SaveCountryAsync

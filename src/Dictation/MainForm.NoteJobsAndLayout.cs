@@ -63,7 +63,7 @@ namespace Dictation
         }
         private void CompleteTranscription(TranscriptionRunner runner, string noteId, string clipId, string tempPath, string error)
         {
-                    var lookup = new ClipLookup { recordId = clipId };
+                    var lookup = new ClipLookup { clipId = clipId };
                     var job = runner.Result;
                     // Runner, session and temp file are released before the result is checked, so
                     // they are cleaned up on the error paths as well.
