@@ -444,10 +444,10 @@ namespace Dictation
         sealed class SaveCountryAsync
         {
             public string countryCode;
-            public string currency;
+            public string transcript;
             public List<string> clipIds;
             public MainForm Owner;
-            public string recordId;
+            public string noteId;
             public SaveCountryAsync()
             {
             }
@@ -463,7 +463,7 @@ namespace Dictation
                 continuation.errorMessage = null;
                 try
                 {
-                    continuation.summary = await SummaryService.GenerateAsync(this.currency, this.countryCode, CancellationToken.None).ConfigureAwait(false);
+                    continuation.summary = await SummaryService.GenerateAsync(this.transcript, this.countryCode, CancellationToken.None).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
@@ -486,7 +486,7 @@ namespace Dictation
                     this.Parent.Owner.IsReady = false;
                     // The note is looked up again by id because it may have changed or been
                     // removed while the summary was being made.
-                    Note note = this.Parent.Owner.NoteStore.FindNote(this.Parent.recordId);
+                    Note note = this.Parent.Owner.NoteStore.FindNote(this.Parent.noteId);
                     if (this.summary != null && note != null)
                     {
                         this.summary.ClipIds = this.Parent.clipIds;
@@ -495,7 +495,7 @@ namespace Dictation
                         this.Parent.Owner.NoteStore.SaveNote(note);
                         // The open note is swapped for the saved copy only when it is the same id,
                         // so a different note opened meanwhile is left as is.
-                        if (this.Parent.Owner.SelectedNote != null && this.Parent.Owner.SelectedNote.Id == this.Parent.recordId)
+                        if (this.Parent.Owner.SelectedNote != null && this.Parent.Owner.SelectedNote.Id == this.Parent.noteId)
                         {
                             this.Parent.Owner.SelectedNote = note;
                         }

@@ -99,13 +99,13 @@ namespace Dictation
         }
         private void GenerateSummary(string noteId)
         {
-            var state = new SaveCountryAsync { recordId = noteId, Owner = this };
-            var note = NoteStore.FindNote(state.recordId);
+            var state = new SaveCountryAsync { noteId = noteId, Owner = this };
+            var note = NoteStore.FindNote(state.noteId);
             // IsReady acts as a busy flag, so only one summary request runs at a time. Empty
             // transcripts and summaries that are already current are skipped.
             if (note == null || IsReady || note.Transcript.Length == 0 || note.SummaryIsCurrent) return;
             if (!AppState.TryGetToken(out state.countryCode)) { SetStatusMessage(Localizer.Translate(StringTable.GetString2358(), StringTable.GetString2359())); return; }
-            state.currency = note.Transcript;
+            state.transcript = note.Transcript;
             state.clipIds = new List<string>();
             // Only transcribed clip ids are recorded with the request.
             foreach (var clip in note.Clips) if (clip.Transcribed) state.clipIds.Add(clip.Id);
