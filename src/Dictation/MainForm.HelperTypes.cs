@@ -510,25 +510,25 @@ namespace Dictation
         }
         sealed class ItemSelectionHandler
         {
-            public IconButton item;
+            public IconButton button;
             public MainForm Owner;
-            public MainForm.ButtonRole regionKind;
-            public string labelFirst;
-            public string labelSecond;
+            public MainForm.ButtonRole role;
+            public string labelKey;
+            public string labelDefault;
             public ItemSelectionHandler()
             {
             }
             public void OnItemSelected(object sender, EventArgs e)
             {
-                this.Owner.SetScreen(this.regionKind);
+                this.Owner.SetScreen(this.role);
             }
             public void RefreshItem()
             {
-                this.item.Text = Localizer.Translate(this.labelFirst, this.labelSecond);
-                this.item.Selected = (this.regionKind == this.Owner.ActiveRole);
-                if (this.regionKind == MainForm.ButtonRole.Level0)
+                this.button.Text = Localizer.Translate(this.labelKey, this.labelDefault);
+                this.button.Selected = (this.role == this.Owner.ActiveRole);
+                if (this.role == MainForm.ButtonRole.Level0)
                 {
-                    this.item.Badge = this.Owner.IsListening;
+                    this.button.Badge = this.Owner.IsListening;
                 }
             }
         }
@@ -796,8 +796,8 @@ namespace Dictation
         {
             public MainForm Owner;
             public ToggleCheckBox CheckBox;
-            public string labelFirst;
-            public string labelSecond;
+            public string labelKey;
+            public string labelDefault;
             public Func<bool> getChecked;
             public Action<bool> setChecked;
             public Func<bool> isEnabled;
@@ -806,7 +806,7 @@ namespace Dictation
             }
             public void RefreshCheckBox()
             {
-                this.CheckBox.Text = Localizer.Translate(this.labelFirst, this.labelSecond);
+                this.CheckBox.Text = Localizer.Translate(this.labelKey, this.labelDefault);
                 this.CheckBox.AccessibleName = this.CheckBox.Text;
                 this.CheckBox.Checked = this.getChecked();
                 this.CheckBox.Enabled = (this.isEnabled == null || this.isEnabled());
@@ -825,14 +825,14 @@ namespace Dictation
         sealed class LabelBuilder
         {
             public Label Label;
-            public string labelFirst;
-            public string labelSecond;
+            public string labelKey;
+            public string labelDefault;
             public LabelBuilder()
             {
             }
             public void UpdateLabelText()
             {
-                this.Label.Text = Localizer.Translate(this.labelFirst, this.labelSecond);
+                this.Label.Text = Localizer.Translate(this.labelKey, this.labelDefault);
             }
         }
         sealed class LanguageItemContext

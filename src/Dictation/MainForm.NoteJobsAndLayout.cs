@@ -338,11 +338,11 @@ namespace Dictation
         }
         private void AddNavButton(ButtonRole role, ComStateKind icon, string firstText, string secondText)
         {
-            var handler = new ItemSelectionHandler { regionKind = role, labelFirst = firstText, labelSecond = secondText, Owner = this };
-            handler.item = new IconButton(icon) { Text = Localizer.Translate(handler.labelFirst, handler.labelSecond) };
-            handler.item.Click += handler.OnItemSelected;
-            TopPanel.Controls.Add(handler.item);
-            ButtonsByRole[handler.regionKind] = handler.item;
+            var handler = new ItemSelectionHandler { role = role, labelKey = firstText, labelDefault = secondText, Owner = this };
+            handler.button = new IconButton(icon) { Text = Localizer.Translate(handler.labelKey, handler.labelDefault) };
+            handler.button.Click += handler.OnItemSelected;
+            TopPanel.Controls.Add(handler.button);
+            ButtonsByRole[handler.role] = handler.button;
             DeferredActions.Add(handler.RefreshItem);
         }
         private void LayoutSidebar()

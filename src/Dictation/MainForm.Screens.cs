@@ -779,8 +779,8 @@ namespace Dictation
         {
             CheckBoxSync sync = new CheckBoxSync();
             sync.CheckBox = source;
-            sync.labelFirst = title;
-            sync.labelSecond = help;
+            sync.labelKey = title;
+            sync.labelDefault = help;
             sync.getChecked = get;
             sync.setChecked = set;
             sync.isEnabled = set2;
@@ -797,13 +797,13 @@ namespace Dictation
         private Label AddLabel(Control parent, string text, string help, Rectangle bounds, Font font, Color color)
         {
             LabelBuilder builder = new LabelBuilder();
-            builder.labelFirst = text;
-            builder.labelSecond = help;
+            builder.labelKey = text;
+            builder.labelDefault = help;
             builder.Label = new Label
             {
                 AutoSize = false,
                 AutoEllipsis = true,
-                Text = Localizer.Translate(builder.labelFirst, builder.labelSecond),
+                Text = Localizer.Translate(builder.labelKey, builder.labelDefault),
                 Font = font,
                 ForeColor = color,
                 TextAlign = ContentAlignment.MiddleLeft,
