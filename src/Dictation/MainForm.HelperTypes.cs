@@ -837,17 +837,17 @@ namespace Dictation
         }
         sealed class LanguageItemContext
         {
-            public LanguageOption region;
+            public LanguageOption language;
             public MainForm Owner;
             public LanguageItemContext()
             {
             }
-            public void OnRegionPicked(object sender, EventArgs e)
+            public void OnLanguagePicked(object sender, EventArgs e)
             {
                 AppSettings settings = this.Owner.CurrentSettings;
                 // The language is applied to a copy of the current settings; the false flags are
                 // passed as they stand.
-                this.Owner.ApplySettings(settings.CopyWithLanguage(this.region.Code, false), false);
+                this.Owner.ApplySettings(settings.CopyWithLanguage(this.language.Code, false), false);
                 this.Owner.RefreshIfReady();
             }
         }

@@ -882,13 +882,13 @@ namespace Dictation
                 {
                     LanguageItemContext context = new LanguageItemContext();
                     context.Owner = this;
-                    context.region = language;
-                    LanguageButton tile = new LanguageButton(context.region);
+                    context.language = language;
+                    LanguageButton tile = new LanguageButton(context.language);
                     ChipsPanel.Controls.Add(tile);
                     ControlTheme.Capture(tile);
                     ControlTheme.Apply(tile, DpiScaling.ScaleForDpi(DpiScaleX));
                     EnableFileDrop(tile);
-                    tile.Click += context.OnRegionPicked;
+                    tile.Click += context.OnLanguagePicked;
                 }
                 // New chips change the chip panel's height, so the page layout runs again.
                 RunRefreshActions();
