@@ -777,7 +777,7 @@ namespace Dictation
         sealed class ContextMenuItemHandler
         {
             public MainForm.ContextMenuClosedHandler closedHandler;
-            public AudioDevice item;
+            public AudioDevice device;
             public ContextMenuItemHandler()
             {
             }
@@ -788,7 +788,7 @@ namespace Dictation
                 {
                     return;
                 }
-                this.closedHandler.Owner.SelectMicrophone(this.item);
+                this.closedHandler.Owner.SelectMicrophone(this.device);
                 this.closedHandler.Owner.RefreshIfReady();
             }
         }

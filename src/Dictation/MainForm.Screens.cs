@@ -644,7 +644,7 @@ namespace Dictation
                 {
                     ContextMenuItemHandler itemHandler = new ContextMenuItemHandler();
                     itemHandler.closedHandler = closedHandler;
-                    itemHandler.item = saved;
+                    itemHandler.device = saved;
                     ToolStripMenuItem item = new ToolStripMenuItem(saved.Name);
                     // Devices are matched by Id, not by name, to decide the check mark.
                     item.Checked = SelectedResult != null && SelectedResult.Id == saved.Id;
