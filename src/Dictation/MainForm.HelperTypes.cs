@@ -340,14 +340,14 @@ namespace Dictation
         }
         sealed class NoteRowState
         {
-            public string argument;
+            public string noteId;
             public MainForm Owner;
             public NoteRowState()
             {
             }
-            public void OnProcessClick(object sender, EventArgs e)
+            public void OnOpenClick(object sender, EventArgs e)
             {
-                this.Owner.OpenNote(this.argument);
+                this.Owner.OpenNote(this.noteId);
             }
         }
         /// <summary>

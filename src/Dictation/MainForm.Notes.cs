@@ -413,7 +413,7 @@ namespace Dictation
 			{
 				NoteRowState rowState = new NoteRowState();
 				rowState.Owner = this;
-				rowState.argument = note.Id;
+				rowState.noteId = note.Id;
 				System.Windows.Forms.Panel row = new System.Windows.Forms.Panel { BackColor = System.Drawing.Color.Transparent };
 				System.Windows.Forms.Label titleLabel = new System.Windows.Forms.Label { Name = StringTable.WL(), AutoSize = false, AutoEllipsis = true, UseMnemonic = false, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Text = note.Title, Font = UiTheme.CreateIconFont(10F, true), ForeColor = UiTheme.ColorInk, BackColor = System.Drawing.Color.Transparent };
 				System.Windows.Forms.Label detailLabel = new System.Windows.Forms.Label { Name = StringTable.uu(), AutoSize = false, AutoEllipsis = true, UseMnemonic = false, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Text = MainForm.DescribeNote(note), Font = UiTheme.CreateIconFont(9F, false), ForeColor = UiTheme.ColorSubtleInk, BackColor = System.Drawing.Color.Transparent };
@@ -421,7 +421,7 @@ namespace Dictation
 				openButton.Name = StringTable.uV();
 				openButton.Font = UiTheme.CreateIconFont(9.5f, true);
 				openButton.AccessibleName = openButton.Text + StringTable.OE() + note.Title;
-				openButton.Click += new System.EventHandler(rowState.OnProcessClick);
+				openButton.Click += new System.EventHandler(rowState.OnOpenClick);
 				System.Windows.Forms.Control[] rowControls;
 				rowControls = new System.Windows.Forms.Control[]
 				{
