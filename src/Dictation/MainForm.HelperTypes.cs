@@ -535,14 +535,14 @@ namespace Dictation
         sealed class ButtonActionHandler
         {
             public Button button;
-            public string argument;
+            public string transcript;
             public MainForm Owner;
             public ButtonActionHandler()
             {
             }
             public void OnButtonClick(object sender, EventArgs e)
             {
-                this.Owner.CopyToClipboard(this.button, this.argument);
+                this.Owner.CopyToClipboard(this.button, this.transcript);
             }
         }
         sealed class ButtonHolder

@@ -191,7 +191,7 @@ namespace Dictation
                 // The screen-reader name is the copy label followed by up to the first 80
                 // characters of the transcript. This lets identical buttons be told apart.
                 handler.button.AccessibleName = Localizer.Translate(StringTable.CopyLabel(), StringTable.CopyLabelDefault()) + ": " + (source.Length > 80 ? source.Substring(0, 80) + "…" : source);
-                handler.argument = source;
+                handler.transcript = source;
                 handler.button.Click += handler.OnButtonClick;
 
                 Control[] controls = { time, preview, handler.button };
