@@ -712,14 +712,14 @@ namespace Dictation
                 this.PanelControl.Bounds = new Rectangle(x, this.LabelControl.Bottom + this.Owner.ScaleToPixels(6f), num, this.Owner.ScaleToPixels((float)(this.rowSpan * 52 + (this.rowSpan - 1))));
             }
         }
-        sealed class RowLayoutSecond
+        sealed class ToggleRow
         {
             public ToggleCheckBox RowControl;
             public Panel Divider;
             public MainForm Owner;
             public RoundedPanel ContainerControl;
             public int rowIndex;
-            public RowLayoutSecond()
+            public ToggleRow()
             {
             }
             public void ApplyRowBounds()

@@ -426,7 +426,7 @@ namespace Dictation
 
         private void AddToggleRow(List<Action> layout, RoundedPanel row, int column, string title, string help, Func<bool> get, Action<bool> set, string badge = null, string badgeHelp = null, Func<bool> set2 = null)
         {
-            RowLayoutSecond binding = new RowLayoutSecond();
+            ToggleRow binding = new ToggleRow();
             binding.ContainerControl = row;
             binding.rowIndex = column;
             binding.Owner = this;
