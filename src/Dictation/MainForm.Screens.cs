@@ -424,7 +424,7 @@ namespace Dictation
             return builder.PanelControl;
         }
 
-        private void AddToggleRow(List<Action> layout, RoundedPanel row, int column, string title, string help, Func<bool> get, Action<bool> set, string badge = null, string badgeHelp = null, Func<bool> set2 = null)
+        private void AddToggleRow(List<Action> layout, RoundedPanel row, int column, string title, string help, Func<bool> get, Action<bool> set, string badge = null, string badgeHelp = null, Func<bool> isEnabled = null)
         {
             ToggleRow binding = new ToggleRow();
             binding.ContainerControl = row;
@@ -436,7 +436,7 @@ namespace Dictation
                 Flat = true
             };
             binding.ContainerControl.Controls.Add(binding.RowControl);
-            BindToggle(binding.RowControl, title, help, get, set, set2);
+            BindToggle(binding.RowControl, title, help, get, set, isEnabled);
             if (badge != null)
             {
                 toolTip.SetToolTip(binding.RowControl, Localizer.Translate(badge, badgeHelp));
@@ -775,7 +775,7 @@ namespace Dictation
             return value;
         }
 
-        private void BindToggle(ToggleCheckBox source, string title, string help, Func<bool> get, Action<bool> set, Func<bool> set2)
+        private void BindToggle(ToggleCheckBox source, string title, string help, Func<bool> get, Action<bool> set, Func<bool> isEnabled)
         {
             CheckBoxSync sync = new CheckBoxSync();
             sync.CheckBox = source;
@@ -783,7 +783,7 @@ namespace Dictation
             sync.labelDefault = help;
             sync.getChecked = get;
             sync.setChecked = set;
-            sync.isEnabled = set2;
+            sync.isEnabled = isEnabled;
             sync.Owner = this;
             DeferredActions.Add(sync.RefreshCheckBox);
             sync.CheckBox.CheckedChanged += sync.OnCheckChanged;
