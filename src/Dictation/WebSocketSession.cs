@@ -78,10 +78,9 @@ namespace Dictation {
                         throw this.failure ?? new IOException(StringTable.asd());
                     }
 
-                    byte[] array = Encoding.UTF8.GetBytes(message);
-                    ArraySegment<byte> buffer = new ArraySegment<byte>(array);
-                    CancellationToken cancellationToken2 = linkedCts.Token;
-                    await this.webSocket.SendAsync(buffer, WebSocketMessageType.Text, true, cancellationToken2).ConfigureAwait(false);
+                    byte[] bytes = Encoding.UTF8.GetBytes(message);
+                    ArraySegment<byte> buffer = new ArraySegment<byte>(bytes);
+                    await this.webSocket.SendAsync(buffer, WebSocketMessageType.Text, true, linkedCts.Token).ConfigureAwait(false);
                 } finally {
                     this.sendLock.Release();
                 }
@@ -118,54 +117,50 @@ namespace Dictation {
 
         private async Task ReceiveLoopAsync() {
             try {
-                byte[] array = new byte[16384];
-                JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
-                javaScriptSerializer.MaxJsonLength = 1048576;
-                JavaScriptSerializer javaScriptSerializer2 = javaScriptSerializer;
+                byte[] receiveBuffer = new byte[16384];
+                JavaScriptSerializer serializer = new JavaScriptSerializer();
+                serializer.MaxJsonLength = 1048576;
                 while (!this.cancellation.IsCancellationRequested) {
                     MemoryStream memoryStream = new MemoryStream();
                     try {
-                        WebSocketReceiveResult webSocketReceiveResult;
+                        WebSocketReceiveResult result;
                         do {
-                            ArraySegment<byte> buffer = new ArraySegment<byte>(array);
-                            CancellationToken token = this.cancellation.Token;
-                            WebSocketReceiveResult webSocketReceiveResult2 = await this.webSocket.ReceiveAsync(buffer, token).ConfigureAwait(false);
-                            webSocketReceiveResult = webSocketReceiveResult2;
-                            if (webSocketReceiveResult.MessageType == WebSocketMessageType.Close) {
+                            ArraySegment<byte> buffer = new ArraySegment<byte>(receiveBuffer);
+                            result = await this.webSocket.ReceiveAsync(buffer, this.cancellation.Token).ConfigureAwait(false);
+                            if (result.MessageType == WebSocketMessageType.Close) {
                                 // A close without a status is reported as 1006, abnormal closure.
-                                int num = (webSocketReceiveResult.CloseStatus != null) ? ((int)webSocketReceiveResult.CloseStatus.Value) : 1006;
-                                string text = ErrorMessages.GetErrorMessage(num);
-                                int num2 = num;
+                                int closeCode = (result.CloseStatus != null) ? ((int)result.CloseStatus.Value) : 1006;
+                                string text = ErrorMessages.GetErrorMessage(closeCode);
                                 // These close codes mean the service is temporarily unavailable or
                                 // hit a server error, so they raise the distinct exception that
                                 // callers can treat as retryable.
-                                if (num2 != 1013 && num2 != 4013 && num2 != 1011) {
+                                if (closeCode != 1013 && closeCode != 4013 && closeCode != 1011) {
                                     throw new IOException(text);
                                 }
                                 throw new ServiceUnavailableException(text);
                             } else
                             {
-                                memoryStream.Write(array, 0, webSocketReceiveResult.Count);
+                                memoryStream.Write(receiveBuffer, 0, result.Count);
                                 // Messages over 1 MiB are rejected, matching the serializer's
                                 // MaxJsonLength.
                                 if (memoryStream.Length > 1048576L) {
                                     throw new IOException(StringTable.asE());
                                 }
                             }
-                        } while (!webSocketReceiveResult.EndOfMessage);
+                        } while (!result.EndOfMessage);
 
-                        string @string = Encoding.UTF8.GetString(memoryStream.ToArray());
-                        Dictionary<string, object> dictionary = javaScriptSerializer2.DeserializeObject(@string) as Dictionary<string, object>;
-                        object obj;
-                        string text3 = ((dictionary != null && dictionary.TryGetValue(StringTable.Yl(), out obj)) ? obj : null) as string;
+                        string json = Encoding.UTF8.GetString(memoryStream.ToArray());
+                        Dictionary<string, object> fields = serializer.DeserializeObject(json) as Dictionary<string, object>;
+                        object value;
+                        string messageType = ((fields != null && fields.TryGetValue(StringTable.Yl(), out value)) ? value : null) as string;
                         // Any complete message, including ones dropped below, counts as activity
                         // for LastReceived.
                         Interlocked.Exchange(ref this.lastReceivedTicks, DateTime.UtcNow.Ticks);
                         // Until a greeting arrives, the first message must be of the greeting
                         // type; anything else fails the handshake.
                         if (this.Greeting == null) {
-                            if (!(text3 == StringTable.ase())) {
-                                Dictionary<string, object> error = ((dictionary != null && dictionary.TryGetValue(StringTable.apD(), out obj)) ? obj : null) as Dictionary<string, object>;
+                            if (!(messageType == StringTable.ase())) {
+                                Dictionary<string, object> error = ((fields != null && fields.TryGetValue(StringTable.apD(), out value)) ? value : null) as Dictionary<string, object>;
                                 object code;
                                 if (error != null && error.TryGetValue(StringTable.aqE(), out code)) {
                                     if (code as string == StringTable.asF() || code as string == StringTable.asf()) {
@@ -175,17 +170,17 @@ namespace Dictation {
                                 throw new IOException(StringTable.asg());
                             }
 
-                            object document;
-                            Dictionary<string, object> options = ((dictionary != null && dictionary.TryGetValue(StringTable.Ym(), out obj)) ? obj : null) as Dictionary<string, object>;
+                            object reuseOption;
+                            Dictionary<string, object> options = ((fields != null && fields.TryGetValue(StringTable.Ym(), out value)) ? value : null) as Dictionary<string, object>;
                             // Reuse is claimed only when the option is present and a true boolean,
                             // never for a string or number.
-                            this.SupportsReuse = (options != null && options.TryGetValue(StringTable.asH(), out document) && document is bool && (bool)document);
+                            this.SupportsReuse = (options != null && options.TryGetValue(StringTable.asH(), out reuseOption) && reuseOption is bool && (bool)reuseOption);
                             // The greeting is set before the handshake completes so waiters see
                             // Greeting and SupportsReuse already filled.
-                            this.Greeting = @string;
+                            this.Greeting = json;
                             this.handshake.TrySetResult(true);
-                        } else if (text3 != StringTable.ash()) {
-                            this.messages.Enqueue(@string);
+                        } else if (messageType != StringTable.ash()) {
+                            this.messages.Enqueue(json);
                             this.messageSignal.Release();
                         }
                     } finally {
