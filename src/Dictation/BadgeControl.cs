@@ -28,7 +28,7 @@ namespace Dictation
                 e.Graphics.FillPath(br, path);
             // The icon fills the middle 60% of the badge, leaving a 20% margin on every side.
             var inner = new RectangleF(bounds.X + size * 0.2f, bounds.Y + size * 0.2f, size * 0.6f, size * 0.6f);
-            IconPainter.DrawIcon(e.Graphics, inner, ComStateKind.State2, Color.White);
+            IconPainter.DrawIcon(e.Graphics, inner, ComStateKind.AudioFile, Color.White);
         }
     }
 }

@@ -5,13 +5,13 @@ namespace Dictation
     /// </summary>
     internal enum ComStateKind
     {
-        State0 = 0,
-        State1 = 1,
-        State2 = 2,
-        State3 = 3,
-        State4 = 4,
-        State5 = 5,
-        State6 = 6,
-        State7 = 7,
+        Home = 0,
+        History = 1,
+        AudioFile = 2,
+        Book = 3,
+        Gear = 4,
+        Back = 5,
+        Microphone = 6,
+        Document = 7,
     }
 }

@@ -27,19 +27,19 @@ namespace Dictation
                 // Kinds not listed here draw nothing and leave the area blank.
                 switch (kind)
                 {
-                    case ComStateKind.State0:
+                    case ComStateKind.Home:
                         graphics.DrawLines(pen, new PointF[] { MapPoint(left, top, scale, 3f, 9f), MapPoint(left, top, scale, 10f, 3f), MapPoint(left, top, scale, 17f, 9f) });
                         graphics.DrawLines(pen, new PointF[] { MapPoint(left, top, scale, 5f, 7.5f), MapPoint(left, top, scale, 5f, 17f), MapPoint(left, top, scale, 15f, 17f), MapPoint(left, top, scale, 15f, 7.5f) });
                         graphics.DrawLines(pen, new PointF[] { MapPoint(left, top, scale, 8.5f, 17f), MapPoint(left, top, scale, 8.5f, 12f), MapPoint(left, top, scale, 11.5f, 12f), MapPoint(left, top, scale, 11.5f, 17f) });
                         break;
-                    case ComStateKind.State1:
+                    case ComStateKind.History:
                         // Arc starts at 200 degrees and sweeps 300, leaving a 60-degree gap where
                         // the arrowhead polyline below is drawn.
                         graphics.DrawArc(pen, left + (3f * scale), top + (3f * scale), 14f * scale, 14f * scale, 200f, 300f);
                         graphics.DrawLines(pen, new PointF[] { MapPoint(left, top, scale, 2.6f, 4.6f), MapPoint(left, top, scale, 3.3f, 8.2f), MapPoint(left, top, scale, 6.8f, 7.3f) });
                         graphics.DrawLines(pen, new PointF[] { MapPoint(left, top, scale, 10f, 6.5f), MapPoint(left, top, scale, 10f, 10.5f), MapPoint(left, top, scale, 12.8f, 12.2f) });
                         break;
-                    case ComStateKind.State2:
+                    case ComStateKind.AudioFile:
                         // One continuous polyline traces the outline and then the folded corner,
                         // so the join at the fold is rounded too.
                         graphics.DrawLines(pen, new PointF[] { MapPoint(left, top, scale, 12f, 2.5f), MapPoint(left, top, scale, 5.5f, 2.5f), MapPoint(left, top, scale, 4.5f, 3.5f), MapPoint(left, top, scale, 4.5f, 16.5f), MapPoint(left, top, scale, 5.5f, 17.5f), MapPoint(left, top, scale, 14.5f, 17.5f), MapPoint(left, top, scale, 15.5f, 16.5f), MapPoint(left, top, scale, 15.5f, 6f), MapPoint(left, top, scale, 12f, 2.5f), MapPoint(left, top, scale, 12f, 6f), MapPoint(left, top, scale, 15.5f, 6f) });
@@ -47,16 +47,16 @@ namespace Dictation
                         graphics.DrawLine(pen, MapPoint(left, top, scale, 10f, 9f), MapPoint(left, top, scale, 10f, 15f));
                         graphics.DrawLine(pen, MapPoint(left, top, scale, 12.5f, 10.5f), MapPoint(left, top, scale, 12.5f, 13.5f));
                         break;
-                    case ComStateKind.State7:
+                    case ComStateKind.Document:
                         graphics.DrawLines(pen, new PointF[] { MapPoint(left, top, scale, 5f, 2.5f), MapPoint(left, top, scale, 15f, 2.5f), MapPoint(left, top, scale, 15.5f, 3f), MapPoint(left, top, scale, 15.5f, 17f), MapPoint(left, top, scale, 15f, 17.5f), MapPoint(left, top, scale, 5f, 17.5f), MapPoint(left, top, scale, 4.5f, 17f), MapPoint(left, top, scale, 4.5f, 3f), MapPoint(left, top, scale, 5f, 2.5f) });
                         graphics.DrawLine(pen, MapPoint(left, top, scale, 7.5f, 7f), MapPoint(left, top, scale, 12.5f, 7f));
                         graphics.DrawLine(pen, MapPoint(left, top, scale, 7.5f, 10f), MapPoint(left, top, scale, 12.5f, 10f));
                         graphics.DrawLine(pen, MapPoint(left, top, scale, 7.5f, 13f), MapPoint(left, top, scale, 10.5f, 13f));
                         break;
-                    case ComStateKind.State3:
+                    case ComStateKind.Book:
                         graphics.DrawLines(pen, new PointF[] { MapPoint(left, top, scale, 10f, 5f), MapPoint(left, top, scale, 6f, 3.5f), MapPoint(left, top, scale, 2.5f, 4f), MapPoint(left, top, scale, 2.5f, 15.5f), MapPoint(left, top, scale, 6f, 15f), MapPoint(left, top, scale, 10f, 16.5f), MapPoint(left, top, scale, 14f, 15f), MapPoint(left, top, scale, 17.5f, 15.5f), MapPoint(left, top, scale, 17.5f, 4f), MapPoint(left, top, scale, 14f, 3.5f), MapPoint(left, top, scale, 10f, 5f), MapPoint(left, top, scale, 10f, 16.5f) });
                         break;
-                    case ComStateKind.State4:
+                    case ComStateKind.Gear:
                         // 48 points in groups of six: three on the outer radius, three on the
                         // inner, giving eight teeth around the center.
                         PointF[] points = new PointF[48];
@@ -71,11 +71,11 @@ namespace Dictation
                         graphics.DrawPolygon(pen, points);
                         graphics.DrawEllipse(pen, centerX - 2.6f * scale, centerY - 2.6f * scale, 5.2f * scale, 5.2f * scale);
                         break;
-                    case ComStateKind.State5:
+                    case ComStateKind.Back:
                         graphics.DrawLine(pen, MapPoint(left, top, scale, 16f, 10f), MapPoint(left, top, scale, 4.5f, 10f));
                         graphics.DrawLines(pen, new PointF[] { MapPoint(left, top, scale, 9.5f, 4.5f), MapPoint(left, top, scale, 4f, 10f), MapPoint(left, top, scale, 9.5f, 15.5f) });
                         break;
-                    case ComStateKind.State6:
+                    case ComStateKind.Microphone:
                         // Rounded rectangle needs integer pixel bounds, so the float rectangle and
                         // radius are rounded here.
                         using (GraphicsPath body = App.UiTheme.CreateRoundedPath(Rectangle.Round(new RectangleF(left + 7f * scale, top + 2f * scale, 6f * scale, 10.5f * scale)), (int)Math.Round(3f * scale)))

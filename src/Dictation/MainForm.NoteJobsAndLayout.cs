@@ -324,12 +324,12 @@ namespace Dictation
                 SpeedLabel.Font = UiTheme.CreateIconFont(8.5f, false); SpeedLabel.ForeColor = UiTheme.ColorSubtleInk; SpeedLabel.BackColor = Color.Transparent;
                 SpeedLabel.TextAlign = ContentAlignment.MiddleLeft; TopPanel.Controls.Add(SpeedLabel);
             }
-            AddNavButton(ButtonRole.Level0, ComStateKind.State0, StringTable.GetString2365(), StringTable.GetString2366());
-            AddNavButton(ButtonRole.Level1, ComStateKind.State1, StringTable.GetString2263(), StringTable.GetString2264());
-            AddNavButton(ButtonRole.Level2, ComStateKind.State2, StringTable.GetString2367(), StringTable.GetString2368());
-            AddNavButton(ButtonRole.Level3, ComStateKind.State7, StringTable.GetString2305(), StringTable.GetString2306());
-            AddNavButton(ButtonRole.Level4, ComStateKind.State3, StringTable.GetString2266(), StringTable.GetString2267());
-            AddNavButton(ButtonRole.Level5, ComStateKind.State4, StringTable.GetString786(), StringTable.GetString787());
+            AddNavButton(ButtonRole.Level0, ComStateKind.Home, StringTable.GetString2365(), StringTable.GetString2366());
+            AddNavButton(ButtonRole.Level1, ComStateKind.History, StringTable.GetString2263(), StringTable.GetString2264());
+            AddNavButton(ButtonRole.Level2, ComStateKind.AudioFile, StringTable.GetString2367(), StringTable.GetString2368());
+            AddNavButton(ButtonRole.Level3, ComStateKind.Document, StringTable.GetString2305(), StringTable.GetString2306());
+            AddNavButton(ButtonRole.Level4, ComStateKind.Book, StringTable.GetString2266(), StringTable.GetString2267());
+            AddNavButton(ButtonRole.Level5, ComStateKind.Gear, StringTable.GetString786(), StringTable.GetString787());
             ChimeSettings = new AvatarTile();
             ChimeSettings.Click += OnAccountTileClick;
             TopPanel.Controls.Add(ChimeSettings);
