@@ -10,13 +10,13 @@ namespace Dictation {
         /// append new roles rather than insert.
         /// </summary>
         private enum ButtonRole {
-            Level0,
+            Dictation,
             Level1,
-            Level2,
-            Level3,
+            FileTranscription,
+            Notes,
             Level4,
-            Level5,
-            Level6
+            Settings,
+            Account
         }
 
         private sealed partial class ControlEnumerator : IEnumerable<Control>, IEnumerable, IEnumerator<Control>, IEnumerator, IDisposable {

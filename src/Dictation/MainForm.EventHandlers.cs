@@ -197,7 +197,7 @@ namespace Dictation
         /// </summary>
         private void OnTranscribeFileClick(object sender, EventArgs e)
         {
-            this.SetScreen(ButtonRole.Level2);
+            this.SetScreen(ButtonRole.FileTranscription);
             if (!this.IsConnected)
             {
                 this.TranscribeFile();
@@ -211,7 +211,7 @@ namespace Dictation
 
         private void OnSettingsClick(object sender, EventArgs e)
         {
-            this.SetScreen(ButtonRole.Level5);
+            this.SetScreen(ButtonRole.Settings);
         }
 
         private void OnStartDictationClick(object sender, EventArgs e)
@@ -388,7 +388,7 @@ namespace Dictation
 
         private void ShowSettingsScreen()
         {
-            this.SetScreen(ButtonRole.Level5);
+            this.SetScreen(ButtonRole.Settings);
         }
 
         private void OnNavigateToTargetA(object sender, EventArgs e)
@@ -521,7 +521,7 @@ namespace Dictation
 
         private void OnAccountTileClick(object sender, EventArgs e)
         {
-            this.SetScreen(ButtonRole.Level6);
+            this.SetScreen(ButtonRole.Account);
         }
 
         private void RefreshAccountTile()
@@ -534,7 +534,7 @@ namespace Dictation
             this.ChimeSettings.Text = signedIn ? snapshot.OwnerEmail : Localizer.Translate(StringTable.UnknownAccountKey(), StringTable.UnknownAccountFallback());
             this.ChimeSettings.Detail = this.LicenseStatusItem.Text;
             this.ChimeSettings.AccessibleName = this.ChimeSettings.Text + StringTable.DetailSeparator() + this.ChimeSettings.Detail;
-            this.ChimeSettings.Selected = this.ActiveRole == ButtonRole.Level6;
+            this.ChimeSettings.Selected = this.ActiveRole == ButtonRole.Account;
             this.ChimeSettings.Invalidate();
         }
 
@@ -795,7 +795,7 @@ namespace Dictation
 
         private void OnAccountClick(object sender, EventArgs e)
         {
-            this.SetScreen(ButtonRole.Level6);
+            this.SetScreen(ButtonRole.Account);
         }
 
         private void OnLayoutLeave(object sender, EventArgs e)
@@ -1107,7 +1107,7 @@ namespace Dictation
 
         private void OpenOptions()
         {
-            this.SetScreen(ButtonRole.Level5);
+            this.SetScreen(ButtonRole.Settings);
         }
 
         private string SaveDictationTextPreference(bool enabled)

@@ -526,7 +526,7 @@ namespace Dictation
             {
                 this.button.Text = Localizer.Translate(this.labelKey, this.labelDefault);
                 this.button.Selected = (this.role == this.Owner.ActiveRole);
-                if (this.role == MainForm.ButtonRole.Level0)
+                if (this.role == MainForm.ButtonRole.Dictation)
                 {
                     this.button.Badge = this.Owner.IsListening;
                 }

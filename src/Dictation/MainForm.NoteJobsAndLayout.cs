@@ -293,7 +293,7 @@ namespace Dictation
             foreach (var control in new Control[] { TopPanel, BottomPanel, HeadlineLabel, RightPanel, OverlayPanel, ContentPanel, ScrimPanel, ThemeEngine })
                 HookDragEvents(control);
             EnableFileDrop(HeaderPanel);
-            { int tabIndex = 0; foreach (var role in new[] {ButtonRole.Level0, ButtonRole.Level1, ButtonRole.Level2, ButtonRole.Level3, ButtonRole.Level4, ButtonRole.Level5}) ButtonsByRole[role].TabIndex = tabIndex++; ChimeSettings.TabIndex = tabIndex++; RightPanel.TabIndex = tabIndex++; }
+            { int tabIndex = 0; foreach (var role in new[] {ButtonRole.Dictation, ButtonRole.Level1, ButtonRole.FileTranscription, ButtonRole.Notes, ButtonRole.Level4, ButtonRole.Settings}) ButtonsByRole[role].TabIndex = tabIndex++; ChimeSettings.TabIndex = tabIndex++; RightPanel.TabIndex = tabIndex++; }
             { ShutdownTimer = new System.Windows.Forms.Timer { Interval = 350 }; ShutdownTimer.Tick += OnRefreshTimerTick; }
             VisibleChanged += OnVisibilityChanged;
             FormClosed += OnFormClosedDisposeTimer;
@@ -301,7 +301,7 @@ namespace Dictation
             RunRefreshActions();
             // The first screen is applied last, after all panels, tab order and refresh actions
             // exist.
-            ApplyScreen(ButtonRole.Level0, false);
+            ApplyScreen(ButtonRole.Dictation, false);
         }
         private void BuildHeader(Panel host)
         {
@@ -324,12 +324,12 @@ namespace Dictation
                 SpeedLabel.Font = UiTheme.CreateIconFont(8.5f, false); SpeedLabel.ForeColor = UiTheme.ColorSubtleInk; SpeedLabel.BackColor = Color.Transparent;
                 SpeedLabel.TextAlign = ContentAlignment.MiddleLeft; TopPanel.Controls.Add(SpeedLabel);
             }
-            AddNavButton(ButtonRole.Level0, ComStateKind.Home, StringTable.GetString2365(), StringTable.GetString2366());
+            AddNavButton(ButtonRole.Dictation, ComStateKind.Home, StringTable.GetString2365(), StringTable.GetString2366());
             AddNavButton(ButtonRole.Level1, ComStateKind.History, StringTable.GetString2263(), StringTable.GetString2264());
-            AddNavButton(ButtonRole.Level2, ComStateKind.AudioFile, StringTable.GetString2367(), StringTable.GetString2368());
-            AddNavButton(ButtonRole.Level3, ComStateKind.Document, StringTable.GetString2305(), StringTable.GetString2306());
+            AddNavButton(ButtonRole.FileTranscription, ComStateKind.AudioFile, StringTable.GetString2367(), StringTable.GetString2368());
+            AddNavButton(ButtonRole.Notes, ComStateKind.Document, StringTable.GetString2305(), StringTable.GetString2306());
             AddNavButton(ButtonRole.Level4, ComStateKind.Book, StringTable.GetString2266(), StringTable.GetString2267());
-            AddNavButton(ButtonRole.Level5, ComStateKind.Gear, StringTable.GetString786(), StringTable.GetString787());
+            AddNavButton(ButtonRole.Settings, ComStateKind.Gear, StringTable.GetString786(), StringTable.GetString787());
             ChimeSettings = new AvatarTile();
             ChimeSettings.Click += OnAccountTileClick;
             TopPanel.Controls.Add(ChimeSettings);
@@ -359,11 +359,11 @@ namespace Dictation
             var top = ScaleToPixels(84f);
             // The first five nav buttons stack from 84 units down in steps of 46, which is a 42
             // height plus a 4 gap.
-            foreach (var role in new[] {ButtonRole.Level0, ButtonRole.Level1, ButtonRole.Level2, ButtonRole.Level3, ButtonRole.Level4}) { ButtonsByRole[role].Bounds = new Rectangle(ScaleToPixels(12f), top, ScaleToPixels(212f), ScaleToPixels(42f)); top += ScaleToPixels(46f); }
+            foreach (var role in new[] {ButtonRole.Dictation, ButtonRole.Level1, ButtonRole.FileTranscription, ButtonRole.Notes, ButtonRole.Level4}) { ButtonsByRole[role].Bounds = new Rectangle(ScaleToPixels(12f), top, ScaleToPixels(212f), ScaleToPixels(42f)); top += ScaleToPixels(46f); }
             // The avatar tile is pinned 16 units above the bottom, and the last nav button sits 10
             // units above the tile.
             ChimeSettings.Bounds = new Rectangle(ScaleToPixels(12f), height - ScaleToPixels(16f) - ScaleToPixels(56f), ScaleToPixels(212f), ScaleToPixels(56f));
-            ButtonsByRole[ButtonRole.Level5].Bounds = new Rectangle(ScaleToPixels(12f), ChimeSettings.Top - ScaleToPixels(10f) - ScaleToPixels(42f), ScaleToPixels(212f), ScaleToPixels(42f));
+            ButtonsByRole[ButtonRole.Settings].Bounds = new Rectangle(ScaleToPixels(12f), ChimeSettings.Top - ScaleToPixels(10f) - ScaleToPixels(42f), ScaleToPixels(212f), ScaleToPixels(42f));
         }
         private void BuildTitleBar(Panel host)
         {

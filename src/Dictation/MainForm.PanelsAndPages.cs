@@ -549,14 +549,14 @@ namespace Dictation
         }
         private void OnPopupDismissed()
         {
-            ApplyScreen(IsLayoutSuspended ? ButtonRole.Level0 : ActiveRole, false);
+            ApplyScreen(IsLayoutSuspended ? ButtonRole.Dictation : ActiveRole, false);
             RefreshIfReady();
         }
         private void NavigateTo(String page = null)
         {
             if (page == null || page == StringTable.GetString2260())
             {
-                SetScreen(ButtonRole.Level0);
+                SetScreen(ButtonRole.Dictation);
                 return;
             }
 

@@ -476,7 +476,7 @@ namespace Dictation
         }
 
         /// <summary>
-        /// Switches pages. Levels 1, 4 and 6 open as full status pages with layout suspended. Other
+        /// Switches pages. Level1, Level4 and Account open as full status pages with layout suspended. Other
         /// levels show their own panel, and some of them reload content.
         /// </summary>
         private void ApplyScreen(ButtonRole screen, bool speakStatus)
@@ -491,19 +491,19 @@ namespace Dictation
                 case ButtonRole.Level4:
                     ShowStatusScreen(StringTable.GetString2031(), screen, speakStatus);
                     return;
-                case ButtonRole.Level6:
+                case ButtonRole.Account:
                     ShowStatusScreen(StringTable.GetString2156(), screen, speakStatus);
                     return;
                 default:
                     ActiveRole = screen;
                     IsLayoutSuspended = false;
                     UpdateScreenVisibility(false);
-                    if (screen == ButtonRole.Level2)
+                    if (screen == ButtonRole.FileTranscription)
                     {
                         ReloadHistory();
                     }
                     // The note list loads only when no transcription client exists yet.
-                    if (screen == ButtonRole.Level3 && SelectedNote == null)
+                    if (screen == ButtonRole.Notes && SelectedNote == null)
                     {
                         ShowNoteList();
                     }
@@ -533,11 +533,11 @@ namespace Dictation
                 return;
             }
 
-            bool speaking = !overlayVisible && ActiveRole == ButtonRole.Level0;
+            bool speaking = !overlayVisible && ActiveRole == ButtonRole.Dictation;
             RightPanel.Visible = speaking;
-            OverlayPanel.Visible = !overlayVisible && ActiveRole == ButtonRole.Level2;
-            ContentPanel.Visible = !overlayVisible && ActiveRole == ButtonRole.Level3;
-            ScrimPanel.Visible = !overlayVisible && ActiveRole == ButtonRole.Level5;
+            OverlayPanel.Visible = !overlayVisible && ActiveRole == ButtonRole.FileTranscription;
+            ContentPanel.Visible = !overlayVisible && ActiveRole == ButtonRole.Notes;
+            ScrimPanel.Visible = !overlayVisible && ActiveRole == ButtonRole.Settings;
             LeftPanel.Visible = overlayVisible;
             if (overlayVisible)
             {
@@ -569,13 +569,13 @@ namespace Dictation
             {
                 switch (ActiveRole)
                 {
-                    case ButtonRole.Level2:
+                    case ButtonRole.FileTranscription:
                         HeadlineLabel.Text = Localizer.Translate(StringTable.Level2Title(), StringTable.Level2TitleDefault());
                         break;
-                    case ButtonRole.Level3:
+                    case ButtonRole.Notes:
                         HeadlineLabel.Text = Localizer.Translate(StringTable.Level3Title(), StringTable.Level3TitleDefault());
                         break;
-                    case ButtonRole.Level5:
+                    case ButtonRole.Settings:
                         HeadlineLabel.Text = Localizer.Translate(StringTable.Level5Title(), StringTable.Level5TitleDefault());
                         break;
                     default:
@@ -704,9 +704,9 @@ namespace Dictation
             {
                 // The page is switched only when it is not already showing, which keeps repeated
                 // DragOver events from rebuilding it.
-                if (ActiveRole != ButtonRole.Level2 || LeftPanel.Visible)
+                if (ActiveRole != ButtonRole.FileTranscription || LeftPanel.Visible)
                 {
-                    ApplyScreen(ButtonRole.Level2, false);
+                    ApplyScreen(ButtonRole.FileTranscription, false);
                 }
                 TextLayout.Active = true;
             }
@@ -727,7 +727,7 @@ namespace Dictation
 
             // A drop always brings the home page forward first, so a busy notice or the import
             // result shows there.
-            SetScreen(ButtonRole.Level2);
+            SetScreen(ButtonRole.FileTranscription);
             if (IsConnected)
             {
                 ShowStatusMessage(Localizer.Translate(StringTable.BusyNotice(), StringTable.BusyNoticeDefault()), null);
