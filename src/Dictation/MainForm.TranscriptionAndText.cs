@@ -188,12 +188,12 @@ namespace Dictation
 
 				RunTranscription(filePath, targets, transcriptHandler, isSpeakerMode, audio);
 			}
-			catch (Exception ex2)
+			catch (Exception startError)
 			{
 				// From here on this method owns the audio; any failure before RunTranscription
 				// takes it must dispose it.
 				audio.Dispose();
-				ShowFailure(DescribeError(ex2));
+				ShowFailure(DescribeError(startError));
 			}
 		}
 
@@ -524,9 +524,9 @@ namespace Dictation
 			IRecordingSession recordingSession = GetActiveRecordingSink();
 			if (recordingSession == null)
 			{
-				string message2 = Localizer.Translate(StringTable.GetString676(), StringTable.GetString677());
-				ShowStatusMessage(message2, null);
-				ThemedWindowChrome.ShowMessage(this, Localizer.Translate(StringTable.GetString1116(), StringTable.GetString1117()), message2);
+				string message = Localizer.Translate(StringTable.GetString676(), StringTable.GetString677());
+				ShowStatusMessage(message, null);
+				ThemedWindowChrome.ShowMessage(this, Localizer.Translate(StringTable.GetString1116(), StringTable.GetString1117()), message);
 				return;
 			}
 
@@ -939,10 +939,10 @@ namespace Dictation
 
 			if (!string.IsNullOrEmpty(FooterText))
 			{
-				string command2;
-				if (CommandPhraseParser.Matches(FooterText, finalText, out command2))
+				string command;
+				if (CommandPhraseParser.Matches(FooterText, finalText, out command))
 				{
-					LogMessage(StringTable.GetString1951() + command2);
+					LogMessage(StringTable.GetString1951() + command);
 					finalText = FooterText;
 				}
 
@@ -1117,17 +1117,17 @@ namespace Dictation
 
 		private static string TrimCommonPrefix(string prefix, string value)
 		{
-			string text = prefix ?? string.Empty;
-			string text2 = value ?? string.Empty;
-			if (text.Length == 0)
-				return text2;
+			string prefixText = prefix ?? string.Empty;
+			string valueText = value ?? string.Empty;
+			if (prefixText.Length == 0)
+				return valueText;
 
 			// When value starts with prefix, the remainder is returned; otherwise the overlap
 			// helper decides what is new.
-			if (text2.StartsWith(text, StringComparison.Ordinal))
-				return text2.Substring(text.Length);
+			if (valueText.StartsWith(prefixText, StringComparison.Ordinal))
+				return valueText.Substring(prefixText.Length);
 
-			return SpacingHelper.TrimOverlap(text, text2);
+			return SpacingHelper.TrimOverlap(prefixText, valueText);
 		}
 
 		private bool IsSafeTarget(IntPtr targetWindow)
