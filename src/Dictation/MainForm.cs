@@ -435,16 +435,16 @@ namespace Dictation
             // Leftover files from an older storage layout are removed. A missing file does not
             // throw. A file that is locked or denied is skipped silently and tried again on the
             // next start.
-            string[] array = new string[]
+            string[] legacyFiles = new string[]
             {
                 AppDataPaths.LegacyKnownVoicesFile,
                 AppDataPaths.LegacyKnownVoicesFile + StringTable.GetString8()
             };
-            foreach (string text in array)
+            foreach (string path in legacyFiles)
             {
                 try
                 {
-                    File.Delete(text);
+                    File.Delete(path);
                 }
                 catch (IOException)
                 {
@@ -490,9 +490,9 @@ namespace Dictation
                 LogMessage(StringTable.GetString1651() + (KeyboardHotkey.UsingEventHook ? StringTable.GetString1653() : StringTable.GetString1652()));
                 ShowStatusMessage(GetIdleStatusText(), null);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                ShowStatusMessage(ex2.Message, null);
+                ShowStatusMessage(ex.Message, null);
             }
 
             // The poll timer starts right away at 350 ms. The auto-hide timer (900 ms) and the
@@ -617,9 +617,9 @@ namespace Dictation
                 // The radius must match the 12 used in OnPaint so the outline follows the clipped
                 // edge.
                 int radius = 12;
-                using (GraphicsPath graphicsPath2 = UiTheme.CreateRoundedPath(new Rectangle(0, 0, Width, Height), radius))
+                using (GraphicsPath roundedPath = UiTheme.CreateRoundedPath(new Rectangle(0, 0, Width, Height), radius))
                 {
-                    graphicsPath.AddPath(graphicsPath2, false);
+                    graphicsPath.AddPath(roundedPath, false);
                 }
 
                 // The old region is captured before the new one is assigned and is disposed only
