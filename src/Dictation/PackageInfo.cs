@@ -37,27 +37,27 @@ namespace Dictation {
 
             initialized = true;
             try {
-                int num = 0;
+                int length = 0;
                 // The first call with a null buffer only reports the needed length, including the
-                // terminator, through num.
-                int num2 = GetCurrentPackageFullName(ref num, null);
+                // terminator, through length.
+                int result = GetCurrentPackageFullName(ref length, null);
                 // This code means the process has no package identity, which is the normal
                 // unpackaged case.
-                if (num2 == AppModelErrorNoPackage) {
+                if (result == AppModelErrorNoPackage) {
                     return;
                 }
-                if (num2 != ErrorInsufficientBuffer || num <= 0) {
+                if (result != ErrorInsufficientBuffer || length <= 0) {
                     return;
                 }
 
-                StringBuilder stringBuilder = new StringBuilder(num);
-                num2 = GetCurrentPackageFullName(ref num, stringBuilder);
-                if (num2 != 0) {
+                StringBuilder buffer = new StringBuilder(length);
+                result = GetCurrentPackageFullName(ref length, buffer);
+                if (result != 0) {
                     return;
                 }
 
                 isPackaged = true;
-                packageFullName = stringBuilder.ToString();
+                packageFullName = buffer.ToString();
             } catch (EntryPointNotFoundException) {
             } catch (DllNotFoundException) {
             }
