@@ -91,61 +91,61 @@ namespace Dictation {
             // Layout scales from a 50-pixel-high design: at height 75 the scale is 1.5, so the
             // tick box is 27 pixels. The 0.6 floor keeps very short cards from shrinking the box
             // below about 10 pixels.
-            float num = Math.Max(0.6f, (float)base.Height / 50f);
+            float scale = Math.Max(0.6f, base.Height / 50f);
             // Inset by one pixel with width minus 3 so the pen stroke stays inside the client
             // area; Math.Max keeps the rectangle non-empty on tiny sizes.
             Rectangle rect = new Rectangle(1, 1, Math.Max(1, base.Width - 3), Math.Max(1, base.Height - 3));
             // Checked wins over hover, so a checked card keeps its tint while the pointer is over
             // it.
-            Color color = base.Checked ? UiTheme.ColorAccentTint : (this.hovered ? UiTheme.ColorStone : UiTheme.ColorSand);
-            Color color2 = (base.Focused || base.Checked) ? UiTheme.ColorAccent : UiTheme.ColorBorderBeige;
+            Color fillColor = base.Checked ? UiTheme.ColorAccentTint : (this.hovered ? UiTheme.ColorStone : UiTheme.ColorSand);
+            Color borderColor = (base.Focused || base.Checked) ? UiTheme.ColorAccent : UiTheme.ColorBorderBeige;
             using (GraphicsPath graphicsPath = UiTheme.CreateRoundedPath(rect, 8)) {
-                using (Brush brush = new SolidBrush(color)) {
-                    using (Pen pen = new Pen(color2)) {
+                using (Brush brush = new SolidBrush(fillColor)) {
+                    using (Pen pen = new Pen(borderColor)) {
                         e.Graphics.FillPath(brush, graphicsPath);
                         e.Graphics.DrawPath(pen, graphicsPath);
                     }
                 }
             }
-            int num2 = (int)(18f * num);
+            int boxSize = (int)(18f * scale);
             // The tick box is vertically centred and sits 14 design units from the left edge.
-            Rectangle rectangle = new Rectangle((int)(14f * num), (base.Height - num2) / 2, num2, num2);
-            using (GraphicsPath graphicsPath2 = UiTheme.CreateRoundedPath(rectangle, (int)(5f * num))) {
-                using (Brush brush2 = new SolidBrush(base.Checked ? UiTheme.ColorAccent : UiTheme.ColorPaper)) {
-                    using (Pen pen2 = new Pen(base.Checked ? UiTheme.ColorAccent : UiTheme.ColorTaupe)) {
-                        e.Graphics.FillPath(brush2, graphicsPath2);
-                        e.Graphics.DrawPath(pen2, graphicsPath2);
+            Rectangle rectangle = new Rectangle((int)(14f * scale), (base.Height - boxSize) / 2, boxSize, boxSize);
+            using (GraphicsPath boxPath = UiTheme.CreateRoundedPath(rectangle, (int)(5f * scale))) {
+                using (Brush boxBrush = new SolidBrush(base.Checked ? UiTheme.ColorAccent : UiTheme.ColorPaper)) {
+                    using (Pen boxPen = new Pen(base.Checked ? UiTheme.ColorAccent : UiTheme.ColorTaupe)) {
+                        e.Graphics.FillPath(boxBrush, boxPath);
+                        e.Graphics.DrawPath(boxPen, boxPath);
                     }
                 }
                 if (base.Checked) {
                     // The tick is drawn in the card colour over the accent fill, with a stroke of
                     // at least 1.5 pixels so it stays visible at small scales.
-                    using (Pen pen3 = new Pen(UiTheme.ColorCard, Math.Max(1.5f, 2f * num))) {
-                        pen3.EndCap = LineCap.Round;
-                        pen3.StartCap = LineCap.Round;
-                        e.Graphics.DrawLines(pen3, new PointF[]
+                    using (Pen tickPen = new Pen(UiTheme.ColorCard, Math.Max(1.5f, 2f * scale))) {
+                        tickPen.EndCap = LineCap.Round;
+                        tickPen.StartCap = LineCap.Round;
+                        e.Graphics.DrawLines(tickPen, new PointF[]
                         {
-                            new PointF((float)rectangle.Left + 4f * num, (float)rectangle.Top + 9f * num),
-                            new PointF((float)rectangle.Left + 8f * num, (float)rectangle.Top + 13f * num),
-                            new PointF((float)rectangle.Left + 14f * num, (float)rectangle.Top + 5f * num)
+                            new PointF(rectangle.Left + 4f * scale, rectangle.Top + 9f * scale),
+                            new PointF(rectangle.Left + 8f * scale, rectangle.Top + 13f * scale),
+                            new PointF(rectangle.Left + 14f * scale, rectangle.Top + 5f * scale)
                         });
                     }
                 }
-                // Text starts 44 design units in, clearing the tick box (14 + 18) plus a gap; num5
+                // Text starts 44 design units in, clearing the tick box (14 + 18) plus a gap; halfHeight
                 // splits the card into title and description halves.
-                int num4 = (int)(44f * num);
-                int num5 = base.Height / 2;
+                int textLeft = (int)(44f * scale);
+                int halfHeight = base.Height / 2;
                 // The title is measured so the extension can be drawn directly after it; null text
                 // is treated as empty.
                 Size size = TextRenderer.MeasureText(this.Title ?? string.Empty, this.Font);
                 // Bottom alignment pins the title to the midline; NoPrefix stops an ampersand
                 // being shown as a mnemonic underline.
-                TextRenderer.DrawText(e.Graphics, this.Title ?? string.Empty, this.Font, new Rectangle(num4, (int)(4f * num), base.Width - num4 - (int)(8f * num), num5 - (int)(2f * num)), base.Checked ? UiTheme.ColorAccentAlt : UiTheme.ColorInk, TextFormatFlags.Bottom | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+                TextRenderer.DrawText(e.Graphics, this.Title ?? string.Empty, this.Font, new Rectangle(textLeft, (int)(4f * scale), base.Width - textLeft - (int)(8f * scale), halfHeight - (int)(2f * scale)), base.Checked ? UiTheme.ColorAccentAlt : UiTheme.ColorInk, TextFormatFlags.Bottom | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
                 using (Font font = new Font(StringTable.GetString86(), this.Font.Size * 0.88f, FontStyle.Regular, GraphicsUnit.Point)) {
                     // The extension box is a fixed 70 design units and is not clipped against the
                     // card width, so a long title can push it past the right edge.
-                    TextRenderer.DrawText(e.Graphics, this.Extension ?? string.Empty, font, new Rectangle(num4 + size.Width, (int)(4f * num), (int)(70f * num), num5 - (int)(2f * num)), UiTheme.ColorMutedInk, TextFormatFlags.Bottom | TextFormatFlags.NoPrefix);
-                    TextRenderer.DrawText(e.Graphics, this.Description ?? string.Empty, font, new Rectangle(num4, num5 + (int)(1f * num), base.Width - num4 - (int)(8f * num), num5 - (int)(5f * num)), UiTheme.ColorMutedInk, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+                    TextRenderer.DrawText(e.Graphics, this.Extension ?? string.Empty, font, new Rectangle(textLeft + size.Width, (int)(4f * scale), (int)(70f * scale), halfHeight - (int)(2f * scale)), UiTheme.ColorMutedInk, TextFormatFlags.Bottom | TextFormatFlags.NoPrefix);
+                    TextRenderer.DrawText(e.Graphics, this.Description ?? string.Empty, font, new Rectangle(textLeft, halfHeight + (int)(1f * scale), base.Width - textLeft - (int)(8f * scale), halfHeight - (int)(5f * scale)), UiTheme.ColorMutedInk, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
                 }
             }
         }
