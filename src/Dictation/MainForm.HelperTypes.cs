@@ -82,9 +82,7 @@ namespace Dictation
 
             void IDisposable.Dispose()
             {
-                int num = State;
-
-                if (num == 1 || num == 2)
+                if (State == 1 || State == 2)
                 {
                     try
                     {
@@ -949,10 +947,8 @@ namespace Dictation
 
             void IDisposable.Dispose()
             {
-                int num = state;
-
                 // Only states 1 and 2 hold an inner enumerator to dispose.
-                if (num == 1 || num == 2)
+                if (state == 1 || state == 2)
                 {
                     try
                     {
