@@ -138,7 +138,7 @@ namespace Dictation
             }
             public void RefreshRegionList()
             {
-                string text = this.RegionFilterBox.Text.Trim();
+                string filter = this.RegionFilterBox.Text.Trim();
                 string country = (this.Form.CountryWage == null) ? null : this.Form.CountryWage.Country;
                 // isUpdating stays set while the list is rebuilt, so the SelectedIndex changes
                 // made here do not reach OnRegionSelected and write the region back to the store.
@@ -152,7 +152,7 @@ namespace Dictation
                         // An empty filter lists every region; otherwise a region matches on a
                         // case-insensitive part of its display name or on an exact two-letter
                         // code, so "de" finds the code DE even when the name lacks those letters.
-                        if (text.Length <= 0 || regionInfo.DisplayName.IndexOf(text, StringComparison.CurrentCultureIgnoreCase) >= 0 || string.Equals(regionInfo.TwoLetterISORegionName, text, StringComparison.OrdinalIgnoreCase))
+                        if (filter.Length <= 0 || regionInfo.DisplayName.IndexOf(filter, StringComparison.CurrentCultureIgnoreCase) >= 0 || string.Equals(regionInfo.TwoLetterISORegionName, filter, StringComparison.OrdinalIgnoreCase))
                         {
                             this.RegionList.Items.Add(new RegionItem(regionInfo));
                             // Compared exactly, so the current country is selected only if its
@@ -261,12 +261,9 @@ namespace Dictation
                     // value the user is typing.
                     if (!this.WageInput.Focused)
                     {
-                        NumericUpDown wageInput = this.WageInput;
-                        decimal maximum = this.WageInput.Maximum;
-                        decimal? hourlyWage = this.Form.CountryWage.HourlyWage;
                         // A missing wage shows as 0, and a wage above the control's Maximum is
                         // clamped, since a larger Value would throw.
-                        wageInput.Value = Math.Min(maximum, hourlyWage.GetValueOrDefault());
+                        this.WageInput.Value = Math.Min(this.WageInput.Maximum, this.Form.CountryWage.HourlyWage.GetValueOrDefault());
                     }
                     this.RegionHintLabel.Text = Localizer.Translate(StringTable.WageHintKey(), StringTable.WageHintDefault()) + StringTable.CurrencyPrefix() + this.Form.CountryWage.Currency + StringTable.CurrencySuffix();
                     this.CustomWageButton.Enabled = this.Form.CountryWage.CustomHourlyWage.HasValue;
