@@ -685,26 +685,26 @@ namespace Dictation
             }
             public void ApplyRowLayout()
             {
-                int num = this.Owner.ScaleToPixels(430f);
+                int columnWidth = this.Owner.ScaleToPixels(430f);
                 // Index 0 is the left column; any other index is the right column, 430 units wide
                 // plus a 16-unit gap.
-                int x = (this.rowIndex == 0) ? 0 : num + this.Owner.ScaleToPixels(16f);
-                int num2 = 0;
+                int x = (this.rowIndex == 0) ? 0 : columnWidth + this.Owner.ScaleToPixels(16f);
+                int top = 0;
                 foreach (Control control in this.Owner.ScrimPanel.Controls)
                 {
                     RoundedPanel panel = control as RoundedPanel;
-                    int[] array = (panel == null) ? null : (panel.Tag as int[]);
+                    int[] tag = (panel == null) ? null : (panel.Tag as int[]);
                     // Tag holds {column, order}; only earlier panels in the same column push this
                     // one down, each leaving 18 units below it.
-                    if (array != null && panel != this.PanelControl && array[0] == this.rowIndex && array[1] < this.rowCount)
+                    if (tag != null && panel != this.PanelControl && tag[0] == this.rowIndex && tag[1] < this.rowCount)
                     {
-                        num2 = Math.Max(num2, panel.Bottom + this.Owner.ScaleToPixels(18f));
+                        top = Math.Max(top, panel.Bottom + this.Owner.ScaleToPixels(18f));
                     }
                 }
-                this.LabelControl.Bounds = new Rectangle(x + this.Owner.ScaleToPixels(2f), num2, num - this.Owner.ScaleToPixels(4f), this.Owner.ScaleToPixels(28f));
+                this.LabelControl.Bounds = new Rectangle(x + this.Owner.ScaleToPixels(2f), top, columnWidth - this.Owner.ScaleToPixels(4f), this.Owner.ScaleToPixels(28f));
                 // Height is 52 units per row plus 1 per divider between rows: 3 rows give 3*52+2 =
                 // 158 units.
-                this.PanelControl.Bounds = new Rectangle(x, this.LabelControl.Bottom + this.Owner.ScaleToPixels(6f), num, this.Owner.ScaleToPixels((float)(this.rowSpan * 52 + (this.rowSpan - 1))));
+                this.PanelControl.Bounds = new Rectangle(x, this.LabelControl.Bottom + this.Owner.ScaleToPixels(6f), columnWidth, this.Owner.ScaleToPixels((float)(this.rowSpan * 52 + (this.rowSpan - 1))));
             }
         }
         sealed class ToggleRow
@@ -721,13 +721,13 @@ namespace Dictation
             {
                 // Rows are 53 units apart, 52 for the row and 1 for the divider drawn just above
                 // it.
-                int num = this.rowIndex * this.Owner.ScaleToPixels(53f);
-                this.RowControl.Bounds = new Rectangle(this.Owner.ScaleToPixels(4f), num + this.Owner.ScaleToPixels(4f), this.ContainerControl.Width - this.Owner.ScaleToPixels(8f), this.Owner.ScaleToPixels(44f));
+                int rowTop = this.rowIndex * this.Owner.ScaleToPixels(53f);
+                this.RowControl.Bounds = new Rectangle(this.Owner.ScaleToPixels(4f), rowTop + this.Owner.ScaleToPixels(4f), this.ContainerControl.Width - this.Owner.ScaleToPixels(8f), this.Owner.ScaleToPixels(44f));
                 if (this.Divider != null)
                 {
                     // The divider sits at row top minus 1, so it is only given to rows after the
                     // first.
-                    this.Divider.Bounds = new Rectangle(this.Owner.ScaleToPixels(20f), num - 1, this.ContainerControl.Width - 2 * this.Owner.ScaleToPixels(20f), 1);
+                    this.Divider.Bounds = new Rectangle(this.Owner.ScaleToPixels(20f), rowTop - 1, this.ContainerControl.Width - 2 * this.Owner.ScaleToPixels(20f), 1);
                 }
             }
         }
@@ -745,13 +745,13 @@ namespace Dictation
             }
             public void ApplyButtonRowBounds()
             {
-                int num = this.rowIndex * this.Owner.ScaleToPixels(53f);
-                int num2 = this.Owner.ScaleToPixels((float)this.buttonWidth);
-                this.ActionButton.Bounds = new Rectangle(this.ContainerControl.Width - this.Owner.ScaleToPixels(20f) - num2, num + this.Owner.ScaleToPixels(8f), num2, this.Owner.ScaleToPixels(36f));
-                this.LabelControl.Bounds = new Rectangle(this.Owner.ScaleToPixels(20f), num + this.Owner.ScaleToPixels(4f), this.ActionButton.Left - this.Owner.ScaleToPixels(20f) - this.Owner.ScaleToPixels(10f), this.Owner.ScaleToPixels(44f));
+                int rowTop = this.rowIndex * this.Owner.ScaleToPixels(53f);
+                int scaledButtonWidth = this.Owner.ScaleToPixels((float)this.buttonWidth);
+                this.ActionButton.Bounds = new Rectangle(this.ContainerControl.Width - this.Owner.ScaleToPixels(20f) - scaledButtonWidth, rowTop + this.Owner.ScaleToPixels(8f), scaledButtonWidth, this.Owner.ScaleToPixels(36f));
+                this.LabelControl.Bounds = new Rectangle(this.Owner.ScaleToPixels(20f), rowTop + this.Owner.ScaleToPixels(4f), this.ActionButton.Left - this.Owner.ScaleToPixels(20f) - this.Owner.ScaleToPixels(10f), this.Owner.ScaleToPixels(44f));
                 if (this.Divider != null)
                 {
-                    this.Divider.Bounds = new Rectangle(this.Owner.ScaleToPixels(20f), num - 1, this.ContainerControl.Width - 2 * this.Owner.ScaleToPixels(20f), 1);
+                    this.Divider.Bounds = new Rectangle(this.Owner.ScaleToPixels(20f), rowTop - 1, this.ContainerControl.Width - 2 * this.Owner.ScaleToPixels(20f), 1);
                 }
             }
         }
