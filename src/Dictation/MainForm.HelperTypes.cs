@@ -305,32 +305,32 @@ namespace Dictation
             public void ApplyLayout()
             {
                 this.Owner.ContentPanel.Bounds = this.Owner.GetContentBounds();
-                int num = this.Owner.ScaleToPixels(876f);
+                int columnWidth = this.Owner.ScaleToPixels(876f);
                 int height = this.Owner.ContentPanel.Height;
-                this.Owner.SidebarPanel.Bounds = new Rectangle(0, 0, num, height);
-                this.Owner.StatusPanel.Bounds = new Rectangle(0, 0, num, height);
-                this.TitleLabel.Bounds = new Rectangle(this.Owner.ScaleToPixels(2f), this.Owner.ScaleToPixels(4f), num - this.Owner.ScaleToPixels(240f), this.Owner.ScaleToPixels(44f));
-                this.Owner.CopyButton.Bounds = new Rectangle(num - this.Owner.ScaleToPixels(220f), this.Owner.ScaleToPixels(4f), this.Owner.ScaleToPixels(220f), this.Owner.ScaleToPixels(44f));
+                this.Owner.SidebarPanel.Bounds = new Rectangle(0, 0, columnWidth, height);
+                this.Owner.StatusPanel.Bounds = new Rectangle(0, 0, columnWidth, height);
+                this.TitleLabel.Bounds = new Rectangle(this.Owner.ScaleToPixels(2f), this.Owner.ScaleToPixels(4f), columnWidth - this.Owner.ScaleToPixels(240f), this.Owner.ScaleToPixels(44f));
+                this.Owner.CopyButton.Bounds = new Rectangle(columnWidth - this.Owner.ScaleToPixels(220f), this.Owner.ScaleToPixels(4f), this.Owner.ScaleToPixels(220f), this.Owner.ScaleToPixels(44f));
                 // The toolbar fills the height left under the 60-unit header, less an 8-unit
                 // margin, but never shrinks below 58 units.
-                this.Owner.ToolbarPanel.Bounds = new Rectangle(0, this.Owner.ScaleToPixels(60f), num, Math.Max(this.Owner.ScaleToPixels(58f), height - this.Owner.ScaleToPixels(68f)));
+                this.Owner.ToolbarPanel.Bounds = new Rectangle(0, this.Owner.ScaleToPixels(60f), columnWidth, Math.Max(this.Owner.ScaleToPixels(58f), height - this.Owner.ScaleToPixels(68f)));
                 // Note rows are laid out after the toolbar bounds are set, since they depend on
                 // it.
                 this.Owner.LayoutNoteRows();
                 this.Owner.DeleteButton.Bounds = new Rectangle(0, this.Owner.ScaleToPixels(4f), this.Owner.ScaleToPixels(120f), this.Owner.ScaleToPixels(34f));
-                this.Owner.BrowseButton.Bounds = new Rectangle(num - this.Owner.ScaleToPixels(120f), this.Owner.ScaleToPixels(4f), this.Owner.ScaleToPixels(120f), this.Owner.ScaleToPixels(34f));
+                this.Owner.BrowseButton.Bounds = new Rectangle(columnWidth - this.Owner.ScaleToPixels(120f), this.Owner.ScaleToPixels(4f), this.Owner.ScaleToPixels(120f), this.Owner.ScaleToPixels(34f));
                 // OK sits 8 units left of Browse, so Browse must be placed first.
                 this.Owner.OkButton.Bounds = new Rectangle(this.Owner.BrowseButton.Left - this.Owner.ScaleToPixels(8f) - this.Owner.ScaleToPixels(150f), this.Owner.ScaleToPixels(4f), this.Owner.ScaleToPixels(150f), this.Owner.ScaleToPixels(34f));
                 // The badge takes the gap between Delete and OK, less 12 units on each side, so
                 // both buttons must be placed before it.
                 this.Owner.BadgeLabel.Bounds = new Rectangle(this.Owner.DeleteButton.Right + this.Owner.ScaleToPixels(12f), this.Owner.ScaleToPixels(4f), this.Owner.OkButton.Left - this.Owner.DeleteButton.Right - this.Owner.ScaleToPixels(24f), this.Owner.ScaleToPixels(34f));
                 this.Owner.ResetButton.Bounds = new Rectangle(0, this.Owner.ScaleToPixels(52f), this.Owner.ScaleToPixels(230f), this.Owner.ScaleToPixels(44f));
-                this.Owner.NoticeLabel.Bounds = new Rectangle(this.Owner.ResetButton.Right + this.Owner.ScaleToPixels(16f), this.Owner.ScaleToPixels(52f), num - this.Owner.ResetButton.Right - this.Owner.ScaleToPixels(16f), this.Owner.ScaleToPixels(44f));
+                this.Owner.NoticeLabel.Bounds = new Rectangle(this.Owner.ResetButton.Right + this.Owner.ScaleToPixels(16f), this.Owner.ScaleToPixels(52f), columnWidth - this.Owner.ResetButton.Right - this.Owner.ScaleToPixels(16f), this.Owner.ScaleToPixels(44f));
                 this.Owner.ApplyButton.Bounds = new Rectangle(0, this.Owner.ScaleToPixels(108f), this.Owner.ScaleToPixels(240f), this.Owner.ScaleToPixels(34f));
                 this.Owner.CancelButton.Bounds = new Rectangle(this.Owner.ApplyButton.Right + this.Owner.ScaleToPixels(8f), this.Owner.ScaleToPixels(108f), this.Owner.ScaleToPixels(240f), this.Owner.ScaleToPixels(34f));
                 // The search box takes the height under the 154-unit offset, less an 8-unit
                 // margin, with at least 80 units.
-                this.Owner.SearchBox.Bounds = new Rectangle(0, this.Owner.ScaleToPixels(154f), num, Math.Max(this.Owner.ScaleToPixels(80f), height - this.Owner.ScaleToPixels(162f)));
+                this.Owner.SearchBox.Bounds = new Rectangle(0, this.Owner.ScaleToPixels(154f), columnWidth, Math.Max(this.Owner.ScaleToPixels(80f), height - this.Owner.ScaleToPixels(162f)));
             }
         }
         sealed class NoteRowState
@@ -593,32 +593,32 @@ namespace Dictation
             public void ApplySummaryLayout()
             {
                 this.Owner.OverlayPanel.Bounds = this.Owner.GetContentBounds();
-                int num = this.Owner.ScaleToPixels(876f);
-                this.Owner.TextLayout.Bounds = new Rectangle(0, 0, num, this.Owner.ScaleToPixels(320f));
+                int columnWidth = this.Owner.ScaleToPixels(876f);
+                this.Owner.TextLayout.Bounds = new Rectangle(0, 0, columnWidth, this.Owner.ScaleToPixels(320f));
                 this.Owner.TextLayout.CornerRadius = this.Owner.ScaleToPixels(16f);
-                this.IconPicture.Bounds = new Rectangle((num - this.Owner.ScaleToPixels(64f)) / 2, this.Owner.ScaleToPixels(34f), this.Owner.ScaleToPixels(64f), this.Owner.ScaleToPixels(64f));
-                this.TitleLabel.Bounds = new Rectangle(this.Owner.ScaleToPixels(40f), this.Owner.ScaleToPixels(108f), num - this.Owner.ScaleToPixels(80f), this.Owner.ScaleToPixels(34f));
-                this.StatusLabel.Bounds = new Rectangle(this.Owner.ScaleToPixels(60f), this.Owner.ScaleToPixels(144f), num - this.Owner.ScaleToPixels(120f), this.Owner.ScaleToPixels(44f));
-                this.Owner.SettingsButton.Bounds = new Rectangle((num - this.Owner.ScaleToPixels(280f)) / 2, this.Owner.ScaleToPixels(198f), this.Owner.ScaleToPixels(280f), this.Owner.ScaleToPixels(48f));
-                this.Owner.ErrorHintLabel.Bounds = new Rectangle(this.Owner.ScaleToPixels(40f), this.Owner.ScaleToPixels(256f), num - this.Owner.ScaleToPixels(80f), this.Owner.ScaleToPixels(26f));
+                this.IconPicture.Bounds = new Rectangle((columnWidth - this.Owner.ScaleToPixels(64f)) / 2, this.Owner.ScaleToPixels(34f), this.Owner.ScaleToPixels(64f), this.Owner.ScaleToPixels(64f));
+                this.TitleLabel.Bounds = new Rectangle(this.Owner.ScaleToPixels(40f), this.Owner.ScaleToPixels(108f), columnWidth - this.Owner.ScaleToPixels(80f), this.Owner.ScaleToPixels(34f));
+                this.StatusLabel.Bounds = new Rectangle(this.Owner.ScaleToPixels(60f), this.Owner.ScaleToPixels(144f), columnWidth - this.Owner.ScaleToPixels(120f), this.Owner.ScaleToPixels(44f));
+                this.Owner.SettingsButton.Bounds = new Rectangle((columnWidth - this.Owner.ScaleToPixels(280f)) / 2, this.Owner.ScaleToPixels(198f), this.Owner.ScaleToPixels(280f), this.Owner.ScaleToPixels(48f));
+                this.Owner.ErrorHintLabel.Bounds = new Rectangle(this.Owner.ScaleToPixels(40f), this.Owner.ScaleToPixels(256f), columnWidth - this.Owner.ScaleToPixels(80f), this.Owner.ScaleToPixels(26f));
                 // The focus bar is at least 3 pixels high even when 5 scaled units would round to
                 // less.
-                this.Owner.FocusBorder.Bounds = new Rectangle((num - this.Owner.ScaleToPixels(360f)) / 2, this.Owner.ScaleToPixels(290f), this.Owner.ScaleToPixels(360f), Math.Max(3, this.Owner.ScaleToPixels(5f)));
-                int num2 = this.Owner.TextLayout.Bottom + this.Owner.ScaleToPixels(20f);
-                this.NoteLabel.Bounds = new Rectangle(this.Owner.ScaleToPixels(2f), num2, num - this.Owner.ScaleToPixels(4f), this.Owner.ScaleToPixels(28f));
-                num2 += this.Owner.ScaleToPixels(28f) + this.Owner.ScaleToPixels(6f);
-                this.DetailsPanel.Bounds = new Rectangle(0, num2, num, this.Owner.ScaleToPixels(105f));
-                int num3 = 0;
-                int num4 = this.Owner.ScaleToPixels(380f);
+                this.Owner.FocusBorder.Bounds = new Rectangle((columnWidth - this.Owner.ScaleToPixels(360f)) / 2, this.Owner.ScaleToPixels(290f), this.Owner.ScaleToPixels(360f), Math.Max(3, this.Owner.ScaleToPixels(5f)));
+                int top = this.Owner.TextLayout.Bottom + this.Owner.ScaleToPixels(20f);
+                this.NoteLabel.Bounds = new Rectangle(this.Owner.ScaleToPixels(2f), top, columnWidth - this.Owner.ScaleToPixels(4f), this.Owner.ScaleToPixels(28f));
+                top += this.Owner.ScaleToPixels(28f) + this.Owner.ScaleToPixels(6f);
+                this.DetailsPanel.Bounds = new Rectangle(0, top, columnWidth, this.Owner.ScaleToPixels(105f));
+                int rowTop = 0;
+                int buttonWidth = this.Owner.ScaleToPixels(380f);
                 // The right-hand button is 380 units wide and ends 20 units from the edge; the
                 // amount label fills what is left, less a 32-unit gap.
-                int num5 = num - this.Owner.ScaleToPixels(20f) - num4;
-                this.AmountLabel.Bounds = new Rectangle(this.Owner.ScaleToPixels(20f), num3 + this.Owner.ScaleToPixels(4f), num5 - this.Owner.ScaleToPixels(20f) - this.Owner.ScaleToPixels(12f), this.Owner.ScaleToPixels(44f));
-                this.Owner.TertiaryButton.Bounds = new Rectangle(num5, num3 + this.Owner.ScaleToPixels(8f), num4, this.Owner.ScaleToPixels(36f));
-                this.Divider.Bounds = new Rectangle(this.Owner.ScaleToPixels(20f), this.Owner.ScaleToPixels(52f), num - 2 * this.Owner.ScaleToPixels(20f), 1);
+                int buttonLeft = columnWidth - this.Owner.ScaleToPixels(20f) - buttonWidth;
+                this.AmountLabel.Bounds = new Rectangle(this.Owner.ScaleToPixels(20f), rowTop + this.Owner.ScaleToPixels(4f), buttonLeft - this.Owner.ScaleToPixels(20f) - this.Owner.ScaleToPixels(12f), this.Owner.ScaleToPixels(44f));
+                this.Owner.TertiaryButton.Bounds = new Rectangle(buttonLeft, rowTop + this.Owner.ScaleToPixels(8f), buttonWidth, this.Owner.ScaleToPixels(36f));
+                this.Divider.Bounds = new Rectangle(this.Owner.ScaleToPixels(20f), this.Owner.ScaleToPixels(52f), columnWidth - 2 * this.Owner.ScaleToPixels(20f), 1);
                 // The second row starts 53 units down, one 52-unit row plus the 1-pixel divider.
-                num3 = this.Owner.ScaleToPixels(53f);
-                this.HelpControl.Bounds = new Rectangle(this.Owner.ScaleToPixels(4f), num3 + this.Owner.ScaleToPixels(4f), num - this.Owner.ScaleToPixels(8f), this.Owner.ScaleToPixels(44f));
+                rowTop = this.Owner.ScaleToPixels(53f);
+                this.HelpControl.Bounds = new Rectangle(this.Owner.ScaleToPixels(4f), rowTop + this.Owner.ScaleToPixels(4f), columnWidth - this.Owner.ScaleToPixels(8f), this.Owner.ScaleToPixels(44f));
             }
         }
         sealed class RecordingSettingsInvoker
