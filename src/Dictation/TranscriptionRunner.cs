@@ -553,9 +553,9 @@ namespace Dictation {
         }
 
         private List<TranscriptSegment> RefineCueTimings(AudioClip clip, IList<TranscriptSegment> segments, TranscriptSource transcriptSource, CancellationToken token) {
-            List<TimedSegment> list = new List<TimedSegment>();
+            List<TimedSegment> pieces = new List<TimedSegment>();
             foreach (TranscriptSegment segment in segments) {
-                list.Add(new TimedSegment {
+                pieces.Add(new TimedSegment {
                     Start = segment.Start,
                     End = segment.End,
                     SpeakerId = segment.SpeakerNumber
@@ -564,20 +564,20 @@ namespace Dictation {
             // Timings are made contiguous, from zero to the clip end with no gaps, so
             // re-transcription covers the whole clip. This assumes at least one segment; the
             // caller only gets here with two or more speakers.
-            list[0].Start = TimeSpan.Zero;
-            for (int j = 1; j < list.Count; j++) {
-                list[j].Start = list[j - 1].End;
+            pieces[0].Start = TimeSpan.Zero;
+            for (int j = 1; j < pieces.Count; j++) {
+                pieces[j].Start = pieces[j - 1].End;
             }
-            list[list.Count - 1].End = clip.Duration;
-            list = TranscriptionRunner.SplitLongSegments(list, this.DetectSegments(clip, token));
+            pieces[pieces.Count - 1].End = clip.Duration;
+            pieces = TranscriptionRunner.SplitLongSegments(pieces, this.DetectSegments(clip, token));
             // Raising the floor to the progress already shown stops later per-piece progress from
             // starting below what the user saw.
             this.progressFloor = Math.Max(45, Volatile.Read(ref this.lastProgress));
-            List<TranscriptSegment> refined = this.TranscribeSegments(clip, list, true, transcriptSource, token);
+            List<TranscriptSegment> refined = this.TranscribeSegments(clip, pieces, true, transcriptSource, token);
             // Runs after TranscribeSegments, which changes the list in place, so pieces and the
             // refined segments match index for index. This holds only because merging keeps both
             // lists the same length.
-            TranscriptionRunner.RenumberSpeakers(list, refined);
+            TranscriptionRunner.RenumberSpeakers(pieces, refined);
             return refined;
         }
 
