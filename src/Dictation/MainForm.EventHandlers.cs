@@ -1620,8 +1620,8 @@ namespace Dictation
                             // object that is being torn down.
                             this.oldWriter = this.Owner.AudioEngine;
                             this.Owner.AudioEngine = null;
-                            this.Owner.ModelPath = string.Empty;
-                            this.Owner.LanguageText = string.Empty;
+                            this.Owner.EngineLanguage = string.Empty;
+                            this.Owner.EngineId = string.Empty;
                             if (this.oldWriter != null)
                             {
                                 this.oldWriter.Dispose();

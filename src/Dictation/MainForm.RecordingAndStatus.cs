@@ -116,7 +116,7 @@ namespace Dictation
             global::App.EngineInfo engine = global::App.EngineCatalog.ForAvailability(EngineKind, out availability); bool hasEngine = engine != null; string licenseError; IsAwaitingDictation = hasEngine && (!AppState.TryGetToken(out licenseError) || IsGrouped && !AudioRecorder.Running);
             if (IsAwaitingDictation) { if (AudioEngine != null) { AudioEngine.Dispose(); AudioEngine = null; } SetRecordingState(false); var snapshot = AppState.Snapshot; ShowStatusMessage(string.IsNullOrWhiteSpace(snapshot.Detail) ? global::Whisper.Localizer.Translate(Strings.StringTable.mB(), Strings.StringTable.mb()) : snapshot.Detail); LogMessage(Strings.StringTable.tV()); return; }
             if (hasEngine) { SetRecordingState(true); ShowStatusMessage(global::Whisper.Localizer.Translate(Strings.StringTable.QU(), Strings.StringTable.Qu()), global::Whisper.Localizer.Translate(Strings.StringTable.rK(), Strings.StringTable.rk())); }
-            else SetRecordingState(false); if (!hasEngine && AudioEngine != null) { AudioEngine.Dispose(); AudioEngine = null; ModelPath = string.Empty; LanguageText = string.Empty; }
+            else SetRecordingState(false); if (!hasEngine && AudioEngine != null) { AudioEngine.Dispose(); AudioEngine = null; EngineLanguage = string.Empty; EngineId = string.Empty; }
             DraraNex.WhisperExecutionProvider provider; if (hasEngine)
             {
                 MainForm.EngineCallbacks2 callbacks = new MainForm.EngineCallbacks2();
@@ -124,8 +124,8 @@ namespace Dictation
                 provider = EngineKind == global::App.BackendKind.Local ? DetectedAcceleration == null ? DraraNex.WhisperExecutionProvider.Cpu : DetectedAcceleration.Provider : DraraNex.WhisperExecutionProvider.Cpu;
                 // The audio engine is rebuilt only when the language, execution provider or engine
                 // id changed, so repeated starts with the same settings reuse the loaded model.
-                if (AudioEngine == null || !ModelPath.Equals(AppSettings.LanguageCode, StringComparison.OrdinalIgnoreCase) || ExecutionProvider != provider || !LanguageText.Equals(engine.Id, StringComparison.OrdinalIgnoreCase))
-                { if (AudioEngine != null) AudioEngine.Dispose(); ModelPath = AppSettings.LanguageCode; ExecutionProvider = provider; LanguageText = engine.Id; AudioEngine = new global::Dictation2.DictationSession2(engine, ModelPath, provider); }
+                if (AudioEngine == null || !EngineLanguage.Equals(AppSettings.LanguageCode, StringComparison.OrdinalIgnoreCase) || ExecutionProvider != provider || !EngineId.Equals(engine.Id, StringComparison.OrdinalIgnoreCase))
+                { if (AudioEngine != null) AudioEngine.Dispose(); EngineLanguage = AppSettings.LanguageCode; ExecutionProvider = provider; EngineId = engine.Id; AudioEngine = new global::Dictation2.DictationSession2(engine, EngineLanguage, provider); }
                 callbacks.Engine = AudioEngine;
                 // PrepareModel reports back through the callbacks object, which carries this form
                 // and the engine it was prepared for.

@@ -53,8 +53,8 @@ namespace Dictation
         private int SelectedIndex = -1;
         private DictationSession2 AudioEngine;
         private BackendKind EngineKind;
-        private string ModelPath = string.Empty;
-        private string LanguageText = string.Empty;
+        private string EngineLanguage = string.Empty;
+        private string EngineId = string.Empty;
         private WhisperExecutionProvider ExecutionProvider;
         private string PendingMessage = string.Empty;
         private bool IsAccelerationProbed;
