@@ -198,7 +198,7 @@ namespace Dictation {
 			}
 		}
 
-		private sealed class EngineCallbacks2 {
+		private sealed class ModelPrepareCallbacks {
 			public DictationSession2 Engine;
 			public MainForm Owner;
 
@@ -217,7 +217,7 @@ namespace Dictation {
 			}
 
 			private sealed class ShowMessageAction {
-				public EngineCallbacks2 Owner;
+				public ModelPrepareCallbacks Owner;
 				public string Message;
 
 				public void RunShowMessage() {
@@ -226,7 +226,7 @@ namespace Dictation {
 			}
 
 			private sealed class ShowWarningAction {
-				public EngineCallbacks2 Owner;
+				public ModelPrepareCallbacks Owner;
 				public string Message;
 
 				public void RunShowWarning() {

@@ -119,7 +119,7 @@ namespace Dictation
             else SetRecordingState(false); if (!hasEngine && AudioEngine != null) { AudioEngine.Dispose(); AudioEngine = null; EngineLanguage = string.Empty; EngineId = string.Empty; }
             DraraNex.WhisperExecutionProvider provider; if (hasEngine)
             {
-                MainForm.EngineCallbacks2 callbacks = new MainForm.EngineCallbacks2();
+                MainForm.ModelPrepareCallbacks callbacks = new MainForm.ModelPrepareCallbacks();
                 callbacks.Owner = this;
                 provider = EngineKind == global::App.BackendKind.Local ? DetectedAcceleration == null ? DraraNex.WhisperExecutionProvider.Cpu : DetectedAcceleration.Provider : DraraNex.WhisperExecutionProvider.Cpu;
                 // The audio engine is rebuilt only when the language, execution provider or engine
