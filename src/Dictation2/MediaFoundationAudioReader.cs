@@ -627,7 +627,7 @@ namespace Dictation2
             {
                 if (locked && contiguous != null)
                 {
-                    // Unlocks the buffer that GetRange locked.
+                    // Unlocks the buffer that Lock locked.
                     contiguous.Unlock();
                 }
                 ReleaseCom(contiguous);
