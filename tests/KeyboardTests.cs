@@ -159,7 +159,7 @@ public class KeyboardTests
         public IntPtr Identity { get { return new IntPtr(7); } }
         public bool IsFocused { get { return true; } }
         public string NormalizeLineBreaks(string text) { return text; }
-        public bool TryReadTextAndSelection(out SegmentInfo info) { info = new SegmentInfo { Content = Text, Offset = Caret, Length = Caret }; return true; }
+        public bool TryReadTextAndSelection(out SegmentInfo info) { info = new SegmentInfo { Content = Text, SelectionStart = Caret, SelectionEnd = Caret }; return true; }
         public bool SetSelection(int start, int end) { selectionStart = start; selectionEnd = end; return true; }
         public bool ReplaceSelection(string text) { Text = Text.Substring(0, selectionStart) + text + Text.Substring(selectionEnd); Caret = selectionStart + text.Length; return true; }
     }

@@ -35,7 +35,7 @@ namespace Dictation
             string oldPart = target.NormalizeLineBreaks(oldText ?? string.Empty);
             string newPart = target.NormalizeLineBreaks(newText ?? string.Empty);
             // EM_GETSEL's end is the caret.
-            int end = info.Length;
+            int end = info.SelectionEnd;
             if (!EndsAt(info.Content, oldPart, end))
             {
                 end = target.Identity == lastControl ? lastEnd : -1;

@@ -56,13 +56,13 @@ namespace Dictation2
         {
             IntPtr focusedControlInWindowThread = NativeMethods.GetFocusedControlInWindowThread(window);
             if (focusedControlInWindowThread == IntPtr.Zero) return null;
-            NativeMethods.GetWindowThreadProcessId(window, out uint num1);
-            NativeMethods.GetWindowThreadProcessId(focusedControlInWindowThread, out uint num2);
-            if (num1 == 0U || num1 != num2) return null;
+            NativeMethods.GetWindowThreadProcessId(window, out uint windowThreadId);
+            NativeMethods.GetWindowThreadProcessId(focusedControlInWindowThread, out uint controlThreadId);
+            if (windowThreadId == 0U || windowThreadId != controlThreadId) return null;
             System.Text.StringBuilder lpClassName = new System.Text.StringBuilder(256);
             if (GetClassName(focusedControlInWindowThread, lpClassName, lpClassName.Capacity) == 0) return null;
-            bool flag = lpClassName.ToString().StartsWith(Strings.StringTable.GetClassNamePrefix(), StringComparison.OrdinalIgnoreCase);
-            return !flag && !string.Equals(lpClassName.ToString(), Strings.StringTable.GetEditClassName(), StringComparison.OrdinalIgnoreCase) ? null : new FocusedWindow(window, focusedControlInWindowThread, flag);
+            bool alternateLineBreak = lpClassName.ToString().StartsWith(Strings.StringTable.GetClassNamePrefix(), StringComparison.OrdinalIgnoreCase);
+            return !alternateLineBreak && !string.Equals(lpClassName.ToString(), Strings.StringTable.GetEditClassName(), StringComparison.OrdinalIgnoreCase) ? null : new FocusedWindow(window, focusedControlInWindowThread, alternateLineBreak);
         }
 
         public string NormalizeLineBreaks(string text) => NormalizeLineBreaks(text, useAlternateLineBreak);
@@ -85,16 +85,16 @@ namespace Dictation2
             System.Text.StringBuilder lParam = new System.Text.StringBuilder((int)textLength.ToInt64() + 1);
             // If the copied count differs from the earlier length, the text changed between the
             // two messages and the snapshot is rejected.
-            if (SendMessageTimeout(controlHandle, WmGetText, new IntPtr(lParam.Capacity), lParam, SendFlags, TimeoutMs, out IntPtr apResult) == IntPtr.Zero || apResult.ToInt64() != textLength.ToInt64()) return false;
+            if (SendMessageTimeout(controlHandle, WmGetText, new IntPtr(lParam.Capacity), lParam, SendFlags, TimeoutMs, out IntPtr copiedLength) == IntPtr.Zero || copiedLength.ToInt64() != textLength.ToInt64()) return false;
             int selectionStart = -1;
             int selectionEnd = -1;
             // Both values start at -1, so a reply that does not fill them is visible.
             if (SendMessageTimeout(controlHandle, EmGetSel, ref selectionStart, ref selectionEnd, SendFlags, TimeoutMs, out _) == IntPtr.Zero) return false;
             SegmentInfo info = new SegmentInfo();
             info.Content = NormalizeLineBreaks(lParam.ToString());
-            info.Offset = selectionStart;
+            info.SelectionStart = selectionStart;
             // EM_GETSEL returns the end position here, not a count.
-            info.Length = selectionEnd;
+            info.SelectionEnd = selectionEnd;
             segment = info;
             return true;
         }

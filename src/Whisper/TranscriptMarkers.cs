@@ -207,7 +207,7 @@ namespace Whisper
     internal sealed class SegmentInfo
     {
         public string Content;
-        public int Offset;
-        public int Length;
+        public int SelectionStart;
+        public int SelectionEnd;
     }
 }
