@@ -6,10 +6,6 @@ namespace Dictation
 {
     internal static class MediaFoundationNative
     {
-        /// <summary>
-        /// The same numbers are used as literals in the reader, so changing a value here alone has
-        /// no effect.
-        /// </summary>
         internal const int MfVersion = 131184;
         internal const int StartupFull = 0;
         internal const int AnyStreamIndex = -2;

@@ -100,7 +100,7 @@ namespace Dictation2
             IMFSourceReader sourceReader = null;
             try
             {
-                int startup = MediaFoundationNative.MFStartup(131184, 0);
+                int startup = MediaFoundationNative.MFStartup(MediaFoundationNative.MfVersion, MediaFoundationNative.StartupFull);
                 if (startup < 0)
                 {
                     throw CreateError(RecordingState.Idle0, StringTable.GetString4575(), startup);
@@ -308,7 +308,7 @@ namespace Dictation2
                         // Blocking read from the first audio stream. Flag bits used below: 1 is an
                         // error, 2 is end of stream, and 32 is a new stream whose format must be
                         // checked again.
-                        int hr = reader.ReadSample(-3, 0, out int stream, out flags, out timestamp, out sample);
+                        int hr = reader.ReadSample(MediaFoundationNative.FirstAudioStreamIndex, 0, out int stream, out flags, out timestamp, out sample);
                         if (hr < 0)
                         {
                             // A failed read during cancellation is reported as cancellation, not
@@ -327,7 +327,7 @@ namespace Dictation2
                         }
                         // After a stream change the decoder might no longer give the required
                         // format, so the format is checked again before any data is used.
-                        if ((flags & 32) != 0)
+                        if ((flags & MediaFoundationNative.SampleFlagNewStream) != 0)
                         {
                             VerifyOutputType(reader);
                         }
@@ -433,7 +433,7 @@ namespace Dictation2
             {
                 // Reads the attributes of the file's first audio stream before the output type is
                 // changed, so the metadata describes the source itself.
-                int hr = sourceReader.GetNativeMediaType(-3, 0, out sourceDescriptor);
+                int hr = sourceReader.GetNativeMediaType(MediaFoundationNative.FirstAudioStreamIndex, 0, out sourceDescriptor);
                 if (hr < 0 || sourceDescriptor == null)
                 {
                     throw CreateError(RecordingState.Idle3, StringTable.GetString4578(), hr);
@@ -449,10 +449,10 @@ namespace Dictation2
 
                 // Deselects all streams and then selects only the first audio stream, so other
                 // streams are never decoded.
-                hr = sourceReader.SetStreamSelection(-2, 0);
+                hr = sourceReader.SetStreamSelection(MediaFoundationNative.AnyStreamIndex, 0);
                 ThrowIfFailed(hr, StringTable.GetString4579());
 
-                hr = sourceReader.SetStreamSelection(-3, 1);
+                hr = sourceReader.SetStreamSelection(MediaFoundationNative.FirstAudioStreamIndex, 1);
                 if (hr < 0)
                 {
                     throw CreateError(RecordingState.Idle3, StringTable.GetString4580(), hr);
@@ -469,7 +469,7 @@ namespace Dictation2
                 cancellationToken.ThrowIfCancellationRequested();
                 // The reader has to insert a decoder and resampler for this type. If it cannot,
                 // the file is reported as unsupported.
-                hr = sourceReader.SetCurrentMediaType(-3, IntPtr.Zero, mediaType);
+                hr = sourceReader.SetCurrentMediaType(MediaFoundationNative.FirstAudioStreamIndex, IntPtr.Zero, mediaType);
                 if (hr < 0)
                 {
                     throw CreateMediaTypeError(hr);
@@ -509,21 +509,19 @@ namespace Dictation2
             IMFMediaType descriptor = null;
             try
             {
-                // The variable names are swapped: subtype holds the major type and type holds the
-                // subtype. The check still compares each with the matching expected value.
-                int hr = sourceReader.GetCurrentMediaType(-3, out descriptor);
+                int hr = sourceReader.GetCurrentMediaType(MediaFoundationNative.FirstAudioStreamIndex, out descriptor);
                 if (hr < 0 || descriptor == null)
                 {
                     throw CreateError(RecordingState.Idle6, StringTable.GetString4583(), hr);
                 }
 
                 IMFAttributes format = (IMFAttributes)descriptor;
-                Guid subtype = GetGuid(format, MediaFoundationNative.MajorTypeKey);
-                Guid type = GetGuid(format, MediaFoundationNative.SubtypeKey);
+                Guid majorType = GetGuid(format, MediaFoundationNative.MajorTypeKey);
+                Guid subtype = GetGuid(format, MediaFoundationNative.SubtypeKey);
                 int sampleRate = GetInt(format, MediaFoundationNative.SampleRateKey);
                 int channels = GetInt(format, MediaFoundationNative.ChannelCountKey);
                 int bits = GetInt(format, MediaFoundationNative.BitsPerSampleKey);
-                if (subtype != MediaFoundationNative.AudioMajorTypeValue || type != MediaFoundationNative.PcmSubtypeValue || sampleRate != RequiredSampleRate ||
+                if (majorType != MediaFoundationNative.AudioMajorTypeValue || subtype != MediaFoundationNative.PcmSubtypeValue || sampleRate != RequiredSampleRate ||
                     channels != MonoChannels || bits != RequiredBitsPerSample)
                 {
                     throw CreateError(RecordingState.Idle6, StringTable.GetString4584(), 0);
@@ -543,14 +541,14 @@ namespace Dictation2
                 Guid durationKey = MediaFoundationNative.DurationKey;
                 // The duration comes from the media source. Any failure or unexpected value type
                 // means "unknown" (null) rather than an error.
-                int hr = sourceReader.GetPresentationAttribute(-1, ref durationKey, ref value);
+                int hr = sourceReader.GetPresentationAttribute(MediaFoundationNative.MediaSourceIndex, ref durationKey, ref value);
                 if (hr < 0)
                 {
                     return null;
                 }
 
                 long ticks;
-                if (value.ValueType == 21)
+                if (value.ValueType == MediaFoundationNative.ValueTypeUInt64)
                 {
                     ulong raw = value.UInt64Value;
                     // An unsigned value too big for a long cannot be a valid tick count.
@@ -560,7 +558,7 @@ namespace Dictation2
                     }
                     ticks = (long)raw;
                 }
-                else if (value.ValueType == 20)
+                else if (value.ValueType == MediaFoundationNative.ValueTypeInt64)
                 {
                     ticks = value.Int64Value;
                 }
