@@ -50,11 +50,11 @@ namespace App.Controls {
             }
             set {
                 // Example: with range 1..65535, setting 70000 stores 65535 and setting 0 stores 1.
-                int num = Math.Max(this.Minimum, Math.Min(this.Maximum, value));
-                if (this.value == num) {
+                int clamped = Math.Max(this.Minimum, Math.Min(this.Maximum, value));
+                if (this.value == clamped) {
                     return;
                 }
-                this.value = num;
+                this.value = clamped;
                 this.UpdateAccessibleDescription();
                 this.Invalidate();
                 EventHandler eventHandler = this.valueChanged;
@@ -185,12 +185,12 @@ namespace App.Controls {
             if (!this.editing) {
                 return;
             }
-            bool flag = (this.value != this.valueBeforeEdit);
+            bool changed = (this.value != this.valueBeforeEdit);
             this.editing = false;
             this.value = this.valueBeforeEdit;
             this.UpdateAccessibleDescription();
             this.Invalidate();
-            if (flag) {
+            if (changed) {
                 EventHandler eventHandler = this.valueChanged;
                 if (eventHandler != null) {
                     eventHandler(this, EventArgs.Empty);
@@ -216,14 +216,14 @@ namespace App.Controls {
                     this.BeginEditing();
                 }
                 else {
-                    int num = Math.Max(1, this.Width - 56);
-                    if (eventArgs.X >= num) {
+                    int spinAreaWidth = Math.Max(1, this.Width - 56);
+                    if (eventArgs.X >= spinAreaWidth) {
                         this.ConfirmEditing();
                     }
-                    else if (eventArgs.X < num / 3) {
+                    else if (eventArgs.X < spinAreaWidth / 3) {
                         this.Step(-1);
                     }
-                    else if (eventArgs.X >= num * 2 / 3) {
+                    else if (eventArgs.X >= spinAreaWidth * 2 / 3) {
                         this.Step(1);
                     }
                 }
@@ -323,18 +323,18 @@ namespace App.Controls {
                 return;
             }
             // Same split as OnMouseDown, so the drawn thirds line up with the click zones.
-            int num = Math.Max(1, this.Width - 56);
-            int num2 = Math.Max(1, num / 3);
+            int spinAreaWidth = Math.Max(1, this.Width - 56);
+            int thirdWidth = Math.Max(1, spinAreaWidth / 3);
             using (Pen pen2 = new Pen(UiTheme.ColorBorderBeige)) {
-                eventArgs.Graphics.DrawLine(pen2, num2, 8, num2, this.Height - 8);
-                eventArgs.Graphics.DrawLine(pen2, num2 * 2, 8, num2 * 2, this.Height - 8);
+                eventArgs.Graphics.DrawLine(pen2, thirdWidth, 8, thirdWidth, this.Height - 8);
+                eventArgs.Graphics.DrawLine(pen2, thirdWidth * 2, 8, thirdWidth * 2, this.Height - 8);
             }
-            NumberSpinner.DrawCenteredText(eventArgs.Graphics, StringTable.yD(), new Rectangle(0, 0, num2, this.Height), this.Font, color2);
-            NumberSpinner.DrawCenteredText(eventArgs.Graphics, this.Value.ToString(), new Rectangle(num2, 0, num2, this.Height), this.Font, UiTheme.ColorAccentAlt);
-            NumberSpinner.DrawCenteredText(eventArgs.Graphics, StringTable.yd(), new Rectangle(num2 * 2, 0, Math.Max(1, num - num2 * 2), this.Height), this.Font, color2);
+            NumberSpinner.DrawCenteredText(eventArgs.Graphics, StringTable.yD(), new Rectangle(0, 0, thirdWidth, this.Height), this.Font, color2);
+            NumberSpinner.DrawCenteredText(eventArgs.Graphics, this.Value.ToString(), new Rectangle(thirdWidth, 0, thirdWidth, this.Height), this.Font, UiTheme.ColorAccentAlt);
+            NumberSpinner.DrawCenteredText(eventArgs.Graphics, StringTable.yd(), new Rectangle(thirdWidth * 2, 0, Math.Max(1, spinAreaWidth - thirdWidth * 2), this.Height), this.Font, color2);
             // Confirm button: 44 wide, starting 6 into the 56-pixel confirm area, which leaves 6
             // on the right.
-            Rectangle rectangle2 = new Rectangle(num + 6, 6, Math.Max(1, 44), Math.Max(1, this.Height - 12));
+            Rectangle rectangle2 = new Rectangle(spinAreaWidth + 6, 6, Math.Max(1, 44), Math.Max(1, this.Height - 12));
             using (System.Drawing.Drawing2D.GraphicsPath path2 = UiTheme.CreateRoundedPath(rectangle2, Math.Max(5, 5))) {
                 using (SolidBrush brush2 = new SolidBrush(UiTheme.ColorAccent)) {
                     eventArgs.Graphics.FillPath(brush2, path2);
