@@ -37,7 +37,7 @@ namespace App.Controls {
             }
             set {
                 // Setting false goes back to the default state even from Processing or Completed.
-                this.State = (value ? RecordButtonState.Recording : default(RecordButtonState));
+                this.State = (value ? RecordButtonState.Recording : RecordButtonState.Idle);
             }
         }
         public RecordButtonState State {
@@ -66,14 +66,14 @@ namespace App.Controls {
             base.OnPaint(e);
             UiTheme.ApplyHighQualityRendering(e.Graphics);
             // Geometry is designed for a 98-pixel height and scales with it, never below 0.75.
-            float num = Math.Max(0.75f, this.Height / 98f);
+            float scale = Math.Max(0.75f, this.Height / 98f);
             // Pressing moves the face down by one scaled pixel, toward the shadow.
-            Rectangle rectangle = new Rectangle(RecordButton.ScaleValue(1f, num), RecordButton.ScaleValue(this.pressed ? 2f : 1f, num), Math.Max(1, this.Width - RecordButton.ScaleValue(3f, num)), Math.Max(1, this.Height - RecordButton.ScaleValue(5f, num)));
+            Rectangle face = new Rectangle(RecordButton.ScaleValue(1f, scale), RecordButton.ScaleValue(this.pressed ? 2f : 1f, scale), Math.Max(1, this.Width - RecordButton.ScaleValue(3f, scale)), Math.Max(1, this.Height - RecordButton.ScaleValue(5f, scale)));
             // Shadow is the face shifted 2 right and 3 down, 4 narrower, drawn first so the face
             // covers it.
-            Rectangle rectangle2 = new Rectangle(rectangle.Left + RecordButton.ScaleValue(2f, num), rectangle.Top + RecordButton.ScaleValue(3f, num), Math.Max(1, rectangle.Width - RecordButton.ScaleValue(4f, num)), rectangle.Height);
+            Rectangle shadow = new Rectangle(face.Left + RecordButton.ScaleValue(2f, scale), face.Top + RecordButton.ScaleValue(3f, scale), Math.Max(1, face.Width - RecordButton.ScaleValue(4f, scale)), face.Height);
             // Corner radius of half the height gives fully round ends.
-            int num2 = Math.Max(1, rectangle.Height / 2);
+            int cornerRadius = Math.Max(1, face.Height / 2);
             Color color;
             if (!this.Enabled) {
                 color = UiTheme.ColorTaupe;
@@ -96,31 +96,31 @@ namespace App.Controls {
             }
             // Gradient only when enabled, idle and IdleBackColor still the theme accent; a custom
             // idle colour always paints solid.
-            bool flag = this.Enabled && this.State == default(RecordButtonState) && this.IdleBackColor.ToArgb() == UiTheme.ColorAccent.ToArgb();
-            Color color2 = color;
+            bool useGradient = this.Enabled && this.State == RecordButtonState.Idle && this.IdleBackColor.ToArgb() == UiTheme.ColorAccent.ToArgb();
+            Color fillColor = color;
             if (!this.Enabled) {
-                color2 = color;
+                fillColor = color;
             }
             else if (this.pressed) {
                 // Pressed darkens by 12 percent; hover lightens by 10 percent.
-                color2 = UiTheme.BlendColors(color, Color.Black, 0.12f);
+                fillColor = UiTheme.BlendColors(color, Color.Black, 0.12f);
             }
             else if (this.hovered) {
-                color2 = UiTheme.BlendColors(color, Color.White, 0.1f);
+                fillColor = UiTheme.BlendColors(color, Color.White, 0.1f);
             }
             if (this.Enabled) {
-                using (System.Drawing.Drawing2D.GraphicsPath path = UiTheme.CreateRoundedPath(rectangle2, num2)) {
+                using (System.Drawing.Drawing2D.GraphicsPath path = UiTheme.CreateRoundedPath(shadow, cornerRadius)) {
                     using (SolidBrush brush = new SolidBrush(UiTheme.ColorShadowStrong)) {
                         e.Graphics.FillPath(brush, path);
                     }
                 }
             }
-            using (System.Drawing.Drawing2D.GraphicsPath path2 = UiTheme.CreateRoundedPath(rectangle, num2)) {
-                using (Brush brush2 = flag ? UiTheme.CreateGradientBrush(rectangle, this.hovered, this.pressed) : new SolidBrush(color2)) {
+            using (System.Drawing.Drawing2D.GraphicsPath path2 = UiTheme.CreateRoundedPath(face, cornerRadius)) {
+                using (Brush brush2 = useGradient ? UiTheme.CreateGradientBrush(face, this.hovered, this.pressed) : new SolidBrush(fillColor)) {
                     e.Graphics.FillPath(brush2, path2);
                 }
             }
-            this.DrawContent(e.Graphics, rectangle, num, this.Enabled ? this.ForeColor : UiTheme.ColorMutedInk);
+            this.DrawContent(e.Graphics, face, scale, this.Enabled ? this.ForeColor : UiTheme.ColorMutedInk);
         }
         protected override void OnMouseEnter(EventArgs e) {
             base.OnMouseEnter(e);
@@ -181,46 +181,45 @@ namespace App.Controls {
             }
             TextFormatFlags textFormatFlags = TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding;
             Size proposedSize = TextRenderer.MeasureText(graphics, text, this.Font, Size.Empty, textFormatFlags);
-            int num = RecordButton.ScaleValue(20f, scale);
-            int num2 = RecordButton.ScaleValue(11f, scale);
-            int num3 = num + num2 + proposedSize.Width;
-            int num4 = bounds.Left + Math.Max(0, (bounds.Width - num3) / 2);
-            int num5 = bounds.Top + bounds.Height / 2;
+            int iconWidth = RecordButton.ScaleValue(20f, scale);
+            int iconGap = RecordButton.ScaleValue(11f, scale);
+            int contentWidth = iconWidth + iconGap + proposedSize.Width;
+            int contentLeft = bounds.Left + Math.Max(0, (bounds.Width - contentWidth) / 2);
+            int centerY = bounds.Top + bounds.Height / 2;
             using (Pen pen = new Pen(labelColor, Math.Max(2f, 2f * scale))) {
                 using (SolidBrush brush = new SolidBrush(labelColor)) {
                     pen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
                     pen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
                     if (this.State == RecordButtonState.Recording) {
-                        int num6 = RecordButton.ScaleValue(15f, scale);
-                        Rectangle rectangle = new Rectangle(num4 + (num - num6) / 2, num5 - num6 / 2, num6, num6);
+                        int stopSize = RecordButton.ScaleValue(15f, scale);
+                        Rectangle rectangle = new Rectangle(contentLeft + (iconWidth - stopSize) / 2, centerY - stopSize / 2, stopSize, stopSize);
                         using (System.Drawing.Drawing2D.GraphicsPath path = UiTheme.CreateRoundedPath(rectangle, RecordButton.ScaleValue(3f, scale))) {
                             graphics.FillPath(brush, path);
                         }
                     }
                     else if (this.State == RecordButtonState.Processing) {
-                        int num7 = num5;
                         for (int i = 0; i < 3; i++) {
-                            graphics.FillEllipse(brush, num4 + RecordButton.ScaleValue(2f, scale) + i * RecordButton.ScaleValue(7f, scale), num7 - RecordButton.ScaleValue(2f, scale), RecordButton.ScaleValue(4f, scale), RecordButton.ScaleValue(4f, scale));
+                            graphics.FillEllipse(brush, contentLeft + RecordButton.ScaleValue(2f, scale) + i * RecordButton.ScaleValue(7f, scale), centerY - RecordButton.ScaleValue(2f, scale), RecordButton.ScaleValue(4f, scale), RecordButton.ScaleValue(4f, scale));
                         }
                     }
                     else if (this.State == RecordButtonState.Completed) {
-                        Rectangle rectangle2 = new Rectangle(num4 + RecordButton.ScaleValue(2f, scale), num5 - RecordButton.ScaleValue(9f, scale), RecordButton.ScaleValue(16f, scale), RecordButton.ScaleValue(16f, scale));
+                        Rectangle rectangle2 = new Rectangle(contentLeft + RecordButton.ScaleValue(2f, scale), centerY - RecordButton.ScaleValue(9f, scale), RecordButton.ScaleValue(16f, scale), RecordButton.ScaleValue(16f, scale));
                         graphics.DrawArc(pen, rectangle2, 35f, 285f);
-                        graphics.DrawLine(pen, num4 + RecordButton.ScaleValue(16f, scale), num5 - RecordButton.ScaleValue(8f, scale), num4 + RecordButton.ScaleValue(18f, scale), num5 - RecordButton.ScaleValue(3f, scale));
-                        graphics.DrawLine(pen, num4 + RecordButton.ScaleValue(16f, scale), num5 - RecordButton.ScaleValue(8f, scale), num4 + RecordButton.ScaleValue(11f, scale), num5 - RecordButton.ScaleValue(7f, scale));
+                        graphics.DrawLine(pen, contentLeft + RecordButton.ScaleValue(16f, scale), centerY - RecordButton.ScaleValue(8f, scale), contentLeft + RecordButton.ScaleValue(18f, scale), centerY - RecordButton.ScaleValue(3f, scale));
+                        graphics.DrawLine(pen, contentLeft + RecordButton.ScaleValue(16f, scale), centerY - RecordButton.ScaleValue(8f, scale), contentLeft + RecordButton.ScaleValue(11f, scale), centerY - RecordButton.ScaleValue(7f, scale));
                     }
                     else {
-                        Rectangle rectangle3 = new Rectangle(num4 + RecordButton.ScaleValue(6f, scale), num5 - RecordButton.ScaleValue(11f, scale), RecordButton.ScaleValue(8f, scale), RecordButton.ScaleValue(16f, scale));
+                        Rectangle rectangle3 = new Rectangle(contentLeft + RecordButton.ScaleValue(6f, scale), centerY - RecordButton.ScaleValue(11f, scale), RecordButton.ScaleValue(8f, scale), RecordButton.ScaleValue(16f, scale));
                         graphics.DrawArc(pen, rectangle3, 180f, 180f);
                         graphics.DrawLine(pen, rectangle3.Left, rectangle3.Top + rectangle3.Height / 2, rectangle3.Left, rectangle3.Bottom - 3);
                         graphics.DrawLine(pen, rectangle3.Right, rectangle3.Top + rectangle3.Height / 2, rectangle3.Right, rectangle3.Bottom - 3);
-                        graphics.DrawArc(pen, num4 + RecordButton.ScaleValue(2f, scale), num5 - RecordButton.ScaleValue(5f, scale), RecordButton.ScaleValue(16f, scale), RecordButton.ScaleValue(15f, scale), 0, 180);
-                        graphics.DrawLine(pen, num4 + RecordButton.ScaleValue(10f, scale), num5 + RecordButton.ScaleValue(10f, scale), num4 + RecordButton.ScaleValue(10f, scale), num5 + RecordButton.ScaleValue(14f, scale));
+                        graphics.DrawArc(pen, contentLeft + RecordButton.ScaleValue(2f, scale), centerY - RecordButton.ScaleValue(5f, scale), RecordButton.ScaleValue(16f, scale), RecordButton.ScaleValue(15f, scale), 0, 180);
+                        graphics.DrawLine(pen, contentLeft + RecordButton.ScaleValue(10f, scale), centerY + RecordButton.ScaleValue(10f, scale), contentLeft + RecordButton.ScaleValue(10f, scale), centerY + RecordButton.ScaleValue(14f, scale));
                     }
                 }
             }
-            Rectangle bounds2 = new Rectangle(num4 + num + num2, bounds.Top, Math.Max(1, bounds.Right - num4 - num - num2), bounds.Height);
-            TextRenderer.DrawText(graphics, text, this.Font, bounds2, labelColor, textFormatFlags);
+            Rectangle textBounds = new Rectangle(contentLeft + iconWidth + iconGap, bounds.Top, Math.Max(1, bounds.Right - contentLeft - iconWidth - iconGap), bounds.Height);
+            TextRenderer.DrawText(graphics, text, this.Font, textBounds, labelColor, textFormatFlags);
         }
         private static int ScaleValue(float value, float scale) {
             // Rounds and never returns below 1, so scaled sizes stay drawable.
