@@ -1,13 +1,5 @@
 using System;
-using System.Diagnostics;
-using System.IO;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using System.Threading;
 using App;
-using App.Licensing;
-using Dictation;
-using Dictation2;
 
 namespace Dictation{
 internal sealed class SpeakerButton:System.Windows.Forms.Control

@@ -1,12 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
-using System.IO;
-using System.Threading;
-using App;
-using App.Licensing;
-using Dictation2;
-using Strings;
 namespace Dictation
 {
     internal static class WindowLayout
