@@ -16,7 +16,7 @@ namespace App
         /// The reader, the header and the segment arithmetic all assume this rate together with one
         /// 16-bit mono channel, so two bytes are one sample.
         /// </summary>
-        internal const int SampleRate2 = 16000;
+        internal const int SampleRateHz = 16000;
         internal const int MonoChannelCount = 1;
         internal const int BitDepth = 16;
         /// <summary>
@@ -78,7 +78,7 @@ namespace App
                 // Two bytes per sample, so dataLength / 2 is the sample count; at 16 kHz one
                 // sample is 625 ticks. Example: 32000 bytes is 16000 samples, 10,000,000 ticks,
                 // one second.
-                return TimeSpan.FromTicks(checked((dataLength / 2) * (TimeSpan.TicksPerSecond / SampleRate2)));
+                return TimeSpan.FromTicks(checked((dataLength / 2) * (TimeSpan.TicksPerSecond / SampleRateHz)));
             }
         }
 
@@ -107,7 +107,7 @@ namespace App
 
             // Only mono 16-bit PCM at 16 kHz is accepted, because the header and all offset
             // arithmetic are fixed to that layout.
-            if (source.SampleRate != SampleRate2 || source.ChannelCount != 1 || source.BitsPerSample != 16)
+            if (source.SampleRate != SampleRateHz || source.ChannelCount != 1 || source.BitsPerSample != 16)
             {
                 source.Dispose();
                 throw new InvalidOperationException(global::Whisper.Localizer.Translate(Strings.StringTable.GetString549(),
@@ -239,8 +239,8 @@ namespace App
 
             // Converting to sample indices by multiplying first keeps full precision. The
             // variables named Second hold sample indices, not seconds.
-            long startSample = checked(start.Ticks * SampleRate2);
-            long endSample = checked(end.Ticks * SampleRate2);
+            long startSample = checked(start.Ticks * SampleRateHz);
+            long endSample = checked(end.Ticks * SampleRateHz);
             long startSecond = startSample / TimeSpan.TicksPerSecond;
             // The start rounds down and the end rounds up so the segment covers the whole
             // requested span. Example: end of 1.00001 s gives 16000.16 samples, rounded to 16001.
@@ -423,10 +423,10 @@ namespace App
             // Format tag 1 is PCM, followed by the channel count of one.
             writer.Write((ushort)1);
             writer.Write((ushort)1);
-            writer.Write((uint)SampleRate2);
+            writer.Write((uint)SampleRateHz);
             // Byte rate is sample rate times two bytes, and block align is two bytes per sample
             // frame.
-            writer.Write((uint)(SampleRate2 * 2));
+            writer.Write((uint)(SampleRateHz * 2));
             writer.Write((ushort)2);
             writer.Write((ushort)16);
             writer.Write(new char[] { 'd', 'a', 't', 'a' });
@@ -722,7 +722,7 @@ namespace App
                 get
                 {
                     // Byte offsets divided by 32000 bytes per second; 64000 bytes gives 2 seconds.
-                    return TimeSpan.FromSeconds((endOffset - startOffset) / (double)(SampleRate2 * 2));
+                    return TimeSpan.FromSeconds((endOffset - startOffset) / (double)(SampleRateHz * 2));
                 }
             }
 
@@ -730,7 +730,7 @@ namespace App
             {
                 get
                 {
-                    return TimeSpan.FromSeconds((offset - startOffset) / (double)(SampleRate2 * 2));
+                    return TimeSpan.FromSeconds((offset - startOffset) / (double)(SampleRateHz * 2));
                 }
             }
 
@@ -747,7 +747,7 @@ namespace App
             {
                 get
                 {
-                    return SampleRate2;
+                    return SampleRateHz;
                 }
             }
 
