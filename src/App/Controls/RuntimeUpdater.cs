@@ -461,7 +461,7 @@ namespace App.Controls {
                 var digest = GetSha256(file, "sha256");
                 var stagedPath = ResolveLocalPath(request.InstallRoot, relativePath);
                 var uri = ResolveRemoteUri(request.BaseUri, relativePath);
-                List<DownloadSource2> layers = null;
+                List<DownloadSource> layers = null;
                 object layerValue;
                 if (file.TryGetValue("variantLayers", out layerValue)) {
                     layers = ParseLayers(layerValue, request, ref files);
@@ -492,12 +492,12 @@ namespace App.Controls {
             return result;
         }
 
-        private static List<DownloadSource2> ParseLayers(object value, UpdatePackageSpec request, ref int files) {
+        private static List<DownloadSource> ParseLayers(object value, UpdatePackageSpec request, ref int files) {
             var items = value as IEnumerable;
             if (items == null || value is string || value is IDictionary) {
                 throw new InvalidDataException("Draranex runtime variant layers must be an array.");
             }
-            var result = new List<DownloadSource2>();
+            var result = new List<DownloadSource>();
             var seen = new HashSet<string>(StringComparer.Ordinal);
             foreach (var item in items) {
                 if (result.Count >= MaxLayerCount) { throw new InvalidDataException("Draranex runtime file contains too many variant layers."); }
@@ -522,7 +522,7 @@ namespace App.Controls {
                 if (!seen.Add(uri.AbsoluteUri)) {
                     throw new InvalidDataException("A variant file declares the same range source twice.");
                 }
-                result.Add(new DownloadSource2 { SourceUri = uri, ByteCount = length, Sha256 = digest });
+                result.Add(new DownloadSource { SourceUri = uri, ByteCount = length, Sha256 = digest });
             }
             return result;
         }
@@ -1248,9 +1248,9 @@ namespace App.Controls {
             public Uri DownloadUri;
             public long Size;
             public string Sha256;
-            public List<DownloadSource2> Sources;
+            public List<DownloadSource> Sources;
         }
-        private sealed class DownloadSource2 {
+        private sealed class DownloadSource {
             public Uri SourceUri;
             public long ByteCount;
             public string Sha256;
