@@ -98,82 +98,82 @@ namespace App.Controls {
             // Lock-free add: retry the compare-exchange until no other thread swapped the delegate
             // in between.
             add {
-                EventHandler eventHandler = this.valueChanged;
-                EventHandler eventHandler2;
+                EventHandler current = this.valueChanged;
+                EventHandler expected;
                 do {
-                    eventHandler2 = eventHandler;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(eventHandler2, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange(ref this.valueChanged, value2, eventHandler2);
-                } while (eventHandler != eventHandler2);
+                    expected = current;
+                    EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.valueChanged, updated, expected);
+                } while (current != expected);
             }
             remove {
-                EventHandler eventHandler = this.valueChanged;
-                EventHandler eventHandler2;
+                EventHandler current = this.valueChanged;
+                EventHandler expected;
                 do {
-                    eventHandler2 = eventHandler;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(eventHandler2, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange(ref this.valueChanged, value2, eventHandler2);
-                } while (eventHandler != eventHandler2);
+                    expected = current;
+                    EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.valueChanged, updated, expected);
+                } while (current != expected);
             }
         }
         public event EventHandler EditingStarted {
             add {
-                EventHandler eventHandler = this.editingStarted;
-                EventHandler eventHandler2;
+                EventHandler current = this.editingStarted;
+                EventHandler expected;
                 do {
-                    eventHandler2 = eventHandler;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(eventHandler2, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange(ref this.editingStarted, value2, eventHandler2);
-                } while (eventHandler != eventHandler2);
+                    expected = current;
+                    EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.editingStarted, updated, expected);
+                } while (current != expected);
             }
             remove {
-                EventHandler eventHandler = this.editingStarted;
-                EventHandler eventHandler2;
+                EventHandler current = this.editingStarted;
+                EventHandler expected;
                 do {
-                    eventHandler2 = eventHandler;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(eventHandler2, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange(ref this.editingStarted, value2, eventHandler2);
-                } while (eventHandler != eventHandler2);
+                    expected = current;
+                    EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.editingStarted, updated, expected);
+                } while (current != expected);
             }
         }
         public event EventHandler EditingCancelled {
             add {
-                EventHandler eventHandler = this.editingCancelled;
-                EventHandler eventHandler2;
+                EventHandler current = this.editingCancelled;
+                EventHandler expected;
                 do {
-                    eventHandler2 = eventHandler;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(eventHandler2, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange(ref this.editingCancelled, value2, eventHandler2);
-                } while (eventHandler != eventHandler2);
+                    expected = current;
+                    EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.editingCancelled, updated, expected);
+                } while (current != expected);
             }
             remove {
-                EventHandler eventHandler = this.editingCancelled;
-                EventHandler eventHandler2;
+                EventHandler current = this.editingCancelled;
+                EventHandler expected;
                 do {
-                    eventHandler2 = eventHandler;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(eventHandler2, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange(ref this.editingCancelled, value2, eventHandler2);
-                } while (eventHandler != eventHandler2);
+                    expected = current;
+                    EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.editingCancelled, updated, expected);
+                } while (current != expected);
             }
         }
         public event EventHandler ValueConfirmed {
             add {
-                EventHandler eventHandler = this.valueConfirmed;
-                EventHandler eventHandler2;
+                EventHandler current = this.valueConfirmed;
+                EventHandler expected;
                 do {
-                    eventHandler2 = eventHandler;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(eventHandler2, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange(ref this.valueConfirmed, value2, eventHandler2);
-                } while (eventHandler != eventHandler2);
+                    expected = current;
+                    EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.valueConfirmed, updated, expected);
+                } while (current != expected);
             }
             remove {
-                EventHandler eventHandler = this.valueConfirmed;
-                EventHandler eventHandler2;
+                EventHandler current = this.valueConfirmed;
+                EventHandler expected;
                 do {
-                    eventHandler2 = eventHandler;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(eventHandler2, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange(ref this.valueConfirmed, value2, eventHandler2);
-                } while (eventHandler != eventHandler2);
+                    expected = current;
+                    EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.valueConfirmed, updated, expected);
+                } while (current != expected);
             }
         }
         /// <summary>
@@ -196,9 +196,9 @@ namespace App.Controls {
                     eventHandler(this, EventArgs.Empty);
                 }
             }
-            EventHandler eventHandler2 = this.editingCancelled;
-            if (eventHandler2 != null) {
-                eventHandler2(this, EventArgs.Empty);
+            EventHandler cancelledHandler = this.editingCancelled;
+            if (cancelledHandler != null) {
+                cancelledHandler(this, EventArgs.Empty);
             }
         }
         protected override bool IsInputKey(Keys keyData) {
