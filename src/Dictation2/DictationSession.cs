@@ -1000,8 +1000,8 @@ namespace Dictation2
                         {
                             object value;
                             Dictionary<string, object> settings = message.TryGetValue(StringTable.Ym(), out value) ? value as Dictionary<string, object> : null;
-                            object flag;
-                            this.waitIndefinitely = settings != null && settings.TryGetValue(StringTable.aUy(), out flag) && flag is bool && (bool)flag;
+                            object waitSetting;
+                            this.waitIndefinitely = settings != null && settings.TryGetValue(StringTable.aUy(), out waitSetting) && waitSetting is bool && (bool)waitSetting;
 
                             object lead;
                             double seconds;

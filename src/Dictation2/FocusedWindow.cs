@@ -71,8 +71,8 @@ namespace Dictation2
         {
             // Pairs are replaced before lone '\r'. Reversing the order would turn each pair into
             // two breaks.
-            string str = text.Replace(Strings.StringTable.GetStandardLineBreak(), Strings.StringTable.GetNormalizedLineBreak()).Replace('\r', '\n');
-            return str.Replace(Strings.StringTable.GetNormalizedLineBreak(), alternateLineBreak ? Strings.StringTable.GetAlternateLineBreak() : Strings.StringTable.GetStandardLineBreak());
+            string normalized = text.Replace(Strings.StringTable.GetStandardLineBreak(), Strings.StringTable.GetNormalizedLineBreak()).Replace('\r', '\n');
+            return normalized.Replace(Strings.StringTable.GetNormalizedLineBreak(), alternateLineBreak ? Strings.StringTable.GetAlternateLineBreak() : Strings.StringTable.GetStandardLineBreak());
         }
 
         public bool TryReadTextAndSelection(out SegmentInfo? segment)
