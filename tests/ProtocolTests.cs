@@ -90,29 +90,29 @@ public class ProtocolTests
     [Fact]
     public void AcknowledgementMustEchoTheRequestedSettings()
     {
-        var request = (Dictionary<string, object>)SettingsPayload.BuildPayload(16000, "de", false, true, true, TranscriptSource.Source1, false, SettingsPayload.NormalizeBuildTag("de_AT"));
+        var request = (Dictionary<string, object>)SettingsPayload.BuildPayload(16000, "de", false, true, true, TranscriptSource.Source1, false, SettingsPayload.BaseLanguage("de_AT"));
         Assert.Equal("de", request[SettingsPayload.LanguageTagField]);
         var ack = new Dictionary<string, object> { [SettingsPayload.SampleRateField] = 16000, [SettingsPayload.LanguageField] = "DE" };
-        SettingsPayload.ValidatePayload(ack, 16000, "de");
-        Assert.Throws<InvalidOperationException>(() => SettingsPayload.ValidatePayload(ack, 8000, "de"));
-        Assert.Throws<InvalidOperationException>(() => SettingsPayload.ValidatePayload(ack, 16000, "fr"));
+        SettingsPayload.ValidateAcknowledgement(ack, 16000, "de");
+        Assert.Throws<InvalidOperationException>(() => SettingsPayload.ValidateAcknowledgement(ack, 8000, "de"));
+        Assert.Throws<InvalidOperationException>(() => SettingsPayload.ValidateAcknowledgement(ack, 16000, "fr"));
         ack.Remove(SettingsPayload.SampleRateField);
-        Assert.Throws<InvalidOperationException>(() => SettingsPayload.ValidatePayload(ack, 16000, "de"));
+        Assert.Throws<InvalidOperationException>(() => SettingsPayload.ValidateAcknowledgement(ack, 16000, "de"));
     }
 
     [Fact]
     public void ResultTimingNeedsSpeakerAndAnOrderedRange()
     {
         var result = new Dictionary<string, object> { [SettingsPayload.SpeakerField] = 2, [SettingsPayload.StartField] = 1.5m, [SettingsPayload.EndField] = 3 };
-        Assert.True(SettingsPayload.TryGetRetryPolicy(result, out int speaker, out TimeSpan start, out TimeSpan end));
+        Assert.True(SettingsPayload.TryGetSpeakerTiming(result, out int speaker, out TimeSpan start, out TimeSpan end));
         Assert.Equal(2, speaker);
         Assert.Equal(TimeSpan.FromSeconds(1.5), start);
         Assert.Equal(TimeSpan.FromSeconds(3), end);
         result[SettingsPayload.EndField] = 1;
-        Assert.False(SettingsPayload.TryGetRetryPolicy(result, out speaker, out start, out end));
+        Assert.False(SettingsPayload.TryGetSpeakerTiming(result, out speaker, out start, out end));
         result[SettingsPayload.EndField] = 4;
         result[SettingsPayload.SpeakerField] = "2";
-        Assert.False(SettingsPayload.TryGetRetryPolicy(result, out speaker, out start, out end));
+        Assert.False(SettingsPayload.TryGetSpeakerTiming(result, out speaker, out start, out end));
     }
 
     [Fact]
@@ -135,7 +135,7 @@ public class ProtocolTests
         Assert.Equal(TranscriptFormat.Format0, StateFile.ReadState(path));
         StateFile.WriteState(path, TranscriptFormat.Format2);
         Assert.Equal(TranscriptFormat.Format2, StateFile.ReadState(path));
-        Assert.True(SettingsPayload.NeedsUpdate(StateFile.ReadState(path), false));
+        Assert.True(SettingsPayload.UsesDeferredMode(StateFile.ReadState(path), false));
         File.WriteAllText(path, "7");
         Assert.Equal(TranscriptFormat.Format0, StateFile.ReadState(path));
         Directory.Delete(Path.GetDirectoryName(path), true);

@@ -96,7 +96,7 @@ public class ServerTests
                 Assert.True(session.SupportsReuse);
                 await session.SendTextAsync(JsonUtil.Serialize(SettingsPayload.BuildPayload(16000, "en", false, true, true, TranscriptSource.Source0, false, "en")), CancellationToken.None);
                 EngineSays(engine, StringTable.SessionStartedEvent());
-                SettingsPayload.ValidatePayload(JsonUtil.Deserialize(await session.ReceiveAsync(CancellationToken.None)), 16000, "en");
+                SettingsPayload.ValidateAcknowledgement(JsonUtil.Deserialize(await session.ReceiveAsync(CancellationToken.None)), 16000, "en");
                 Assert.True(gateway.Dictating);
                 await session.SendTextAsync(StringTable.aUk() + Convert.ToBase64String(new byte[3200]) + StringTable.aUL(), CancellationToken.None);
                 EngineSays(engine, StringTable.SessionTextEvent(), Convert.ToBase64String(Encoding.UTF8.GetBytes("hello")));

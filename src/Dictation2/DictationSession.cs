@@ -193,7 +193,7 @@ namespace Dictation2
                 this.onSilence = onSilence;
                 this.transcriptSource = source;
                 this.stopping = false;
-                this.UsesDeferredDisplay = SettingsPayload.NeedsUpdate(StateFile.ReadState(AppDataPaths.RemoteDictationModeFile), false);
+                this.UsesDeferredDisplay = SettingsPayload.UsesDeferredMode(StateFile.ReadState(AppDataPaths.RemoteDictationModeFile), false);
                 this.levelMeter.Reset();
                 this.lastRecordingPath = string.Empty;
                 audioQueue = new AudioChunkQueue(QueueCapacity);
@@ -575,7 +575,7 @@ namespace Dictation2
             int effectiveSampleRate = audio == null ? 16000 : sampleRate;
             Task receiveTask = null;
             TranscriptFormat mode = StateFile.ReadState(AppDataPaths.RemoteDictationModeFile);
-            bool useDeferred = SettingsPayload.NeedsUpdate(mode, audio != null);
+            bool useDeferred = SettingsPayload.UsesDeferredMode(mode, audio != null);
             string languageCode = this.language;
             string resolvedLanguage = languageCode;
             TaskCompletionSource<bool> firstResultSource = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -600,7 +600,7 @@ namespace Dictation2
                 }
 
                 Dictionary<string, object> responseMap = new JavaScriptSerializer().DeserializeObject(greeting) as Dictionary<string, object>;
-                if (audio != null && SettingsPayload.HasOptionalFlag(responseMap))
+                if (audio != null && SettingsPayload.SupportsAutoLanguage(responseMap))
                 {
                     resolvedLanguage = StringTable.Gt();
                 }
@@ -617,13 +617,13 @@ namespace Dictation2
                 // canContinue is consulted only for microphone sessions. File sessions always pass
                 // true.
                 bool mayContinue = audio != null || this.canContinue();
-                bool isLanStreaming = audio != null && holder != null && SettingsPayload.HasRequiredFlag(responseMap);
+                bool isLanStreaming = audio != null && holder != null && SettingsPayload.SupportsSpeakerSeparation(responseMap);
                 if (holder != null)
                 {
                     Logger.WriteLog(StringTable.aUU() + isLanStreaming);
                 }
 
-                string requestJson = new JavaScriptSerializer().Serialize(SettingsPayload.BuildPayload(effectiveSampleRate, resolvedLanguage, audio != null, mayContinue, useDeferred, this.transcriptSource, isLanStreaming, SettingsPayload.NormalizeBuildTag(languageCode)));
+                string requestJson = new JavaScriptSerializer().Serialize(SettingsPayload.BuildPayload(effectiveSampleRate, resolvedLanguage, audio != null, mayContinue, useDeferred, this.transcriptSource, isLanStreaming, SettingsPayload.BaseLanguage(languageCode)));
                 await SendTextAsync(session, requestJson, token);
 
                 // In deferred mode, no audio is sent until the server answers the request, an
@@ -1021,7 +1021,7 @@ namespace Dictation2
 
                         if (messageType == StringTable.YP() && useDeferred)
                         {
-                            SettingsPayload.ValidatePayload(message, sampleRate, languageCode);
+                            SettingsPayload.ValidateAcknowledgement(message, sampleRate, languageCode);
                             doneSource.TrySetResult(true);
                             continue;
                         }
@@ -1060,7 +1060,7 @@ namespace Dictation2
                                 int speaker;
                                 TimeSpan start;
                                 TimeSpan end;
-                                holder.LastSegment = SettingsPayload.TryGetRetryPolicy(message, out speaker, out start, out end)
+                                holder.LastSegment = SettingsPayload.TryGetSpeakerTiming(message, out speaker, out start, out end)
                                     ? new TranscriptSegment { Speaker = speaker, Start = start, End = end }
                                     : null;
                             }
@@ -1085,7 +1085,7 @@ namespace Dictation2
                             this.DeliverText(onText, tracker.Finish());
                             if (holder != null)
                             {
-                                holder.ErrorMessage = SettingsPayload.GetSelectedMode(message);
+                                holder.ErrorMessage = SettingsPayload.GetSpeakerSeparationOutcome(message);
                                 Logger.WriteLog(StringTable.aua() + (holder.ErrorMessage ?? StringTable.wV()));
                             }
 

@@ -32,19 +32,19 @@ namespace Dictation2
 
         // Microphone sessions in the second and third modes wait for the server to acknowledge
         // their settings before sending audio and show only confirmed text; files never do.
-        public static bool NeedsUpdate(TranscriptFormat mode, bool isFile)
+        public static bool UsesDeferredMode(TranscriptFormat mode, bool isFile)
         {
             return !isFile && mode != TranscriptFormat.Format0;
         }
 
         // The greeting says the server detects the language itself.
-        public static bool HasOptionalFlag(Dictionary<string, object> greeting)
+        public static bool SupportsAutoLanguage(Dictionary<string, object> greeting)
         {
             return ReadFlag(greeting, AutoLanguageField);
         }
 
         // The greeting says the server can separate speakers.
-        public static bool HasRequiredFlag(Dictionary<string, object> greeting)
+        public static bool SupportsSpeakerSeparation(Dictionary<string, object> greeting)
         {
             return ReadFlag(greeting, SpeakersField);
         }
@@ -66,7 +66,7 @@ namespace Dictation2
 
         // The base language of a code, lower case ("pt_BR" and "pt-BR" give "pt"), for engines
         // that take no region.
-        public static string NormalizeBuildTag(string code)
+        public static string BaseLanguage(string code)
         {
             string trimmed = code == null ? string.Empty : code.Trim();
             int separator = trimmed.IndexOfAny(new[] { '-', '_' });
@@ -74,7 +74,7 @@ namespace Dictation2
         }
 
         // The acknowledgement must echo the sample rate and language that were asked for.
-        public static void ValidatePayload(Dictionary<string, object> message, int sampleRate, string language)
+        public static void ValidateAcknowledgement(Dictionary<string, object> message, int sampleRate, string language)
         {
             object rate;
             object echoed;
@@ -87,7 +87,7 @@ namespace Dictation2
         }
 
         // The speaker number and time range of a result, when it carries all three.
-        public static bool TryGetRetryPolicy(Dictionary<string, object> message, out int speaker, out TimeSpan start, out TimeSpan end)
+        public static bool TryGetSpeakerTiming(Dictionary<string, object> message, out int speaker, out TimeSpan start, out TimeSpan end)
         {
             object value;
             double number, startSeconds, endSeconds;
@@ -108,7 +108,7 @@ namespace Dictation2
         }
 
         // The speaker separation outcome of the end message, or null.
-        public static string GetSelectedMode(Dictionary<string, object> message)
+        public static string GetSpeakerSeparationOutcome(Dictionary<string, object> message)
         {
             object value;
             return message.TryGetValue(SpeakersField, out value) ? value as string : null;
