@@ -323,7 +323,7 @@ namespace Dictation2
             {
                 if (onFinished != null)
                 {
-                    onFinished(completed, holder.ErrorMessage);
+                    onFinished(completed, holder.ClosingMessage);
                 }
             }, holder);
         }
@@ -1085,8 +1085,8 @@ namespace Dictation2
                             this.DeliverText(onText, tracker.Finish());
                             if (holder != null)
                             {
-                                holder.ErrorMessage = SettingsPayload.GetSpeakerSeparationOutcome(message);
-                                Logger.WriteLog(StringTable.aua() + (holder.ErrorMessage ?? StringTable.wV()));
+                                holder.ClosingMessage = SettingsPayload.GetSpeakerSeparationOutcome(message);
+                                Logger.WriteLog(StringTable.aua() + (holder.ClosingMessage ?? StringTable.wV()));
                             }
 
                             completionSource.TrySetResult(true);
@@ -1253,7 +1253,7 @@ namespace Dictation2
         private sealed class ResultHolder
         {
             public volatile TranscriptSegment LastSegment;
-            public volatile string ErrorMessage;
+            public volatile string ClosingMessage;
         }
     }
 }
