@@ -8,7 +8,7 @@ namespace Dictation2
     /// </summary>
     internal interface IPeerChannel : IDisposable
     {
-        ReceivedPacket GetPeerInfo();
+        ReceivedPacket Receive();
 
         void Send(byte[] data, IPEndPoint endPoint, IPAddress localAddress);
     }

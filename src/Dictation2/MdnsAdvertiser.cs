@@ -78,7 +78,7 @@ namespace Dictation2
                 ReceivedPacket packet;
                 try
                 {
-                    packet = channel.GetPeerInfo();
+                    packet = channel.Receive();
                 }
                 catch (Exception)
                 {
@@ -351,7 +351,7 @@ namespace Dictation2
         public IPEndPoint LocalEndPoint { get { return (IPEndPoint)socket.LocalEndPoint; } }
 
         // Blocks until a packet arrives; throws once the channel is disposed.
-        public ReceivedPacket GetPeerInfo()
+        public ReceivedPacket Receive()
         {
             EndPoint remote = new IPEndPoint(IPAddress.Any, 0);
             int count = socket.ReceiveFrom(buffer, ref remote);
