@@ -27,7 +27,7 @@ namespace Dictation2 {
         private readonly int readTimeoutMs;
         private Process process;
         private ProcessJob processJob;
-        private Stream mData;
+        private Stream outputStream;
         private byte[] pendingChunk;
         private TimeSpan? duration;
         private long bytesRead;
@@ -67,13 +67,13 @@ namespace Dictation2 {
                 client.Start(exePath);
                 // The first block is read here so a decoder that fails to start is reported from
                 // Open; the block is kept in pendingChunk and handed out by the first ReadChunk.
-                byte[] h = client.ReadBlock(cancellationToken, handshakeMs);
-                if (h == null)
+                byte[] firstChunk = client.ReadBlock(cancellationToken, handshakeMs);
+                if (firstChunk == null)
                     throw client.CreateFailure(true);
                 // Waits up to one second for stderr to signal readiness so the duration has a
                 // chance to be parsed before the caller reads it; a timeout is not an error.
                 client.readyEvent.Wait(1000);
-                client.pendingChunk = h;
+                client.pendingChunk = firstChunk;
                 return client;
             } catch {
                 client.Dispose();
@@ -172,7 +172,7 @@ namespace Dictation2 {
             lock (jobLock) {
                 process = started;
                 processJob = job;
-                mData = started.StandardOutput.BaseStream;
+                outputStream = started.StandardOutput.BaseStream;
             }
             // Stderr reading starts only after the fields are set, so OnStderrLine never sees them
             // unset.
@@ -214,7 +214,7 @@ namespace Dictation2 {
 
         private byte[] ReadBlock(CancellationToken cancellationToken, int timeoutMs) {
             Stream stream;
-            lock (jobLock) stream = mData;
+            lock (jobLock) stream = outputStream;
             if (stream == null) throw new ObjectDisposedException(StringTable.aRJ());
             byte[] buffer = new byte[ChunkBytes];
             int count = 0;
@@ -226,9 +226,9 @@ namespace Dictation2 {
                 pendingByte = -1;
             }
             while (count < buffer.Length) {
-                int n = ReadWithTimeout(stream, buffer, count, cancellationToken, timeoutMs);
-                if (n <= 0) break;
-                count += n;
+                int received = ReadWithTimeout(stream, buffer, count, cancellationToken, timeoutMs);
+                if (received <= 0) break;
+                count += received;
             }
             // An odd byte count would split a 16-bit sample across chunks, so the trailing byte is
             // held back and prepended to the next read; every returned chunk therefore has an even
@@ -336,10 +336,10 @@ namespace Dictation2 {
             lock (jobLock) {
                 current = process;
                 job = processJob;
-                stream = mData;
+                stream = outputStream;
                 process = null;
                 processJob = null;
-                mData = null;
+                outputStream = null;
             }
             if (job != null) { try { job.Dispose(); } catch { } }
             if (current != null) { try { if (!current.HasExited) current.Kill(); } catch { } }
