@@ -106,12 +106,12 @@ namespace Dictation2{
      return null;
    }
    int message=ReadInt32(cancellationToken,ioTimeoutMs,new string(new char[]{'W','a','i','t','i','n','g',' ','f','o','r',' ','M','e','d','i','a',' ','F','o','u','n','d','a','t','i','o','n',' ','w','o','r','k','e','r','.'}));
-   if(message==2){
+   if(message==WorkerProtocol.MessageChunk){
     int length=ReadInt32(cancellationToken,ioTimeoutMs,new string(new char[]{'R','e','a','d','i','n','g',' ','d','e','c','o','d','e','d',' ','a','u','d','i','o',' ','f','r','a','m','e','.'}));
     // A chunk must be 1 to 65536 bytes and even, so it holds whole 16-bit samples. This matches
     // WorkerProtocol.WriteChunk. Anything else means the stream is out of step, so the worker is
     // killed rather than reused.
-    if(length<=0||length>65536||(length&1)!=0){
+    if(length<=0||length>WorkerProtocol.MaxAudioChunkBytes||(length&1)!=0){
      KillProcess();
      throw CreateProtocolError(new string(new char[]{'T','h','e',' ','M','e','d','i','a',' ','F','o','u','n','d','a','t','i','o','n',' ','w','o','r','k','e','r',' ','p','r','o','d','u','c','e','d',' ','a','n',' ','i','n','v','a','l','i','d',' ','a','u','d','i','o',' ','p','a','y','l','o','a','d','.'}));
     }
@@ -125,7 +125,7 @@ namespace Dictation2{
     }
     return chunk;
    }
-   if(message==3){
+   if(message==WorkerProtocol.MessageEnd){
     lock(sync){
      endOfStream=true;
      // At the end of the stream the position is raised to at least the reported duration, so
@@ -136,7 +136,7 @@ namespace Dictation2{
     StopGracefully();
     return null;
    }
-   if(message==4){
+   if(message==WorkerProtocol.MessageError){
     MediaException error=ReadError(cancellationToken,ioTimeoutMs,new string(new char[]{'R','e','a','d','i','n','g',' ','a','u','d','i','o',' ','p','a','y','l','o','a','d','.'}));
     KillProcess();
     throw error;
@@ -192,14 +192,14 @@ namespace Dictation2{
   private void ReadHeader(CancellationToken cancellationToken,int timeoutMs)
   {
    int message=this.ReadInt32(cancellationToken,timeoutMs,new string(new char[]{'W','r','i','t','i','n','g',' ','t','h','e',' ','c','a','n','o','n','i','c','a','l',' ','s','o','u','r','c','e',' ','p','a','t','h','.'}));
-   if(message==4)
+   if(message==WorkerProtocol.MessageError)
     throw this.ReadError(cancellationToken,timeoutMs,new string(new char[]{'W','r','i','t','i','n','g',' ','t','h','e',' ','c','a','n','o','n','i','c','a','l',' ','s','o','u','r','c','e',' ','p','a','t','h','.'}));
-   if(message!=1)
+   if(message!=WorkerProtocol.MessageHeader)
     throw CreateProtocolError(new string(new char[]{'T','h','e',' ','M','e','d','i','a',' ','F','o','u','n','d','a','t','i','o','n',' ','w','o','r','k','e','r',' ','d','i','d',' ','n','o','t',' ','p','r','o','d','u','c','e',' ','a',' ','v','a','l','i','d',' ','f','o','r','m','a','t',' ','s','u','m','m','a','r','y','.'}));
    // The 44 header bytes after the message type are: file size (8), duration ticks (8, -1 meaning
    // unknown), subtype GUID (16), then sample rate, channels and bits per sample (4 each). The
    // order must match WorkerProtocol.WriteHeader.
-   var header=ReadExact(44,cancellationToken,timeoutMs,new string(new char[]{'W','r','i','t','i','n','g',' ','t','h','e',' ','c','a','n','o','n','i','c','a','l',' ','s','o','u','r','c','e',' ','p','a','t','h','.'}));
+   var header=ReadExact(WorkerProtocol.HeaderBytes,cancellationToken,timeoutMs,new string(new char[]{'W','r','i','t','i','n','g',' ','t','h','e',' ','c','a','n','o','n','i','c','a','l',' ','s','o','u','r','c','e',' ','p','a','t','h','.'}));
    using(var stream=new System.IO.MemoryStream(header))
    {
     using(var headerReader=new System.IO.BinaryReader(stream))
@@ -233,7 +233,7 @@ namespace Dictation2{
    int length = System.BitConverter.ToInt32(bytes,8);
    // Error kinds outside 0 to 7 and messages longer than 16384 bytes (MaxErrorBytes) are rejected
    // before any allocation. This stops a garbled length from causing a huge read.
-   if(kind<0||kind>7||length<0||length>16384)
+   if(kind<0||kind>7||length<0||length>WorkerProtocol.MaxErrorBytes)
     throw CreateProtocolError(new string(new char[]{'T','h','e',' ','M','e','d','i','a',' ','F','o','u','n','d','a','t','i','o','n',' ','w','o','r','k','e','r',' ','p','r','o','d','u','c','e','d',' ','a','n',' ','i','n','v','a','l','i','d',' ','e','r','r','o','r',' ','m','e','s','s','a','g','e','.'}));
    string message=length==0?string.Empty:System.Text.Encoding.UTF8.GetString(this.ReadExact(length,cancellationToken,timeoutMs,stage));
    return new MediaException((RecordingState)kind,message,nativeCode);
@@ -291,7 +291,7 @@ namespace Dictation2{
    CloseQuietly(writer);
    if(worker!=null)
    { try{
-     if(!worker.WaitForExit(5000)&&!worker.HasExited){worker.Kill();worker.WaitForExit(5000);}
+     if(!worker.WaitForExit(ProcessExitWaitMs)&&!worker.HasExited){worker.Kill();worker.WaitForExit(ProcessExitWaitMs);}
     }
     catch{}
    }
@@ -306,7 +306,7 @@ namespace Dictation2{
    if(worker!=null)
    {
     try{if(!worker.HasExited)worker.Kill();}catch{}
-    try{worker.WaitForExit(5000);}catch{}
+    try{worker.WaitForExit(ProcessExitWaitMs);}catch{}
    }
    CloseQuietly(writer);CloseQuietly(stream);CloseQuietly(worker);
   }
