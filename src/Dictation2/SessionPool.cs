@@ -17,7 +17,7 @@ namespace Dictation2
         /// Passed as the yield window in milliseconds by the parameterless constructor and by
         /// Create.
         /// </summary>
-        public const int DefaultCapacity = 30000;
+        public const int DefaultYieldMillis = 30000;
         private readonly int capacity;
         private readonly int yieldMillis;
         private readonly bool yieldWhenContended;
@@ -27,7 +27,7 @@ namespace Dictation2
         private int waitCount;
 
         public SessionPool()
-            : this(capacity: 1, yieldMillis: DefaultCapacity, yieldWhenContended: true)
+            : this(capacity: 1, yieldMillis: DefaultYieldMillis, yieldWhenContended: true)
         {
         }
 
@@ -62,7 +62,7 @@ namespace Dictation2
             // at-least-1 check.
             return new SessionPool(
                 capacity,
-                DefaultCapacity,
+                DefaultYieldMillis,
                 yieldWhenContended: false);
         }
 
@@ -171,32 +171,32 @@ namespace Dictation2
         /// <summary>
         /// Re-evaluates an active lease's yield condition once its turn has lasted the yield window.
         /// </summary>
-        /// <param name="slot"></param>
-        private void NoticeThatSomeoneIsWaiting(SessionLease slot)
+        /// <param name="lease"></param>
+        private void NoticeThatSomeoneIsWaiting(SessionLease lease)
         {
             // Returns -1 when this lease already has a pending check, so each lease has at most
             // one timer.
-            int delay = slot.ComputeYieldDelay(yieldMillis);
+            int delay = lease.ComputeYieldDelay(yieldMillis);
             if (delay < 0)
             {
                 return;
             }
 
-            Task.Delay(delay).ContinueWith(delegate { OnSessionNoticedPendingWork(slot); }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+            Task.Delay(delay).ContinueWith(delegate { OnSessionNoticedPendingWork(lease); }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
         }
 
-        private void OnSessionNoticedPendingWork(SessionLease stepper)
+        private void OnSessionNoticedPendingWork(SessionLease lease)
         {
             bool stillActiveAndSomebodyWaiting;
             lock (sync)
             {
                 // Recheck after the delay, since the lease may have been disposed or every waiter
                 // granted or cancelled in the meantime.
-                stillActiveAndSomebodyWaiting = active.Contains(stepper) && waitCount > 0;
+                stillActiveAndSomebodyWaiting = active.Contains(lease) && waitCount > 0;
                 if (!stillActiveAndSomebodyWaiting)
                 {
                     // Release the claim so a later waiter can arm a new timer for this lease.
-                    stepper.ResetYieldClaim();
+                    lease.ResetYieldClaim();
                 }
             }
 
@@ -204,7 +204,7 @@ namespace Dictation2
             {
                 // The claim stays set after a yield is raised, so the lease is never re-armed and
                 // YieldRequested completes at most once.
-                stepper.RaiseYield();
+                lease.RaiseYield();
             }
         }
 
@@ -237,7 +237,7 @@ namespace Dictation2
             }
         }
 
-        private void Promote(SessionLease stepper)
+        private void Promote(SessionLease lease)
         {
             List<PendingRequest> grantedRequests = null;
             List<SessionLease> grantedLeases = null;
@@ -246,7 +246,7 @@ namespace Dictation2
             {
                 // Dispose swaps host to null, so each lease reaches here at most once. A lease
                 // missing from the list is an inconsistent state.
-                if (!active.Remove(stepper))
+                if (!active.Remove(lease))
                 {
                     throw new InvalidOperationException(Strings.StringTable.aQY());
                 }
@@ -332,7 +332,7 @@ namespace Dictation2
             private readonly string sessionId;
             private readonly Stopwatch turnAge;
             private readonly TaskCompletionSource<bool> yieldRequested;
-            private int yieldAlreadyRequested;
+            private int yieldClaimed;
 
             public SessionLease(SessionPool host, string sessionId)
             {
@@ -340,7 +340,7 @@ namespace Dictation2
                 this.sessionId = sessionId;
                 this.turnAge = Stopwatch.StartNew();
                 this.yieldRequested = new TaskCompletionSource<bool>();
-                this.yieldAlreadyRequested = 0;
+                this.yieldClaimed = 0;
             }
 
             /// <summary>
@@ -359,7 +359,7 @@ namespace Dictation2
             {
                 // Claims the single timer slot atomically, since Acquire and Promote may call this
                 // concurrently.
-                if (Interlocked.CompareExchange(ref yieldAlreadyRequested, 1, 0) != 0)
+                if (Interlocked.CompareExchange(ref yieldClaimed, 1, 0) != 0)
                 {
                     return -1;
                 }
@@ -382,7 +382,7 @@ namespace Dictation2
 
             internal void ResetYieldClaim()
             {
-                Interlocked.Exchange(ref yieldAlreadyRequested, 0);
+                Interlocked.Exchange(ref yieldClaimed, 0);
             }
 
             internal void RaiseYield()
