@@ -1491,7 +1491,7 @@ namespace Dictation
             /// </summary>
             public void Run()
             {
-                DictationSession2.WaitForInitialization(this.token);
+                DictationSession2.WaitForPendingShutdown(this.token);
                 IntegrationConnection.StartLogStream(new Action<string>(this.ReportStatus), this.token);
                 this.token.ThrowIfCancellationRequested();
                 string resultMessage;

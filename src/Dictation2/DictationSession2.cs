@@ -72,7 +72,7 @@ namespace Dictation2
         public string LastRecordingPath { get { lock (sync) return lastRecordingPath ?? string.Empty; } }
         public bool Running { get { lock (sync) return sessionTask != null && !sessionTask.IsCompleted; } }
 
-        internal static void WaitForInitialization(CancellationToken cancellationToken)
+        internal static void WaitForPendingShutdown(CancellationToken cancellationToken)
         {
             Task pending;
             lock (ShutdownLock)
