@@ -724,13 +724,13 @@ namespace Dictation2
                 return samples;
             }
 
-            int n = taps.Length;
+            int tapCount = taps.Length;
             int capacity = history.Length;
             double[] filtered = new double[samples.Length];
             for (int i = 0; i < samples.Length; i++)
             {
                 double acc = 0D;
-                for (int k = 0; k < n; k++)
+                for (int k = 0; k < tapCount; k++)
                 {
                     int index = i - k;
                     // A negative index reaches back into the previous chunk. Index -1 maps to
@@ -792,18 +792,18 @@ namespace Dictation2
             double[] output = new double[count];
             for (int i = 0; i < count; i++)
             {
-                double p = position + step * i;
-                int q = (int)p;
+                double readPosition = position + step * i;
+                int left = (int)readPosition;
                 // A read exactly on the final sample has no right neighbour. It takes that sample
                 // as is instead of reading past the end.
-                if (q >= last)
+                if (left >= last)
                 {
                     output[i] = input[last];
                     continue;
                 }
 
-                double r = p - q;
-                output[i] = input[q] + ((input[q + 1] - input[q]) * r);
+                double fraction = readPosition - left;
+                output[i] = input[left] + ((input[left + 1] - input[left]) * fraction);
             }
 
             // Where the next output would be read. Samples before its integer part are never
