@@ -164,7 +164,7 @@ namespace Dictation2
             }
         }
 
-        public void StartRecording(uint deviceNumber, int sensitivity, TranscriptSource source, Action<string> onText, Action<string> onStatus, Action<string> onError, Action onSilence)
+        public void StartRecording(uint deviceNumber, int silenceTimeoutMs, TranscriptSource source, Action<string> onText, Action<string> onStatus, Action<string> onError, Action onSilence)
         {
             WaveInRecorder recorder = null;
             AudioChunkQueue audioQueue = null;
@@ -199,7 +199,7 @@ namespace Dictation2
                 audioQueue = new AudioChunkQueue(QueueCapacity);
                 cancelSource = new CancellationTokenSource();
                 completionSource = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-                SilenceDetector detector = new SilenceDetector(sensitivity, source, true);
+                SilenceDetector detector = new SilenceDetector(silenceTimeoutMs, source, true);
                 this.silenceDetector = detector;
                 // This runs on the capture thread. Every buffer is metered, optionally written to
                 // disk, checked for silence (or only timestamped while muted), and queued. The
@@ -399,7 +399,7 @@ namespace Dictation2
             this.muted = muted;
         }
 
-        public void SetVolume(int volume)
+        public void SetVolume(int silenceTimeoutMs)
         {
             SilenceDetector detector;
             lock (this.syncRoot)
@@ -409,7 +409,7 @@ namespace Dictation2
 
             if (detector != null)
             {
-                detector.SetTimeout(volume);
+                detector.SetTimeout(silenceTimeoutMs);
             }
         }
 

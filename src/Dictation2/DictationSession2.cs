@@ -122,7 +122,7 @@ namespace Dictation2
             }
         }
 
-        public void StartRecording(uint deviceNumber, int volume, TranscriptSource transcriptSource, Action<string> textHandler, Action<string> statusHandler, Action<string> errorHandler, Action silenceHandler)
+        public void StartRecording(uint deviceNumber, int silenceTimeoutMs, TranscriptSource transcriptSource, Action<string> textHandler, Action<string> statusHandler, Action<string> errorHandler, Action silenceHandler)
         {
             WaveInRecorder newRecorder;
             // Assigned only after the recorder is created, so the capture callback reads it into a
@@ -148,7 +148,7 @@ namespace Dictation2
 
                 queue = new AudioChunkQueue(QueueCapacity);
                 cancellation = new CancellationTokenSource();
-                SilenceDetector detector = new SilenceDetector(volume, transcriptSource);
+                SilenceDetector detector = new SilenceDetector(silenceTimeoutMs, transcriptSource);
                 silenceDetector = detector;
                 newRecorder = new WaveInRecorder(chunk =>
                 {
@@ -283,11 +283,11 @@ namespace Dictation2
             muted = isMuted;
         }
 
-        public void SetVolume(int volume)
+        public void SetVolume(int silenceTimeoutMs)
         {
             SilenceDetector detector;
             lock (sync) { detector = silenceDetector; }
-            if (detector != null) detector.SetTimeout(volume);
+            if (detector != null) detector.SetTimeout(silenceTimeoutMs);
         }
 
         public void StopRecording()
