@@ -578,7 +578,7 @@ namespace Dictation2
             bool useDeferred = SettingsPayload.UsesDeferredMode(mode, audio != null);
             string languageCode = this.language;
             string resolvedLanguage = languageCode;
-            TaskCompletionSource<bool> firstResultSource = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            TaskCompletionSource<bool> acknowledgedSource = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             TaskCompletionSource<bool> finalResultSource = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             bool wasStopping = false;
             string completionText = null;
@@ -612,7 +612,7 @@ namespace Dictation2
                 }
 
                 bool isLanMode = mode == TranscriptFormat.Format2 && audio == null;
-                receiveTask = this.ReceiveMessagesAsync(session, completionSource, finalResultSource, audio != null, useDeferred, isLanMode, firstResultSource, effectiveSampleRate, resolvedLanguage, holder, token);
+                receiveTask = this.ReceiveMessagesAsync(session, completionSource, finalResultSource, audio != null, useDeferred, isLanMode, acknowledgedSource, effectiveSampleRate, resolvedLanguage, holder, token);
 
                 // canContinue is consulted only for microphone sessions. File sessions always pass
                 // true.
@@ -630,7 +630,7 @@ namespace Dictation2
                 // error arrives, or 12 s pass. A timeout is an error.
                 if (useDeferred)
                 {
-                    await Task.WhenAny(firstResultSource.Task, receiveTask, completionSource.Task, Task.Delay(12000, token));
+                    await Task.WhenAny(acknowledgedSource.Task, receiveTask, completionSource.Task, Task.Delay(12000, token));
                     token.ThrowIfCancellationRequested();
                     if (completionSource.Task.IsFaulted)
                     {
@@ -642,12 +642,12 @@ namespace Dictation2
                         await receiveTask;
                     }
 
-                    if (!firstResultSource.Task.IsCompleted)
+                    if (!acknowledgedSource.Task.IsCompleted)
                     {
                         throw new InvalidOperationException(Localizer.Translate(StringTable.YS(), StringTable.aUu()));
                     }
 
-                    await firstResultSource.Task;
+                    await acknowledgedSource.Task;
                     Logger.WriteLog(StringTable.aUV() + (mode == TranscriptFormat.Format2 ? StringTable.fX() : StringTable.YF()) + StringTable.aUv());
                 }
 
@@ -960,7 +960,7 @@ namespace Dictation2
             return totalBytes;
         }
 
-        private async Task ReceiveMessagesAsync(WebSocketSession session, TaskCompletionSource<bool> completionSource, TaskCompletionSource<bool> finalSource, bool isFileMode, bool useDeferred, bool isLanMode, TaskCompletionSource<bool> doneSource, int sampleRate, string languageCode, ResultHolder holder, CancellationToken cancellationToken)
+        private async Task ReceiveMessagesAsync(WebSocketSession session, TaskCompletionSource<bool> completionSource, TaskCompletionSource<bool> finalSource, bool isFileMode, bool useDeferred, bool isLanMode, TaskCompletionSource<bool> acknowledgedSource, int sampleRate, string languageCode, ResultHolder holder, CancellationToken cancellationToken)
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             SegmentTracker tracker = new SegmentTracker(useDeferred, isLanMode);
@@ -1022,7 +1022,7 @@ namespace Dictation2
                         if (messageType == StringTable.YP() && useDeferred)
                         {
                             SettingsPayload.ValidateAcknowledgement(message, sampleRate, languageCode);
-                            doneSource.TrySetResult(true);
+                            acknowledgedSource.TrySetResult(true);
                             continue;
                         }
 
@@ -1048,7 +1048,7 @@ namespace Dictation2
                         {
                             // In deferred mode, a result that arrives before the server confirms
                             // the request is a protocol error.
-                            if (useDeferred && !doneSource.Task.IsCompleted)
+                            if (useDeferred && !acknowledgedSource.Task.IsCompleted)
                             {
                                 throw new InvalidOperationException(Localizer.Translate(StringTable.aIL(), StringTable.auA()));
                             }
