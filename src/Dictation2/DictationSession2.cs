@@ -799,11 +799,11 @@ namespace Dictation2
             bool stableEvent = TranscriptMarkers.TryStripSegmentMarker(output, out stable);
             // Only non-empty provisional or final text counts as speech activity. Stable segment
             // events do not reset the silence timer.
-            bool provisional = !stableEvent && (TranscriptMarkers.TryStripUtteranceMarker(output, out text) || TranscriptMarkers.TryStripAnyFinalMarker(output, out text)) ? !string.IsNullOrWhiteSpace(text) : !stableEvent && TranscriptAssembler.HasText(output);
-            if (!provisional) return;
-            SilenceDetector displayGuard;
-            lock (sync) { displayGuard = silenceDetector; }
-            if (displayGuard != null) displayGuard.NoteRecognizedText(Environment.TickCount);
+            bool spoke = !stableEvent && (TranscriptMarkers.TryStripUtteranceMarker(output, out text) || TranscriptMarkers.TryStripAnyFinalMarker(output, out text)) ? !string.IsNullOrWhiteSpace(text) : !stableEvent && TranscriptAssembler.HasText(output);
+            if (!spoke) return;
+            SilenceDetector detector;
+            lock (sync) { detector = silenceDetector; }
+            if (detector != null) detector.NoteRecognizedText(Environment.TickCount);
         }
 
         private void ReportStatus(string status)
