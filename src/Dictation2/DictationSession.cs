@@ -215,9 +215,9 @@ namespace Dictation2
 
                     if (this.muted)
                     {
-                        detector.FeedMuted((long)Environment.TickCount);
+                        detector.FeedMuted(Environment.TickCount);
                     }
-                    else if (detector.Feed(pcm, (long)Environment.TickCount))
+                    else if (detector.Feed(pcm, Environment.TickCount))
                     {
                         Logger.WriteLog(StringTable.aUn() + detector.DiagnosticSummary);
                         this.RaiseSilence();

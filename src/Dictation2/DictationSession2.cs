@@ -158,9 +158,9 @@ namespace Dictation2
                     // not count as speech. The audio is still queued and written to the file.
                     if (muted)
                     {
-                        detector.FeedMuted((long)Environment.TickCount);
+                        detector.FeedMuted(Environment.TickCount);
                     }
-                    else if (detector.Feed(chunk, (long)Environment.TickCount))
+                    else if (detector.Feed(chunk, Environment.TickCount))
                     {
                         Logger.WriteLog(StringTable.aUn() + detector.DiagnosticSummary);
                         RaiseSilence();
