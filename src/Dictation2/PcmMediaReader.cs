@@ -77,7 +77,7 @@ namespace Dictation2{
      // avoids dividing by zero.
      if(!info.Duration.HasValue||info.Duration.Value.Ticks<=0L)
       return 0;
-     double percent=(double)positionTicks*100d/(double)info.Duration.Value.Ticks;
+     double percent=positionTicks*100d/info.Duration.Value.Ticks;
      // Progress is capped at 99 until the end message arrives, so 100 always means decoding really
      // finished. Example: 45 s into a 60 s file gives 75.
      return Math.Max(0,Math.Min(99,(int)Math.Floor(percent)));
@@ -120,7 +120,7 @@ namespace Dictation2{
      // 16000 samples per second times 2 bytes is 32000 bytes per second, and a second is
      // 10,000,000 ticks. Example: a 3200-byte chunk advances the position by 1,000,000 ticks,
      // which is 100 ms.
-     long elapsed=((long)chunk.LongLength*10000000L)/32000L;
+     long elapsed=(chunk.LongLength*10000000L)/32000L;
      positionTicks=Math.Min(TimeSpan.MaxValue.Ticks,positionTicks+elapsed);
     }
     return chunk;
